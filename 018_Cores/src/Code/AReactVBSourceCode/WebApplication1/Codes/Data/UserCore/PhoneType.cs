@@ -1,0 +1,11 @@
+namespace CALLANO.Data.UserCore
+{
+    public enum PhoneType
+    {
+        Mobile,
+        Home,
+        Office,
+        HomeFax,
+        OfficeFax
+    }
+}

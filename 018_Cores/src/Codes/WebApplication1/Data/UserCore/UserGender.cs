@@ -1,0 +1,9 @@
+namespace CALLANO.Data.UserCore
+{
+    public enum UserGender
+    {
+        none,
+        male,
+        female
+    }
+}

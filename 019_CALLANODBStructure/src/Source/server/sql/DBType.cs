@@ -1,0 +1,7 @@
+namespace CALLANO.DBStructure
+{
+    public enum DBType
+    {
+        MSSQL = 0
+    };
+}

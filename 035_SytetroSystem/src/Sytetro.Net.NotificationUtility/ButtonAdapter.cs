@@ -1,0 +1,7 @@
+namespace Sytetro.Net.NotificationUtility
+{
+    public interface ButtonAdapter
+    {
+        int OnButtonIndexRequested(string EventCode);
+    }
+}

@@ -1,0 +1,7 @@
+namespace Sytetro.Net.NotificationUtility
+{
+    public interface NotificationAdapter
+    {
+        void OnNotificationReceived(string msg);
+    }
+}
