@@ -15,7 +15,7 @@ namespace Sytetro.welneTiaCore.PeriodCycleUtility
         int _deadlineMonths;
         int _deadlineDays;
 
-        public MonthCycle(int[] months, int offsetMonths, int deadlineMonths, int deadlineDays)
+        public MonthCycle(int[] months, int offsetMonths, int deadlineMonths, int deadlineDays = 0)
         {
             _nodes = new List<MonthNode>();
             _offsetMonths = offsetMonths;
@@ -28,7 +28,7 @@ namespace Sytetro.welneTiaCore.PeriodCycleUtility
             }
         }
 
-        public MonthPeriod ComputePeriod(DateTime date, bool skipDeadline)
+        public MonthPeriod ComputePeriod(DateTime date, bool skipDeadline = false)
         {
             if (_nodes.Count == 0) return null;
 

@@ -493,7 +493,7 @@ namespace CALLANO.Data.FinanceCore
                 AssetFlow.TABLE_NAME,
                 new string[] { "SUM(" + AssetFlow.COL_4_AMOUNT + ")" },
                 new string[] { AssetFlow.COL_1_FROM_SUBJECT_GUID, AssetFlow.COL_D_CREATETIME},
-                new DbSession.WhereOp[] {DbSession.WhereOp.Equal, DbSession.WhereOp.LessEqual },
+                new DbSession.WhereOp[] {DbSession.WhereOp.EQ, DbSession.WhereOp.LE },
                 new object[] { guid, date});
 
             // 支出小於日期
@@ -501,7 +501,7 @@ namespace CALLANO.Data.FinanceCore
                 AssetFlow.TABLE_NAME,
                 new string[] { "SUM(" + AssetFlow.COL_4_AMOUNT + ")" },
                 new string[] { AssetFlow.COL_2_TO_SUBJECT_GUID, AssetFlow.COL_D_CREATETIME},
-                new DbSession.WhereOp[] { DbSession.WhereOp.Equal, DbSession.WhereOp.LessEqual },
+                new DbSession.WhereOp[] { DbSession.WhereOp.EQ, DbSession.WhereOp.LE },
                 new object[] { guid, date});
 
             long debitSum = 0;
@@ -660,17 +660,17 @@ namespace CALLANO.Data.FinanceCore
                 {
                     case SubjectCategory.AssetDeposit:
                         dbSession.Update(DepositAccount.TABLE_NAME_S,
-                            new string[] { Sytetro.BankUtility.BankAccount.COL_6_IS_LIVE },
+                            new string[] { BankAccount.COL_6_IS_LIVE },
                             new object[] { false },
-                            new string[] { Sytetro.BankUtility.BankAccount.COL_0_ACCOUNT_GUID },
+                            new string[] { BankAccount.COL_0_ACCOUNT_GUID },
                             new object[] { oldSubjectDataRow[COL_1_ACCOUNT] });
                         break;
 
                     case SubjectCategory.AssetTimeDeposit:
                         dbSession.Update(TimeDepositAccount.TABLE_NAME_S,
-                            new string[] { Sytetro.BankUtility.BankAccount.COL_6_IS_LIVE },
+                            new string[] { BankAccount.COL_6_IS_LIVE },
                             new object[] { false },
-                            new string[] { Sytetro.BankUtility.BankAccount.COL_0_ACCOUNT_GUID },
+                            new string[] { BankAccount.COL_0_ACCOUNT_GUID },
                             new object[] { oldSubjectDataRow[COL_1_ACCOUNT] });
                         break;
                 }
@@ -731,7 +731,7 @@ namespace CALLANO.Data.FinanceCore
                 DataTable subjectResult = dbSession.QueryDataTable(
                     Subject.TABLE_NAME,
                     new string[] { Subject.COL_0_GUID },
-                    new DbSession.WhereOp[] { DbSession.WhereOp.In },
+                    new DbSession.WhereOp[] { DbSession.WhereOp.IN },
                     new object[] { subjectGuids });
 
                 // 先建字典表
@@ -753,7 +753,7 @@ namespace CALLANO.Data.FinanceCore
 
                 if (tempSubjectDictionary.ContainsKey(from_subjectGuid))
                 {
-                    if (SubjectCategory.CenterReplace != (SubjectCategory)tempSubjectDictionary[from_subjectGuid])
+                    if (SubjectCategory.AssetCenter != (SubjectCategory)tempSubjectDictionary[from_subjectGuid])
                     {
                         throw new Exception("錯誤，來源科目類型錯誤：" + from_subjectGuid);
                     }
@@ -819,8 +819,8 @@ namespace CALLANO.Data.FinanceCore
                 DepositAccount.TABLE_NAME_S,
                 new string[] { BankAccount.COL_0_ACCOUNT_GUID },
                 new string[] { BankAccount.COL_5_ACCOUNTPURPOSE, BankAccount.COL_4_CREATE_TIME },
-                new DbSession.WhereOp[] { DbSession.WhereOp.Equal, DbSession.WhereOp.LessEqual },
-                new object[] { (int)(BankAccountPurpose.公設), createTime });
+                new DbSession.WhereOp[] { DbSession.WhereOp.EQ, DbSession.WhereOp.LE },
+                new object[] { (int)(AccountPurpose.PublicFund), createTime });
 
             foreach (DataRow row in depositResults.Rows)
             {
@@ -832,8 +832,8 @@ namespace CALLANO.Data.FinanceCore
                 TimeDepositAccount.TABLE_NAME_S,
                 new string[] { BankAccount.COL_0_ACCOUNT_GUID },
                 new string[] { BankAccount.COL_5_ACCOUNTPURPOSE, BankAccount.COL_4_CREATE_TIME },
-                new DbSession.WhereOp[] { DbSession.WhereOp.Equal, DbSession.WhereOp.LessEqual },
-                new object[] { (int)(BankAccountPurpose.公設), createTime });
+                new DbSession.WhereOp[] { DbSession.WhereOp.EQ, DbSession.WhereOp.LE },
+                new object[] { (int)(AccountPurpose.PublicFund), createTime });
 
             foreach (DataRow row in timeDepositResults.Rows)
             {
@@ -844,7 +844,7 @@ namespace CALLANO.Data.FinanceCore
             DataTable subjectResult = dbSession.QueryDataTable(
                 TABLE_NAME,
                 new string[] { COL_1_ACCOUNT },
-                new DbSession.WhereOp[] { DbSession.WhereOp.In },
+                new DbSession.WhereOp[] { DbSession.WhereOp.IN },
                 new object[] { accountGuids });
 
             foreach (DataRow row in subjectResult.Rows)

@@ -235,7 +235,7 @@ namespace CALLANO.Data.FinanceCore
                 //此為反覆計帳，不需 TestTime 測試系統日期
                 DataTable table = dbSession.QueryDataTable(Liability.TABLE_NAME,
                                                            new string[] { Liability.COL_0_GUID },
-                                                           new DbSession.WhereOp[] { DbSession.WhereOp.In },
+                                                           new DbSession.WhereOp[] { DbSession.WhereOp.IN },
                                                            new object[] { liabilitieGUIDs },
                                                            new string[] { Liability.COL_7_OWNERS });
 
@@ -356,7 +356,7 @@ namespace CALLANO.Data.FinanceCore
                         {
                             DataTable serviceFeeTable = dbSession.QueryDataTable(Liability.TABLE_NAME,
                                                                                 new string[] { Liability.COL_0_GUID },
-                                                                                new DbSession.WhereOp[] { DbSession.WhereOp.In },
+                                                                                new DbSession.WhereOp[] { DbSession.WhereOp.IN },
                                                                                 new object[] { deposit.ServiceFeeGUIDs.Split(';') });
 
                             //取得收入明星

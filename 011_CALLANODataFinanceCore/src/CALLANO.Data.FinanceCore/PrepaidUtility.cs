@@ -156,7 +156,7 @@ namespace CALLANO.Data.FinanceCore
         public static List<ExpenseBill> QueryNotBackBills(DbSession dbSession)
         {
             DataTable dtTemp = dbSession.QueryDataTable(Bill.TABLE_NAME, null, new string[] { Bill.COL_8_RECEIPTNUMBER, Bill.COL_D_ISLIVE, Bill.COL_2_WRITEOFF },
-                new DbSession.WhereOp[] { DbSession.WhereOp.EqualTo, DbSession.WhereOp.EqualTo, DbSession.WhereOp.Like },
+                new DbSession.WhereOp[] { DbSession.WhereOp.EQ, DbSession.WhereOp.EQ, DbSession.WhereOp.LIKE },
                 new object[] { "", true, "2V%" }, new string[] { Bill.COL_C_CREATETIME });
             List<ExpenseBill> results = new List<ExpenseBill>();
             foreach (DataRow drTemp in dtTemp.Rows)
@@ -184,7 +184,7 @@ namespace CALLANO.Data.FinanceCore
                 foreach (string idx in idxs)
                 {
                     string otherInfo = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(idx)) + "^";
-                    dbSession.Delete(Liability.TABLE_NAME, new string[] { Liability.COL_9_ITEMS }, new DbSession.WhereOp[] { DbSession.WhereOp.Like }, new object[] { otherInfo + "%" });
+                    dbSession.Delete(Liability.TABLE_NAME, new string[] { Liability.COL_9_ITEMS }, new DbSession.WhereOp[] { DbSession.WhereOp.LIKE }, new object[] { otherInfo + "%" });
                 }
                 dbSession.Delete(Bill.TABLE_NAME, new string[] { Bill.COL_0_GUID }, new object[] { billGuid });
                 dbSession.TransactionCommit();
@@ -347,7 +347,7 @@ namespace CALLANO.Data.FinanceCore
             DataTable dtTemp = dbSession.QueryDataTable(Liability.TABLE_NAME,
                 new string[] { Liability.COL_0_GUID, Liability.COL_2_TITLE, Liability.COL_A_CHARGE, Liability.COL_8_RECEIPT, Liability.COL_D_CREATETIME },
                 new string[] { Liability.COL_1_CATEGORY, Liability.COL_6_APARTMENT, Liability.COL_D_CREATETIME },
-                new DbSession.WhereOp[] { DbSession.WhereOp.EqualTo, DbSession.WhereOp.EqualTo, DbSession.WhereOp.GreaterThan },
+                new DbSession.WhereOp[] { DbSession.WhereOp.EQ, DbSession.WhereOp.EQ, DbSession.WhereOp.GT },
                 new object[] { LiabilityCategory.OTHER_PREPAY, apartmentGuid, afterDay.ToString("yyyy/MM/dd HH:mm:ss.ffffff") }
                 );
             List<PrepaidBill> prepaidBills = new List<PrepaidBill>();
@@ -383,7 +383,7 @@ namespace CALLANO.Data.FinanceCore
             queryBills.AddRange(receiptBills);
             queryBills.AddRange(refundBills);
 
-            DataTable dtBills = dbSession.QueryDataTable(Bill.TABLE_NAME, new string[] { Bill.COL_0_GUID }, new DbSession.WhereOp[] { DbSession.WhereOp.In }, new object[] { queryBills });
+            DataTable dtBills = dbSession.QueryDataTable(Bill.TABLE_NAME, new string[] { Bill.COL_0_GUID }, new DbSession.WhereOp[] { DbSession.WhereOp.IN }, new object[] { queryBills });
             Dictionary<string, IncomeBill> dicBills = new Dictionary<string, IncomeBill>();
             foreach (DataRow drBill in dtBills.Rows)
             {
@@ -456,7 +456,7 @@ namespace CALLANO.Data.FinanceCore
             DataTable dtTemp = dbSession.QueryDataTable(Liability.TABLE_NAME,
                 new string[] { Liability.COL_0_GUID, Liability.COL_2_TITLE, Liability.COL_A_CHARGE, Liability.COL_8_RECEIPT, Liability.COL_D_CREATETIME },
                 new string[] { Liability.COL_1_CATEGORY, Liability.COL_6_APARTMENT, Liability.COL_D_CREATETIME, Liability.COL_8_RECEIPT },
-                new DbSession.WhereOp[] { DbSession.WhereOp.EqualTo, DbSession.WhereOp.EqualTo, DbSession.WhereOp.GreaterThan, DbSession.WhereOp.NotEqualTo },
+                new DbSession.WhereOp[] { DbSession.WhereOp.EQ, DbSession.WhereOp.EQ, DbSession.WhereOp.GT, DbSession.WhereOp.NE },
                 new object[] { LiabilityCategory.OTHER_PREPAY, apartmentGuid, afterDay.ToString("yyyy/MM/dd HH:mm:ss.ffffff"), "" }
                 );
             List<PrepaidLiability> prepaidLiabilities = new List<PrepaidLiability>();
@@ -488,7 +488,7 @@ namespace CALLANO.Data.FinanceCore
                 }
             }
 
-            DataTable dtBills = dbSession.QueryDataTable(Bill.TABLE_NAME, new string[] { Bill.COL_0_GUID }, new DbSession.WhereOp[] { DbSession.WhereOp.In }, new object[] { receiptBills });
+            DataTable dtBills = dbSession.QueryDataTable(Bill.TABLE_NAME, new string[] { Bill.COL_0_GUID }, new DbSession.WhereOp[] { DbSession.WhereOp.IN }, new object[] { receiptBills });
             Dictionary<string, IncomeBill> dicBills = new Dictionary<string, IncomeBill>();
             foreach (DataRow drBill in dtBills.Rows)
             {

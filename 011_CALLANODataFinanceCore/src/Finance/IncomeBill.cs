@@ -840,8 +840,8 @@ namespace CALLANO.Data.FinanceCore
             try
             {
                 dbSession.TransactionBegin();
-                dbSession.Update(Liability.TABLE_NAME,new string[]{Liability.COL_B_CASHTOKEN,Liability.COL_C_DISCOUNTS},new object[]{0,""},new string[]{Liability.COL_0_GUID},new DbSession.WhereOp[]{DbSession.WhereOp.In},new object[]{_liabilityGuids});
-                DataTable dt = dbSession.QueryDataTable(Liability.TABLE_NAME,new string[]{Liability.COL_0_GUID},new DbSession.WhereOp[]{DbSession.WhereOp.In},new object[]{_liabilityGuids});
+                dbSession.Update(Liability.TABLE_NAME,new string[]{Liability.COL_B_CASHTOKEN,Liability.COL_C_DISCOUNTS},new object[]{0,""},new string[]{Liability.COL_0_GUID},new DbSession.WhereOp[]{DbSession.WhereOp.IN},new object[]{_liabilityGuids});
+                DataTable dt = dbSession.QueryDataTable(Liability.TABLE_NAME,new string[]{Liability.COL_0_GUID},new DbSession.WhereOp[]{DbSession.WhereOp.IN},new object[]{_liabilityGuids});
                 foreach (DataRow row in dt.Rows)
                 {
                     string guid = row[Liability.COL_0_GUID].ToString();
@@ -1091,7 +1091,7 @@ namespace CALLANO.Data.FinanceCore
         /// </summary>
         public static List<IncomeBill> QueryIncomeBills(DbSession dbSession, string[] billGUIDs)
         {
-            DataTable dt = dbSession.QueryDataTable(Bill.TABLE_NAME, new string[] { Bill.COL_0_GUID }, new DbSession.WhereOp[] { DbSession.WhereOp.In }, new object[] { billGUIDs });
+            DataTable dt = dbSession.QueryDataTable(Bill.TABLE_NAME, new string[] { Bill.COL_0_GUID }, new DbSession.WhereOp[] { DbSession.WhereOp.IN }, new object[] { billGUIDs });
             List<IncomeBill> bills = new List<IncomeBill>();
             foreach (DataRow row in dt.Rows) {
                 bills.Add(new IncomeBill(row));
@@ -1112,7 +1112,7 @@ namespace CALLANO.Data.FinanceCore
                 cntRequest++;
             }
             if (cntRequest == 0) { return bills; }
-            DataTable dt = dbSession.QueryDataTable(BillCode.TABLE_NAME, new string[] { BillCode.COL_0_CODE, BillCode.COL_1_BILL }, new string[] { BillCode.COL_0_CODE }, new DbSession.WhereOp[] { DbSession.WhereOp.In }, new object[] { codes });
+            DataTable dt = dbSession.QueryDataTable(BillCode.TABLE_NAME, new string[] { BillCode.COL_0_CODE, BillCode.COL_1_BILL }, new string[] { BillCode.COL_0_CODE }, new DbSession.WhereOp[] { DbSession.WhereOp.IN }, new object[] { codes });
             Dictionary<string, int> guidAboutCode = new Dictionary<string, int>();
 
             List<string> guids = new List<string>();
@@ -1122,7 +1122,7 @@ namespace CALLANO.Data.FinanceCore
                 guidAboutCode.Add(guid, code);
                 guids.Add(guid);
             }
-            DataTable dtBill = dbSession.QueryDataTable(Bill.TABLE_NAME, new string[] { Bill.COL_0_GUID }, new DbSession.WhereOp[] { DbSession.WhereOp.In }, new object[] { guids });
+            DataTable dtBill = dbSession.QueryDataTable(Bill.TABLE_NAME, new string[] { Bill.COL_0_GUID }, new DbSession.WhereOp[] { DbSession.WhereOp.IN }, new object[] { guids });
             foreach (DataRow row in dtBill.Rows)
             {
                 IncomeBill bill = new IncomeBill(row);
@@ -1166,7 +1166,7 @@ namespace CALLANO.Data.FinanceCore
             {
                 prefix = AssetFlow.RECEIPTNUMBER_INCOME_OTHER;
                 
-                DataRow rowNumber = dbSession.QuerySingleDataRow(Bill.TABLE_NAME, new string[] { "MAX(" + Bill.COL_8_RECEIPTNUMBER + ")" }, new string[] { Bill.COL_8_RECEIPTNUMBER }, new DbSession.WhereOp[] { DbSession.WhereOp.Like }, new object[] { prefix + Liability.QueryProcessNumberDateStr(receiptTime) + "%" });
+                DataRow rowNumber = dbSession.QuerySingleDataRow(Bill.TABLE_NAME, new string[] { "MAX(" + Bill.COL_8_RECEIPTNUMBER + ")" }, new string[] { Bill.COL_8_RECEIPTNUMBER }, new DbSession.WhereOp[] { DbSession.WhereOp.LIKE }, new object[] { prefix + Liability.QueryProcessNumberDateStr(receiptTime) + "%" });
                 if (rowNumber.IsNull(0))
                 {
                     return string.Format(prefix + Liability.QueryProcessNumberDateStr(receiptTime) + "{0:00000}", 1);
@@ -1198,7 +1198,7 @@ namespace CALLANO.Data.FinanceCore
             if (receiptTime.HasValue) {
                 effectTime = receiptTime.Value;
             }
-            DataRow row = dbSession.QuerySingleDataRow(Bill.TABLE_NAME, new string[] { "MAX(" + Bill.COL_8_RECEIPTNUMBER + ")" }, new string[] { Bill.COL_8_RECEIPTNUMBER }, new DbSession.WhereOp[] { DbSession.WhereOp.Like }, new object[] { AssetFlow.RECEIPTNUMBER_INCOME_ALLTOKEN + Liability.QueryProcessNumberDateStr(effectTime) + "%" });
+            DataRow row = dbSession.QuerySingleDataRow(Bill.TABLE_NAME, new string[] { "MAX(" + Bill.COL_8_RECEIPTNUMBER + ")" }, new string[] { Bill.COL_8_RECEIPTNUMBER }, new DbSession.WhereOp[] { DbSession.WhereOp.LIKE }, new object[] { AssetFlow.RECEIPTNUMBER_INCOME_ALLTOKEN + Liability.QueryProcessNumberDateStr(effectTime) + "%" });
             if (row.IsNull(0))
             {
                 return string.Format(AssetFlow.RECEIPTNUMBER_INCOME_ALLTOKEN + Liability.QueryProcessNumberDateStr(effectTime) + "{0:00000}", 1);
@@ -1791,7 +1791,7 @@ namespace CALLANO.Data.FinanceCore
             while (true)
             {
                 seed = prefix + Guid.NewGuid().ToString().Replace("-", "").ToUpper().Substring(0, 10);
-                int cnt = dbSession.QueryScaleData(Bill.TABLE_NAME, new String[] { Bill.COL_2_WRITEOFF }, new DbSession.WhereOp[] { DbSession.WhereOp.Like }, new object[] { "%" + seed });
+                int cnt = dbSession.QueryScaleData(Bill.TABLE_NAME, new String[] { Bill.COL_2_WRITEOFF }, new DbSession.WhereOp[] { DbSession.WhereOp.LIKE }, new object[] { "%" + seed });
                 if (cnt != 0) { continue; }
                 break;
             }
@@ -1835,7 +1835,7 @@ namespace CALLANO.Data.FinanceCore
                 }
                 orgGuids.Add(liaGuid);
             }
-            var dtLiability = dbSession.QueryDataTable(Liability.TABLE_NAME, new[] { Liability.COL_0_GUID }, new DbSession.WhereOp[] { DbSession.WhereOp.In }, new object[] { orgGuids });
+            var dtLiability = dbSession.QueryDataTable(Liability.TABLE_NAME, new[] { Liability.COL_0_GUID }, new DbSession.WhereOp[] { DbSession.WhereOp.IN }, new object[] { orgGuids });
             DateTime effectTime;
 
             if (IsReceipt) { effectTime = ReceiptTime; }

@@ -126,7 +126,7 @@ namespace CALLANO.Data.FinanceCore
         public static string QueryLastestProcessNumber(DbSession dbSession, string prefix, DateTime receiptTime)
         {
             DataRow row = dbSession.QuerySingleDataRow(AssetFlow.TABLE_NAME, new string[] { "MAX(" + AssetFlow.COL_5_RECEIPTNUMBER + ")" },
-                new string[] { AssetFlow.COL_5_RECEIPTNUMBER }, new DbSession.WhereOp[] { DbSession.WhereOp.Like },
+                new string[] { AssetFlow.COL_5_RECEIPTNUMBER }, new DbSession.WhereOp[] { DbSession.WhereOp.LIKE },
                 new object[] { prefix + QueryProcessNumberDateStr(receiptTime) + "%" });
             if (row.IsNull(0)) return string.Format(prefix + QueryProcessNumberDateStr(receiptTime) + "{0:00000}", 1);
             else
@@ -147,7 +147,7 @@ namespace CALLANO.Data.FinanceCore
         public static string QueryLastestCheckProcessNumber(DbSession dbSession, string prefix, DateTime receiptTime)
         {
             DataRow row = dbSession.QuerySingleDataRow(TABLE_NAME, new string[] { "MAX(" + COL_8_RECEIPT + ")" },
-                new string[] { COL_8_RECEIPT }, new DbSession.WhereOp[] { DbSession.WhereOp.Like },
+                new string[] { COL_8_RECEIPT }, new DbSession.WhereOp[] { DbSession.WhereOp.LIKE },
                 new object[] { prefix + QueryProcessNumberDateStr(receiptTime) + "%" });
 
             if (row.IsNull(0)) return string.Format(prefix + QueryProcessNumberDateStr(receiptTime) + "{0:00000}", 1);

@@ -37,7 +37,7 @@ namespace CALLANO.Data.FinanceCore
 
                 return new object[] { 
 					LiabilityGUID, 
-					(int)LiabilityCategory.EXCHANGE_PETTY_CASH, 
+					(int)LiabilityCategory.PETTYCASH_EXCHANGE, 
 					Title, DateBegin, DateEnd, 
 					CreatorGuid, 
 					FromSubjectGuid, 

@@ -201,7 +201,7 @@ namespace CALLANO.Data.GuestCore
                 DataTable result = dbSession.QueryDataTable(GuestReservationLog.TABLE_NAME,
                     new string[] { GuestReservationLog.COL_3_GuestGUID },
                     new string[] { GuestReservationLog.COL_3_GuestGUID, GuestReservationLog.COL_7_IsLive },
-                    new DbSession.WhereOp[] { DbSession.WhereOp.In, DbSession.WhereOp.Equal },
+                    new DbSession.WhereOp[] { DbSession.WhereOp.IN, DbSession.WhereOp.EQ },
                     new object[] { guestList, 1 });
 
                 List<String> output = new List<string> { };
@@ -245,7 +245,7 @@ namespace CALLANO.Data.GuestCore
                 result = dbSession.QueryDataTable(GuestReservation.TABLENAME,
                 new string[] { GuestReservation.COL_ALL },
                 new string[] { GuestReservation.COL_05_REGISTUSER, GuestReservation.COL_10_STATUS, GuestReservation.COL_11_ISLIVE },
-                new DbSession.WhereOp[] { DbSession.WhereOp.Equal, DbSession.WhereOp.In, DbSession.WhereOp.Equal },
+                new DbSession.WhereOp[] { DbSession.WhereOp.EQ, DbSession.WhereOp.IN, DbSession.WhereOp.EQ },
                 new object[] { userguid, status, 1 },
                 new string[] { GuestReservation.COL_03_ARRIVEDATE + " DESC", GuestReservation.COL_04_ARRIVEPEROID });
             }
@@ -276,7 +276,7 @@ namespace CALLANO.Data.GuestCore
                 result = dbExe.GetDataTable(TABLENAME,
                     new string[] { GuestReservation.COL_ALL },
                     new string[] { GuestReservation.COL_08_VISITAPARTMENTGUID, GuestReservation.COL_10_STATUS, GuestReservation.COL_11_ISLIVE },
-                    new IDBExe.WhereOp[] { IDBExe.WhereOp.Equal, IDBExe.WhereOp.In, IDBExe.WhereOp.Equal },
+                    new IDBExe.WhereOp[] { IDBExe.WhereOp.EQ, IDBExe.WhereOp.IN, IDBExe.WhereOp.EQ },
                     new object[] { apartmentguid, status, 1 },
                     new string[] { GuestReservation.COL_03_ARRIVEDATE + " DESC", GuestReservation.COL_04_ARRIVEPEROID });
             }
@@ -297,7 +297,7 @@ namespace CALLANO.Data.GuestCore
                 result = dbExe.GetDataTable(TABLENAME,
                     new string[] { GuestReservation.COL_ALL },
                     new string[] { GuestReservation.COL_08_VISITAPARTMENTGUID, GuestReservation.COL_11_ISLIVE },
-                    new IDBExe.WhereOp[] { IDBExe.WhereOp.In, IDBExe.WhereOp.Equal },
+                    new IDBExe.WhereOp[] { IDBExe.WhereOp.IN, IDBExe.WhereOp.EQ },
                     new object[] { apartmentguids, 1 },
                     new string[] { GuestReservation.COL_03_ARRIVEDATE + " DESC", GuestReservation.COL_04_ARRIVEPEROID });
             }
@@ -306,7 +306,7 @@ namespace CALLANO.Data.GuestCore
                 result = dbExe.GetDataTable(TABLENAME,
                     new string[] { GuestReservation.COL_ALL },
                     new string[] { GuestReservation.COL_08_VISITAPARTMENTGUID, GuestReservation.COL_10_STATUS, GuestReservation.COL_11_ISLIVE },
-                    new IDBExe.WhereOp[] { IDBExe.WhereOp.In, IDBExe.WhereOp.In, IDBExe.WhereOp.Equal },
+                    new IDBExe.WhereOp[] { IDBExe.WhereOp.IN, IDBExe.WhereOp.IN, IDBExe.WhereOp.EQ },
                     new object[] { apartmentguids, status, 1 },
                     new string[] { GuestReservation.COL_03_ARRIVEDATE + " DESC", GuestReservation.COL_04_ARRIVEPEROID });
             }
@@ -333,7 +333,7 @@ namespace CALLANO.Data.GuestCore
                     DateTime date2 = toDate.Value;
                     result = dbExe.ToSession().QueryDataTable(TABLENAME,
                         new string[] { GuestReservation.COL_03_ARRIVEDATE, GuestReservation.COL_03_ARRIVEDATE, GuestReservation.COL_11_ISLIVE },
-                        new DbSession.WhereOp[] { DbSession.WhereOp.GreaterThanOrEqual, DbSession.WhereOp.LessThanOrEqual, DbSession.WhereOp.Equal },
+                        new DbSession.WhereOp[] { DbSession.WhereOp.GE, DbSession.WhereOp.LE, DbSession.WhereOp.EQ },
                         new object[] { date1.Date, date2.Date, 1 },
                         new string[] { GuestReservation.COL_03_ARRIVEDATE + " DESC", GuestReservation.COL_04_ARRIVEPEROID });
                     break;
@@ -342,7 +342,7 @@ namespace CALLANO.Data.GuestCore
                     DateTime date3 = fromDate.Value;
                     result = dbExe.ToSession().QueryDataTable(TABLENAME,
                         new string[] { GuestReservation.COL_03_ARRIVEDATE, GuestReservation.COL_11_ISLIVE },
-                        new DbSession.WhereOp[] { DbSession.WhereOp.GreaterThanOrEqual, DbSession.WhereOp.Equal },
+                        new DbSession.WhereOp[] { DbSession.WhereOp.GE, DbSession.WhereOp.EQ },
                         new object[] { date3.Date, 1 },
                         new string[] { GuestReservation.COL_03_ARRIVEDATE + " DESC", GuestReservation.COL_04_ARRIVEPEROID });
                     break;
@@ -351,7 +351,7 @@ namespace CALLANO.Data.GuestCore
                     DateTime date4 = toDate.Value;
                     result = dbExe.ToSession().QueryDataTable(TABLENAME,
                         new string[] { GuestReservation.COL_03_ARRIVEDATE, GuestReservation.COL_11_ISLIVE },
-                        new DbSession.WhereOp[] { DbSession.WhereOp.LessThanOrEqual, DbSession.WhereOp.Equal },
+                        new DbSession.WhereOp[] { DbSession.WhereOp.LE, DbSession.WhereOp.EQ },
                         new object[] { date4.Date, 1 },
                         new string[] { GuestReservation.COL_03_ARRIVEDATE + " DESC", GuestReservation.COL_04_ARRIVEPEROID });
                     break;
@@ -407,7 +407,7 @@ namespace CALLANO.Data.GuestCore
             DataTable result = user.DBexe.GetDataTable(TABLENAME,
                 new string[] { GuestReservation.COL_ALL },
                 new string[] { GuestReservation.COL_10_STATUS, GuestReservation.COL_11_ISLIVE },
-                new IDBExe.WhereOp[] { IDBExe.WhereOp.In, IDBExe.WhereOp.Equal },
+                new IDBExe.WhereOp[] { IDBExe.WhereOp.IN, IDBExe.WhereOp.EQ },
                 new object[] { status, 1 },
                 new string[] { GuestReservation.COL_10_STATUS, GuestReservation.COL_03_ARRIVEDATE + " DESC", GuestReservation.COL_04_ARRIVEPEROID });
 

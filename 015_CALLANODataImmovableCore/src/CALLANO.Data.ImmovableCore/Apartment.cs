@@ -50,7 +50,7 @@ namespace CALLANO.Data.ImmovableCore
 
         private User[] _AreaOwners;
 
-        private const LiabilityCategory _chargeCategory = LiabilityCategory.Management;
+        private const LiabilityCategory _chargeCategory = LiabilityCategory.INCOME_MANAGEMENT;
 
         private Floor _floorNow = null;
 
@@ -649,7 +649,7 @@ namespace CALLANO.Data.ImmovableCore
 
         public LiabilityCategory ChargeCategory
         {
-            get { return LiabilityCategory.Management; }
+            get { return LiabilityCategory.INCOME_MANAGEMENT; }
         }
 
         public string ChargeGUID
@@ -671,11 +671,11 @@ namespace CALLANO.Data.ImmovableCore
         {
             switch (config.PriceType)
             { 
-                case PriceType.UnitPrice:
+                case PriceType.SET:
                     return "1 戶";
-                case PriceType.SquarePriceFloorDown:
-                case PriceType.SquarePriceFloorUp:
-                case PriceType.SquarePriceRoundOff:
+                case PriceType.PERCOUNT_DEC:
+                case PriceType.PERCOUNT_AC:
+                case PriceType.PERCOUNT:
                     return string.Format("{0:#,0.####} 坪", ChargePin);
             }
             return "";
@@ -694,9 +694,9 @@ namespace CALLANO.Data.ImmovableCore
                     new String[] { ChargeRelation2.COL_1_SOURCEGUID,
                         ChargeRelation2.COL_2_STARTTIME,
                         ChargeRelation2.COL_3_ENDTIME },
-                    new DbSession.WhereOp[] { DbSession.WhereOp.Equal,
-                        DbSession.WhereOp.LessEqual,
-                        DbSession.WhereOp.GreaterThan },
+                    new DbSession.WhereOp[] { DbSession.WhereOp.EQ,
+                        DbSession.WhereOp.LE,
+                        DbSession.WhereOp.GT },
                     new object[] { this.ApartmentGUID, time, time });
             if (dr == null)
             {
@@ -708,7 +708,7 @@ namespace CALLANO.Data.ImmovableCore
         public ChargeConfig[] GetChargeConfig(DbSession dbSession, DateTime time)
         {
             return ChargeConfig.GetConfig(
-                dbSession, LiabilityCategory.Management, GetChargeFeature(dbSession, time), time);
+                dbSession, LiabilityCategory.INCOME_MANAGEMENT, GetChargeFeature(dbSession, time), time);
         }
 
         public string ChargeMethod(ChargeConfig config)
@@ -717,15 +717,15 @@ namespace CALLANO.Data.ImmovableCore
             {
                 return "--";
             }
-            if (config.Category != LiabilityCategory.Management)
+            if (config.Category != LiabilityCategory.INCOME_MANAGEMENT)
             {
                 throw new ArgumentException("Charge category not match");
             }
             switch (config.PriceType)
             {
-                case PriceType.SquarePriceFloorDown:
-                case PriceType.SquarePriceFloorUp:
-                case PriceType.SquarePriceRoundOff:
+                case PriceType.PERCOUNT_DEC:
+                case PriceType.PERCOUNT_AC:
+                case PriceType.PERCOUNT:
                     if (config.PriceCount > 1)
                     {
                         return string.Format("{0:#,##0.00;($#,##0.00);0} 元/坪", config.Price);
@@ -733,7 +733,7 @@ namespace CALLANO.Data.ImmovableCore
                     {
                         return string.Format("{0:#,##0.00;($#,##0.00);0} 元/坪", config.Price);
                     }
-                case PriceType.UnitPrice:
+                case PriceType.SET:
                     return string.Format("{0:#,##0.00;($#,##0.00);0} 元/戶", config.Price);
             }
             return "--";
@@ -750,17 +750,17 @@ namespace CALLANO.Data.ImmovableCore
             {
                 return 0;
             }
-            if (config.Category != LiabilityCategory.Management)
+            if (config.Category != LiabilityCategory.INCOME_MANAGEMENT)
             {
                 throw new ArgumentException("Charge category not match");
             }
 
             switch (config.PriceType)
             {
-                case PriceType.SquarePriceRoundOff:
+                case PriceType.PERCOUNT:
                     return Convert.ToInt32(Math.Round(this.ChargePin * config.Price, 0, MidpointRounding.AwayFromZero)) * config.PriceCount;
 
-                case PriceType.SquarePriceFloorUp:
+                case PriceType.PERCOUNT_AC:
                     decimal V = Math.Floor(this.ChargePin * config.Price);
                     if ((this.ChargePin * config.Price).Equals(V))
                     {
@@ -768,10 +768,10 @@ namespace CALLANO.Data.ImmovableCore
                     }
                     return Convert.ToInt32(V + 1M) * config.PriceCount;
 
-                case PriceType.SquarePriceFloorDown:
+                case PriceType.PERCOUNT_DEC:
                     return Convert.ToInt32(Math.Floor(this.ChargePin * config.Price)) * config.PriceCount;
 
-                case PriceType.UnitPrice:
+                case PriceType.SET:
                     return Convert.ToInt32(Math.Round(config.Price, 0, MidpointRounding.AwayFromZero));
             }
             return 0;
@@ -788,16 +788,16 @@ namespace CALLANO.Data.ImmovableCore
             {
                 return 0;
             }
-            if (config.Category != LiabilityCategory.Management)
+            if (config.Category != LiabilityCategory.INCOME_MANAGEMENT)
             {
                 throw new ArgumentException("Charge category not match");
             }
             switch (config.TokenType)
             {
-                case PriceType.SquarePriceRoundOff:
+                case PriceType.PERCOUNT:
                     return Convert.ToInt32(Math.Round(this.ChargePin * config.Token, 0, MidpointRounding.AwayFromZero)) * config.TokenCount;
 
-                case PriceType.SquarePriceFloorUp:
+                case PriceType.PERCOUNT_AC:
                     decimal V = Math.Floor(this.ChargePin * config.Token);
                     if ((this.ChargePin * config.Token).Equals(V))
                     {
@@ -805,10 +805,10 @@ namespace CALLANO.Data.ImmovableCore
                     }
                     return Convert.ToInt32(V + 1M) * config.TokenCount;
 
-                case PriceType.SquarePriceFloorDown:
+                case PriceType.PERCOUNT_DEC:
                     return Convert.ToInt32(Math.Floor(this.ChargePin * config.Token)) * config.TokenCount;
 
-                case PriceType.UnitPrice:
+                case PriceType.SET:
                     return Convert.ToInt32(Math.Round(config.Token, 0, MidpointRounding.AwayFromZero));
             }
             return 0;

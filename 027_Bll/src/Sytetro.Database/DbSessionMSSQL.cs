@@ -297,7 +297,7 @@ namespace Sytetro.Database
                     commandFinish();
                     stopWatch.Stop();
 
-                    DbSession.addDbLog(_sqlConnection.DataSource, _sqlConnection.Database, stopWatch.ElapsedTicks, DbLogType.DELETE);
+                    DbSession.addDbLog(_sqlConnection.DataSource, _sqlConnection.Database, stopWatch.ElapsedTicks, SQL_LOG_ACT_DELETE);
                     return ret;
                 }
                 catch ( Exception ex )
@@ -345,16 +345,16 @@ namespace Sytetro.Database
                         switch ( firstWord )
                         {
                             case "SELECT":
-                                DbSession.addDbLog(_sqlConnection.DataSource, _sqlConnection.Database, stopWatch.ElapsedTicks, DbLogType.SELECT);
+                                DbSession.addDbLog(_sqlConnection.DataSource, _sqlConnection.Database, stopWatch.ElapsedTicks, SQL_LOG_ACT_QUERY);
                                 break;
                             case "UPDATE":
-                                DbSession.addDbLog(_sqlConnection.DataSource, _sqlConnection.Database, stopWatch.ElapsedTicks, DbLogType.UPDATE);
+                                DbSession.addDbLog(_sqlConnection.DataSource, _sqlConnection.Database, stopWatch.ElapsedTicks, SQL_LOG_ACT_UPDATE);
                                 break;
                             case "INSERT":
-                                DbSession.addDbLog(_sqlConnection.DataSource, _sqlConnection.Database, stopWatch.ElapsedTicks, DbLogType.INSERT);
+                                DbSession.addDbLog(_sqlConnection.DataSource, _sqlConnection.Database, stopWatch.ElapsedTicks, SQL_LOG_ACT_INSERT);
                                 break;
                             case "DELETE":
-                                DbSession.addDbLog(_sqlConnection.DataSource, _sqlConnection.Database, stopWatch.ElapsedTicks, DbLogType.DELETE);
+                                DbSession.addDbLog(_sqlConnection.DataSource, _sqlConnection.Database, stopWatch.ElapsedTicks, SQL_LOG_ACT_DELETE);
                                 break;
                         }
                     }
@@ -404,7 +404,7 @@ namespace Sytetro.Database
                     commandFinish();
 
                     stopWatch.Stop();
-                    DbSession.addDbLog(_sqlConnection.DataSource, _sqlConnection.Database, stopWatch.ElapsedTicks, DbLogType.INSERT);
+                    DbSession.addDbLog(_sqlConnection.DataSource, _sqlConnection.Database, stopWatch.ElapsedTicks, SQL_LOG_ACT_INSERT);
                 }
                 catch ( Exception ex )
                 {
@@ -456,7 +456,7 @@ namespace Sytetro.Database
                     commandFinish();
 
                     stopWatch.Stop();
-                    DbSession.addDbLog(_sqlConnection.DataSource, _sqlConnection.Database, stopWatch.ElapsedTicks, DbLogType.SELECT);
+                    DbSession.addDbLog(_sqlConnection.DataSource, _sqlConnection.Database, stopWatch.ElapsedTicks, SQL_LOG_ACT_QUERY);
 
                     return ret;
                 }
@@ -503,7 +503,7 @@ namespace Sytetro.Database
                     object retObj = _sqlCommand.ExecuteScalar();
                     commandFinish();
                     stopWatch.Stop();
-                    DbSession.addDbLog(_sqlConnection.DataSource, _sqlConnection.Database, stopWatch.ElapsedTicks, DbLogType.SELECT);
+                    DbSession.addDbLog(_sqlConnection.DataSource, _sqlConnection.Database, stopWatch.ElapsedTicks, SQL_LOG_ACT_QUERY);
 
                     return (int)retObj;
                 }
@@ -567,7 +567,7 @@ namespace Sytetro.Database
                     commandFinish();
 
                     stopWatch.Stop();
-                    DbSession.addDbLog(_sqlConnection.DataSource, _sqlConnection.Database, stopWatch.ElapsedTicks, DbLogType.SELECT);
+                    DbSession.addDbLog(_sqlConnection.DataSource, _sqlConnection.Database, stopWatch.ElapsedTicks, SQL_LOG_ACT_QUERY);
 
                     if ( retTable != null && retTable.Rows.Count > 0 )
                     {
@@ -637,7 +637,7 @@ namespace Sytetro.Database
                     commandFinish();
 
                     stopWatch.Stop();
-                    DbSession.addDbLog(_sqlConnection.DataSource, _sqlConnection.Database, stopWatch.ElapsedTicks, DbLogType.SELECT);
+                    DbSession.addDbLog(_sqlConnection.DataSource, _sqlConnection.Database, stopWatch.ElapsedTicks, SQL_LOG_ACT_QUERY);
                     return retTable;
                 }
                 catch ( Exception ex )
@@ -689,7 +689,7 @@ namespace Sytetro.Database
                     int ret = _sqlCommand.ExecuteNonQuery();
                     commandFinish();
                     stopWatch.Stop();
-                    DbSession.addDbLog(_sqlConnection.DataSource, _sqlConnection.Database, stopWatch.ElapsedTicks, DbLogType.UPDATE);
+                    DbSession.addDbLog(_sqlConnection.DataSource, _sqlConnection.Database, stopWatch.ElapsedTicks, SQL_LOG_ACT_UPDATE);
 
                     return ret;
                 }

@@ -4,7 +4,7 @@ using Sytetro.Database.DbProvider;
 using Sytetro.EnumUtility;
 using Sytetro.GuidUtility;
 using Sytetro.Net.SocketUtility;
-using Sytetro.ModeUtility;
+using Sytetro.Mode;
 using welneTia.IotUtility;
 using CALDERIX.Utility;
 

@@ -24,7 +24,7 @@ namespace Sytetro.MessageUtility
 
         static MessageQueueAPI()
         {
-            string community_server = CALDERIX.Utility.Pref.GetString("/app/CommunityCode/AgentService", null);
+            string community_server = global::CALDERIX.Utility.Pref.GetString("/app/CommunityCode/AgentService", null);
             if (string.IsNullOrEmpty(community_server))
             {
                 DEFAULT_SERVER = null;

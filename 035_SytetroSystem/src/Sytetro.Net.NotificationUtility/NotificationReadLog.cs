@@ -153,10 +153,10 @@ namespace Sytetro.Net.NotificationUtility
                 },
                 new IDBExe.WhereOp[]
                 {
-                    IDBExe.WhereOp.EqualTo,
-                    IDBExe.WhereOp.EqualTo,
+                    IDBExe.WhereOp.EQ,
+                    IDBExe.WhereOp.EQ,
                     IDBExe.WhereOp.IN,
-                    IDBExe.WhereOp.EqualTo,
+                    IDBExe.WhereOp.EQ,
                 },
                 new object[]
                 {

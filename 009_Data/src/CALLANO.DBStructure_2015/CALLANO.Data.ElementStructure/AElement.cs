@@ -37,6 +37,14 @@ namespace CALLANO.Data.ElementStructure
         protected abstract string[] ColumnNames { get; }
         protected abstract object[] Values { get; }
 
+        /// <summary>
+        /// SetValues 讀取資料的起始位置
+        /// </summary>
+        public static class PackFrom
+        {
+            public const int Full = 1;
+        }
+
         #region 建構式
         public AElement()
         {
@@ -1133,19 +1141,19 @@ namespace CALLANO.Data.ElementStructure
 
                 for(int i=0;i<theWhereColumnNames.Count;i++)
                 {
-                    options.Add(IDBExe.WhereOp.Equal);
+                    options.Add(IDBExe.WhereOp.EQ);
                 }
 
                 if (!String.IsNullOrEmpty(GreaterThanColumnName) && !String.IsNullOrEmpty(GreaterThanValue))
                 {
                     theWhereColumnNames.Add(GreaterThanColumnName);
-                    options.Add(IDBExe.WhereOp.GreaterThan);
+                    options.Add(IDBExe.WhereOp.GT);
                     theWhereColumnValues.Add(GreaterThanValue );
                 }
                 if (!String.IsNullOrEmpty(LessthanColumnName) && !String.IsNullOrEmpty(LessthanValue))
                 {
                     theWhereColumnNames.Add(LessthanColumnName );
-                    options.Add(IDBExe.WhereOp.Lessthan);
+                    options.Add(IDBExe.WhereOp.LT);
                     theWhereColumnValues.Add(LessthanValue );
                 }
 
@@ -1267,7 +1275,7 @@ namespace CALLANO.Data.ElementStructure
                 List<string> theWhereColumns = new List<string>(WhereColumns);
                 theWhereColumns.Add("IsLive");
                 List<IDBExe.WhereOp> theWhereOptions = new List<IDBExe.WhereOp>(WhereOptions);
-                theWhereOptions.Add(IDBExe.WhereOp.Equal);
+                theWhereOptions.Add(IDBExe.WhereOp.EQ);
                 List<object> theWhereValues = new List<object>(WhereValues);
                 theWhereValues.Add(1);
 
@@ -1352,7 +1360,7 @@ namespace CALLANO.Data.ElementStructure
             try
             {
                 T theT = (T)Activator.CreateInstance(type, new object[] { DBexe });
-                return DBexe.QueryScaleData(theT.TableName, new string[] { GreaterThanColumnName, LessthanColumnName ,"IsLive"}, new IDBExe.WhereOp[] { IDBExe.WhereOp.GreaterThan, IDBExe.WhereOp.Lessthan,IDBExe.WhereOp.Equal }, new object[] { GreaterThanValue, LessthanValue,1 });
+                return DBexe.QueryScaleData(theT.TableName, new string[] { GreaterThanColumnName, LessthanColumnName ,"IsLive"}, new IDBExe.WhereOp[] { IDBExe.WhereOp.GT, IDBExe.WhereOp.LT,IDBExe.WhereOp.EQ }, new object[] { GreaterThanValue, LessthanValue,1 });
             }
             catch (Exception ex)
             {

@@ -347,7 +347,7 @@ namespace CALLANO.Data.FinanceCore
             DateTime now = DateTime.Now;
             DataTable dtable = dbSession.QueryDataTable(ChargeConfig.TABLE_NAME, null,
                 new string[] { ChargeConfig.COL_1_CATEGORY, ChargeConfig.COL_C_STARTTIME, ChargeConfig.COL_D_ENDTIME }, 
-                new DbSession.WhereOp[] { DbSession.WhereOp.EQUAL, DbSession.WhereOp.LESS_EQUAL, DbSession.WhereOp.GREAT_EQUAL },
+                new DbSession.WhereOp[] { DbSession.WhereOp.EQ, DbSession.WhereOp.LE, DbSession.WhereOp.GE },
                 new object[] { (int)LiabilityCategory.OTHER_TAX, now, now }, new string[] { ChargeConfig.COL_2_NAME });
             foreach(DataRow row in dtable.Rows) {
                 var tax = new Tax(row);
@@ -395,7 +395,7 @@ namespace CALLANO.Data.FinanceCore
         public static Tax GetTax(DbSession dbSession, string name, DateTime time) {
             DataRow row = dbSession.QuerySingleDataRow(ChargeConfig.TABLE_NAME, null,
                 new string[] { ChargeConfig.COL_1_CATEGORY, ChargeConfig.COL_2_NAME, ChargeConfig.COL_C_STARTTIME, ChargeConfig.COL_D_ENDTIME },
-                new DbSession.WhereOp[] { DbSession.WhereOp.EQUAL, DbSession.WhereOp.EQUAL, DbSession.WhereOp.LESS_EQUAL, DbSession.WhereOp.GREAT_EQUAL },
+                new DbSession.WhereOp[] { DbSession.WhereOp.EQ, DbSession.WhereOp.EQ, DbSession.WhereOp.LE, DbSession.WhereOp.GE },
                 new object[] { (int)LiabilityCategory.OTHER_TAX, name, time, time }, null);
             if (row != null) {
                 return new Tax(row);

@@ -200,8 +200,8 @@ namespace CALLANO.Data.FinanceCore
                 int rows = dbSession.QueryScaleData(Liability.TABLE_NAME,
                     new string[] { Liability.COL_1_CATEGORY, Liability.COL_3_DATEBEGIN,Liability.COL_9_ITEMS
                         , Liability.COL_A_CHARGE },
-                    new DbSession.WhereOp[] { DbSession.WhereOp.Equals, DbSession.WhereOp.Equals, DbSession.WhereOp.Equals
-                        , DbSession.WhereOp.NotEquals },
+                    new DbSession.WhereOp[] { DbSession.WhereOp.EQ, DbSession.WhereOp.EQ, DbSession.WhereOp.EQ
+                        , DbSession.WhereOp.NE },
                     new object[] { (int)this.Category, this.DateBegin, this._liabilityItemArg, 0});
                 if (rows > 0)
                 {
@@ -539,7 +539,7 @@ namespace CALLANO.Data.FinanceCore
             DataRow row = dbSession.QuerySingleDataRow(Liability.TABLE_NAME,
                  new string[] { Liability.COL_0_GUID ,Liability.COL_9_ITEMS},
                  new string[] { Liability.COL_C_DISCOUNTS },
-                 new DbSession.WhereOp[] { DbSession.WhereOp.Like },
+                 new DbSession.WhereOp[] { DbSession.WhereOp.LIKE },
                  new object[] { "%^" + liability.LiabilityGUID }, null);
             if (row != null)
             {
@@ -559,7 +559,7 @@ namespace CALLANO.Data.FinanceCore
                  new string[] { Liability.COL_0_GUID, Liability.COL_6_APARTMENT,Liability.COL_7_OWNERS,Liability.COL_A_CHARGE, Liability.COL_9_ITEMS,
                      Liability.COL_3_DATEBEGIN ,Liability.COL_4_DATEEND },
                  new string[] { Liability.COL_C_DISCOUNTS },
-                 new DbSession.WhereOp[] { DbSession.WhereOp.Like },
+                 new DbSession.WhereOp[] { DbSession.WhereOp.LIKE },
                  new object[] { "%^" + liability.LiabilityGUID });
 
             CheckLiabilityItem tokenItem = CheckLiability.DecodeLiabilityItemArg(row[Liability.COL_9_ITEMS].ToString());
@@ -628,9 +628,9 @@ namespace CALLANO.Data.FinanceCore
                          , Liability.COL_C_DISCOUNTS, Liability.COL_8_RECEIPT
                          ,Liability.COL_0_GUID}, 
                  new DbSession.WhereOp[] {
-                         DbSession.WhereOp.Equals
-                         , DbSession.WhereOp.Equals, DbSession.WhereOp.NotEquals
-                         ,DbSession.WhereOp.NotEquals }, 
+                         DbSession.WhereOp.EQ
+                         , DbSession.WhereOp.EQ, DbSession.WhereOp.NE
+                         ,DbSession.WhereOp.NE }, 
                  new object[] { 
                          LiabilityCategory.EXPENSE_BACK,
                          liability.ExtInfo,"", 
@@ -647,7 +647,7 @@ namespace CALLANO.Data.FinanceCore
             //收取租客預收款項是以分割繳清繳滿設計，會有一個以上的帳單進行退款
             string liabguid=System.Convert.ToBase64String(Encoding.UTF8.GetBytes(liability.LiabilityGUID))+"^";
             DataTable items = dbSession.QueryDataTable(Liability.TABLE_NAME, new string[] { Liability.COL_0_GUID, Liability.COL_2_TITLE },
-                new string[] { Liability.COL_9_ITEMS }, new DbSession.WhereOp[] { DbSession.WhereOp.Like },
+                new string[] { Liability.COL_9_ITEMS }, new DbSession.WhereOp[] { DbSession.WhereOp.LIKE },
                 new object[] {liabguid+"%"
                 });
             foreach (DataRow row in items.Rows)

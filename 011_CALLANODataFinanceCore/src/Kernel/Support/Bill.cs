@@ -126,7 +126,7 @@ namespace CALLANO.Data.FinanceCore {
 			DataTable tbl = dbSession.QueryDataTable (TABLE_NAME, 
 				new string[]{ COL_0_CODE, COL_1_BILL }, 
 				new string[]{ COL_0_CODE }, 
-				new DbSession.WhereOp[]{ DbSession.WhereOp.InList },
+				new DbSession.WhereOp[]{ DbSession.WhereOp.IN },
 				new object[]{ codes });
 			Dictionary<int,string> dict = new Dictionary<int, string> ();
 			foreach (DataRow row in tbl.Rows) {

@@ -39,7 +39,7 @@ namespace CALLANO.Data.FinanceCore {
 		public static void RevertClose(DbSession dbSession, DateTime start){
 			dbSession.Delete (TABLE_NAME,
 				new string[]{ COL_0_ENDTIME},
-				new DbSession.WhereOp[]{DbSession.WhereOp.EqualCompare},
+				new DbSession.WhereOp[]{DbSession.WhereOp.EQ},
 				new object[]{ start });
 		}
 		#endregion

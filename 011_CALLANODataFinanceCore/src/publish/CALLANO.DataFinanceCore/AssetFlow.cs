@@ -4,7 +4,6 @@ using System.Linq;
 using System.Data;
 using Sytetro.Database;
 using Sytetro.GuidUtility;
-using Sytetro.BankUtility.BCC;
 namespace CALLANO.Data.FinanceCore
 {
     public class AssetFlow
@@ -659,7 +658,7 @@ namespace CALLANO.Data.FinanceCore
         {
             DataTable dt = dbSession.QueryDataTable(TABLE_NAME, null
                                                   , new string[] { COL_E_ISLIVE, COL_D_CREATETIME, COL_D_CREATETIME }
-                                                  , new DbSession.WhereOp[] { DbSession.WhereOp.Equal, DbSession.WhereOp.GreaterEqual, DbSession.WhereOp.Less }
+                                                  , new DbSession.WhereOp[] { DbSession.WhereOp.EQ, DbSession.WhereOp.GE, DbSession.WhereOp.LT }
                                                   , new object[] { 1, beginTime, endTime }
                                                   , null);
             List<AssetFlow> assetFlows = new List<AssetFlow>();
@@ -707,7 +706,7 @@ namespace CALLANO.Data.FinanceCore
 
                 //檢查不包含已憑貼項目
                 int count = dbSession.QueryScaleData(TABLE_NAME, new string[] { COL_5_RECEIPTNUMBER, COL_A_PASTED }
-                                                               , new[] { DbSession.WhereOp.In, DbSession.WhereOp.NotEqual }
+                                                               , new[] { DbSession.WhereOp.IN, DbSession.WhereOp.NE }
                                                                , new object[] { receiptNumbers, "" });
                 if (count > 0)
                 {
@@ -739,7 +738,7 @@ namespace CALLANO.Data.FinanceCore
                     var dt = dbSession.QuerySingleDataRow(TABLE_NAME
                                                         , new[] { "MAX(" + COL_A_PASTED + ")" }
                                                         , new[] { COL_A_PASTED }
-                                                        , new[] { DbSession.WhereOp.Has }, new[] { "憑" + ps + "%" });
+                                                        , new[] { DbSession.WhereOp.LIKE }, new[] { "憑" + ps + "%" });
                     //決定新憑貼號
                     if (dt.IsNull(0))
                     {
@@ -757,7 +756,7 @@ namespace CALLANO.Data.FinanceCore
                                 , new[] { COL_A_PASTED, COL_C_UPDATETIME }
                                 , new object[] { prefixPasted, DbDateTime.SERVER_NOW }
                                 , new[] { COL_5_RECEIPTNUMBER }
-                                , new[] { DbSession.WhereOp.In }
+                                , new[] { DbSession.WhereOp.IN }
                                 , new object[] { groupReceiptNumbers[ps] });
 
                     resultPastedNumbers.Add(prefixPasted, groupReceiptNumbers[ps]);
@@ -789,7 +788,7 @@ namespace CALLANO.Data.FinanceCore
             var dt = dbSession.QuerySingleDataRow(TABLE_NAME
                                                 , new[] { "MAX(" + COL_A_PASTED + ")" }
                                                 , new[] { COL_A_PASTED }
-                                                , new[] { DbSession.WhereOp.Has }, new[] { prefix + QueryPastedNumberDateStr(target) + "%" });
+                                                , new[] { DbSession.WhereOp.LIKE }, new[] { prefix + QueryPastedNumberDateStr(target) + "%" });
             //決定新憑貼號
             if (dt.IsNull(0))
             {
@@ -845,7 +844,7 @@ namespace CALLANO.Data.FinanceCore
             var dt = dbSession.QuerySingleDataRow(TABLE_NAME
                                                 , new[] { "MAX(" + COL_B_CITATED + ")" }
                                                 , new[] { COL_B_CITATED }
-                                                , new[] { DbSession.WhereOp.Has }, new[] { prefix + period + "-%" });
+                                                , new[] { DbSession.WhereOp.LIKE }, new[] { prefix + period + "-%" });
             if (dt.IsNull(0))
             {
                 return string.Format(prefix + period + "-{0:00000}", 1);

@@ -583,7 +583,7 @@ namespace CALLANO.Data.GuestCore
         {
             DataTable dt = dbexe.GetDataTable("Guest", null,
                 new string[] { "EnterTime", "EnterTime", "IsLive" },
-                new IDBExe.WhereOp[] { IDBExe.WhereOp.GT_EQ, IDBExe.WhereOp.LT, IDBExe.WhereOp.EQ },
+                new IDBExe.WhereOp[] { IDBExe.WhereOp.GE, IDBExe.WhereOp.LT, IDBExe.WhereOp.EQ },
                 new object[] { begin, end, 1 },
                 new string[] { "CreateTime DESC" });
             List<Guest> gl = new List<Guest>();

@@ -135,7 +135,7 @@ namespace CALLANO.Data.UserCore {
             List<PropertyManager> pluralList = new List<PropertyManager>();
             var dt = commDbExe.GetDataTable(_TableName, new string[] { "*" },
                                       new string[] { "IsLive", "WorkEndDate" },
-                                      new IDBExe.WhereOp[]{IDBExe.WhereOp.Equal, IDBExe.WhereOp.EarlierDateThan},
+                                      new IDBExe.WhereOp[]{IDBExe.WhereOp.EQ, IDBExe.WhereOp.LT},
                                       new object[] { "1", DbDateTime.SERVER_NOW },
                                       new[]{"CreateTime"});
             foreach (DataRow dr in dt.Rows) {
@@ -169,7 +169,7 @@ namespace CALLANO.Data.UserCore {
         public static bool IsPropertyManager(string userGuid, DbSession dbSession) {
             var count = dbSession.QueryScaleData(_TableName,
                                         new[] { "UserGUID", "IsLive", "WorkBeginDate", "WorkEndDate" },
-                                        new[] { DbSession.WhereOp.Equal, DbSession.WhereOp.Equal, DbSession.WhereOp.EarlierOrEqualDateThan, DbSession.WhereOp.LaterThan },
+                                        new[] { DbSession.WhereOp.EQ, DbSession.WhereOp.EQ, DbSession.WhereOp.LE, DbSession.WhereOp.GT },
                                         new object[] { userGuid, true, DbDateTime.SERVER_NOW, DbDateTime.SERVER_NOW });
 
             return count > 0;

@@ -151,13 +151,13 @@ namespace CALLANO.Data.UserCore {
         public static Resident[] GetApartmentMoveOutResidents(AElement Apartment) {
 
             return GetAll<Resident>(Apartment.DBexe, new string[] { COL_2_ApartmentGUID, COL_3_MoveOutDate },
-                                                  new IDBExe.WhereOp[] { IDBExe.WhereOp.Equal, IDBExe.WhereOp.EarlierOrEqualDateThan },
+                                                  new IDBExe.WhereOp[] { IDBExe.WhereOp.EQ, IDBExe.WhereOp.LE },
                                                   new object[] { Apartment.ElementGUID, DbDateTime.SERVER_NOW });
         }
 
         public static Resident[] GetApartmentResidents(IDBExe dbExe, string apartmentGuid, ResidentStatus status) {
             List<Resident> residents = new List<Resident>();
-            var dt = dbExe.GetDataTable(TABLE_NAME, new[] { COL_0_ResidentGUID, COL_4_Status }, new[] { COL_2_ApartmentGUID }, new object[] { apartmentGuid });
+            var dt = dbExe.GetDataTable(new[] { COL_0_ResidentGUID, COL_4_Status }, TABLE_NAME, new[] { COL_2_ApartmentGUID }, new object[] { apartmentGuid });
 
             foreach (DataRow row in dt.Rows) {
                 var s = Convert.ToInt32(row[COL_4_Status]);
@@ -175,7 +175,7 @@ namespace CALLANO.Data.UserCore {
             var dt = dbExe.GetDataTable(TABLE_NAME,
                                     null,
                                     new string[] { "UserGUID", "MoveOutDate" },
-                                    new IDBExe.WhereOp[] { IDBExe.WhereOp.Equal, IDBExe.WhereOp.LaterThan },
+                                    new IDBExe.WhereOp[] { IDBExe.WhereOp.EQ, IDBExe.WhereOp.GT },
                                     new object[] { UserGUID, DateTime.Today });
             foreach (DataRow row in dt.Rows) {
                 Resident resident = new Resident(row, dbExe);
@@ -232,7 +232,7 @@ namespace CALLANO.Data.UserCore {
             var dt = dbExe.GetDataTable(TABLE_NAME,
                                     null,
                                     new string[] { COL_2_ApartmentGUID, COL_3_MoveOutDate, COL_4_Status },
-                                    new IDBExe.WhereOp[] { IDBExe.WhereOp.Equal, IDBExe.WhereOp.LaterThan, IDBExe.WhereOp.EqualOr },
+                                    new IDBExe.WhereOp[] { IDBExe.WhereOp.EQ, IDBExe.WhereOp.GT, IDBExe.WhereOp.NE },
                                     new object[] { ApartmentGUID, DateTime.Today, (int)ResidentStatus.other });
 
             foreach (DataRow row in dt.Rows) {
@@ -247,7 +247,7 @@ namespace CALLANO.Data.UserCore {
             var dt = dbExe.GetDataTable(TABLE_NAME,
                                     null,
                                     new string[] { COL_2_ApartmentGUID, COL_3_MoveOutDate },
-                                    new IDBExe.WhereOp[] { IDBExe.WhereOp.Equal, IDBExe.WhereOp.LaterThan },
+                                    new IDBExe.WhereOp[] { IDBExe.WhereOp.EQ, IDBExe.WhereOp.GT },
                                     new object[] { ApartmentGUID, DateTime.Today });
 
             foreach (DataRow row in dt.Rows) {
@@ -276,7 +276,7 @@ namespace CALLANO.Data.UserCore {
                    TABLE_NAME,
                    null,
                    new string[] { COL_1_UserGUID, COL_2_ApartmentGUID, COL_3_MoveOutDate },
-                   new[] { IDBExe.WhereOp.Equal, IDBExe.WhereOp.Equal, IDBExe.WhereOp.LaterThan },
+                   new[] { IDBExe.WhereOp.EQ, IDBExe.WhereOp.EQ, IDBExe.WhereOp.GT },
                    new object[] { UserGUID, ApartmentGUID, DateTime.Today });
             return table.Rows.Count > 0;
         }

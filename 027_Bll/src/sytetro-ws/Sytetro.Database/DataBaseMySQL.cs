@@ -288,7 +288,7 @@ namespace Sytetro.Database
 
         /// <summary>
         /// 지정한 테이블의 자료를 삭제합니다.
-        /// 함수 호출 예 DbSession session; session.Delete("CustomSchema.Test", new string[]{"a1", "b2"}, new DbSession.WhereOp[]{DbSession.WhereOp.Equal}, new object[]{10});
+        /// 함수 호출 예 DbSession session; session.Delete("CustomSchema.Test", new string[]{"a1", "b2"}, new DbSession.WhereOp[]{DbSession.WhereOp.EQ}, new object[]{10});
         /// </summary>
         /// <param name="tableName">테이블 이름</param>
         /// <param name="whereColumns">Where 문의 조건 열 이름 지정</param>
@@ -317,7 +317,7 @@ namespace Sytetro.Database
 
                     stat.Stop();
 
-                    DbSession.addDbLog(host, db, stat.ElapsedTicks, DbLog.Type.Delete);
+                    DbSession.addDbLog(host, db, stat.ElapsedTicks, SQL_LOG_ACT_DELETE);
 
                     return deleted;
                 }
@@ -434,7 +434,7 @@ namespace Sytetro.Database
                     stat.Stop();
 
                     // 데이터베이스 로그 입력
-                    DbSession.addDbLog(host, db, stat.ElapsedTicks, DbLog.Type.Insert);
+                    DbSession.addDbLog(host, db, stat.ElapsedTicks, SQL_LOG_ACT_INSERT);
                 }
                 catch (Exception e)
                 {
@@ -487,7 +487,7 @@ namespace Sytetro.Database
 
                     stat.Stop();
 
-                    DbSession.addDbLog(host, database, stat.ElapsedTicks, DbLog.Type.Select);
+                    DbSession.addDbLog(host, database, stat.ElapsedTicks, SQL_LOG_ACT_QUERY);
 
                     return table;
                 }
@@ -536,7 +536,7 @@ namespace Sytetro.Database
 
                     stat.Stop();
 
-                    DbSession.addDbLog(host, database, stat.ElapsedTicks, DbLog.Type.Select);
+                    DbSession.addDbLog(host, database, stat.ElapsedTicks, SQL_LOG_ACT_QUERY);
 
                     return Convert.ToInt32(retValue);
                 }
@@ -605,7 +605,7 @@ namespace Sytetro.Database
                     
                     stat.Stop();
 
-                    DbSession.addDbLog(host, database, stat.ElapsedTicks, DbLog.Type.Select);
+                    DbSession.addDbLog(host, database, stat.ElapsedTicks, SQL_LOG_ACT_QUERY);
 
                     if (table != null && table.Rows.Count > 0)
                     {
@@ -682,7 +682,7 @@ namespace Sytetro.Database
 
                     stat.Stop();
 
-                    DbSession.addDbLog(host, database, stat.ElapsedTicks, DbLog.Type.Select);
+                    DbSession.addDbLog(host, database, stat.ElapsedTicks, SQL_LOG_ACT_QUERY);
 
                     return table;
                 }
@@ -735,7 +735,7 @@ namespace Sytetro.Database
 
                     stat.Stop();
 
-                    DbSession.addDbLog(host, database, stat.ElapsedTicks, DbLog.Type.Update);
+                    DbSession.addDbLog(host, database, stat.ElapsedTicks, SQL_LOG_ACT_UPDATE);
 
                     return updated;
                 }

@@ -117,7 +117,7 @@ namespace Sytetro.MessageUtility {
 
                 DateTime dateOfOutDecade = DateTime.Today.AddDays(-14);
                 dbSession.Delete(TABLE_NAME, new string[] { COL_4_SENDTIME, COL_5_ISSENT }, 
-                                             new DbSession.WhereOp[] { DbSession.WhereOp.LessOrEqual, DbSession.WhereOp.Equal },
+                                             new DbSession.WhereOp[] { DbSession.WhereOp.LE, DbSession.WhereOp.EQ },
                                              new object[] { dateOfOutDecade, isDebug ? MessageQueue2.MessageSentResult.Delete : MessageQueue2.MessageSentResult.Confirm });
             }
         }

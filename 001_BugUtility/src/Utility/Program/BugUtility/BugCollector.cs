@@ -221,7 +221,7 @@ namespace BugUtility
                     // Delete hidden bugs not recently modified.
                     dbSession.Delete("Bugs", 
                                         new[] { "Hidden", "Time" }, 
-                                        new[] { DbSession.WhereOp.Equal, DbSession.WhereOp.LessThan }, 
+                                        new[] { DbSession.WhereOp.EQ, DbSession.WhereOp.LT }, 
                                         new object[] { true, DateTime.Now.AddMonths(-3) });
 
                     DataRow row2 = dbSession.QuerySingleDataRow("Bugs",

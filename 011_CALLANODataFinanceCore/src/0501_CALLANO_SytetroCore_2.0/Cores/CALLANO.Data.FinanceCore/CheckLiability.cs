@@ -767,7 +767,7 @@ namespace CALLANO.Data.FinanceCore
             string billGuidBase64 = Convert.ToBase64String(Encoding.UTF8.GetBytes(billGuid));
             DataRow row = dbSession.QuerySingleDataRow(Liability.TABLE_NAME,
                 new String[] {Liability.COL_1_CATEGORY, Liability.COL_9_ITEMS },
-                new[] { DbSession.WhereOp.NOP, DbSession.WhereOp.LIKE },
+                new[] { DbSession.WhereOp.EQ, DbSession.WhereOp.LIKE },
                 new object[] { LiabilityCategory.OTHER_CHECK, billGuidBase64 + "^%" });
             if (row == null)
                 return null;

@@ -196,7 +196,7 @@ namespace CALLANO.Data.FinanceCore
                         },
                         new DbSession.WhereOp[]
                         {
-                            DbSession.WhereOp.EQ, DbSession.WhereOp.NEQ
+                            DbSession.WhereOp.EQ, DbSession.WhereOp.NE
                         },
                         new object[]
                         {
@@ -221,7 +221,7 @@ namespace CALLANO.Data.FinanceCore
                         new string[] { COL_6_AMOUNT, COL_4_DESCRIPTION },
                         new object[] { 0, "已作廢 / " + oldDescription },
                         new string[] { COL_5_RECEIPTNUMBER, COL_6_AMOUNT },
-                        new DbSession.WhereOp[] { DbSession.WhereOp.EQ, DbSession.WhereOp.NEQ },
+                        new DbSession.WhereOp[] { DbSession.WhereOp.EQ, DbSession.WhereOp.NE },
                         new object[] { receiptNumber, 0 });
                 }
 
@@ -290,7 +290,7 @@ namespace CALLANO.Data.FinanceCore
                     new DbSession.WhereOp[]
                     {
                         DbSession.WhereOp.EQ, 
-                        DbSession.WhereOp.GTE
+                        DbSession.WhereOp.GE
                     },
                     new object[]
                     {
@@ -310,7 +310,7 @@ namespace CALLANO.Data.FinanceCore
                     new DbSession.WhereOp[]
                     {
                         DbSession.WhereOp.EQ,
-                        DbSession.WhereOp.NEQ
+                        DbSession.WhereOp.NE
                     },
                     new object[]
                     {
@@ -568,7 +568,7 @@ namespace CALLANO.Data.FinanceCore
                 },
                 new DbSession.WhereOp[] 
                 {
-                    DbSession.WhereOp.LTE, DbSession.WhereOp.EQ, DbSession.WhereOp.EQ
+                    DbSession.WhereOp.LE, DbSession.WhereOp.EQ, DbSession.WhereOp.EQ
                 },
                 new object[]
                 {
@@ -705,7 +705,7 @@ namespace CALLANO.Data.FinanceCore
                 },
                 new DbSession.WhereOp[] 
                 {
-                    DbSession.WhereOp.LTE, DbSession.WhereOp.GTE, DbSession.WhereOp.EQ, DbSession.WhereOp.EQ
+                    DbSession.WhereOp.LE, DbSession.WhereOp.GE, DbSession.WhereOp.EQ, DbSession.WhereOp.EQ
                 },
                 new object[]
                 {
@@ -1083,7 +1083,7 @@ namespace CALLANO.Data.FinanceCore
                 },
                 new DbSession.WhereOp[] 
                 {
-                    DbSession.WhereOp.LTE, DbSession.WhereOp.EQ, DbSession.WhereOp.EQ
+                    DbSession.WhereOp.LE, DbSession.WhereOp.EQ, DbSession.WhereOp.EQ
                 },
                 new object[]
                 {

@@ -37,9 +37,9 @@ namespace CALLANO.Data.FinanceCore
             },
                                                               new DbSession.WhereOp[]
             {
-                DbSession.WhereOp.Equal,
-                DbSession.WhereOp.LessEqualThan,
-                 DbSession.WhereOp.GreatEqualThan
+                DbSession.WhereOp.EQ,
+                DbSession.WhereOp.LE,
+                 DbSession.WhereOp.GE
             },
             new object[] 
             {
@@ -80,11 +80,11 @@ namespace CALLANO.Data.FinanceCore
                 },
                     new DbSession.WhereOp[] 
                 {
-                    DbSession.WhereOp.Equal,
-                    DbSession.WhereOp.Equal,
-                    DbSession.WhereOp.Equal,
-                    DbSession.WhereOp.LessEqualThan,
-                    DbSession.WhereOp.GreatEqualThan
+                    DbSession.WhereOp.EQ,
+                    DbSession.WhereOp.EQ,
+                    DbSession.WhereOp.EQ,
+                    DbSession.WhereOp.LE,
+                    DbSession.WhereOp.GE
                 },
                     new object[] 
                 {
@@ -108,8 +108,8 @@ namespace CALLANO.Data.FinanceCore
                         },
                         new DbSession.WhereOp[] 
                         {
-                            DbSession.WhereOp.Equal,
-                            DbSession.WhereOp.GreatEqualThan
+                            DbSession.WhereOp.EQ,
+                            DbSession.WhereOp.GE
                         },
                         new object[] 
                         {
@@ -127,10 +127,10 @@ namespace CALLANO.Data.FinanceCore
                         },
                             new DbSession.WhereOp[]
                         {
-                            DbSession.WhereOp.Equal,
-                            DbSession.WhereOp.Equal,
-                            DbSession.WhereOp.Equal,
-                            DbSession.WhereOp.Equal
+                            DbSession.WhereOp.EQ,
+                            DbSession.WhereOp.EQ,
+                            DbSession.WhereOp.EQ,
+                            DbSession.WhereOp.EQ
                         },
                             new object[]
                         {
@@ -252,11 +252,11 @@ namespace CALLANO.Data.FinanceCore
                 },
                     new DbSession.WhereOp[] 
                 {
-                    DbSession.WhereOp.Equal,
-                    DbSession.WhereOp.Equal,
-                    DbSession.WhereOp.Equal,
-                    DbSession.WhereOp.LessEqualThan,
-                    DbSession.WhereOp.GreatEqualThan
+                    DbSession.WhereOp.EQ,
+                    DbSession.WhereOp.EQ,
+                    DbSession.WhereOp.EQ,
+                    DbSession.WhereOp.LE,
+                    DbSession.WhereOp.GE
                 },
                     new object[] 
                 {

@@ -52,7 +52,7 @@ namespace CALLANO.Data.FinanceCore
         public static ChargeRelation2 QueryChargeRelation(DbSession dbSession, String guid, DateTime time)
         {
             DataRow row = dbSession.QuerySingleDataRow(TABLE_NAME, new string[] { COL_1_SOURCEGUID, COL_2_STARTTIME, COL_3_ENDTIME },
-                    new DbSession.WhereOp[] { DbSession.WhereOp.Equal, DbSession.WhereOp.LessEqualThan, DbSession.WhereOp.GreatEqualThan },
+                    new DbSession.WhereOp[] { DbSession.WhereOp.EQ, DbSession.WhereOp.LE, DbSession.WhereOp.GE },
                     new object[] { guid, time, time });
 
             if (row == null)
@@ -69,7 +69,7 @@ namespace CALLANO.Data.FinanceCore
         {
             DataTable data = dbSession.QueryDataTable(TABLE_NAME, new String[] { COL_6_CHARGEOWNERGUID },
                 new string[] { COL_5_CHARGEAPARTMENTGUID, COL_2_STARTTIME, COL_3_ENDTIME },
-                new DbSession.WhereOp[] { DbSession.WhereOp.Equal, DbSession.WhereOp.LessEqualThan, DbSession.WhereOp.GreatEqualThan },
+                new DbSession.WhereOp[] { DbSession.WhereOp.EQ, DbSession.WhereOp.LE, DbSession.WhereOp.GE },
                 new object[] { chargeApartGuid, time, time });
             List<string> guids = new List<string>();
             foreach (DataRow row in data.Rows)
@@ -112,7 +112,7 @@ namespace CALLANO.Data.FinanceCore
 
                 DataRow row = dbSession.QuerySingleDataRow(TABLE_NAME, new string[] { COL_2_STARTTIME, COL_3_ENDTIME, COL_4_CHARGEFEATURE, COL_5_CHARGEAPARTMENTGUID, COL_6_CHARGEOWNERGUID },
                     new string[] { COL_0_SOURCETYPE, COL_1_SOURCEGUID, COL_2_STARTTIME, COL_3_ENDTIME },
-                    new DbSession.WhereOp[] { DbSession.WhereOp.Equal, DbSession.WhereOp.Equal, DbSession.WhereOp.LessEqualThan, DbSession.WhereOp.GreatEqualThan },
+                    new DbSession.WhereOp[] { DbSession.WhereOp.EQ, DbSession.WhereOp.EQ, DbSession.WhereOp.LE, DbSession.WhereOp.GE },
                     new object[] { type, guid, start, start });
 
                 if (row != null)
@@ -175,7 +175,7 @@ namespace CALLANO.Data.FinanceCore
                 DateTime start = new DateTime(now.Year, now.Month, 1);
                 DataRow row = dbSession.QuerySingleDataRow(TABLE_NAME, new string[] { COL_0_SOURCETYPE, COL_1_SOURCEGUID, COL_2_STARTTIME, COL_3_ENDTIME, COL_4_CHARGEFEATURE, COL_5_CHARGEAPARTMENTGUID, COL_6_CHARGEOWNERGUID },
                         new string[] { COL_1_SOURCEGUID, COL_2_STARTTIME, COL_3_ENDTIME },
-                        new DbSession.WhereOp[] { DbSession.WhereOp.Equal, DbSession.WhereOp.LessEqualThan, DbSession.WhereOp.GreatEqualThan },
+                        new DbSession.WhereOp[] { DbSession.WhereOp.EQ, DbSession.WhereOp.LE, DbSession.WhereOp.GE },
                         new object[] { guid, start, start });
 
                 if (row == null)
@@ -218,7 +218,7 @@ namespace CALLANO.Data.FinanceCore
         public static List<ChargeRelation2> QueryChargesByApartment(DbSession dbSession, String apartmentGuid, DateTime time)
         {
             DataTable dt = dbSession.QueryDataTable(TABLE_NAME, new string[] { COL_5_CHARGEAPARTMENTGUID, COL_2_STARTTIME, COL_3_ENDTIME },
-                    new DbSession.WhereOp[] { DbSession.WhereOp.Equal, DbSession.WhereOp.LessEqualThan, DbSession.WhereOp.GreatEqualThan },
+                    new DbSession.WhereOp[] { DbSession.WhereOp.EQ, DbSession.WhereOp.LE, DbSession.WhereOp.GE },
                     new object[] { apartmentGuid, time, time }, new string[] { COL_0_SOURCETYPE });
 
             List<ChargeRelation2> data = new List<ChargeRelation2>();
@@ -234,7 +234,7 @@ namespace CALLANO.Data.FinanceCore
         {
             DataTable dt = dbSession.QueryDataTable(TABLE_NAME,
                 new string[] { COL_5_CHARGEAPARTMENTGUID, COL_6_CHARGEOWNERGUID, COL_2_STARTTIME, COL_3_ENDTIME },
-                    new DbSession.WhereOp[] { DbSession.WhereOp.Equal, DbSession.WhereOp.Equal, DbSession.WhereOp.LessEqualThan, DbSession.WhereOp.GreatEqualThan },
+                    new DbSession.WhereOp[] { DbSession.WhereOp.EQ, DbSession.WhereOp.EQ, DbSession.WhereOp.LE, DbSession.WhereOp.GE },
                     new object[] { "", ownerGuid, time, time }, new string[] { COL_0_SOURCETYPE });
 
             List<ChargeRelation2> data = new List<ChargeRelation2>();
@@ -250,7 +250,7 @@ namespace CALLANO.Data.FinanceCore
         {
             DataTable dt = dbSession.QueryDataTable(TABLE_NAME,
                 new string[] { COL_5_CHARGEAPARTMENTGUID, COL_6_CHARGEOWNERGUID, COL_2_STARTTIME, COL_3_ENDTIME },
-                    new DbSession.WhereOp[] { DbSession.WhereOp.Equal, string.IsNullOrEmpty(ownerGuid) ? DbSession.WhereOp.IsNull : DbSession.WhereOp.Equal, DbSession.WhereOp.LessEqualThan, DbSession.WhereOp.GreatEqualThan },
+                    new DbSession.WhereOp[] { DbSession.WhereOp.EQ, string.IsNullOrEmpty(ownerGuid) ? DbSession.WhereOp.EQ : DbSession.WhereOp.EQ, DbSession.WhereOp.LE, DbSession.WhereOp.GE },
                     new object[] { apartmentGuid, ownerGuid, time, time }, new string[] { COL_0_SOURCETYPE });
 
             List<ChargeRelation2> data = new List<ChargeRelation2>();
@@ -265,7 +265,7 @@ namespace CALLANO.Data.FinanceCore
         public static ChargeRelation2[] QueryChargeRelations(DbSession dbSession, DateTime time, SourceType type)
         {
             DataTable dt = dbSession.QueryDataTable(TABLE_NAME, new string[] { COL_0_SOURCETYPE, COL_2_STARTTIME, COL_3_ENDTIME },
-                    new DbSession.WhereOp[] { DbSession.WhereOp.Equal, DbSession.WhereOp.LessEqualThan, DbSession.WhereOp.GreatEqualThan },
+                    new DbSession.WhereOp[] { DbSession.WhereOp.EQ, DbSession.WhereOp.LE, DbSession.WhereOp.GE },
                     new object[] { (int)type, time, time });
 
             List<ChargeRelation2> data = new List<ChargeRelation2>();
@@ -280,7 +280,7 @@ namespace CALLANO.Data.FinanceCore
         public static ChargeRelation2[] QueryChargeRelations(DbSession dbSession, DateTime time)
         {
             DataTable dt = dbSession.QueryDataTable(TABLE_NAME, new string[] { COL_2_STARTTIME, COL_3_ENDTIME },
-                    new DbSession.WhereOp[] { DbSession.WhereOp.LessEqualThan, DbSession.WhereOp.GreatEqualThan },
+                    new DbSession.WhereOp[] { DbSession.WhereOp.LE, DbSession.WhereOp.GE },
                     new object[] { time, time });
 
             List<ChargeRelation2> data = new List<ChargeRelation2>();
@@ -301,7 +301,7 @@ namespace CALLANO.Data.FinanceCore
         {
             DataTable dataTable = dbSession.QueryDataTable(TABLE_NAME,
                 new string[] { COL_1_SOURCEGUID, COL_0_SOURCETYPE },
-                new DbSession.WhereOp[] { DbSession.WhereOp.Equal, DbSession.WhereOp.Equal },
+                new DbSession.WhereOp[] { DbSession.WhereOp.EQ, DbSession.WhereOp.EQ },
                 new object[] { apartmentGuid, type },
                     new String[] { COL_2_STARTTIME });
 
@@ -318,7 +318,7 @@ namespace CALLANO.Data.FinanceCore
         {
             DataRow row = dbSession.QuerySingleDataRow("CommissarTerm", new String[] { "CommissarTermGUID" },
                 new String[] { "StartDate", "FinishDate" },
-                new DbSession.WhereOp[] { DbSession.WhereOp.LessEqualThan, DbSession.WhereOp.GreatEqualThan },
+                new DbSession.WhereOp[] { DbSession.WhereOp.LE, DbSession.WhereOp.GE },
                 new object[] { time, time }, new String[] { "StartDate" });
 
             if (row == null)
@@ -327,7 +327,7 @@ namespace CALLANO.Data.FinanceCore
             String commissarTermGuid = row["CommissarTermGUID"].ToString();
             DataTable dt = dbSession.QueryDataTable("Commissar", new String[] { "ApartmentGUID" },
                 new String[] { "CommissarTermGUID", "CreateTime" },
-                new DbSession.WhereOp[] { DbSession.WhereOp.Equal, DbSession.WhereOp.LessEqualThan },
+                new DbSession.WhereOp[] { DbSession.WhereOp.EQ, DbSession.WhereOp.LE },
                 new object[] { commissarTermGuid, time }, (String[])null);
 
             List<String> apartments = new List<String>();

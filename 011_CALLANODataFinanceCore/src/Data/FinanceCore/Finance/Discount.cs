@@ -101,7 +101,7 @@ namespace CALLANO.Data.FinanceCore
 				throw new Exception("ChargeConfig not found.");
 			}
 
-			if (Convert.ToInt32(row[ChargeConfig.COL_1_CATEGORY]) != LiabilityCategory.OTHER_DISCOUNT)
+			if (Convert.ToInt32(row[ChargeConfig.COL_1_CATEGORY]) != (int)LiabilityCategory.OTHER_DISCOUNT)
 			{
 				throw new Exception("Discount not found.");
 			}
@@ -457,9 +457,9 @@ namespace CALLANO.Data.FinanceCore
 					ChargeConfig.COL_D_ENDTIME
 				},
 				new DbSession.WhereOp[] {
-					DbSession.WhereOp.Equal,
-					DbSession.WhereOp.LessEqual,
-					DbSession.WhereOp.GreaterEqual
+					DbSession.WhereOp.EQ,
+					DbSession.WhereOp.LE,
+					DbSession.WhereOp.GE
 				},
 				new object[] {
 					LiabilityCategory.OTHER_DISCOUNT,
@@ -545,10 +545,10 @@ namespace CALLANO.Data.FinanceCore
 						ChargeConfig.COL_D_ENDTIME
 				},
 				new DbSession.WhereOp[] {
-						DbSession.WhereOp.Equal,
-						DbSession.WhereOp.Equal,
-						DbSession.WhereOp.LessEqual,
-						DbSession.WhereOp.GreaterEqual
+						DbSession.WhereOp.EQ,
+						DbSession.WhereOp.EQ,
+						DbSession.WhereOp.LE,
+						DbSession.WhereOp.GE
 				},
 				new object[] {
 						LiabilityCategory.OTHER_DISCOUNT,

@@ -261,7 +261,7 @@ namespace CALLANO.Data.FinanceCore
             List<ChargeConfig> configs = new List<ChargeConfig>();
             DateTime nowTime = System.DateTime.Now;
             DataTable table = dbSession.QueryDataTable(TABLE_NAME, null, new string[] { COL_1_CATEGORY, COL_C_STARTTIME, COL_D_ENDTIME },
-                new DbSession.WhereOp[] { DbSession.WhereOp.Equals, DbSession.WhereOp.LessThanOrEqual, DbSession.WhereOp.GreaterThan },
+                new DbSession.WhereOp[] { DbSession.WhereOp.EQ, DbSession.WhereOp.LE, DbSession.WhereOp.GT },
                 new object[] { (int)category, nowTime, nowTime });
             foreach (DataRow row in table.Rows)
             {
@@ -319,7 +319,7 @@ namespace CALLANO.Data.FinanceCore
         {
             List<ChargeConfig> configs = new List<ChargeConfig>();
             DataTable table = dbSession.QueryDataTable(TABLE_NAME, null, new string[] { COL_1_CATEGORY, COL_C_STARTTIME, COL_D_ENDTIME },
-                new DbSession.WhereOp[] { DbSession.WhereOp.Equals, DbSession.WhereOp.LessThanOrEqual, DbSession.WhereOp.GreaterThan },
+                new DbSession.WhereOp[] { DbSession.WhereOp.EQ, DbSession.WhereOp.LE, DbSession.WhereOp.GT },
                 new object[] { (int)category, time, time });
             foreach (DataRow row in table.Rows)
             {
@@ -420,14 +420,14 @@ namespace CALLANO.Data.FinanceCore
         public static string GetNearestConfigCycle(DbSession dbSession, LiabilityCategory category)
         {
             DataRow row = dbSession.QuerySingleDataRow(TABLE_NAME, new string[] { COL_A_CYCLE },
-                new string[] { COL_1_CATEGORY }, new DbSession.WhereOp[] { DbSession.WhereOp.Equals 
+                new string[] { COL_1_CATEGORY }, new DbSession.WhereOp[] { DbSession.WhereOp.EQ 
             }, new object[] { (int)category }, new string[] { COL_C_STARTTIME + " DESC" });
             if (row != null)
             {
                 return row[COL_A_CYCLE].ToString();
             }
             row = dbSession.QuerySingleDataRow(TABLE_NAME, new string[] { COL_A_CYCLE },
-                new string[] { COL_1_CATEGORY }, new DbSession.WhereOp[] { DbSession.WhereOp.Equals
+                new string[] { COL_1_CATEGORY }, new DbSession.WhereOp[] { DbSession.WhereOp.EQ
             }, new object[] { LiabilityCategory.INCOME_MANAGEMENT }, new string[] { COL_C_STARTTIME + " DESC" });
             if (row != null)
             {

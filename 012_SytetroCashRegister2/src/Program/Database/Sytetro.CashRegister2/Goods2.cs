@@ -127,7 +127,7 @@ namespace CALLANO.Data.GoodsCore
         public static List<GoodsMenu2> QueryUpdatedMenus(DbSession dbSession, int category, DateTime updatedTime, bool singlePrice = false)
         {
 
-            DataTable table = dbSession.QueryDataTable(TABLE_NAME, new string[] { COL_1_CATEGORY, COL_9_UPDATETIME }, new DbSession.WhereOp[] { DbSession.WhereOp.Equal, DbSession.WhereOp.GreaterThan }, new object[] { category, updatedTime.ToString("yyyy/MM/dd HH:mm:ss.ffffff") }, new string[] { COL_7_SERIAL });
+            DataTable table = dbSession.QueryDataTable(TABLE_NAME, new string[] { COL_1_CATEGORY, COL_9_UPDATETIME }, new DbSession.WhereOp[] { DbSession.WhereOp.EQ, DbSession.WhereOp.GT }, new object[] { category, updatedTime.ToString("yyyy/MM/dd HH:mm:ss.ffffff") }, new string[] { COL_7_SERIAL });
             Dictionary<string, GoodsMenu2> menuDict = new Dictionary<string, GoodsMenu2>();
             List<GoodsMenu2> menus = new List<GoodsMenu2>();
             foreach (DataRow row in table.Rows)

@@ -270,19 +270,19 @@ namespace CALLANO.Data.UserCore
             if (!string.IsNullOrEmpty(apartmentGuid))
             {
                 col.Add(COL_1_APARTMENTGUID);
-                op.Add(DbSession.WhereOp.Equal);
+                op.Add(DbSession.WhereOp.EQ);
                 value.Add(apartmentGuid);
             }
             if (!string.IsNullOrEmpty(containOwnerGuid))
             {
                 col.Add(COL_2_AREAOWNERGUIDs);
-                op.Add(DbSession.WhereOp.Like);
+                op.Add(DbSession.WhereOp.LIKE);
                 value.Add("%"+containOwnerGuid+"%");
             }
             col.Add(COL_3_STARTTIME);
             col.Add(COL_4_ENDTIME);
-            op.Add(DbSession.WhereOp.GreaterThan);
-            op.Add(DbSession.WhereOp.Small);
+            op.Add(DbSession.WhereOp.GT);
+            op.Add(DbSession.WhereOp.LT);
             value.Add(DbDateTime.SERVER_NOW);
             value.Add(DbDateTime.SERVER_NOW);
             DataTable dt = dbSession.QueryDataTable(TABLE_NAME, col.ToArray(), op.ToArray(), value.ToArray());
@@ -303,19 +303,19 @@ namespace CALLANO.Data.UserCore
             if (!string.IsNullOrEmpty(apartmentGuid))
             {
                 col.Add(COL_1_APARTMENTGUID);
-                op.Add(DbSession.WhereOp.Equal);
+                op.Add(DbSession.WhereOp.EQ);
                 value.Add(apartmentGuid);
             }
             if (!string.IsNullOrEmpty(containOwnerGuid))
             {
                 col.Add(COL_2_AREAOWNERGUIDs);
-                op.Add(DbSession.WhereOp.Like);
+                op.Add(DbSession.WhereOp.LIKE);
                 value.Add("%" + containOwnerGuid + "%");
             }
             col.Add(COL_3_STARTTIME);
             col.Add(COL_4_ENDTIME);
-            op.Add(DbSession.WhereOp.GreaterThan);
-            op.Add(DbSession.WhereOp.Small);
+            op.Add(DbSession.WhereOp.GT);
+            op.Add(DbSession.WhereOp.LT);
             value.Add(DbDateTime.SERVER_NOW);
             value.Add(DbDateTime.SERVER_NOW);
             int count = dbSession.QueryScaleData(TABLE_NAME, col.ToArray(), op.ToArray(), value.ToArray());
@@ -443,7 +443,7 @@ namespace CALLANO.Data.UserCore
             DataTable dt = DBExe.GetDataTable(TABLE_NAME
                     , null
                     , new string[] { COL_1_APARTMENTGUID, COL_4_ENDTIME }
-                    , new IDBExe.WhereOp[] { IDBExe.WhereOp.Equal, IDBExe.WhereOp.Small }
+                    , new IDBExe.WhereOp[] { IDBExe.WhereOp.EQ, IDBExe.WhereOp.LT }
                     , new object[] { ApartmentGUID, DbDateTime.SERVER_NOW });
             foreach (DataRow dr in dt.Rows)
             {

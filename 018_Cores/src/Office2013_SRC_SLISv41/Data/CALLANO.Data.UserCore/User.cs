@@ -118,7 +118,7 @@ namespace CALLANO.Data.UserCore
             get
             {
                 string ret = "";
-                string codePhone = ((int)PhoneType.PhoneNum).ToString();
+                string codePhone = ((int)PhoneType.Home).ToString();
                 if (PhoneHT.ContainsKey(codePhone))
                 {
                     if (PhoneHT[codePhone].Count > 0)
@@ -130,7 +130,7 @@ namespace CALLANO.Data.UserCore
             }
             set
             {
-                string codePhone = ((int)PhoneType.PhoneNum).ToString();
+                string codePhone = ((int)PhoneType.Home).ToString();
                 if (!string.IsNullOrEmpty(value))
                 {
                     if (PhoneHT.ContainsKey(codePhone))
@@ -154,7 +154,7 @@ namespace CALLANO.Data.UserCore
             get
             {
                 string ret = "";
-                string codePhone = ((int)PhoneType.OfficePhone).ToString();
+                string codePhone = ((int)PhoneType.Office).ToString();
                 if (PhoneHT.ContainsKey(codePhone))
                 {
                     if (PhoneHT[codePhone].Count > 0)
@@ -166,7 +166,7 @@ namespace CALLANO.Data.UserCore
             }
             set
             {
-                string codePhone = ((int)PhoneType.OfficePhone).ToString();
+                string codePhone = ((int)PhoneType.Office).ToString();
                 if (!string.IsNullOrEmpty(value))
                 {
                     if (PhoneHT.ContainsKey(codePhone))
@@ -190,7 +190,7 @@ namespace CALLANO.Data.UserCore
             get
             {
                 string ret = "";
-                string codePhone = ((int)PhoneType.CellNum).ToString();
+                string codePhone = ((int)PhoneType.Mobile).ToString();
                 if (PhoneHT.ContainsKey(codePhone))
                 {
                     if (PhoneHT[codePhone].Count > 0)
@@ -202,7 +202,7 @@ namespace CALLANO.Data.UserCore
             }
             set
             {
-                string codePhone = ((int)PhoneType.CellNum).ToString();
+                string codePhone = ((int)PhoneType.Mobile).ToString();
                 if (!string.IsNullOrEmpty(value))
                 {
                     if (PhoneHT.ContainsKey(codePhone))
@@ -226,7 +226,7 @@ namespace CALLANO.Data.UserCore
             get
             {
                 string ret = "";
-                string codePhone = ((int)PhoneType.Fax).ToString();
+                string codePhone = ((int)PhoneType.HomeFax).ToString();
                 if (PhoneHT.ContainsKey(codePhone))
                 {
                     if (PhoneHT[codePhone].Count > 0)
@@ -236,7 +236,7 @@ namespace CALLANO.Data.UserCore
             }
             set
             {
-                string codePhone = ((int)PhoneType.Fax).ToString();
+                string codePhone = ((int)PhoneType.HomeFax).ToString();
                 if (!string.IsNullOrEmpty(value))
                 {
                     if (PhoneHT.ContainsKey(codePhone))

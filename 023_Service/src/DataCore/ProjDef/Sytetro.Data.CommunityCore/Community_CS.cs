@@ -1047,8 +1047,8 @@ namespace Sytetro.Data.CommunityCore
                         EnumType tobj = new IDTypeEnumer(DBexe);
                         foreach (string key in tobj.Keys)
                         {
-                            dict.Add(tobj[key].ToString(), R.String("guest/idtype" + tobj[key].ToString()));
-                            AddIDTypeName(R.String("guest/idtype" + tobj[key].ToString()));
+                            dict.Add(tobj[key].ToString(), StringUtility.String("guest/idtype" + tobj[key].ToString()));
+                            AddIDTypeName(StringUtility.String("guest/idtype" + tobj[key].ToString()));
                             AddIDType(tobj[key].ToString());
                             AddIDTypeCenter("true");
                         }
@@ -1072,7 +1072,7 @@ namespace Sytetro.Data.CommunityCore
                             EnumType tobj = new IDTypeEnumer(dbe);
                             foreach (string key in tobj.Keys)
                             {
-                                dict.Add(tobj[key].ToString(), R.String("guest/idtype" + tobj[key].ToString()));
+                                dict.Add(tobj[key].ToString(), StringUtility.String("guest/idtype" + tobj[key].ToString()));
                             }
                         }
                         else
@@ -1091,7 +1091,7 @@ namespace Sytetro.Data.CommunityCore
                         EnumType tobj = new IDTypeEnumer(dbe);
                         foreach (string key in tobj.Keys)
                         {
-                            dict.Add(tobj[key].ToString(), R.String("guest/idtype" + tobj[key].ToString()));
+                            dict.Add(tobj[key].ToString(), StringUtility.String("guest/idtype" + tobj[key].ToString()));
                         }
 
                     }
@@ -1230,8 +1230,8 @@ namespace Sytetro.Data.CommunityCore
                         EnumType tobj = (EnumType)Activator.CreateInstance(c, this.DBexe);
                         foreach (string key in tobj.Keys)
                         {
-                            dict.Add(tobj[key].ToString(), R.String("service.leavepackage/packagetype" + tobj[key].ToString()));
-                            AddPackageTypeName(R.String("service.leavepackage/packagetype" + tobj[key].ToString()));
+                            dict.Add(tobj[key].ToString(), StringUtility.String("service.leavepackage/packagetype" + tobj[key].ToString()));
+                            AddPackageTypeName(StringUtility.String("service.leavepackage/packagetype" + tobj[key].ToString()));
                             AddPackageType(tobj[key].ToString());
                             AddPackageTypeCenter("1");
                         }
@@ -1257,8 +1257,8 @@ namespace Sytetro.Data.CommunityCore
                         EnumType tobj = (EnumType)Activator.CreateInstance(c, this.DBexe);
                         foreach (string key in tobj.Keys)
                         {
-                            dict.Add(tobj[key].ToString(), R.String("service.leavepackage/packagetype" + tobj[key].ToString()));
-                            AddPackageTypeName(R.String("service.leavepackage/packagetype" + tobj[key].ToString()));
+                            dict.Add(tobj[key].ToString(), StringUtility.String("service.leavepackage/packagetype" + tobj[key].ToString()));
+                            AddPackageTypeName(StringUtility.String("service.leavepackage/packagetype" + tobj[key].ToString()));
                             AddPackageType(tobj[key].ToString());
                             AddPackageTypeCenter("1");
                         }
@@ -1398,8 +1398,8 @@ namespace Sytetro.Data.CommunityCore
                         EnumType tobj = new GuestTypeEnumer(DBexe);
                         foreach (string key in tobj.Keys)
                         {
-                            dict.Add(tobj[key].ToString(), R.String("guest/guesttype" + tobj[key].ToString()));
-                            AddGuestTypeName(R.String("guest/guesttype" + tobj[key].ToString()));
+                            dict.Add(tobj[key].ToString(), StringUtility.String("guest/guesttype" + tobj[key].ToString()));
+                            AddGuestTypeName(StringUtility.String("guest/guesttype" + tobj[key].ToString()));
                             AddGuestType(tobj[key].ToString());
                             AddGuestTypeCenter("true");
                         }
@@ -1424,7 +1424,7 @@ namespace Sytetro.Data.CommunityCore
                             EnumType tobj = new GuestTypeEnumer(dbe);
                             foreach (string key in tobj.Keys)
                             {
-                                dict.Add(tobj[key].ToString(), R.String("guest/guesttype" + tobj[key].ToString()));
+                                dict.Add(tobj[key].ToString(), StringUtility.String("guest/guesttype" + tobj[key].ToString()));
                             }
                         }
                         else
@@ -1443,7 +1443,7 @@ namespace Sytetro.Data.CommunityCore
                         EnumType tobj = new GuestTypeEnumer(dbe);
                         foreach (string key in tobj.Keys)
                         {
-                            dict.Add(tobj[key].ToString(), R.String("guest/guesttype" + tobj[key].ToString()));
+                            dict.Add(tobj[key].ToString(), StringUtility.String("guest/guesttype" + tobj[key].ToString()));
                         }
                     }
                 }
@@ -1593,8 +1593,8 @@ namespace Sytetro.Data.CommunityCore
                         EnumType tobj = new MailType(DBexe);
                         foreach (string key in tobj.Keys)
                         {
-                            dict.Add(tobj[key].ToString(), R.String("post/type" + tobj[key].ToString()));
-                            AddMailTypeName(R.String("post/type" + tobj[key].ToString()));
+                            dict.Add(tobj[key].ToString(), StringUtility.String("post/type" + tobj[key].ToString()));
+                            AddMailTypeName(StringUtility.String("post/type" + tobj[key].ToString()));
                             AddMailType(tobj[key].ToString());
                             AddMailTypeCenter("true");
                         }
@@ -1620,8 +1620,8 @@ namespace Sytetro.Data.CommunityCore
                             EnumType tobj = new MailType(dbe);
                             foreach (string key in tobj.Keys)
                             {
-                                dict.Add(tobj[key].ToString(), R.String("post/type" + tobj[key].ToString()));
-                                AddMailTypeName(R.String("post/type" + tobj[key].ToString()));
+                                dict.Add(tobj[key].ToString(), StringUtility.String("post/type" + tobj[key].ToString()));
+                                AddMailTypeName(StringUtility.String("post/type" + tobj[key].ToString()));
                             }
                         }
                         else
@@ -1640,7 +1640,7 @@ namespace Sytetro.Data.CommunityCore
                         EnumType tobj = new MailType(dbe);
                         foreach (string key in this.MailType.Keys)
                         {
-                            dict.Add(tobj[key].ToString(), R.String("post/type" + tobj[key].ToString()));
+                            dict.Add(tobj[key].ToString(), StringUtility.String("post/type" + tobj[key].ToString()));
 
                         }
 

@@ -1,7 +1,7 @@
 using System;
 using Microsoft.Win32;
 using CALLANO.DBStructure;
-using Sytetro.CALDERIX.Device.LocalMachine;
+using static Sytetro.CALDERIX.Device.LocalMachine;
 using Sytetro.GuidUtility;
 using System.Text;
 

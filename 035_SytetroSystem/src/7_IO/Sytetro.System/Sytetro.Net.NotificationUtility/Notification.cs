@@ -202,7 +202,7 @@ namespace Sytetro.Net.NotificationUtility
             DataTable table = msgDB.GetDataTable(TABLE_NAME,
                 new string[] { "*" },
                 new string[] { COL_1_COMMUNITYGUID, COL_5_RELEASETIME, COL_5_RELEASETIME, COL_7_ISLIVE },
-                new IDBExe.WhereOp[] { IDBExe.WhereOp.Equal, IDBExe.WhereOp.GreaterEqual, IDBExe.WhereOp.Less, IDBExe.WhereOp.Equal },
+                new IDBExe.WhereOp[] { IDBExe.WhereOp.EQ, IDBExe.WhereOp.GE, IDBExe.WhereOp.LT, IDBExe.WhereOp.EQ },
                 new object[] { communityGuid, timeAfter, timeBefore, BoolToInt(true) },
                 new string[] { COL_5_RELEASETIME });
 

@@ -342,7 +342,7 @@ namespace CALLANO.Data.FileResourceCore
         {
             DataTable resourceList = dbSession.QueryDataTable(TABLE_NAME,
                                           new string[] { COL_7_RESREFERENCE },
-                                          new DbSession.WhereOp[] { DbSession.WhereOp.Like },
+                                          new DbSession.WhereOp[] { DbSession.WhereOp.LIKE },
                                           new object[] { topicId + "%" },
                                           new string[] { COL_5_RESNAME });
             List<string> resourceIds = new List<string>();
@@ -380,7 +380,7 @@ namespace CALLANO.Data.FileResourceCore
         {
             DataTable table = dbSession.QueryDataTable(TABLE_NAME,
                                           new string[] { COL_7_RESREFERENCE },
-                                          new DbSession.WhereOp[] { DbSession.WhereOp.In },
+                                          new DbSession.WhereOp[] { DbSession.WhereOp.IN },
                                           new object[] { ResrefernceGUIDArr },
                                           new string[] { COL_3_CREATETIME });
             System.Collections.Generic.Dictionary<string, string> Rtn = new System.Collections.Generic.Dictionary<string, string>();

@@ -45,7 +45,7 @@ namespace CALLANO.Data.ImmovableCore
         #endregion
 
 
-        const LiabilityCategory _chargeCategory = LiabilityCategory.Garage;
+        const LiabilityCategory _chargeCategory = LiabilityCategory.INCOME_CLEANING;
 
 
         #region construct
@@ -396,11 +396,11 @@ namespace CALLANO.Data.ImmovableCore
         {
             switch (config.PriceType)
             {
-                case PriceType.Quantity:
+                case PriceType.SET:
                     return "1 位";
-                case PriceType.EachPin:
-                case PriceType.MaxThenOverPin:
-                case PriceType.MinThenOverPin:
+                case PriceType.PERCOUNT:
+                case PriceType.PERCOUNT_AC:
+                case PriceType.PERCOUNT_DEC:
                     return string.Format("{0:#,0.####} 坪", Pin);
             }
             return "";
@@ -416,7 +416,7 @@ namespace CALLANO.Data.ImmovableCore
             var r = dbSession.QuerySingleDataRow(ChargeRelation2.TABLE_NAME
                             , new string[] { ChargeRelation2.COL_4_CHARGEFEATURE }
                             , new string[] { ChargeRelation2.COL_1_SOURCEGUID, ChargeRelation2.COL_2_STARTTIME, ChargeRelation2.COL_3_ENDTIME }
-                            , new DbSession.WhereOp[] { DbSession.WhereOp.Equal, DbSession.WhereOp.LessEqual, DbSession.WhereOp.GreaterEqual }
+                            , new DbSession.WhereOp[] { DbSession.WhereOp.EQ, DbSession.WhereOp.LE, DbSession.WhereOp.GE }
                             , new object[] { ParkingAreaGUID, time, time });
             if (r == null) { return null; }
             return r[ChargeRelation2.COL_4_CHARGEFEATURE].ToString();
@@ -433,22 +433,22 @@ namespace CALLANO.Data.ImmovableCore
             {
                 return "--";
             }
-            if (config.Category != LiabilityCategory.Garage)
+            if (config.Category != LiabilityCategory.INCOME_CLEANING)
             {
                 throw new ArgumentException("Charge category not match");
             }
             switch (config.PriceType)
             {
-                case PriceType.EachPin:
-                case PriceType.MaxThenOverPin:
-                case PriceType.MinThenOverPin:
+                case PriceType.PERCOUNT:
+                case PriceType.PERCOUNT_AC:
+                case PriceType.PERCOUNT_DEC:
                     if (config.PriceCount > 1)
                     {
                         return string.Format("{0:#,##0.00;($#,##0.00);0} 元/坪", config.Price);
                     }
                     return string.Format("{0:#,##0.00;($#,##0.00);0} 元/坪", config.Price);
 
-                case PriceType.Quantity:
+                case PriceType.SET:
                     if (config.Cycle.Length == 12)
                     {
                         return string.Format("{0:#,##0.00;($#,##0.00);0} 元/車位", config.Price);
@@ -464,21 +464,21 @@ namespace CALLANO.Data.ImmovableCore
             {
                 return 0;
             }
-            if (config.Category != LiabilityCategory.Garage)
+            if (config.Category != LiabilityCategory.INCOME_CLEANING)
             {
                 throw new ArgumentException("Charge category not match");
             }
             switch (config.PriceType)
             {
-                case PriceType.EachPin:
+                case PriceType.PERCOUNT:
                     return Convert.ToInt32(Math.Round(Pin * config.Price, 0, MidpointRounding.AwayFromZero)) * config.PriceCount;
-                case PriceType.MaxThenOverPin:
+                case PriceType.PERCOUNT_AC:
                     decimal d = Math.Floor(Pin * config.Price);
                     if ((Pin * config.Price).Equals(d)) { return Convert.ToInt32(d) * config.PriceCount; }
                     else { return Convert.ToInt32(d + 1) * config.PriceCount; }
-                case PriceType.MinThenOverPin:
+                case PriceType.PERCOUNT_DEC:
                     return Convert.ToInt32(Math.Floor(Pin * config.Price)) * config.PriceCount;
-                case PriceType.Quantity:
+                case PriceType.SET:
                     return Convert.ToInt32(Math.Round(config.Price, 0, MidpointRounding.AwayFromZero));
             }
             return 0;
@@ -490,21 +490,21 @@ namespace CALLANO.Data.ImmovableCore
             {
                 return 0;
             }
-            if (config.Category != LiabilityCategory.Garage)
+            if (config.Category != LiabilityCategory.INCOME_CLEANING)
             {
                 throw new ArgumentException("Charge category not match");
             }
             switch (config.TokenType)
             {
-                case PriceType.EachPin:
+                case PriceType.PERCOUNT:
                     return Convert.ToInt32(Math.Round(Pin * config.Token, 0, MidpointRounding.AwayFromZero)) * config.TokenCount;
-                case PriceType.MaxThenOverPin:
+                case PriceType.PERCOUNT_AC:
                     decimal d = Math.Floor(Pin * config.Token);
                     if ((Pin * config.Token).Equals(d)) { return Convert.ToInt32(d) * config.TokenCount; }
                     else { return Convert.ToInt32(d + 1) * config.TokenCount; }
-                case PriceType.MinThenOverPin:
+                case PriceType.PERCOUNT_DEC:
                     return Convert.ToInt32(Math.Floor(Pin * config.Token)) * config.TokenCount;
-                case PriceType.Quantity:
+                case PriceType.SET:
                     return Convert.ToInt32(Math.Round(config.Token, 0, MidpointRounding.AwayFromZero));
             }
             return 0;

@@ -2,7 +2,7 @@ using System;
 using System.Data;
 using System.Text;
 using System.Collections.Generic;
-using FileResourceCore;
+using CALLANO.Data.FileResourceCore;
 using CALLANO.DBStructure;
 using CALLANO.Data.ElementStructure;
 using System.Linq;
@@ -134,7 +134,7 @@ namespace Sytetro.Data.CommunityCore
                         }
                         else
                         {
-                            IDBExe dbexe = CALLANO.DBStructure.DBConnCreator.GetIDBExe(DBType.mySQLConn, Community.DecodeConnString(dr["CommunityGUID"].ToString(), localDB));
+                            IDBExe dbexe = CALLANO.DBStructure.DBConnCreator.GetIDBExe(DBType.MSSQL, Community.DecodeConnString(dr["CommunityGUID"].ToString(), localDB));
                             Community c2 = new Community(dr, dbexe);
                             c2.CommunityData = result.Community.CommunityData;
                             result = new CommunityLicense(c2, DateTime.Now.AddDays(14d), result.SerialNumber2, (int)result.SNApplicationType);
@@ -213,7 +213,7 @@ namespace Sytetro.Data.CommunityCore
                         Community c;
                         if (appType.HasFlag( CALLANO.Data.LicenseCore.SerialNumber.ApplicationType.LocalDB ) || appType.HasFlag(CALLANO.Data.LicenseCore.SerialNumber.ApplicationType.Unofficial))
                         {
-                            IDBExe dbexe = CALLANO.DBStructure.DBConnCreator.GetIDBExe(DBType.mySQLConn, Community.DecodeConnString(dr["CommunityGUID"].ToString(), dr["LocalConnString"].ToString()));
+                            IDBExe dbexe = CALLANO.DBStructure.DBConnCreator.GetIDBExe(DBType.MSSQL, Community.DecodeConnString(dr["CommunityGUID"].ToString(), dr["LocalConnString"].ToString()));
                             c = new Community(dr, dbexe);
                             c.CommunityData = new ExtendedData(c, communityDataValeus);
                         }
@@ -326,7 +326,7 @@ namespace Sytetro.Data.CommunityCore
             if (this.SNApplicationType.HasFlag(CALLANO.Data.LicenseCore.SerialNumber.ApplicationType.LocalDB))
                 this.IsLocalDB = true;
             
-            if (this.SNApplicationType.HasFlag(CALLANO.Data.LicenseCore.SerialNumber.ApplicationType.DoorSecurity))
+            if (this.SNApplicationType.HasFlag(CALLANO.Data.LicenseCore.SerialNumber.ApplicationType.Agent))
                 this.IsAgent = true;
             
             if (this.SNApplicationType.HasFlag(CALLANO.Data.LicenseCore.SerialNumber.ApplicationType.NoGas))

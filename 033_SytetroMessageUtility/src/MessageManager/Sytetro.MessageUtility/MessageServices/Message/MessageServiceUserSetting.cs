@@ -117,7 +117,7 @@ namespace Sytetro.MessageUtility
         {
             _activateSetting = new Dictionary<string, DateTime>();
             Dictionary<string, Dictionary<int, CacheItem>> cacheSetting = new Dictionary<string, Dictionary<int, CacheItem>>();
-            DbSession dbMessage = DbProvider.MessageDB.NewSession();
+            DbSession dbMessage = MessageDB.NewSession();
             lock (_MessageServiceUserSettingLock)
             {
                 DateTime deadline = dbMessage.ServerTime.AddHours(2);
@@ -380,7 +380,7 @@ namespace Sytetro.MessageUtility
                     //=================================================================
                     // 2. 社區對其下所有使用者的cache中,相對於社區cache的黑名單覆蓋掉
                     //-----------------------------------------------------------------
-                    DbSession dbMessage = DbProvider.MessageDB.NewSession();
+                    DbSession dbMessage = MessageDB.NewSession();
                     DataTable table = dbMessage.QueryDataTable(TABLE_NAME, new string[] { COL_0_RECEIVERGUID, COL_1_COMMUNITYGUID },new object[] { key,key });
 
                     DateTime deadline = dbMessage.ServerTime.AddHours(2);
@@ -410,7 +410,7 @@ namespace Sytetro.MessageUtility
 
         public static List<UserSettingItem> QueryAllSettings()
         {
-            DbSession dbMessage = DbProvider.MessageDB.NewSession();
+            DbSession dbMessage = MessageDB.NewSession();
             List<UserSettingItem> list = new List<UserSettingItem>();
 
             // 變數來讀入資料庫中的使用者設定
@@ -447,7 +447,7 @@ namespace Sytetro.MessageUtility
                 }
             }
             //=================================================== 無視緩衝直接讀資料庫
-            DbSession dbMessage = DbProvider.MessageDB.NewSession();
+            DbSession dbMessage = MessageDB.NewSession();
             DataRow readRow = dbMessage.QuerySingleDataRow(TABLE_NAME, new string[] { COL_0_RECEIVERGUID, COL_1_COMMUNITYGUID, COL_2_APPLICATION }, new object[] { userGuid, commguid, appCategory });
             //=====================================================
             if (readRow == null)
@@ -529,8 +529,8 @@ namespace Sytetro.MessageUtility
         //以下兩為explorer讀取設定用(讀單一住戶設定)
         public static List<string> QuerySettingFromDB(string userguid, string commguid, int appCategory)
         {
-            DbSession dbMessage = DbProvider.MessageDB.NewSession();
-            DataTable settings = dbMessage.QueryDataTable(TABLE_NAME, new string[] { COL_0_RECEIVERGUID, COL_3_TARGET }, new string[] { COL_0_RECEIVERGUID, COL_2_APPLICATION }, new DbSession.WhereOp[] { DbSession.WhereOp.IN, DbSession.WhereOp.EQUAL }, new object[] { new string[] { userguid, commguid }, appCategory });
+            DbSession dbMessage = MessageDB.NewSession();
+            DataTable settings = dbMessage.QueryDataTable(TABLE_NAME, new string[] { COL_0_RECEIVERGUID, COL_3_TARGET }, new string[] { COL_0_RECEIVERGUID, COL_2_APPLICATION }, new DbSession.WhereOp[] { DbSession.WhereOp.IN, DbSession.WhereOp.EQ }, new object[] { new string[] { userguid, commguid }, appCategory });
             if (settings.Rows.Count == 0) { return DEFAULT_SETTING.Split(';').ToList(); }
             Dictionary<string, string> dic = new Dictionary<string, string>();
             foreach (DataRow row in settings.Rows)
@@ -556,7 +556,7 @@ namespace Sytetro.MessageUtility
 
         public static Dictionary<string, List<string>> QuerySettingFromDB(string commguid, int appCategory)
         {
-            DbSession dbMessage = DbProvider.MessageDB.NewSession();
+            DbSession dbMessage = MessageDB.NewSession();
             DataTable settings = dbMessage.QueryDataTable(TABLE_NAME, new string[] { COL_0_RECEIVERGUID, COL_3_TARGET }, new string[] { COL_1_COMMUNITYGUID, COL_2_APPLICATION }, new object[] { commguid, appCategory });
 
             Dictionary<string, List<string>> retSettings = new Dictionary<string, List<string>>();

@@ -39,10 +39,10 @@ namespace CALLANO.Data.FinanceCore
                         Liability.COL_5_CREATOR
                     },
                     new DbSession.WhereOp[] {
-                        DbSession.WhereOp.Equal,
-                        DbSession.WhereOp.Equal,
-                        DbSession.WhereOp.Like,
-                        DbSession.WhereOp.NotLike
+                        DbSession.WhereOp.EQ,
+                        DbSession.WhereOp.EQ,
+                        DbSession.WhereOp.LIKE,
+                        DbSession.WhereOp.NOTLIKE
                     },
                     new object[] {
                         begin,
@@ -80,9 +80,9 @@ namespace CALLANO.Data.FinanceCore
                     Liability.COL_5_CREATOR
                 },
                 new DbSession.WhereOp[] {
-                    DbSession.WhereOp.Equal,
-                    DbSession.WhereOp.Like,
-                    DbSession.WhereOp.Like
+                    DbSession.WhereOp.EQ,
+                    DbSession.WhereOp.LIKE,
+                    DbSession.WhereOp.LIKE
                 },
                 new object[] {
                     begin,
@@ -141,7 +141,7 @@ namespace CALLANO.Data.FinanceCore
                     DataRow sl = dbSession.QuerySingleDataRow(
                         Liability.TABLE_NAME,
                         new string[] { Liability.COL_3_DATEBEGIN, Liability.COL_9_ITEMS, Liability.COL_5_CREATOR },
-                        new DbSession.WhereOp[] { DbSession.WhereOp.Equal, DbSession.WhereOp.Equal, DbSession.WhereOp.Equal },
+                        new DbSession.WhereOp[] { DbSession.WhereOp.EQ, DbSession.WhereOp.EQ, DbSession.WhereOp.EQ },
                         new object[] { r[2], r[1], r[0] });
                     if (sl != null)
                     {
@@ -579,13 +579,13 @@ namespace CALLANO.Data.FinanceCore
                     Liability.COL_A_CHARGE
                 },
                 new DbSession.WhereOp[] {
-                    DbSession.WhereOp.Equal,
-                    DbSession.WhereOp.Equal,
-                    DbSession.WhereOp.Equal,
-                    DbSession.WhereOp.Equal,
-                    DbSession.WhereOp.Equal,
-                    DbSession.WhereOp.Like,
-                    DbSession.WhereOp.Equal
+                    DbSession.WhereOp.EQ,
+                    DbSession.WhereOp.EQ,
+                    DbSession.WhereOp.EQ,
+                    DbSession.WhereOp.EQ,
+                    DbSession.WhereOp.EQ,
+                    DbSession.WhereOp.LIKE,
+                    DbSession.WhereOp.EQ
                 },
                 new object[] {
                     (int)Category,
@@ -617,7 +617,7 @@ namespace CALLANO.Data.FinanceCore
             {
                 DataRow r = dbSession.QuerySingleDataRow(Liability.TABLE_NAME,
                     new string[] { Liability.COL_9_ITEMS },
-                    new DbSession.WhereOp[] { DbSession.WhereOp.Like },
+                    new DbSession.WhereOp[] { DbSession.WhereOp.LIKE },
                     new object[] { Convert.ToBase64String(UTF8Encoding.UTF8.GetBytes(guid)) + "%" },
                     new string[] { Liability.COL_D_CREATETIME });
 
@@ -641,7 +641,7 @@ namespace CALLANO.Data.FinanceCore
             {
                 DataTable t = dbSession.QueryDataTable(Liability.TABLE_NAME,
                     new string[] { Liability.COL_9_ITEMS },
-                    new DbSession.WhereOp[] { DbSession.WhereOp.Like },
+                    new DbSession.WhereOp[] { DbSession.WhereOp.LIKE },
                     new object[] { Convert.ToBase64String(UTF8Encoding.UTF8.GetBytes(guid)) + "%" },
                     new string[] { Liability.COL_D_CREATETIME });
 
@@ -671,7 +671,7 @@ namespace CALLANO.Data.FinanceCore
             {
                 DataTable t = dbSession.QueryDataTable(Liability.TABLE_NAME,
                     new string[] { Liability.COL_3_DATEBEGIN, Liability.COL_3_DATEBEGIN,Liability.COL_1_CATEGORY },
-                    new DbSession.WhereOp[] { DbSession.WhereOp.GreaterOrEqual, DbSession.WhereOp.LessThan, DbSession.WhereOp.Equal },
+                    new DbSession.WhereOp[] { DbSession.WhereOp.GE, DbSession.WhereOp.LT, DbSession.WhereOp.EQ },
                     new object[] { tm1 ,tm2 ,category});
 
                 List<IncomeLiability> lia = new List<IncomeLiability>();
@@ -828,7 +828,7 @@ namespace CALLANO.Data.FinanceCore
                             communityGuid,
                             receipt.ApartmentGuid(dbSession),
                             7,
-                            MessageApplication.BillCheckReceipt,
+                            MessageApplication.BILL_CHECK_NOTIFY,
                             new string[] {
                             apartmentName + "住戶",
                             bkn,
@@ -847,7 +847,7 @@ namespace CALLANO.Data.FinanceCore
                         DataTable dt = dbSession.QueryDataTable("User",
                             new string[] { "UserGUID", "FirstName", "LastName", "UserID" },
                             new string[] { "UserGUID" },
-                            new DbSession.WhereOp[] { DbSession.WhereOp.InArray },
+                            new DbSession.WhereOp[] { DbSession.WhereOp.IN },
                             new object[] { useGuids });
 
                         List<MessageQueue2.MessageRequest> reqs = new List<MessageQueue2.MessageRequest>();
@@ -867,7 +867,7 @@ namespace CALLANO.Data.FinanceCore
                                 FromHandler = receipterTitle,
                                 To = MessageQueue2.MessageRequest.ToUser(communityGuid, userGuid),
                                 Proirity = 7,
-                                Application = MessageApplication.BillCheckReceipt,
+                                Application = MessageApplication.BILL_CHECK_NOTIFY,
                                 Params = new string[] {
                                 name,
                                 checkBank,
@@ -939,7 +939,7 @@ namespace CALLANO.Data.FinanceCore
             {
                 dbSession.TransactionBegin();
 
-                DataRow checkBIllRow = dbSession.QuerySingleDataRow(Bill.TABLE_NAME, new string[] { Bill.COL_0_GUID }, new DbSession.WhereOp[] { DbSession.WhereOp.Equal }, new object[] { receipt.BillGuid });
+                DataRow checkBIllRow = dbSession.QuerySingleDataRow(Bill.TABLE_NAME, new string[] { Bill.COL_0_GUID }, new DbSession.WhereOp[] { DbSession.WhereOp.EQ }, new object[] { receipt.BillGuid });
                 if (checkBIllRow == null)
                 {
                     message = "無效的帳單代碼: " + receipt.BillGuid;    // LIABSUB-86
@@ -1535,7 +1535,7 @@ namespace CALLANO.Data.FinanceCore
                                     new string[] { Liability.COL_4_DATEEND },
                                     new object[] { new DateTime(receiptTime.Year, receiptTime.Month, 1).AddMonths(1) },
                                     new string[] { Liability.COL_0_GUID, Liability.COL_4_DATEEND },
-                                    new DbSession.WhereOp[] { DbSession.WhereOp.Equal, DbSession.WhereOp.GreaterThan },
+                                    new DbSession.WhereOp[] { DbSession.WhereOp.EQ, DbSession.WhereOp.GT },
                                     new object[] { z.LiabilityGUID, new DateTime(9999,1,1) });
                             }
                             else
@@ -1544,7 +1544,7 @@ namespace CALLANO.Data.FinanceCore
                                     new string[] { Liability.COL_4_DATEEND },
                                     new object[] { new DateTime(z.DateBegin.Year, z.DateBegin.Month, 1).AddMonths(1) },
                                     new string[] { Liability.COL_0_GUID, Liability.COL_4_DATEEND },
-                                    new DbSession.WhereOp[] { DbSession.WhereOp.Equal, DbSession.WhereOp.GreaterThan },
+                                    new DbSession.WhereOp[] { DbSession.WhereOp.EQ, DbSession.WhereOp.GT },
                                     new object[] { z.LiabilityGUID, new DateTime(9999, 1, 1) });
 
                             }
@@ -1683,7 +1683,7 @@ namespace CALLANO.Data.FinanceCore
                     DataTable frozenTokens = dbSession.QueryDataTable(TokenFlow.TABLE_NAME,
                         new string[] { TokenFlow.COL_1_CODE },
                         new string[] { TokenFlow.COL_3_OWNER, TokenFlow.COL_5_RECEIPTNUMBER, TokenFlow.COL_6_AMOUNT },
-                        new DbSession.WhereOp[] { DbSession.WhereOp.Equal, DbSession.WhereOp.Equal, DbSession.WhereOp.NotEqual },
+                        new DbSession.WhereOp[] { DbSession.WhereOp.EQ, DbSession.WhereOp.EQ, DbSession.WhereOp.NE },
                         new object[] { apartmentGuid, "*(凍結點數)", 0 });
 
                     List<string> frozenCodes = new List<string>();
@@ -1701,7 +1701,7 @@ namespace CALLANO.Data.FinanceCore
                         DataTable wfuTokens = dbSession.QueryDataTable(TokenFlow.TABLE_NAME,
                             new string[] { TokenFlow.COL_1_CODE, TokenFlow.COL_7_CREATETIME, TokenFlow.COL_8_DEADLINE, TokenFlow.COL_4_DESCRIPTION },
                             new string[] { TokenFlow.COL_1_CODE, TokenFlow.COL_5_RECEIPTNUMBER },
-                            new DbSession.WhereOp[] { DbSession.WhereOp.InArray, DbSession.WhereOp.Equal },
+                            new DbSession.WhereOp[] { DbSession.WhereOp.IN, DbSession.WhereOp.EQ },
                             new object[] { frozenCodes, "*(定期發放)" });
 
                         foreach (DataRow r in wfuTokens.Rows)
@@ -1714,7 +1714,7 @@ namespace CALLANO.Data.FinanceCore
                                     Liability.COL_3_DATEBEGIN, Liability.COL_8_RECEIPT, Liability.COL_6_APARTMENT,  Liability.COL_C_DISCOUNTS
                                 },
                                 new DbSession.WhereOp[] {
-                                    DbSession.WhereOp.Equal, DbSession.WhereOp.Equal, DbSession.WhereOp.Equal, DbSession.WhereOp.NotEqual
+                                    DbSession.WhereOp.EQ, DbSession.WhereOp.EQ, DbSession.WhereOp.EQ, DbSession.WhereOp.NE
                                 },
                                 new object[] {
                                     tokBegin, "", apartmentGuid, "*"
@@ -1740,9 +1740,9 @@ namespace CALLANO.Data.FinanceCore
                                         TokenFlow.COL_6_AMOUNT
                                     },
                                     new DbSession.WhereOp[] {
-                                        DbSession.WhereOp.Equal,
-                                        DbSession.WhereOp.Equal,
-                                        DbSession.WhereOp.NotEqual
+                                        DbSession.WhereOp.EQ,
+                                        DbSession.WhereOp.EQ,
+                                        DbSession.WhereOp.NE
                                     },
                                     new object[] {
                                         tokGuid,
@@ -1791,7 +1791,7 @@ namespace CALLANO.Data.FinanceCore
                                 communityGuid,
                                 receipt.ApartmentGuid(dbSession),
                                 7,//優先等級
-                                MessageApplication.BillReceipt,
+                                MessageApplication.BILL_RECEIPT_NOTIFY,
                                 buildReceiptMessageParams(
                                     apartmentName + "住戶",
                                     receiptAmount, receiptToken, comments, realReceipt,
@@ -1808,7 +1808,7 @@ namespace CALLANO.Data.FinanceCore
                             DataTable dt = dbSession.QueryDataTable("User",
                                 new string[] { "UserGUID", "FirstName", "LastName", "UserID" },
                                 new string[] { "UserGUID" },
-                                new DbSession.WhereOp[] { DbSession.WhereOp.InArray },
+                                new DbSession.WhereOp[] { DbSession.WhereOp.IN },
                                 new object[] { useGuids });
 
                             List<MessageQueue2.MessageRequest> reqs = new List<MessageQueue2.MessageRequest>();
@@ -1828,7 +1828,7 @@ namespace CALLANO.Data.FinanceCore
                                     FromHandler = receipterTitle,
                                     To = MessageQueue2.MessageRequest.ToUser(communityGuid, userGuid),
                                     Proirity = 7,
-                                    Application = MessageApplication.BillReceipt,
+                                    Application = MessageApplication.BILL_RECEIPT_NOTIFY,
                                     Params = buildReceiptMessageParams(name,
                                     receiptAmount, receiptToken, comments, realReceipt,
                                     receipt.TotalToken(dbSession), overTokenAmount, receipt.FeedToken(dbSession),
