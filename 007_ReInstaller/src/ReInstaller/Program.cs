@@ -22,6 +22,7 @@ namespace Sytetro.UpdateService.ReInstaller
             uninstall();
 
             Directory.CreateDirectory(TEMP_ROOT);
+            File.Delete(@"d:\welnetia.update\UpdateServiceInstaller.msi");
             File.Move(baseDir + @"\UpdateServiceInstaller.msi", @"d:\welnetia.update\UpdateServiceInstaller.msi");
             install(@"d:\welnetia.update\UpdateServiceInstaller.msi");
         }
