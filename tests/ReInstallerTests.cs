@@ -37,6 +37,7 @@ namespace CALLANO.Tests
             using (Process reInstaller = Process.Start(start))
             {
                 Assert.True(reInstaller.WaitForExit(30000));
+                Assert.Equal(0, reInstaller.ExitCode);
             }
             string log = Path.Combine(_scratch, "msiexec.log");
             for (int i = 0; i < 100 && (!File.Exists(log) || File.ReadAllLines(log).Length < 2); i++) Thread.Sleep(100);

@@ -49,7 +49,7 @@ namespace Sytetro.UpdateService.ReInstaller
         private static void uninstall()
         {
             var existingPorcess = new List<Process>();
-            foreach (var p in Process.GetProcesses())
+            foreach (var p in Process.GetProcessesByName("Sytetro.CALLANO.UpdateService"))
             {
                 if (p.ProcessName.Equals("Sytetro.CALLANO.UpdateService"))
                 {
