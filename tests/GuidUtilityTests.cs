@@ -6,9 +6,30 @@ namespace CALLANO.Tests
     public class GuidUtilityTests
     {
         [Fact]
-        public void Md5()
+        public void ShortGuidsAreUrlSafe()
         {
-            Assert.Equal(32, HashString.ToMD5String("abc").Length);
+            var guid = GuidString.New();
+
+            Assert.Equal(22, guid.Length);
+            Assert.DoesNotContain("+", guid);
+            Assert.DoesNotContain("/", guid);
+            Assert.Equal("ABEiM0RVZneImaq7zN3u_w", GuidString.ConvertToNew("00112233-4455-6677-8899-AABBCCDDEEFF"));
+            Assert.Equal("short", GuidString.ConvertToNew("short"));
+        }
+
+        [Fact]
+        public void Hashes()
+        {
+            Assert.Equal("900150983cd24fb0d6963f7d28e17f72", HashString.ToMD5String("abc"));
+            Assert.Equal("BA7816BF8F01CFEA414140DE5DAE2223B00361A396177A9CB410FF61F20015AD", HashString.ToSHAString("abc", true));
+        }
+
+        [Theory]
+        [InlineData("10203.45", false, "一萬零二百零三又四分五厘")]
+        [InlineData("100000000", true, "壹億")]
+        public void ChineseNumerals(string number, bool upper, string expected)
+        {
+            Assert.Equal(expected, NumberString.ToChinese(number, upper));
         }
     }
 }

@@ -245,7 +245,7 @@ namespace Sytetro.welneTiaCore.PeriodCycleUtility
 
             for (int i = 0; i < count; ++i)
             {
-                if (node._month < node._prev._month)
+                if (node._month <= node._prev._month)
                 {
                     months += node._prev._month - node._month - 12;
                 }
@@ -272,7 +272,7 @@ namespace Sytetro.welneTiaCore.PeriodCycleUtility
 
             for (int i = 0; i < count; ++i)
             {
-                if (node._next._month < node._month)
+                if (node._next._month <= node._month)
                 {
                     months += node._next._month - node._month + 12;
                 }

@@ -7,7 +7,21 @@ namespace Sytetro.BankUtility
     {
         static Dictionary<string, Item> _bankMap = null;
         static object _bankMapLock = new object();
-        static Item[] _banks = null;
+        static Item[] _banks = new Item[]
+        {
+            // 條碼服務的銀行 (Bank0xx)
+            new Item("008", "華南商業銀行", "", new int[] { }),
+            new Item("009", "彰化商業銀行", "", new int[] { }),
+            new Item("011", "上海商業儲蓄銀行", "", new int[] { }),
+            new Item("013", "國泰世華商業銀行", "", new int[] { }),
+            new Item("017", "兆豐國際商業銀行", "", new int[] { }),
+            new Item("103", "臺灣新光商業銀行", "", new int[] { }),
+            new Item("803", "聯邦商業銀行", "", new int[] { }),
+            new Item("807", "永豐商業銀行", "", new int[] { }),
+            new Item("808", "玉山商業銀行", "", new int[] { }),
+            new Item("812", "台新國際商業銀行", "", new int[] { }),
+            new Item("814", "大眾商業銀行", "", new int[] { }),
+        };
         public static Item QueryBankNames(string code)
         {
             code = code.Split(' ')[0];// 只取第一段的銀行代碼。

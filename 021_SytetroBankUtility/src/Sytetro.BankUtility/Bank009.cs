@@ -57,7 +57,7 @@ namespace Sytetro.BankUtility
                 barcodeInfo.TitleB = "僅支援萬用帳號";
             }
 
-            barcodeInfo.Decode = barcodeInfo.CodeB?.Substring(4);
+            barcodeInfo.Decode = string.IsNullOrEmpty(barcodeInfo.CodeB) ? "" : barcodeInfo.CodeB.Substring(4);
             return barcodeInfo;
         }
 

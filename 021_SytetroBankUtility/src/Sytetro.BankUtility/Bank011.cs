@@ -65,7 +65,7 @@ namespace Sytetro.BankUtility
             {
                 checkSum += (intCode2[k] * intCodeWeight[k]) % 10;
             }
-            checkSum = 10 - (checkSum % 10);
+            checkSum = (10 - (checkSum % 10)) % 10;
 
             return checkSum;
         }

@@ -23,11 +23,11 @@ namespace Sytetro.BankUtility
             int pc_index = 0;
             if (paymentCodes.Length > 1)
             {
-                if (Enumerable.Range(20001, 40000).Contains(charge))
+                if (Enumerable.Range(20001, 20000).Contains(charge))
                 {
                     pc_index = 1;
                 }
-                else if (Enumerable.Range(40001, 60000).Contains(charge))
+                else if (Enumerable.Range(40001, 20000).Contains(charge))
                 {
                     pc_index = 2;
                 }

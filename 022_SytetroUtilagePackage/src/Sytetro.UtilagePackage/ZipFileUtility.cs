@@ -23,7 +23,7 @@ namespace Sytetro.Core.Utility
                 zipOut.SetLevel(level);
                 foreach (string file in filiano)
                 {
-                    ZipEntry entry = new ZipEntry(file)
+                    ZipEntry entry = new ZipEntry(Path.GetFileName(file))
                     {
                         IsUnicodeText = true
                     };
@@ -88,9 +88,9 @@ namespace Sytetro.Core.Utility
 
         private static void uncompressFile(string basePath, ZipInputStream zipStream, ZipEntry zipEntry)
         {
-            string targetFile = basePath + @"\" + zipEntry.Name;
+            string targetFile = Path.Combine(basePath, zipEntry.Name);
             string fullTarget = Path.GetFullPath(targetFile);
-            if (!fullTarget.StartsWith(basePath.TrimEnd('\\') + @"\", StringComparison.OrdinalIgnoreCase))
+            if (!fullTarget.StartsWith(basePath.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
             {
                 return;
             }
