@@ -38,7 +38,7 @@ namespace Sytetro.Database
         /// <returns>새로 생성된 세션</returns>
         public override DbSession Copy()
         {
-            return new DbSessionMySQL(_sqlConnection.ConnectionString);
+            return new DbSessionMySQL(ConnectionString);
         }
 
         /// <summary>
@@ -284,6 +284,8 @@ namespace Sytetro.Database
             {
                 _transactionIsRollback = true;
             }
+
+            commandFinish();
         }
 
         /// <summary>
