@@ -195,6 +195,10 @@ namespace CALLANO.DBStructure
         {
             return this.GetDataTable(tableName, selectColumns, whereColumns, null, whereValues, orderColumns);
         }
+        public DataTable GetDataTable(string tableName, string[] selectColumns, string[] whereColumns, IDBExe.WhereOp[] whereOps, object[] whereValues)
+        {
+            return this.GetDataTable(tableName, selectColumns, whereColumns, whereOps, whereValues, null);
+        }
         public abstract DataTable GetDataTable(string tableName, string[] selectColumns, string[] whereColumns, IDBExe.WhereOp[] whereOps, object[] whereValues, string[] orderColumns);
 
 

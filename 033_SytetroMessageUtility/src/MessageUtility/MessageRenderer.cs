@@ -1,4 +1,4 @@
-using MessageQueue2;
+using static Sytetro.MessageUtility.MessageQueue2;
 using MessageTemplate;
 using System;
 using System.Net;

@@ -281,6 +281,8 @@ namespace CALLANO.Data.UserCore {
             return table.Rows.Count > 0;
         }
 
+        public override string ElementTitle { get { return ElementGUID; } }
+
         public override string ElementType { get { return this.GetType().ToString(); } }
 
         public override string TableName {

@@ -28,6 +28,8 @@ namespace CALLANO.Data.UserCore {
             }
         }
 
+        public override string ElementTitle { get { return ElementGUID; } }
+
         public override string ElementType { get { return this.GetType().ToString(); } }
 
         public override string TableName {

@@ -334,6 +334,18 @@ namespace CALLANO.Data.FinanceCore
             return GetConfig(dbSession, category, name, DateTime.Now);
         }
 
+        /// <summary>
+        /// 指定時間有效的收費設定：名稱為 name 或 name@標題[@類別] 者；name 為 null 時沒有設定
+        /// </summary>
+        public static ChargeConfig[] GetConfig(DbSession dbSession, LiabilityCategory category, string name, DateTime time)
+        {
+            if (name == null)
+            {
+                return new ChargeConfig[0];
+            }
+            return GetConfig(dbSession, category, time).Where(c => c.Name == name || c.Name.StartsWith(name + "@")).ToArray();
+        }
+
         public static ChargeConfig FakeConfig(DbSession dbSession, LiabilityCategory category, string name)
         {
             ChargeConfig c = new ChargeConfig(category, name, 

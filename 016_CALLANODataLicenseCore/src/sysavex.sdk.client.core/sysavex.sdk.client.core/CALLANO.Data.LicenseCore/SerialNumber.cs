@@ -153,6 +153,12 @@ namespace CALLANO.Data.LicenseCore
 
             [Description("公設名稱去括號")]
             RemoveBrackets = 16777216,
+
+            [Description("只開啟監控")]
+            OnlyMonitor = 33554432,
+
+            [Description("非正式")]
+            Unofficial = 67108864,
         }
 
         public SerialNumber(

@@ -6,7 +6,7 @@ using System.Reflection;
 
 namespace CALLANO.Data.UserCore
 {
-    public class Identity : AElement
+    public class Identity : UserStatus
     {
         public string IdentityGUID
         {

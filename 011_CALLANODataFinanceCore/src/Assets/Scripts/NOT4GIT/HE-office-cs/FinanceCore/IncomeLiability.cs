@@ -662,6 +662,51 @@ namespace CALLANO.Data.FinanceCore
             return QueryLiabilityByDateBeginTime(dbSession, date, date, "", expiryDate);
         }
 
+        /// <summary>
+        /// 起始日在 begin 至 end 之間的帳款(不分類別)；title 不為空時只取標題含 title 者，expiryDate 有值時只取到期日(DateEnd)為該日者
+        /// </summary>
+        public static IncomeLiability[] QueryLiabilityByDateBeginTime(DbSession dbSession, DateTime begin, DateTime end, string title, DateTime? expiryDate)
+        {
+            List<string> cols = new List<string>() { Liability.COL_3_DATEBEGIN, Liability.COL_3_DATEBEGIN };
+            List<DbSession.WhereOp> ops = new List<DbSession.WhereOp>() { DbSession.WhereOp.GE, DbSession.WhereOp.LT };
+            List<object> vals = new List<object>() { begin.Date, end.Date.AddDays(1) };
+            if (!string.IsNullOrEmpty(title))
+            {
+                cols.Add(Liability.COL_2_TITLE);
+                ops.Add(DbSession.WhereOp.LIKE);
+                vals.Add("%" + title + "%");
+            }
+            if (expiryDate.HasValue)
+            {
+                cols.AddRange(new string[] { Liability.COL_4_DATEEND, Liability.COL_4_DATEEND });
+                ops.AddRange(new DbSession.WhereOp[] { DbSession.WhereOp.GE, DbSession.WhereOp.LT });
+                vals.AddRange(new object[] { expiryDate.Value.Date, expiryDate.Value.Date.AddDays(1) });
+            }
+
+            try
+            {
+                DataTable t = dbSession.QueryDataTable(Liability.TABLE_NAME, cols.ToArray(), ops.ToArray(), vals.ToArray());
+
+                List<IncomeLiability> lia = new List<IncomeLiability>();
+
+                foreach (DataRow r in t.Rows)
+                {
+                    try
+                    {
+                        lia.Add(new IncomeLiability(r));
+                    }
+                    catch
+                    { }
+                }
+
+                return lia.ToArray();
+            }
+            catch
+            {
+                return null;
+            }
+        }
+
         public static IncomeLiability[] QueryLiabilityByDateBeginTime(DbSession dbSession, DateTime begin, DateTime end, int category)
         {
             DateTime tm1 = begin.Date;
