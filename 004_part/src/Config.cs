@@ -29,7 +29,10 @@ namespace welneTia.IotUtility
                 {
                     _xmlRoot = new XmlDocument();
                     _xmlRoot.XmlResolver = null;
-                    _xmlRoot.Load(new XmlTextReader(filename) { XmlResolver = null });
+                    using (XmlTextReader reader = new XmlTextReader(filename) { XmlResolver = null })
+                    {
+                        _xmlRoot.Load(reader);
+                    }
                 }
                 catch (Exception ex)
                 {
@@ -49,7 +52,10 @@ namespace welneTia.IotUtility
                 {
                     throw new Exception("not initialized");
                 }
-                _xmlRoot.Save(new XmlTextWriter(filename, Encoding.UTF8));
+                using (XmlTextWriter writer = new XmlTextWriter(filename, Encoding.UTF8))
+                {
+                    _xmlRoot.Save(writer);
+                }
             }
         }
 

@@ -279,7 +279,7 @@ namespace welneTia.IotUtility
         /// <param name="message">訊息數據</param>
 		void IIotClientAdapter.OnReceived(IotClient client, string topic, byte[] message)
 		{
-			if (topic.Equals("$GLOBAL"))
+			if (topic.Equals("$GLOBAL$"))
 			{
 				client.Publish("$GLOBAL", buildBridgeData(BridgeMessage.New("global", "hello")));
 			}
@@ -389,7 +389,7 @@ namespace welneTia.IotUtility
         /// <summary>被設定的橋接通訊頻道</summary>
         string _channel;
         /// <summary>橋接訊息抄錄清單</summary>
-        List<IotClient> _iotClients = null;
+        List<IotClient> _iotClients = new List<IotClient>();
 
         /// <summary>訊息重複檢查的同步鎖定器</summary>
         object _id2TickLock = new object();

@@ -112,7 +112,7 @@ namespace welneTia.IotUtility
 
             if (string.IsNullOrEmpty(brokerHost))
             {
-                _brokerHost = "192.168.8.24:1883";
+                _brokerHost = global::CALDERIX.Utility.Pref.GetString("/app/IotUtility/BrokerHost", "192.168.8.24:1883");
             }
             else
             {
