@@ -228,6 +228,7 @@ namespace uPLibrary.Networking.M2Mqtt
                 {
                     byte header;
                     byte[] body = readPacket(out header);
+                    // 任何封包 (包括 PINGRESP) 都表示連線仍在
                     _lastRead = Environment.TickCount;
                     switch (header >> 4)
                     {
