@@ -5,10 +5,17 @@ cd "$(dirname "$0")"
 
 dotnet build CALLANO.sln
 
-# MariaDB for tests/DbSessionMySQLTests.cs: a data folder of its own, 127.0.0.1:3307, a test user and database, stopped on exit.
+# Every service started below is stopped when this script ends, however it ends.
+stop_services() {
+    [ -n "${mqtt_pid:-}" ] && { kill "$mqtt_pid" 2>/dev/null; wait "$mqtt_pid" 2>/dev/null; }
+    [ -n "${MARIADB_PID:-}" ] && { kill "$MARIADB_PID" 2>/dev/null; wait "$MARIADB_PID" 2>/dev/null; }
+    [ -n "${MARIADB_DIR:-}" ] && rm -rf "$MARIADB_DIR"
+    return 0
+}
+trap stop_services EXIT
+
+# MariaDB for tests/DbSessionMySQLTests.cs: a data folder of its own, 127.0.0.1:3307, a test user and database.
 MARIADB_DIR=$(mktemp -d)
-stop_mariadb() { kill "${MARIADB_PID:-}" 2>/dev/null && wait "$MARIADB_PID" 2>/dev/null; rm -rf "$MARIADB_DIR"; }
-trap stop_mariadb EXIT
 mariadb-install-db --no-defaults --datadir="$MARIADB_DIR/data" --user="$(id -un)" --auth-root-authentication-method=normal >/dev/null
 mariadbd --no-defaults --datadir="$MARIADB_DIR/data" --socket="$MARIADB_DIR/sock" --pid-file="$MARIADB_DIR/pid" \
     --bind-address=127.0.0.1 --port=3307 --skip-name-resolve --user="$(id -un)" \
@@ -23,5 +30,10 @@ mariadb --no-defaults --socket="$MARIADB_DIR/sock" -uroot -e "CREATE DATABASE ca
     CREATE USER callano@'127.0.0.1' IDENTIFIED BY 'callano'; GRANT ALL ON callano_test.* TO callano@'127.0.0.1';"
 cat schema/mysql/DbSessionMySQL.sql tests/mysql/TestTables.sql | mariadb --no-defaults --socket="$MARIADB_DIR/sock" -uroot callano_test
 export CALLANO_MYSQL="server=127.0.0.1;port=3307;uid=callano;pwd=callano;database=callano_test"
+
+# MQTT broker of the IoT bridge tests (004): mosquitto on 127.0.0.1:1883.
+mosquitto -c tests/mosquitto/mosquitto.conf &
+mqtt_pid=$!
+for _ in $(seq 50); do (exec 3<>/dev/tcp/127.0.0.1/1883) 2>/dev/null && break; sleep 0.1; done
 
 dotnet test tests/CALLANO.Tests.csproj --no-build
