@@ -5,12 +5,44 @@ cd "$(dirname "$0")"
 
 dotnet build CALLANO.sln
 
+# Every service started below is stopped when this script ends, however it ends.
+stop_services() {
+    [ -n "${mqtt_pid:-}" ] && { kill "$mqtt_pid" 2>/dev/null; wait "$mqtt_pid" 2>/dev/null; }
+    [ -n "${MARIADB_PID:-}" ] && { kill "$MARIADB_PID" 2>/dev/null; wait "$MARIADB_PID" 2>/dev/null; }
+    [ -n "${MARIADB_DIR:-}" ] && rm -rf "$MARIADB_DIR"
+    [ -n "${CENTER_PID:-}" ] && { kill "$CENTER_PID" 2>/dev/null; wait "$CENTER_PID" 2>/dev/null || true; }
+    [ -n "${CALLANO_CENTER_ROOT:-}" ] && rm -rf "$CALLANO_CENTER_ROOT"
+    return 0
+}
+trap stop_services EXIT
+
+# MariaDB for tests/DbSessionMySQLTests.cs: a data folder of its own, 127.0.0.1:3307, a test user and database.
+MARIADB_DIR=$(mktemp -d)
+mariadb-install-db --no-defaults --datadir="$MARIADB_DIR/data" --user="$(id -un)" --auth-root-authentication-method=normal >/dev/null
+mariadbd --no-defaults --datadir="$MARIADB_DIR/data" --socket="$MARIADB_DIR/sock" --pid-file="$MARIADB_DIR/pid" \
+    --bind-address=127.0.0.1 --port=3307 --skip-name-resolve --user="$(id -un)" \
+    --old-mode=UTF8_IS_UTF8MB3,NO_NULL_COLLATION_IDS >"$MARIADB_DIR/log" 2>&1 &
+MARIADB_PID=$!
+for i in $(seq 60); do
+    mariadb-admin --no-defaults --socket="$MARIADB_DIR/sock" -uroot ping >/dev/null 2>&1 && break
+    [ "$i" = 60 ] && { cat "$MARIADB_DIR/log"; exit 1; }
+    sleep 0.5
+done
+mariadb --no-defaults --socket="$MARIADB_DIR/sock" -uroot -e "CREATE DATABASE callano_test CHARACTER SET utf8mb4;
+    CREATE USER callano@'127.0.0.1' IDENTIFIED BY 'callano'; GRANT ALL ON callano_test.* TO callano@'127.0.0.1';"
+cat schema/mysql/DbSessionMySQL.sql tests/mysql/TestTables.sql | mariadb --no-defaults --socket="$MARIADB_DIR/sock" -uroot callano_test
+export CALLANO_MYSQL="server=127.0.0.1;port=3307;uid=callano;pwd=callano;database=callano_test"
+
+# MQTT broker of the IoT bridge tests (004): mosquitto on 127.0.0.1:1883.
+mosquitto -c tests/mosquitto/mosquitto.conf &
+mqtt_pid=$!
+for _ in $(seq 50); do (exec 3<>/dev/tcp/127.0.0.1/1883) 2>/dev/null && break; sleep 0.1; done
+
 # The Center server stand-in (stubs/CenterServer) on 127.0.0.1:80, serving the files under $CALLANO_CENTER_ROOT.
-export CALLANO_CENTER_ROOT="$(mktemp -d)"
+export CALLANO_CENTER_ROOT=$(mktemp -d)
 dotnet stubs/CenterServer/bin/Debug/net10.0/CenterServer.dll "$CALLANO_CENTER_ROOT" 80 &
 CENTER_PID=$!
-trap 'kill $CENTER_PID; rm -rf "$CALLANO_CENTER_ROOT"' EXIT
-for i in $(seq 50); do (exec 3<>/dev/tcp/127.0.0.1/80) 2>/dev/null && break; sleep 0.2; done
+for _ in $(seq 50); do (exec 3<>/dev/tcp/127.0.0.1/80) 2>/dev/null && break; sleep 0.2; done
 
 # WinForms (Updater) under Mono needs a display: Debian's xvfb gives one.
 xvfb-run -a dotnet test tests/CALLANO.Tests.csproj --no-build
