@@ -203,12 +203,8 @@ namespace Sytetro.Net.SocketUtility
             catch
             {
                 Interlocked.Increment(ref _failedConnectionCount);
-
-                if (_failedConnectionCount >= _addresses.Length)
-                {
-                    onAsyncClientConnectFailed();
-                    return;
-                }
+                onAsyncClientConnectFailed();
+                return;
             }
 
             onAsyncClientConnectCompleted();

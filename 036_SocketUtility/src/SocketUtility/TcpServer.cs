@@ -144,7 +144,7 @@ namespace Sytetro.Net.SocketUtility
 
                 lock (_clientsLock)
                 {
-                    foreach (TcpServerClient client in _clients)
+                    foreach (TcpServerClient client in _clients.ToArray())
                     {
                         client.Disconnect();
                     }

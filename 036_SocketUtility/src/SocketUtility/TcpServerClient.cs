@@ -52,7 +52,11 @@ namespace Sytetro.Net.SocketUtility
 
         protected override void onAsyncClientDisconnected()
         {
-            _connected = false;
+            if (_connected)
+            {
+                _connected = false;
+                _server.OnPreviewClientDisconnected(this);
+            }
         }
     }
 }

@@ -77,7 +77,7 @@ namespace Sytetro.Net.SocketUtility
         {
             try
             {
-                Socket client = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+                using (Socket client = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
                 client.SendTo(data, ip);
             }
             catch (Exception ex)

@@ -246,7 +246,7 @@ namespace Sytetro.Net.SocketUtility.TcpDual
                         byte[] package_type_info_byte = new byte[4096];
                         StringWriter messageBuffer = new StringWriter();
 
-                        clientStream.Read(package_type_info_byte, 0, 10);
+                        int _head = clientStream.Read(package_type_info_byte, 0, 10);
 
                         long _total_size = CheckUnpackMessage2Size(package_type_info_byte);
                         byte[] microbial_bag;
@@ -256,9 +256,9 @@ namespace Sytetro.Net.SocketUtility.TcpDual
                             byte[] package_type_info_byte2 = new byte[4096];
                             int _count = clientStream.Read(package_type_info_byte2, 0, 4096);
 
-                            microbial_bag = new byte[_count + 10];
-                            Array.Copy(package_type_info_byte, microbial_bag, 10);
-                            Array.Copy(package_type_info_byte2, 0, microbial_bag, 10, _count);
+                            microbial_bag = new byte[_count + _head];
+                            Array.Copy(package_type_info_byte, microbial_bag, _head);
+                            Array.Copy(package_type_info_byte2, 0, microbial_bag, _head, _count);
                         }
                         else
                         {
