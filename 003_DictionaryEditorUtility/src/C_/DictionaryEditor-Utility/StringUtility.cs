@@ -265,12 +265,17 @@ namespace CALDERIX.Utility
                 // 講解：XmlNodeType 是枚舉，其值是 XML 的標記資訊狀態。
                 if ( nType == XmlNodeType.Element ) // 當狀態等於 Element 時
                 {
-                    // 講解：標記是否 xxx ? 是則解析，反之跳過
-                    if ( reader.Name.Equals("string") )
+                    // 講解：標記是否 xxx ? 是則解析，反之跳過；跳過後已停在下一個節點，緊接的 Element 在此接著解析
+                    do
                     {
-                        parseValueString( reader , table );
-                    }
-                    else reader.Skip();
+                        if ( reader.Name.Equals("string") )
+                        {
+                            parseValueString( reader , table );
+                        }
+                        else reader.Skip();
+                    } while ( reader.NodeType == XmlNodeType.Element );
+
+                    if ( reader.NodeType == XmlNodeType.EndElement ) return;
                 }
 
                 else if ( nType == XmlNodeType.EndElement ) // 當狀態等於 EndElement 時 ( `element`結尾的標記 )
