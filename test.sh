@@ -5,4 +5,9 @@ cd "$(dirname "$0")"
 
 dotnet build CALLANO.sln
 
-dotnet test tests/CALLANO.Tests.csproj --no-build
+# Mono keeps the registry in files: HKEY_LOCAL_MACHINE under $MONO_REGISTRY_PATH, HKEY_CURRENT_USER under $HOME/.mono/registry.
+# The tests get an empty one of each, removed after the run (dotnet keeps its own files under the real home).
+registry=$(mktemp -d)
+trap 'rm -rf "$registry"' EXIT
+DOTNET_CLI_HOME="$HOME" MONO_REGISTRY_PATH="$registry/machine" HOME="$registry/home" \
+    dotnet test tests/CALLANO.Tests.csproj --no-build

@@ -170,7 +170,7 @@ namespace Sytetro.CALDERIX.Device
                 Array.Copy( key2, 0, key, 8, 8 );
 
                 var data = Encoding.UTF8.GetBytes( text );
-                var edata = Encode( data, 0, data.Length, key, key2 );
+                var edata = Encode( data, 0, data.Length, key, key2.Take( 8 ).ToArray() );
 
                 return Convert.ToBase64String( edata );
             }
@@ -192,7 +192,7 @@ namespace Sytetro.CALDERIX.Device
                     Array.Copy( key2, 0, key, 8, 8 );
 
                     var edata = Convert.FromBase64String( text );
-                    var data = Decode( edata, 0, edata.Length, key, key2 );
+                    var data = Decode( edata, 0, edata.Length, key, key2.Take( 8 ).ToArray() );
 
                     return Encoding.UTF8.GetString( data );
                 }
@@ -532,7 +532,7 @@ namespace Sytetro.CALDERIX.Device
                 var regKey = Registry.CurrentUser.OpenSubKey( @"Software\Sytetro\CALLANO\Storage" );
                 if ( regKey != null )
                 {
-                    var sValue = Codec.DecodeString( Convert.ToString( regKey.GetValue( key ) ) );
+                    var sValue = regKey.GetValue( key ) == null ? defaultValue : Codec.DecodeString( Convert.ToString( regKey.GetValue( key ) ) );
                     regKey.Close();
                     return sValue;
                 }
