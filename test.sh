@@ -12,6 +12,7 @@ stop_services() {
     [ -n "${MARIADB_DIR:-}" ] && rm -rf "$MARIADB_DIR"
     [ -n "${CENTER_PID:-}" ] && { kill "$CENTER_PID" 2>/dev/null; wait "$CENTER_PID" 2>/dev/null || true; }
     [ -n "${CALLANO_CENTER_ROOT:-}" ] && rm -rf "$CALLANO_CENTER_ROOT"
+    [ -n "${registry:-}" ] && rm -rf "$registry"
     return 0
 }
 trap stop_services EXIT
@@ -44,5 +45,10 @@ dotnet stubs/CenterServer/bin/Debug/net10.0/CenterServer.dll "$CALLANO_CENTER_RO
 CENTER_PID=$!
 for _ in $(seq 50); do (exec 3<>/dev/tcp/127.0.0.1/80) 2>/dev/null && break; sleep 0.2; done
 
+# Mono keeps the registry in files: HKEY_LOCAL_MACHINE under $MONO_REGISTRY_PATH, HKEY_CURRENT_USER under $HOME/.mono/registry.
+# The tests get an empty one of each (dotnet keeps its own files under the real home).
+registry=$(mktemp -d)
+
 # WinForms (Updater) under Mono needs a display: Debian's xvfb gives one.
-xvfb-run -a dotnet test tests/CALLANO.Tests.csproj --no-build
+DOTNET_CLI_HOME="$HOME" MONO_REGISTRY_PATH="$registry/machine" HOME="$registry/home" \
+    xvfb-run -a dotnet test tests/CALLANO.Tests.csproj --no-build
