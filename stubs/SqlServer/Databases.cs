@@ -1,0 +1,285 @@
+// Stand-in for SQL Server (stubs/SqlServer): the databases.
+// One SQLite file per database name in the data folder. A database is made the first time it is opened, from
+// schema/<Name>.sql (T-SQL CREATE TABLE statements), or from schema/Community.sql when the name has no file of its own
+// (each community names its own database). The SQL Server type of every column is kept in the side table __columns,
+// so that replies report the declared types. Each connection gets the T-SQL functions (GETDATE, DATEADD, LEN, ...)
+// and the collations for dates and bits that SQLite lacks.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using Microsoft.Data.Sqlite;
+
+namespace SqlServerStandIn
+{
+    class DatabaseFile
+    {
+        public string Name;
+        public string Path;
+        /// <summary>table -> column -> declared SQL Server type</summary>
+        public Dictionary<string, Dictionary<string, SqlType>> Tables = new Dictionary<string, Dictionary<string, SqlType>>(StringComparer.OrdinalIgnoreCase);
+    }
+
+    static class Databases
+    {
+        public static string DataFolder;
+        public static string SchemaFolder;
+        static readonly Dictionary<string, DatabaseFile> _files = new Dictionary<string, DatabaseFile>(StringComparer.OrdinalIgnoreCase);
+
+        public static DatabaseFile Get(string name)
+        {
+            if (string.IsNullOrWhiteSpace(name) || name.IndexOfAny(System.IO.Path.GetInvalidFileNameChars()) >= 0 || name.StartsWith("."))
+            {
+                throw new SqlError(4060, "Cannot open database \"" + name + "\" requested by the login. The login failed.");
+            }
+            lock (_files)
+            {
+                if (_files.TryGetValue(name, out DatabaseFile db)) return db;
+                db = new DatabaseFile { Name = name, Path = System.IO.Path.Combine(DataFolder, name + ".db") };
+                if (!File.Exists(db.Path)) Create(db);
+                using (var conn = Connect(db))
+                {
+                    using (var cmd = conn.CreateCommand())
+                    {
+                        cmd.CommandText = "PRAGMA journal_mode=WAL";
+                        cmd.ExecuteNonQuery();
+                        cmd.CommandText = "SELECT tbl, col, type FROM __columns ORDER BY tbl, ord";
+                        using (var r = cmd.ExecuteReader())
+                        {
+                            while (r.Read()) AddColumn(db, r.GetString(0), r.GetString(1), SqlType.Parse(r.GetString(2)));
+                        }
+                    }
+                }
+                _files[name] = db;
+                return db;
+            }
+        }
+
+        static void AddColumn(DatabaseFile db, string table, string column, SqlType type)
+        {
+            if (!db.Tables.TryGetValue(table, out var columns))
+            {
+                db.Tables[table] = columns = new Dictionary<string, SqlType>(StringComparer.OrdinalIgnoreCase);
+            }
+            columns[column] = type;
+        }
+
+        /// <summary>Makes the SQLite file from the schema script, in a temporary file first so that no half-made database is left.</summary>
+        static void Create(DatabaseFile db)
+        {
+            string script = System.IO.Path.Combine(SchemaFolder, db.Name + ".sql");
+            if (!File.Exists(script))
+            {
+                script = Directory.GetFiles(SchemaFolder, "*.sql").FirstOrDefault(f => System.IO.Path.GetFileNameWithoutExtension(f).Equals(db.Name, StringComparison.OrdinalIgnoreCase))
+                         ?? System.IO.Path.Combine(SchemaFolder, "Community.sql");
+            }
+            string temp = db.Path + ".new";
+            File.Delete(temp);
+            var building = new DatabaseFile { Name = db.Name, Path = temp };
+            using (var session = new SqlSession())
+            {
+                session.Open(building);
+                session.Run("CREATE TABLE __columns (tbl TEXT COLLATE NOCASE, col TEXT COLLATE NOCASE, type TEXT, ord INTEGER)");
+                var results = new List<StatementResult>();
+                SqlError error = session.Execute(File.ReadAllText(script), new List<Parameter>(), results);
+                if (error != null) throw new SqlError(error.Number, script + ": " + error.Message);
+            }
+            File.Move(temp, db.Path);
+            Console.Error.WriteLine("SqlServer stand-in: created database " + db.Name + " from " + script);
+        }
+
+        /// <summary>Records a table's declared column types (in __columns and in memory).</summary>
+        public static void AddTable(DatabaseFile db, SqliteConnection conn, string table, List<KeyValuePair<string, SqlType>> columns)
+        {
+            lock (_files)
+            {
+                using (var cmd = conn.CreateCommand())
+                {
+                    cmd.CommandText = "DELETE FROM __columns WHERE tbl=@t";
+                    cmd.Parameters.AddWithValue("@t", table);
+                    cmd.ExecuteNonQuery();
+                    cmd.CommandText = "INSERT INTO __columns (tbl, col, type, ord) VALUES (@t, @c, @y, @o)";
+                    db.Tables.Remove(table);
+                    for (int i = 0; i < columns.Count; i++)
+                    {
+                        cmd.Parameters.Clear();
+                        cmd.Parameters.AddWithValue("@t", table);
+                        cmd.Parameters.AddWithValue("@c", columns[i].Key);
+                        cmd.Parameters.AddWithValue("@y", columns[i].Value.ToString());
+                        cmd.Parameters.AddWithValue("@o", i);
+                        cmd.ExecuteNonQuery();
+                        AddColumn(db, table, columns[i].Key, columns[i].Value);
+                    }
+                }
+            }
+        }
+
+        public static void DropTable(DatabaseFile db, SqliteConnection conn, string table)
+        {
+            lock (_files)
+            {
+                using (var cmd = conn.CreateCommand())
+                {
+                    cmd.CommandText = "DELETE FROM __columns WHERE tbl=@t";
+                    cmd.Parameters.AddWithValue("@t", table);
+                    cmd.ExecuteNonQuery();
+                }
+                db.Tables.Remove(table);
+            }
+        }
+
+        public static SqlType Lookup(DatabaseFile db, string table, string column)
+        {
+            lock (_files)
+            {
+                return table != null && db.Tables.TryGetValue(table, out var columns) && columns.TryGetValue(column, out SqlType type) ? type : null;
+            }
+        }
+
+        /// <summary>A column's type found by its name alone: first in the tables the statement names, then in any table.</summary>
+        public static SqlType LookupByName(DatabaseFile db, string column, string statement)
+        {
+            lock (_files)
+            {
+                SqlType any = null;
+                foreach (var table in db.Tables)
+                {
+                    if (!table.Value.TryGetValue(column, out SqlType type)) continue;
+                    if (statement.IndexOf(table.Key, StringComparison.OrdinalIgnoreCase) >= 0) return type;
+                    any = any ?? type;
+                }
+                return any;
+            }
+        }
+
+        // ------------------------------------------------------------
+        // connections, with the T-SQL functions and collations
+        // ------------------------------------------------------------
+        public static SqliteConnection Connect(DatabaseFile db)
+        {
+            var conn = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = db.Path, Pooling = false, DefaultTimeout = 20 }.ToString());
+            conn.CreateCollation("TSQLDATE", CompareDates);
+            conn.CreateCollation("TSQLBIT", (a, b) => string.CompareOrdinal(BitText(a), BitText(b)));
+            conn.CreateFunction("GETDATE", () => Now(), false);
+            conn.CreateFunction("SYSDATETIME", () => Now(), false);
+            conn.CreateFunction("GETUTCDATE", () => DateTime.UtcNow.ToString(SqlType.DateFormat, CultureInfo.InvariantCulture), false);
+            conn.CreateFunction("NEWID", () => Guid.NewGuid().ToString().ToUpperInvariant(), false);
+            conn.CreateFunction<object, object>("LEN", s => IsNull(s) ? null : (object)(long)Text(s).TrimEnd(' ').Length, true);
+            conn.CreateFunction<object, object>("DATALENGTH", s => IsNull(s) ? null : (object)(long)(s is byte[] b ? b.Length : s is long ? 8 : s is double ? 8 : Text(s).Length * 2), true);
+            conn.CreateFunction<string, object, object, object>("DATEADD", DateAdd, true);
+            conn.CreateFunction<string, object, object, object>("DATEDIFF", DateDiff, true);
+            conn.CreateFunction<string, object, object>("DATEPART", (part, d) => IsNull(d) ? null : (object)DatePart(part, SqlType.ToDate(d)), true);
+            conn.CreateFunction<object, object>("YEAR", d => IsNull(d) ? null : (object)(long)SqlType.ToDate(d).Year, true);
+            conn.CreateFunction<object, object>("MONTH", d => IsNull(d) ? null : (object)(long)SqlType.ToDate(d).Month, true);
+            conn.CreateFunction<object, object>("DAY", d => IsNull(d) ? null : (object)(long)SqlType.ToDate(d).Day, true);
+            conn.CreateFunction<object, object, object>("CHARINDEX", (find, s) => IsNull(find) || IsNull(s) ? null : (object)(long)(Text(s).IndexOf(Text(find), StringComparison.OrdinalIgnoreCase) + 1), true);
+            conn.CreateFunction<object, object, object>("TSQL_LEFT", (s, n) => IsNull(s) || IsNull(n) ? null : Text(s).Substring(0, Math.Min(Text(s).Length, Convert.ToInt32(n))), true);
+            conn.CreateFunction<object, object, object>("TSQL_RIGHT", (s, n) => IsNull(s) || IsNull(n) ? null : Text(s).Substring(Math.Max(0, Text(s).Length - Convert.ToInt32(n))), true);
+            conn.CreateFunction<object, object>("CEILING", x => IsNull(x) ? null : x is long ? x : (object)Math.Ceiling(Convert.ToDouble(x, CultureInfo.InvariantCulture)), true);
+            conn.CreateFunction<object, object>("FLOOR", x => IsNull(x) ? null : x is long ? x : (object)Math.Floor(Convert.ToDouble(x, CultureInfo.InvariantCulture)), true);
+            conn.Open();
+            using (var cmd = conn.CreateCommand())
+            {
+                cmd.CommandText = "PRAGMA busy_timeout=20000";
+                cmd.ExecuteNonQuery();
+            }
+            return conn;
+        }
+
+        static string Now()
+        {
+            return DateTime.Now.ToString(SqlType.DateFormat, CultureInfo.InvariantCulture);
+        }
+
+        static bool IsNull(object v)
+        {
+            return v == null || v is DBNull;
+        }
+
+        static string Text(object v)
+        {
+            return Convert.ToString(v, CultureInfo.InvariantCulture);
+        }
+
+        static int CompareDates(string a, string b)
+        {
+            if (a.Length == b.Length && a.Length == 23 && a[4] == '-' && b[4] == '-') return string.CompareOrdinal(a, b);
+            if (SqlType.TryParseDate(a, out DateTime x) && SqlType.TryParseDate(b, out DateTime y)) return x.CompareTo(y);
+            return string.CompareOrdinal(a, b);
+        }
+
+        static string BitText(string s)
+        {
+            s = s.Trim();
+            if (s == "1" || s.Equals("true", StringComparison.OrdinalIgnoreCase)) return "1";
+            if (s == "0" || s.Equals("false", StringComparison.OrdinalIgnoreCase)) return "0";
+            return s.ToUpperInvariant();
+        }
+
+        static object DateAdd(string part, object n, object d)
+        {
+            if (IsNull(n) || IsNull(d)) return null;
+            DateTime date = SqlType.ToDate(d);
+            double v = Convert.ToDouble(n, CultureInfo.InvariantCulture);
+            int i = (int)Math.Truncate(v);
+            switch (part.ToUpperInvariant())
+            {
+                case "YEAR": case "YY": case "YYYY": date = date.AddYears(i); break;
+                case "QUARTER": case "QQ": case "Q": date = date.AddMonths(3 * i); break;
+                case "MONTH": case "MM": case "M": date = date.AddMonths(i); break;
+                case "DAY": case "DD": case "D": case "DAYOFYEAR": case "DY": case "Y": case "WEEKDAY": case "DW": date = date.AddDays(i); break;
+                case "WEEK": case "WK": case "WW": date = date.AddDays(7 * i); break;
+                case "HOUR": case "HH": date = date.AddHours(i); break;
+                case "MINUTE": case "MI": case "N": date = date.AddMinutes(i); break;
+                case "SECOND": case "SS": case "S": date = date.AddSeconds(i); break;
+                case "MILLISECOND": case "MS": date = date.AddMilliseconds(i); break;
+                default: throw new SqlError(155, "'" + part + "' is not a recognized dateadd option.");
+            }
+            return date.ToString(SqlType.DateFormat, CultureInfo.InvariantCulture);
+        }
+
+        /// <summary>DATEDIFF counts the boundaries of the part crossed between the two dates, as T-SQL does.</summary>
+        static object DateDiff(string part, object a, object b)
+        {
+            if (IsNull(a) || IsNull(b)) return null;
+            DateTime x = SqlType.ToDate(a), y = SqlType.ToDate(b);
+            switch (part.ToUpperInvariant())
+            {
+                case "YEAR": case "YY": case "YYYY": return (long)(y.Year - x.Year);
+                case "QUARTER": case "QQ": case "Q": return (long)((y.Year * 4 + (y.Month - 1) / 3) - (x.Year * 4 + (x.Month - 1) / 3));
+                case "MONTH": case "MM": case "M": return (long)(y.Year * 12 + y.Month - x.Year * 12 - x.Month);
+                case "DAY": case "DD": case "D": case "DAYOFYEAR": case "DY": case "Y": return (long)(y.Date - x.Date).TotalDays;
+                case "WEEK": case "WK": case "WW": return (long)((y.Date.AddDays(-(int)y.DayOfWeek) - x.Date.AddDays(-(int)x.DayOfWeek)).TotalDays / 7);
+                case "HOUR": case "HH": return (long)Math.Floor((Trunc(y, TimeSpan.TicksPerHour) - Trunc(x, TimeSpan.TicksPerHour)).TotalHours);
+                case "MINUTE": case "MI": case "N": return (long)Math.Floor((Trunc(y, TimeSpan.TicksPerMinute) - Trunc(x, TimeSpan.TicksPerMinute)).TotalMinutes);
+                case "SECOND": case "SS": case "S": return (long)Math.Floor((Trunc(y, TimeSpan.TicksPerSecond) - Trunc(x, TimeSpan.TicksPerSecond)).TotalSeconds);
+                case "MILLISECOND": case "MS": return (long)Math.Floor((Trunc(y, TimeSpan.TicksPerMillisecond) - Trunc(x, TimeSpan.TicksPerMillisecond)).TotalMilliseconds);
+                default: throw new SqlError(155, "'" + part + "' is not a recognized datediff option.");
+            }
+        }
+
+        static DateTime Trunc(DateTime d, long ticks)
+        {
+            return new DateTime(d.Ticks - d.Ticks % ticks);
+        }
+
+        static long DatePart(string part, DateTime d)
+        {
+            switch (part.ToUpperInvariant())
+            {
+                case "YEAR": case "YY": case "YYYY": return d.Year;
+                case "QUARTER": case "QQ": case "Q": return (d.Month - 1) / 3 + 1;
+                case "MONTH": case "MM": case "M": return d.Month;
+                case "DAYOFYEAR": case "DY": case "Y": return d.DayOfYear;
+                case "DAY": case "DD": case "D": return d.Day;
+                case "WEEKDAY": case "DW": return (int)d.DayOfWeek + 1;
+                case "HOUR": case "HH": return d.Hour;
+                case "MINUTE": case "MI": case "N": return d.Minute;
+                case "SECOND": case "SS": case "S": return d.Second;
+                case "MILLISECOND": case "MS": return d.Millisecond;
+                default: throw new SqlError(155, "'" + part + "' is not a recognized datepart option.");
+            }
+        }
+    }
+}
