@@ -328,12 +328,12 @@ namespace SqlServerStandIn
             return Databases.Lookup(Database, table, column);
         }
 
-        static readonly Regex Aggregate = new Regex(@"^(SUM|MIN|MAX|AVG)\s*\(\s*(DISTINCT\s+)?([\w\[\]\.""]+)\s*\)", RegexOptions.IgnoreCase);
+        static readonly Regex Aggregate = new Regex(@"^(SUM|MIN|MAX|AVG|IFNULL|COALESCE)\s*\(\s*(DISTINCT\s+)?([\w\[\]\.""]+)\s*[),]", RegexOptions.IgnoreCase);
         static readonly Regex IntFunction = new Regex(@"^(COUNT|LEN|DATALENGTH|CHARINDEX|YEAR|MONTH|DAY|DATEDIFF|DATEPART|changes)\s*\(", RegexOptions.IgnoreCase);
         static readonly Regex DateFunction = new Regex(@"^(GETDATE|SYSDATETIME|GETUTCDATE|DATEADD)\s*\(", RegexOptions.IgnoreCase);
         static readonly Regex CanonicalDate = new Regex(@"^\d{4}-\d\d-\d\d \d\d:\d\d:\d\d\.\d{3}$");
 
-        /// <summary>The type of an expression of the select list: COUNT -> int, SUM(col) -> col's type, GETDATE() -> datetime, ...</summary>
+        /// <summary>The type of an expression of the select list: COUNT -> int, SUM(col), ISNULL(col, ..) -> col's type, GETDATE() -> datetime, ...</summary>
         SqlType ExpressionType(string expression, string statement)
         {
             expression = expression.Trim();

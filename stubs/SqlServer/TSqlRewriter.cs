@@ -228,7 +228,7 @@ namespace SqlServerStandIn
                     if (t.Is("SELECT"))
                     {
                         starts = !(prev.Is("UNION") || prev.Is("ALL") || prev.Is("EXCEPT") || prev.Is("INTERSECT") || prev.Is("(")
-                            || (first == "INSERT" && !insertHasBody) || first == "CREATE");
+                            || (first == "INSERT" && !insertHasBody) || first == "CREATE" || first == "WITH");
                     }
                     else if (t.Is("SET"))
                     {
