@@ -2,8 +2,8 @@
 // One SQLite file per database name in the data folder. A database is made the first time it is opened, from
 // schema/<Name>.sql (T-SQL CREATE TABLE statements), or from schema/Community.sql when the name has no file of its own
 // (each community names its own database). The SQL Server type of every column is kept in the side table __columns,
-// so that replies report the declared types. Each connection gets the T-SQL functions (GETDATE, DATEADD, LEN, ...)
-// and the collations for dates and bits that SQLite lacks.
+// so that replies report the declared types. Each connection gets the T-SQL functions that SQLite lacks (GETDATE,
+// NEWID, LEN, DATALENGTH, DATEADD) and the collations that compare dates as dates and bits as bits.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -115,20 +115,6 @@ namespace SqlServerStandIn
             }
         }
 
-        public static void DropTable(DatabaseFile db, SqliteConnection conn, string table)
-        {
-            lock (_files)
-            {
-                using (var cmd = conn.CreateCommand())
-                {
-                    cmd.CommandText = "DELETE FROM __columns WHERE tbl=@t";
-                    cmd.Parameters.AddWithValue("@t", table);
-                    cmd.ExecuteNonQuery();
-                }
-                db.Tables.Remove(table);
-            }
-        }
-
         public static SqlType Lookup(DatabaseFile db, string table, string column)
         {
             lock (_files)
@@ -162,22 +148,10 @@ namespace SqlServerStandIn
             conn.CreateCollation("TSQLDATE", CompareDates);
             conn.CreateCollation("TSQLBIT", (a, b) => string.CompareOrdinal(BitText(a), BitText(b)));
             conn.CreateFunction("GETDATE", () => Now(), false);
-            conn.CreateFunction("SYSDATETIME", () => Now(), false);
-            conn.CreateFunction("GETUTCDATE", () => DateTime.UtcNow.ToString(SqlType.DateFormat, CultureInfo.InvariantCulture), false);
             conn.CreateFunction("NEWID", () => Guid.NewGuid().ToString().ToUpperInvariant(), false);
             conn.CreateFunction<object, object>("LEN", s => IsNull(s) ? null : (object)(long)Text(s).TrimEnd(' ').Length, true);
             conn.CreateFunction<object, object>("DATALENGTH", s => IsNull(s) ? null : (object)(long)(s is byte[] b ? b.Length : s is long ? 8 : s is double ? 8 : Text(s).Length * 2), true);
             conn.CreateFunction<string, object, object, object>("DATEADD", DateAdd, true);
-            conn.CreateFunction<string, object, object, object>("DATEDIFF", DateDiff, true);
-            conn.CreateFunction<string, object, object>("DATEPART", (part, d) => IsNull(d) ? null : (object)DatePart(part, SqlType.ToDate(d)), true);
-            conn.CreateFunction<object, object>("YEAR", d => IsNull(d) ? null : (object)(long)SqlType.ToDate(d).Year, true);
-            conn.CreateFunction<object, object>("MONTH", d => IsNull(d) ? null : (object)(long)SqlType.ToDate(d).Month, true);
-            conn.CreateFunction<object, object>("DAY", d => IsNull(d) ? null : (object)(long)SqlType.ToDate(d).Day, true);
-            conn.CreateFunction<object, object, object>("CHARINDEX", (find, s) => IsNull(find) || IsNull(s) ? null : (object)(long)(Text(s).IndexOf(Text(find), StringComparison.OrdinalIgnoreCase) + 1), true);
-            conn.CreateFunction<object, object, object>("TSQL_LEFT", (s, n) => IsNull(s) || IsNull(n) ? null : Text(s).Substring(0, Math.Min(Text(s).Length, Convert.ToInt32(n))), true);
-            conn.CreateFunction<object, object, object>("TSQL_RIGHT", (s, n) => IsNull(s) || IsNull(n) ? null : Text(s).Substring(Math.Max(0, Text(s).Length - Convert.ToInt32(n))), true);
-            conn.CreateFunction<object, object>("CEILING", x => IsNull(x) ? null : x is long ? x : (object)Math.Ceiling(Convert.ToDouble(x, CultureInfo.InvariantCulture)), true);
-            conn.CreateFunction<object, object>("FLOOR", x => IsNull(x) ? null : x is long ? x : (object)Math.Floor(Convert.ToDouble(x, CultureInfo.InvariantCulture)), true);
             conn.Open();
             using (var cmd = conn.CreateCommand())
             {
@@ -226,60 +200,14 @@ namespace SqlServerStandIn
             switch (part.ToUpperInvariant())
             {
                 case "YEAR": case "YY": case "YYYY": date = date.AddYears(i); break;
-                case "QUARTER": case "QQ": case "Q": date = date.AddMonths(3 * i); break;
                 case "MONTH": case "MM": case "M": date = date.AddMonths(i); break;
-                case "DAY": case "DD": case "D": case "DAYOFYEAR": case "DY": case "Y": case "WEEKDAY": case "DW": date = date.AddDays(i); break;
-                case "WEEK": case "WK": case "WW": date = date.AddDays(7 * i); break;
+                case "DAY": case "DD": case "D": date = date.AddDays(i); break;
                 case "HOUR": case "HH": date = date.AddHours(i); break;
                 case "MINUTE": case "MI": case "N": date = date.AddMinutes(i); break;
                 case "SECOND": case "SS": case "S": date = date.AddSeconds(i); break;
-                case "MILLISECOND": case "MS": date = date.AddMilliseconds(i); break;
                 default: throw new SqlError(155, "'" + part + "' is not a recognized dateadd option.");
             }
             return date.ToString(SqlType.DateFormat, CultureInfo.InvariantCulture);
-        }
-
-        /// <summary>DATEDIFF counts the boundaries of the part crossed between the two dates, as T-SQL does.</summary>
-        static object DateDiff(string part, object a, object b)
-        {
-            if (IsNull(a) || IsNull(b)) return null;
-            DateTime x = SqlType.ToDate(a), y = SqlType.ToDate(b);
-            switch (part.ToUpperInvariant())
-            {
-                case "YEAR": case "YY": case "YYYY": return (long)(y.Year - x.Year);
-                case "QUARTER": case "QQ": case "Q": return (long)((y.Year * 4 + (y.Month - 1) / 3) - (x.Year * 4 + (x.Month - 1) / 3));
-                case "MONTH": case "MM": case "M": return (long)(y.Year * 12 + y.Month - x.Year * 12 - x.Month);
-                case "DAY": case "DD": case "D": case "DAYOFYEAR": case "DY": case "Y": return (long)(y.Date - x.Date).TotalDays;
-                case "WEEK": case "WK": case "WW": return (long)((y.Date.AddDays(-(int)y.DayOfWeek) - x.Date.AddDays(-(int)x.DayOfWeek)).TotalDays / 7);
-                case "HOUR": case "HH": return (long)Math.Floor((Trunc(y, TimeSpan.TicksPerHour) - Trunc(x, TimeSpan.TicksPerHour)).TotalHours);
-                case "MINUTE": case "MI": case "N": return (long)Math.Floor((Trunc(y, TimeSpan.TicksPerMinute) - Trunc(x, TimeSpan.TicksPerMinute)).TotalMinutes);
-                case "SECOND": case "SS": case "S": return (long)Math.Floor((Trunc(y, TimeSpan.TicksPerSecond) - Trunc(x, TimeSpan.TicksPerSecond)).TotalSeconds);
-                case "MILLISECOND": case "MS": return (long)Math.Floor((Trunc(y, TimeSpan.TicksPerMillisecond) - Trunc(x, TimeSpan.TicksPerMillisecond)).TotalMilliseconds);
-                default: throw new SqlError(155, "'" + part + "' is not a recognized datediff option.");
-            }
-        }
-
-        static DateTime Trunc(DateTime d, long ticks)
-        {
-            return new DateTime(d.Ticks - d.Ticks % ticks);
-        }
-
-        static long DatePart(string part, DateTime d)
-        {
-            switch (part.ToUpperInvariant())
-            {
-                case "YEAR": case "YY": case "YYYY": return d.Year;
-                case "QUARTER": case "QQ": case "Q": return (d.Month - 1) / 3 + 1;
-                case "MONTH": case "MM": case "M": return d.Month;
-                case "DAYOFYEAR": case "DY": case "Y": return d.DayOfYear;
-                case "DAY": case "DD": case "D": return d.Day;
-                case "WEEKDAY": case "DW": return (int)d.DayOfWeek + 1;
-                case "HOUR": case "HH": return d.Hour;
-                case "MINUTE": case "MI": case "N": return d.Minute;
-                case "SECOND": case "SS": case "S": return d.Second;
-                case "MILLISECOND": case "MS": return d.Millisecond;
-                default: throw new SqlError(155, "'" + part + "' is not a recognized datepart option.");
-            }
         }
     }
 }

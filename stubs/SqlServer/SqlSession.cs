@@ -1,8 +1,7 @@
 // Stand-in for SQL Server (stubs/SqlServer): one client connection's session.
-// It runs a T-SQL batch statement by statement on the SQLite file of the current database: transactions (BEGIN/COMMIT/
-// ROLLBACK TRAN, SAVE TRAN, and the client's transaction manager requests), USE, SET (ignored), DECLARE @t TABLE,
+// It runs a T-SQL batch statement by statement on the SQLite file of the current database: USE, DECLARE @t TABLE,
 // CREATE TABLE (types recorded), and everything else rewritten by TSqlRewriter and handed to SQLite with the
-// parameters bound. Each SELECT result is read whole and each column given its SQL Server type: the declared type of
+// parameters bound; and the transactions of the client's transaction manager requests. Each SELECT result is read whole and each column given its SQL Server type: the declared type of
 // the table column it comes from, else the type of the expression (COUNT, SUM(col), GETDATE(), ...), else its values.
 using System;
 using System.Collections.Generic;
@@ -52,7 +51,6 @@ namespace SqlServerStandIn
         SqliteConnection _conn;
         byte[] _descriptor;
         static long _nextDescriptor;
-        readonly List<string> _savepoints = new List<string>();
         readonly Dictionary<string, string> _tableVariables = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         readonly Dictionary<string, Dictionary<string, SqlType>> _tempTypes = new Dictionary<string, Dictionary<string, SqlType>>(StringComparer.OrdinalIgnoreCase);
 
@@ -98,21 +96,14 @@ namespace SqlServerStandIn
             TranCount--;
             if (TranCount > 0) return null;
             Run("COMMIT");
-            _savepoints.Clear();
             return new EnvChange { Type = 9, New = new byte[0], Old = _descriptor };
         }
 
-        public EnvChange RollbackTransaction(string savepoint = null)
+        public EnvChange RollbackTransaction()
         {
             if (TranCount == 0) throw new SqlError(3903, "The ROLLBACK TRANSACTION request has no corresponding BEGIN TRANSACTION.");
-            if (!string.IsNullOrEmpty(savepoint) && _savepoints.Contains(savepoint, StringComparer.OrdinalIgnoreCase))
-            {
-                Run("ROLLBACK TO \"" + savepoint + "\"");
-                return null;
-            }
             TranCount = 0;
             Run("ROLLBACK");
-            _savepoints.Clear();
             return new EnvChange { Type = 10, New = new byte[0], Old = _descriptor };
         }
 
@@ -180,30 +171,10 @@ namespace SqlServerStandIn
             Token second = st.At(1);
             switch (st.FirstWord)
             {
-                case "BEGIN":
-                    if (second == null || !(second.Is("TRAN") || second.Is("TRANSACTION"))) throw new SqlError(102, "Only BEGIN TRAN is supported by this stand-in: " + st.Sql);
-                    AddEnv(result, BeginTransaction());
-                    return;
-                case "COMMIT":
-                    AddEnv(result, CommitTransaction());
-                    return;
-                case "ROLLBACK":
-                    AddEnv(result, RollbackTransaction(st.At(2)?.Name));
-                    return;
-                case "SAVE":
-                    if (TranCount == 0) throw new SqlError(628, "Cannot issue SAVE TRANSACTION when there is no active transaction.");
-                    string name = st.At(2)?.Name ?? "";
-                    Run("SAVEPOINT \"" + name + "\"");
-                    _savepoints.Add(name);
-                    return;
                 case "USE":
                     var old = Database;
                     Open(Databases.Get(second.Name));
                     result.Env.Add(new EnvChange { Type = 1, New = Database.Name, Old = old.Name });
-                    return;
-                case "SET":
-                case "PRINT":
-                    if (second != null && second.Text.StartsWith("@")) throw new SqlError(137, "Variables are not supported by this stand-in: " + st.Sql);
                     return;
                 case "DECLARE":
                     DeclareTable(st);
@@ -214,22 +185,10 @@ namespace SqlServerStandIn
                         CreateTable(t, false);
                         return;
                     }
-                    if (t.Any(x => x.Is("INDEX"))) return; // indexes are left out: the data is small
-                    break;
-                case "DROP":
-                    if (second != null && second.Is("TABLE"))
-                    {
-                        Databases.DropTable(Database, _conn, t[t.Count - 1].Name);
-                    }
                     break;
             }
-            TSqlRewriter.Rewrite(st, _tableVariables, TranCount);
+            TSqlRewriter.Rewrite(st, _tableVariables);
             Query(st, parameters, result);
-        }
-
-        static void AddEnv(StatementResult result, EnvChange env)
-        {
-            if (env != null) result.Env.Add(env);
         }
 
         /// <summary>DECLARE @t [AS] TABLE (...) becomes a temp table for the batch.</summary>
@@ -329,8 +288,8 @@ namespace SqlServerStandIn
         }
 
         static readonly Regex Aggregate = new Regex(@"^(SUM|MIN|MAX|AVG|IFNULL|COALESCE)\s*\(\s*(DISTINCT\s+)?([\w\[\]\.""]+)\s*[),]", RegexOptions.IgnoreCase);
-        static readonly Regex IntFunction = new Regex(@"^(COUNT|LEN|DATALENGTH|CHARINDEX|YEAR|MONTH|DAY|DATEDIFF|DATEPART|changes)\s*\(", RegexOptions.IgnoreCase);
-        static readonly Regex DateFunction = new Regex(@"^(GETDATE|SYSDATETIME|GETUTCDATE|DATEADD)\s*\(", RegexOptions.IgnoreCase);
+        static readonly Regex IntFunction = new Regex(@"^(COUNT|LEN|DATALENGTH)\s*\(", RegexOptions.IgnoreCase);
+        static readonly Regex DateFunction = new Regex(@"^(GETDATE|DATEADD)\s*\(", RegexOptions.IgnoreCase);
         static readonly Regex CanonicalDate = new Regex(@"^\d{4}-\d\d-\d\d \d\d:\d\d:\d\d\.\d{3}$");
 
         /// <summary>The type of an expression of the select list: COUNT -> int, SUM(col), ISNULL(col, ..) -> col's type, GETDATE() -> datetime, ...</summary>

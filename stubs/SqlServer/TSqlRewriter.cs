@@ -1,9 +1,9 @@
 // Stand-in for SQL Server (stubs/SqlServer): the T-SQL rewriter.
 // It splits a T-SQL batch into statements and rewrites each one into SQLite's dialect, token by token:
 // TOP n -> LIMIT n, N'..' -> '..', string + -> ||, ISNULL -> IFNULL, DATEADD(DAY,..) -> DATEADD('DAY',..),
-// LEFT(/RIGHT( -> TSQL_LEFT(/TSQL_RIGHT(, @@IDENTITY/SCOPE_IDENTITY() -> last_insert_rowid(), @@ROWCOUNT -> changes(),
-// WITH (NOLOCK) and dbo. dropped, DELETE t -> DELETE FROM t, TRUNCATE TABLE -> DELETE FROM, { fn X } -> X,
-// 0x.. -> X'..', table variables (@t) -> temp tables. It is a plain token rewriter, not a T-SQL parser.
+// @@IDENTITY/SCOPE_IDENTITY() -> last_insert_rowid(), WITH (NOLOCK) and dbo. dropped, DELETE t -> DELETE FROM t,
+// { fn X } -> X, table variables (@t) -> temp tables. [bracketed] names SQLite reads as they are; GETDATE() and the
+// other T-SQL functions are SQLite functions of the stand-in (Databases.cs). A plain token rewriter, not a T-SQL parser.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -80,8 +80,7 @@ namespace SqlServerStandIn
     {
         static readonly HashSet<string> StatementStarts = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
         {
-            "INSERT", "UPDATE", "DELETE", "DECLARE", "USE", "SET", "BEGIN", "COMMIT", "ROLLBACK", "SAVE", "CREATE",
-            "DROP", "TRUNCATE", "PRINT"
+            "INSERT", "UPDATE", "DELETE", "DECLARE", "USE", "CREATE"
         };
 
         public static List<Token> Tokenize(string sql)
@@ -136,12 +135,6 @@ namespace SqlServerStandIn
                     i = EndOfQuoted(sql, i, '"');
                     kind = TokenKind.Ident;
                 }
-                else if (c == '0' && i + 1 < sql.Length && (sql[i + 1] == 'x' || sql[i + 1] == 'X'))
-                {
-                    i += 2;
-                    while (i < sql.Length && Uri.IsHexDigit(sql[i])) i++;
-                    kind = TokenKind.Number;
-                }
                 else if (char.IsDigit(c) || (c == '.' && i + 1 < sql.Length && char.IsDigit(sql[i + 1])))
                 {
                     while (i < sql.Length && (char.IsDigit(sql[i]) || sql[i] == '.')) i++;
@@ -160,7 +153,7 @@ namespace SqlServerStandIn
                 else
                 {
                     string two = i + 1 < sql.Length ? sql.Substring(i, 2) : "";
-                    i += (two == "<=" || two == ">=" || two == "<>" || two == "!=" || two == "||" || two == "!<" || two == "!>") ? 2 : 1;
+                    i += (two == "<=" || two == ">=" || two == "<>" || two == "!=" || two == "||") ? 2 : 1;
                     kind = TokenKind.Op;
                 }
                 tokens.Add(new Token(kind, sql.Substring(start, i - start), space.ToString()));
@@ -210,7 +203,7 @@ namespace SqlServerStandIn
             var result = new List<Statement>();
             var current = new List<Token>();
             int depth = 0;
-            bool insertHasBody = false, updateHasSet = false;
+            bool insertHasBody = false;
             foreach (var t in Tokenize(sql))
             {
                 if (t.Is("(")) depth++;
@@ -224,32 +217,13 @@ namespace SqlServerStandIn
                 {
                     string first = current[0].Text.ToUpperInvariant();
                     Token prev = current[current.Count - 1];
-                    bool starts;
-                    if (t.Is("SELECT"))
-                    {
-                        starts = !(prev.Is("UNION") || prev.Is("ALL") || prev.Is("EXCEPT") || prev.Is("INTERSECT") || prev.Is("(")
-                            || (first == "INSERT" && !insertHasBody) || first == "CREATE" || first == "WITH");
-                    }
-                    else if (t.Is("SET"))
-                    {
-                        starts = !(first == "UPDATE" && !updateHasSet);
-                    }
-                    else
-                    {
-                        starts = StatementStarts.Contains(t.Text);
-                    }
+                    bool starts = t.Is("SELECT")
+                        ? !(prev.Is("UNION") || prev.Is("ALL") || prev.Is("EXCEPT") || prev.Is("INTERSECT") || (first == "INSERT" && !insertHasBody) || first == "CREATE" || first == "WITH")
+                        : StatementStarts.Contains(t.Text);
                     if (starts) Flush(result, ref current);
                 }
-                if (depth == 0 && current.Count > 0)
-                {
-                    if (t.Is("VALUES") || t.Is("SELECT") || t.Is("DEFAULT")) insertHasBody = true;
-                    if (t.Is("SET")) updateHasSet = true;
-                }
-                if (current.Count == 0)
-                {
-                    insertHasBody = false;
-                    updateHasSet = false;
-                }
+                if (current.Count == 0) insertHasBody = false;
+                else if (depth == 0 && (t.Is("VALUES") || t.Is("SELECT"))) insertHasBody = true;
                 current.Add(t);
             }
             Flush(result, ref current);
@@ -264,14 +238,9 @@ namespace SqlServerStandIn
 
         /// <summary>Rewrites one statement's tokens into SQLite's dialect (in place).</summary>
         /// <param name="tableVariables">declared table variables of the batch: @name -> temp table name</param>
-        public static void Rewrite(Statement st, IDictionary<string, string> tableVariables, int tranCount)
+        public static void Rewrite(Statement st, IDictionary<string, string> tableVariables)
         {
             var t = st.Tokens;
-            if (st.FirstWord == "TRUNCATE" && t.Count > 1 && t[1].Is("TABLE"))
-            {
-                t[0] = new Token(TokenKind.Word, "DELETE", t[0].Space);
-                t[1] = new Token(TokenKind.Word, "FROM");
-            }
             if (st.FirstWord == "DELETE" && t.Count > 1 && !t[1].Is("FROM"))
             {
                 t.Insert(1, new Token(TokenKind.Word, "FROM"));
@@ -306,11 +275,7 @@ namespace SqlServerStandIn
                     i--;
                     continue;
                 }
-                if (tok.Kind == TokenKind.Number && tok.Text.StartsWith("0x", StringComparison.OrdinalIgnoreCase))
-                {
-                    t[i] = new Token(TokenKind.String, "X'" + tok.Text.Substring(2) + "'", tok.Space);
-                }
-                else if (tok.Is("+") && ((i > 0 && t[i - 1].Kind == TokenKind.String) || (next != null && next.Kind == TokenKind.String)))
+                if (tok.Is("+") && ((i > 0 && t[i - 1].Kind == TokenKind.String) || (next != null && next.Kind == TokenKind.String)))
                 {
                     t[i] = new Token(TokenKind.Op, "||", tok.Space);
                 }
@@ -318,20 +283,15 @@ namespace SqlServerStandIn
                 {
                     string name = tok.Text.ToUpperInvariant();
                     if (name == "ISNULL") t[i] = new Token(TokenKind.Word, "IFNULL", tok.Space);
-                    else if (name == "LEFT" || name == "RIGHT") t[i] = new Token(TokenKind.Word, "TSQL_" + name, tok.Space);
                     else if (name == "SCOPE_IDENTITY" && i + 2 < t.Count && t[i + 2].Is(")")) t[i] = new Token(TokenKind.Word, "last_insert_rowid", tok.Space);
-                    else if ((name == "DATEADD" || name == "DATEDIFF" || name == "DATEPART" || name == "DATENAME") && i + 2 < t.Count && t[i + 2].Kind == TokenKind.Word)
+                    else if (name == "DATEADD" && i + 2 < t.Count && t[i + 2].Kind == TokenKind.Word)
                     {
                         t[i + 2] = new Token(TokenKind.String, "'" + t[i + 2].Text.ToUpperInvariant() + "'", t[i + 2].Space);
                     }
                 }
-                else if (tok.Kind == TokenKind.Word && tok.Text.StartsWith("@@"))
+                else if (tok.Is("@@IDENTITY"))
                 {
-                    string name = tok.Text.ToUpperInvariant();
-                    if (name == "@@IDENTITY") t[i] = Call("last_insert_rowid", tok.Space);
-                    else if (name == "@@ROWCOUNT") t[i] = Call("changes", tok.Space);
-                    else if (name == "@@TRANCOUNT") t[i] = new Token(TokenKind.Number, tranCount.ToString(), tok.Space);
-                    else if (name == "@@VERSION") t[i] = new Token(TokenKind.String, "'Microsoft SQL Server (stand-in on SQLite)'", tok.Space);
+                    t[i] = new Token(TokenKind.Word, "last_insert_rowid()", tok.Space);
                 }
                 else if (tok.Kind == TokenKind.Word && tok.Text.StartsWith("@") && tableVariables.TryGetValue(tok.Text, out string temp))
                 {
@@ -341,14 +301,9 @@ namespace SqlServerStandIn
             RewriteTop(t);
         }
 
-        static Token Call(string function, string space)
-        {
-            return new Token(TokenKind.Word, function + "()", space);
-        }
-
         static bool IsTableHint(Token t)
         {
-            return t.Is("NOLOCK") || t.Is("READUNCOMMITTED") || t.Is("ROWLOCK") || t.Is("UPDLOCK") || t.Is("HOLDLOCK") || t.Is("READPAST") || t.Is("TABLOCK") || t.Is("XLOCK");
+            return t.Is("NOLOCK") || t.Is("READUNCOMMITTED");
         }
 
         static int FindAtDepth(List<Token> t, int from, string text)

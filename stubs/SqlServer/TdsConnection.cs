@@ -1,7 +1,7 @@
 // Stand-in for SQL Server (stubs/SqlServer): one client connection, speaking TDS 7.4 (MS-TDS) to the depth
 // that System.Data.SqlClient uses it: PRELOGIN (answered ENCRYPT_NOT_SUP: no TLS), LOGIN7 (any user and password;
 // the Initial Catalog is opened), SQL batches, RPC sp_executesql with its parameters, transaction manager requests
-// (begin, commit, rollback, save), attention, and the pool's connection reset. Replies carry ENVCHANGE (database,
+// (begin, commit, rollback), attention, and the pool's connection reset. Replies carry ENVCHANGE (database,
 // collation, language, packet size, transaction descriptors, reset ack), LOGINACK, COLMETADATA, ROW, DONE/DONEPROC/
 // DONEINPROC, RETURNSTATUS and ERROR tokens. Result columns go out as INTN, BITN, DATETIMN, DECIMALN, FLTN,
 // GUID, NVARCHAR(max) and VARBINARY(max).
@@ -318,10 +318,7 @@ namespace SqlServerStandIn
                     env = _session.CommitTransaction();
                     break;
                 case 8: // TM_ROLLBACK_XACT
-                    env = _session.RollbackTransaction(r.End ? null : r.BVarChar());
-                    break;
-                case 9: // TM_SAVE_XACT
-                    _session.Execute("SAVE TRAN [" + r.BVarChar() + "]", new List<Parameter>(), new List<StatementResult>());
+                    env = _session.RollbackTransaction();
                     break;
                 default:
                     throw new SqlError(50000, "Transaction manager request " + request + " is not supported by this stand-in.");

@@ -1,7 +1,7 @@
 // Stand-in for SQL Server (stubs/SqlServer): reading and writing TDS message bodies.
 // TdsReader reads requests: ALL_HEADERS, UTF-16 text, and RPC parameters (TYPE_INFO and values of the types the
-// client sends: INTN, BITN, FLTN, MONEYN, DATETIMN, DATEN, DATETIME2N, DECIMALN/NUMERICN, GUID, NVARCHAR/VARCHAR,
-// NCHAR/CHAR, VARBINARY/BINARY, including PLP (max) values, and NTEXT/TEXT/IMAGE). TdsWriter builds replies.
+// client sends with AddWithValue: INTN, BITN, FLTN, DATETIMN, DECIMALN, GUID, NVARCHAR and VARBINARY, including PLP
+// (max) values, and NTEXT for a long statement). TdsWriter builds replies.
 using System;
 using System.IO;
 using System.Text;
@@ -98,35 +98,24 @@ namespace SqlServerStandIn
             var t = new TypeInfo { Type = Byte() };
             switch (t.Type)
             {
-                case 0x30: t.Length = 1; break;                     // tinyint
-                case 0x32: t.Length = 1; break;                     // bit
-                case 0x34: t.Length = 2; break;                     // smallint
-                case 0x38: case 0x3A: case 0x3B: case 0x7A: t.Length = 4; break; // int, smalldatetime, real, smallmoney
-                case 0x7F: case 0x3C: case 0x3D: case 0x3E: t.Length = 8; break; // bigint, money, datetime, float
-                case 0x1F: t.Length = 0; break;                     // null
-                case 0x24: case 0x26: case 0x68: case 0x6D: case 0x6E: case 0x6F: case 0x2F: case 0x27: case 0x2D: case 0x25:
+                case 0x24: case 0x26: case 0x68: case 0x6D: case 0x6F:  // uniqueidentifier, int/bigint/smallint/tinyint, bit, float/real, datetime
                     t.Length = Byte();
                     break;
-                case 0x37: case 0x3F: case 0x6A: case 0x6C:          // decimal, numeric
+                case 0x6A: case 0x6C:                               // decimal, numeric
                     t.Length = Byte();
                     t.Precision = Byte();
                     t.Scale = Byte();
                     break;
-                case 0x28: break;                                   // date
-                case 0x29: case 0x2A: case 0x2B: t.Scale = Byte(); break; // time, datetime2, datetimeoffset
-                case 0xA5: case 0xAD:                               // varbinary, binary
+                case 0xA5:                                          // varbinary
                     t.Length = UShort();
                     t.Plp = t.Length == 0xFFFF;
                     break;
-                case 0xA7: case 0xAF: case 0xE7: case 0xEF:         // varchar, char, nvarchar, nchar
+                case 0xE7:                                          // nvarchar
                     t.Length = UShort();
                     t.Plp = t.Length == 0xFFFF;
                     Bytes(5);
                     break;
-                case 0x22:                                          // image
-                    t.Length = Int();
-                    break;
-                case 0x23: case 0x63:                               // text, ntext
+                case 0x63:                                          // ntext (a long statement of sp_executesql)
                     t.Length = Int();
                     Bytes(5);
                     break;
@@ -142,11 +131,7 @@ namespace SqlServerStandIn
             byte[] b;
             switch (t.Type)
             {
-                case 0x1F: return null;
-                case 0x30: case 0x32: case 0x34: case 0x38: case 0x3A: case 0x3B: case 0x7A: case 0x7F: case 0x3C: case 0x3D: case 0x3E:
-                    b = Bytes(t.Length);
-                    break;
-                case 0xA5: case 0xAD: case 0xA7: case 0xAF: case 0xE7: case 0xEF:
+                case 0xA5: case 0xE7:
                     if (t.Plp)
                     {
                         b = Plp();
@@ -157,7 +142,7 @@ namespace SqlServerStandIn
                         b = n == 0xFFFF ? null : Bytes(n);
                     }
                     break;
-                case 0x22: case 0x23: case 0x63:
+                case 0x63:
                     int len = Int();
                     b = len == -1 ? null : Bytes(len);
                     break;
@@ -169,11 +154,7 @@ namespace SqlServerStandIn
             if (b == null) return null;
             switch (t.Type)
             {
-                case 0x30: return b[0];
-                case 0x32: case 0x68: return b[0] != 0;
-                case 0x34: return BitConverter.ToInt16(b, 0);
-                case 0x38: return BitConverter.ToInt32(b, 0);
-                case 0x7F: return BitConverter.ToInt64(b, 0);
+                case 0x68: return b[0] != 0;
                 case 0x26:
                     switch (b.Length)
                     {
@@ -182,41 +163,18 @@ namespace SqlServerStandIn
                         case 4: return BitConverter.ToInt32(b, 0);
                         default: return BitConverter.ToInt64(b, 0);
                     }
-                case 0x3B: return BitConverter.ToSingle(b, 0);
-                case 0x3E: return BitConverter.ToDouble(b, 0);
                 case 0x6D: return b.Length == 4 ? (object)BitConverter.ToSingle(b, 0) : BitConverter.ToDouble(b, 0);
-                case 0x3C: case 0x7A: case 0x6E:
-                    long money = b.Length == 4 ? BitConverter.ToInt32(b, 0) : ((long)BitConverter.ToInt32(b, 0) << 32) | BitConverter.ToUInt32(b, 4);
-                    return money / 10000m;
-                case 0x3A: case 0x3D: case 0x6F:
+                case 0x6F:
                     if (b.Length == 4) return SqlBaseDate.AddDays(BitConverter.ToUInt16(b, 0)).AddMinutes(BitConverter.ToUInt16(b, 2));
                     return SqlBaseDate.AddDays(BitConverter.ToInt32(b, 0)).AddTicks((long)Math.Round(BitConverter.ToUInt32(b, 4) * (TimeSpan.TicksPerSecond / 300.0)));
-                case 0x28: return DateOf(b, 0);
-                case 0x29: return TimeOf(b, 0, b.Length, t.Scale);
-                case 0x2A: return DateOf(b, b.Length - 3).Add(TimeOf(b, 0, b.Length - 3, t.Scale));
-                case 0x2B: return DateOf(b, b.Length - 5).Add(TimeOf(b, 0, b.Length - 5, t.Scale)).AddMinutes(BitConverter.ToInt16(b, b.Length - 2));
-                case 0x37: case 0x3F: case 0x6A: case 0x6C:
+                case 0x6A: case 0x6C:
                     var mag = new byte[12];
                     Buffer.BlockCopy(b, 1, mag, 0, Math.Min(12, b.Length - 1));
                     return new decimal(BitConverter.ToInt32(mag, 0), BitConverter.ToInt32(mag, 4), BitConverter.ToInt32(mag, 8), b[0] == 0, t.Scale);
                 case 0x24: return new Guid(b);
-                case 0xE7: case 0xEF: case 0x63: return Encoding.Unicode.GetString(b);
-                case 0xA7: case 0xAF: case 0x23: case 0x2F: case 0x27: return Encoding.Latin1.GetString(b);
+                case 0xE7: case 0x63: return Encoding.Unicode.GetString(b);
                 default: return b;
             }
-        }
-
-        static DateTime DateOf(byte[] b, int at)
-        {
-            return new DateTime(1, 1, 1).AddDays(b[at] | (b[at + 1] << 8) | (b[at + 2] << 16));
-        }
-
-        static TimeSpan TimeOf(byte[] b, int at, int length, int scale)
-        {
-            long units = 0;
-            for (int i = length - 1; i >= 0; i--) units = (units << 8) | b[at + i];
-            for (int i = scale; i < 7; i++) units *= 10;
-            return new TimeSpan(units);
         }
 
         byte[] Plp()
