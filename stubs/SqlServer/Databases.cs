@@ -36,7 +36,7 @@ namespace SqlServerStandIn
             lock (_files)
             {
                 if (_files.TryGetValue(name, out DatabaseFile db)) return db;
-                db = new DatabaseFile { Name = name, Path = System.IO.Path.Combine(DataFolder, name + ".db") };
+                db = new DatabaseFile { Name = name, Path = System.IO.Path.Combine(DataFolder, name.ToLowerInvariant() + ".db") };
                 if (!File.Exists(db.Path)) Create(db);
                 using (var conn = Connect(db))
                 {

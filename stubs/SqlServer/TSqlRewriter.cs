@@ -266,6 +266,11 @@ namespace SqlServerStandIn
                     i--;
                     continue;
                 }
+                // an empty IN () is a syntax error in T-SQL (SQLite would take it)
+                if (tok.Is("IN") && next != null && next.Is("(") && i + 2 < t.Count && t[i + 2].Is(")"))
+                {
+                    throw new SqlError(102, "Incorrect syntax near ')'.");
+                }
                 // { fn X } -> X
                 if (tok.Is("{") && next != null && next.Is("fn"))
                 {
