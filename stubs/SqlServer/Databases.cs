@@ -80,10 +80,12 @@ namespace SqlServerStandIn
             using (var session = new SqlSession())
             {
                 session.Open(building);
+                session.Run("BEGIN");
                 session.Run("CREATE TABLE __columns (tbl TEXT COLLATE NOCASE, col TEXT COLLATE NOCASE, type TEXT, ord INTEGER)");
                 var results = new List<StatementResult>();
                 SqlError error = session.Execute(File.ReadAllText(script), new List<Parameter>(), results);
                 if (error != null) throw new SqlError(error.Number, script + ": " + error.Message);
+                session.Run("COMMIT");
             }
             File.Move(temp, db.Path);
             Console.Error.WriteLine("SqlServer stand-in: created database " + db.Name + " from " + script);
@@ -155,7 +157,7 @@ namespace SqlServerStandIn
             conn.Open();
             using (var cmd = conn.CreateCommand())
             {
-                cmd.CommandText = "PRAGMA busy_timeout=20000";
+                cmd.CommandText = "PRAGMA busy_timeout=20000; PRAGMA synchronous=NORMAL";
                 cmd.ExecuteNonQuery();
             }
             return conn;
