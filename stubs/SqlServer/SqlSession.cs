@@ -83,9 +83,16 @@ namespace SqlServerStandIn
         // ------------------------------------------------------------
         public EnvChange BeginTransaction()
         {
-            TranCount++;
-            if (TranCount > 1) return null;
-            Run("BEGIN IMMEDIATE");
+            if (TranCount++ > 0) return null;
+            try
+            {
+                Run("BEGIN IMMEDIATE");
+            }
+            catch (SqliteException e)
+            {
+                TranCount = 0;
+                throw Translate(e);
+            }
             _descriptor = BitConverter.GetBytes(System.Threading.Interlocked.Increment(ref _nextDescriptor));
             return new EnvChange { Type = 8, New = _descriptor, Old = new byte[0] };
         }

@@ -145,16 +145,16 @@ namespace SqlServerStandIn
                 Send(reply);
                 return;
             }
-            if ((status & 0x18) != 0)
-            {
-                // the pool hands the connection out again: RESETCONNECTION (0x08) or RESETCONNECTIONSKIPTRAN (0x10)
-                _session.Reset(_loginDatabase, (status & 0x10) != 0);
-                EnvChange(reply, new EnvChange { Type = 18, New = new byte[0], Old = new byte[0] });
-            }
             var r = new TdsReader(message);
             r.SkipAllHeaders();
             try
             {
+                if ((status & 0x18) != 0)
+                {
+                    // the pool hands the connection out again: RESETCONNECTION (0x08) or RESETCONNECTIONSKIPTRAN (0x10)
+                    _session.Reset(_loginDatabase, (status & 0x10) != 0);
+                    EnvChange(reply, new EnvChange { Type = 18, New = new byte[0], Old = new byte[0] });
+                }
                 switch (type)
                 {
                     case PacketBatch:
