@@ -13,6 +13,6 @@ dotnet stubs/SqlServer/bin/Debug/net10.0/SqlServer.dll --data "$SQL_DATA" --sche
 SQL_PID=$!
 trap 'kill "$SQL_PID" 2>/dev/null || true; rm -rf "$SQL_DATA"' EXIT
 for _ in $(seq 1 150); do (exec 3<>/dev/tcp/127.0.0.1/7366) 2>/dev/null && break; sleep 0.2; done
-(exec 3<>/dev/tcp/127.0.0.1/7366) 2>/dev/null || { echo "SqlServer stand-in did not start" >&2; exit 1; }
+kill -0 "$SQL_PID" 2>/dev/null && (exec 3<>/dev/tcp/127.0.0.1/7366) 2>/dev/null || { echo "SqlServer stand-in did not start" >&2; exit 1; }
 
 dotnet test tests/CALLANO.Tests.csproj --no-build
