@@ -2,8 +2,8 @@
 // Reads a T-SQL CREATE TABLE ([dbo].[T] ( [Col] type NOT NULL PRIMARY KEY IDENTITY(1,1) DEFAULT (..), ...,
 // CONSTRAINT .. PRIMARY KEY (..) )) and writes the SQLite table: each column's affinity and collation from its type
 // (SqlType.SqliteDeclaration), NOT NULL, PRIMARY KEY / UNIQUE, DEFAULT; an IDENTITY column becomes
-// INTEGER PRIMARY KEY AUTOINCREMENT. Foreign keys, checks and storage options are left out. The declared types are
-// handed back so that they can be recorded.
+// INTEGER PRIMARY KEY AUTOINCREMENT. Other clauses (foreign keys, checks, CLUSTERED, ...) are left out. The declared
+// types are handed back so that they can be recorded.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -94,10 +94,6 @@ namespace SqlServerStandIn
                 {
                     unique = true;
                 }
-                else if (a.Is("CONSTRAINT") || a.Is("COLLATE"))
-                {
-                    j++;
-                }
                 else if (a.Is("DEFAULT"))
                 {
                     int end = j;
@@ -105,11 +101,6 @@ namespace SqlServerStandIn
                     else if (it[j].Is("-")) end = j + 1;
                     defaultValue = TSqlRewriter.Join(it.Skip(j).Take(end - j + 1));
                     j = end + 1;
-                }
-                else if (a.Is("CHECK") || a.Is("REFERENCES"))
-                {
-                    while (j < it.Count && !it[j].Is("(")) j++;
-                    if (j < it.Count) j = Close(it, j) + 1;
                 }
             }
             string sql = "\"" + name + "\" " + (identity ? "INTEGER PRIMARY KEY AUTOINCREMENT" : type.SqliteDeclaration);
