@@ -13,9 +13,23 @@ stop_services() {
     [ -n "${CENTER_PID:-}" ] && { kill "$CENTER_PID" 2>/dev/null; wait "$CENTER_PID" 2>/dev/null || true; }
     [ -n "${CALLANO_CENTER_ROOT:-}" ] && rm -rf "$CALLANO_CENTER_ROOT"
     [ -n "${registry:-}" ] && rm -rf "$registry"
+    [ -n "${SQL_PID:-}" ] && { kill "$SQL_PID" 2>/dev/null; wait "$SQL_PID" 2>/dev/null; }
+    [ -n "${SQL_DATA:-}" ] && rm -rf "$SQL_DATA"
     return 0
 }
 trap stop_services EXIT
+
+# SQL Server stand-in (stubs/SqlServer) on the ports the code names, its databases made from ./schema in a temp
+# folder. Waits up to 30 s until it says it listens on its ports.
+SQL_DATA="$(mktemp -d)"
+dotnet stubs/SqlServer/bin/Debug/net10.0/SqlServer.dll --data "$SQL_DATA" --schema schema --port 7366 --port 85 > "$SQL_DATA/listening.txt" &
+SQL_PID=$!
+for _ in $(seq 1 150); do
+    grep -q listening "$SQL_DATA/listening.txt" && break
+    kill -0 "$SQL_PID" 2>/dev/null || break
+    sleep 0.2
+done
+grep -q listening "$SQL_DATA/listening.txt" || { echo "SqlServer stand-in did not start" >&2; exit 1; }
 
 # MariaDB for tests/DbSessionMySQLTests.cs: a data folder of its own, 127.0.0.1:3307, a test user and database.
 MARIADB_DIR=$(mktemp -d)
