@@ -29,6 +29,12 @@ namespace CALLANO.Data.ElementStructure
         private static object _ParentsPoolLock = new object();
         private static object _DbLock = new object();
 
+        static AElement()
+        {
+            // 各 namespace 原為獨立 assembly，現併入本 assembly：Assembly.Load(namespace) 由本 assembly 回應
+            AppDomain.CurrentDomain.AssemblyResolve += (s, e) => Array.Exists(typeof(AElement).Assembly.GetTypes(), t => t.Namespace == new AssemblyName(e.Name).Name) ? typeof(AElement).Assembly : null;
+        }
+
         public abstract void SetDR(DataRow dr);
         public abstract void SetDR(IElement ie);
         public abstract string ElementTitle { get; }
