@@ -26,7 +26,7 @@ namespace CALLANO.Tests.Data
                 string c = Db.New();
                 string a = insert(db, c, 1, "a"), b = insert(db, c, 2, null), d = insert(db, c, 4, "d");
 
-                Assert.Equal(1, db.Update("SYNCLog", new[] { "Msg" }, new object[] { "b'2" }, new[] { "SYNCLogGUID" }, new object[] { b }));
+                Assert.Equal(1, db.Update("SYNCLog", new[] { "Msg" }, new object[] { "a'2" }, new[] { "SYNCLogGUID" }, new object[] { a }));
                 Assert.Equal(2, db.QueryScaleData("SYNCLog", new[] { "CommunityGUID", "State" },
                     new[] { DbSession.WhereOp.EQ, DbSession.WhereOp.GE }, new object[] { c, 2 }));
                 Assert.Equal(2, db.QueryDataTable("SYNCLog", new[] { "CommunityGUID", "SYNCLogGUID" }, new object[] { c, new[] { a, d } }).Rows.Count);
@@ -42,7 +42,7 @@ namespace CALLANO.Tests.Data
                 Assert.IsType<int>(row["State"]);
                 Assert.IsType<bool>(row["IsLive"]);
                 Assert.IsType<DateTime>(row["CreateTime"]);
-                Assert.Equal("b'2", db.QuerySingleDataRow("SYNCLog", new[] { "SYNCLogGUID" }, new object[] { b })["Msg"]);
+                Assert.Equal("a'2", db.QuerySingleDataRow("SYNCLog", new[] { "SYNCLogGUID" }, new object[] { a })["Msg"]);
 
                 Assert.Equal(3, db.Delete("SYNCLog", new[] { "CommunityGUID" }, new object[] { c }));
                 Assert.Null(db.QuerySingleDataRow("SYNCLog", new[] { "CommunityGUID" }, new object[] { c }));

@@ -26,11 +26,12 @@ namespace CALLANO.Tests.Data
             loaded.Msg = "changed";
             loaded.SaveToDB();
 
-            Assert.Equal(2, AElement.GetAll<SYNCLog>(exe, "CommunityGUID", c).Length);
+            SYNCLog[] all = AElement.GetAll<SYNCLog>(exe, "CommunityGUID", c);
+            Assert.Equal(2, all.Length);
             SYNCLog[] fails = AElement.GetAll<SYNCLog>(exe, new[] { "CommunityGUID", "State" },
                 new[] { IDBExe.WhereOp.EQ, IDBExe.WhereOp.GE }, new object[] { c, (int)SYNCLogState.Fail });
             Assert.Equal("changed", fails.Single().Msg);
-            Assert.Equal(2, AElement.GetAll<SYNCLog>(exe, new[] { s.SYNCLogGUID, Db.New(), AElement.GetAll<SYNCLog>(exe, "CommunityGUID", c)[1].SYNCLogGUID }).Length);
+            Assert.Equal(2, AElement.GetAll<SYNCLog>(exe, all.Select(e => e.SYNCLogGUID).Concat(new[] { Db.New() }).ToArray()).Length);
 
             loaded.DeleteToDB();
             Assert.Single(AElement.GetAll<SYNCLog>(exe, "CommunityGUID", c));

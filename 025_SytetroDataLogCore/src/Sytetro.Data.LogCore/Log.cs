@@ -101,6 +101,7 @@ namespace Sytetro.Data.LogCore
         {
             try
             {
+                this.LogGUID = dr["LogGUID"].ToString();
                 this.UserGUID = dr["UserGUID"].ToString();
                 this.UserType = dr["UserType"].ToString();
                 this.TargetGUID = dr["TargetGUID"].ToString();

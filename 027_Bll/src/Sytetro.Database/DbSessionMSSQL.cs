@@ -261,6 +261,7 @@ namespace Sytetro.Database
             {
                 _transactionIsRollback = true;
             }
+            commandFinish();
         }
         #endregion
 
