@@ -317,7 +317,21 @@ CREATE TABLE [dbo].[TurnBackList] (
     [IsLive] bit NOT NULL
 );
 
--- 018 UserCore
+CREATE TABLE [dbo].[Mail] (
+    [MailGUID] varchar(40) NOT NULL PRIMARY KEY,
+    [MailSource] int NULL,
+    [MailType] int NULL,
+    [MailPosition] int NULL,
+    [MailNote] nvarchar(max) NULL,
+    [MailState] int NULL,
+    [ReceiverApartmentGUID] varchar(40) NULL,
+    [ReceiverUserGUID] varchar(40) NULL,
+    [DeadLine] datetime2 NULL,
+    [CreateTime] datetime NULL,
+    [IsLive] bit NOT NULL
+);
+
+-- 018 UserCore (Guard and the other roles share UserStatus, told apart by ElementType)
 CREATE TABLE [dbo].[User] (
     [UserGUID] varchar(40) NOT NULL PRIMARY KEY,
     [UserID] nvarchar(100) NULL,
@@ -370,6 +384,14 @@ CREATE TABLE [dbo].[ApartmentOwner] (
     [StartTime] datetime NULL,
     [EndTime] datetime NULL,
     [DeputyGuid] varchar(40) NULL
+);
+
+CREATE TABLE [dbo].[ParkingAreaOwner] (
+    [ParkingAreaOwnerGUID] varchar(40) NOT NULL PRIMARY KEY,
+    [ParkingAreaGUID] varchar(40) NULL,
+    [AreaOwnerGUIDs] nvarchar(max) NULL,
+    [StartTime] datetime NULL,
+    [EndTime] datetime NULL
 );
 
 CREATE TABLE [dbo].[PropertyManager] (

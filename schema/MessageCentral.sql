@@ -42,7 +42,24 @@ CREATE TABLE [dbo].[MessageOutboxBackup] (
     [Error] nvarchar(max) NULL
 );
 
--- 033 MessageQueue2.cs constants of the backup table
+-- 033 MessageQueue2: the queue (MessageID numbers the messages) and its backup
+CREATE TABLE [dbo].[MessageQueue2] (
+    [MessageID] int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+    [MsgFromName] nvarchar(100) NULL,
+    [MsgFromAddr] nvarchar(200) NULL,
+    [MsgFromHandler] nvarchar(200) NULL,
+    [MsgTo] nvarchar(max) NULL,
+    [Hash] varchar(64) NULL,
+    [Proirity] int NULL,
+    [SendTime] datetime NULL,
+    [Deadline] datetime NULL,
+    [MsgApplication] int NULL,
+    [MsgParams] nvarchar(max) NULL,
+    [MsgAttach] varchar(40) NULL,
+    [MsgGuid] varchar(40) NULL,
+    [Errors] nvarchar(max) NULL
+);
+
 CREATE TABLE [dbo].[MessageQueue2Backup] (
     [MessageID] int NOT NULL PRIMARY KEY,
     [MsgFromName] nvarchar(100) NULL,
@@ -67,4 +84,13 @@ CREATE TABLE [dbo].[MessageServiceUserSetting] (
     [Application] smallint NOT NULL,
     [Target] nvarchar(200) NULL,
     [UpdateTime] datetime NULL
+);
+
+-- 033 MessageTemplate: a community's own templates first, else the default one (CommunityGUID '')
+CREATE TABLE [dbo].[MessageTemplate] (
+    [Application] int NOT NULL,
+    [CommunityGUID] varchar(40) NOT NULL,
+    [Target] int NOT NULL,
+    [Title] nvarchar(200) NULL,
+    [Content] nvarchar(max) NULL
 );
