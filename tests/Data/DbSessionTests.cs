@@ -66,9 +66,10 @@ namespace CALLANO.Tests.Data
         }
 
         [Theory]
-        [InlineData(false, 1)]
-        [InlineData(true, 0)]
-        public void NestedTransactions(bool innerRollback, int rows)
+        [InlineData("commit", 1)]
+        [InlineData("rollback", 0)]
+        [InlineData("fail", 0)]
+        public void NestedTransactions(string inner, int rows)
         {
             string c = Db.New();
             using (DbSession db = CentralDB.NewSession())
@@ -76,10 +77,13 @@ namespace CALLANO.Tests.Data
                 db.TransactionBegin();
                 insert(db, c, 1, "outer");
                 db.TransactionBegin();
-                if (innerRollback)
+                if (inner == "fail")
+                    Assert.ThrowsAny<Exception>(() => db.ExecuteSQL("UPDATE NoSuchTable SET A = 1"));
+                if (inner == "rollback")
                     db.TransactionRollback();
                 else
                     db.TransactionCommit();
+                Assert.Equal(1, db.QueryScaleData("SYNCLog", new[] { "CommunityGUID" }, new object[] { c }));
                 db.TransactionCommit();
             }
             using (DbSession db = CentralDB.NewSession())

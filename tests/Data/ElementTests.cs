@@ -33,7 +33,7 @@ namespace CALLANO.Tests.Data
             Assert.Equal("changed", fails.Single().Msg);
             Assert.Equal(2, AElement.GetAll<SYNCLog>(exe, all.Select(e => e.SYNCLogGUID).Concat(new[] { Db.New() }).ToArray()).Length);
 
-            loaded.DeleteToDB();
+            Assert.True(AElement.DeleteElement(s.SYNCLogGUID, s.ElementType, exe));
             Assert.Single(AElement.GetAll<SYNCLog>(exe, "CommunityGUID", c));
             Assert.Equal(1, exe.QueryScaleData(SYNCLog.TABLE_NAME, new[] { "SYNCLogGUID", "IsLive" }, new object[] { s.SYNCLogGUID, false }));
             Assert.ThrowsAny<Exception>(() => new SYNCLog(s.SYNCLogGUID, exe));
@@ -60,6 +60,9 @@ namespace CALLANO.Tests.Data
             Assert.Empty(a.GetParents(typeof(SYNCLog)));
             Assert.True(parent.AddChild(a));
             Assert.Equal(2, parent.GetChildren(typeof(Log)).Length);
+
+            parent.DeleteToDB();
+            Assert.Empty(b.GetParents());
         }
     }
 }
