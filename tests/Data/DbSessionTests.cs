@@ -107,6 +107,9 @@ namespace CALLANO.Tests.Data
         {
             Assert.True(CentralDB.CheckConnectable());
             Assert.True(MessageDB.CheckConnectable());
+            Assert.True(ArchiveImageDB.CheckConnectable());
+            Assert.True(CALLANO.DBStructure.DBUtil.CheckSQLConn(Db.COMMUNITY));
+            Assert.True(CALLANO.DBStructure.DBUtil.CheckConnectionHost("archivedb.example,85"));
         }
     }
 }
