@@ -91,14 +91,17 @@ namespace CALLANO.Tests.Data
         }
 
         [Fact]
-        public void FailedCommandLeavesSessionUsable()
+        public void FailedCommandLeavesSessionUsableAndCopyable()
         {
             using (DbSession db = CentralDB.NewSession())
             {
                 Assert.ThrowsAny<Exception>(() => db.QueryScaleData("NoSuchTable", new[] { "A" }, new object[] { 1 }));
                 Assert.Equal(0, db.QueryScaleData("SYNCLog", new[] { "CommunityGUID" }, new object[] { Db.New() }));
                 using (DbSession copy = db.Copy())
+                {
+                    Assert.Equal(db.ConnectionString, copy.ConnectionString);
                     Assert.Equal(0, copy.QueryScaleData("SYNCLog", new[] { "CommunityGUID" }, new object[] { Db.New() }));
+                }
             }
         }
 

@@ -47,7 +47,7 @@ namespace Sytetro.Database
         /// <returns></returns>
         public override DbSession Copy()
         {
-            return new DbSessionMSSQL(_sqlConnection.ConnectionString);
+            return new DbSessionMSSQL(ConnectionString);
         }
 
         // ------------------------------------------------------------
