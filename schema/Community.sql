@@ -371,7 +371,7 @@ CREATE TABLE [dbo].[Resident] (
     [ResidentGUID] varchar(40) NOT NULL PRIMARY KEY,
     [UserGUID] varchar(40) NULL,
     [ApartmentGUID] varchar(40) NULL,
-    [MoveOutDate] datetime NULL,
+    [MoveOutDate] datetime2 NULL,
     [Status] int NULL,
     [CreateTime] datetime NULL,
     [IsLive] bit NOT NULL
@@ -410,7 +410,7 @@ CREATE TABLE [dbo].[UserStatus] (
     [IDNumber] nvarchar(50) NULL,
     [LicenseNumber] nvarchar(50) NULL,
     [WorkBeginDate] datetime NULL,
-    [WorkEndDate] datetime NULL,
+    [WorkEndDate] datetime2 NULL,
     [Position] nvarchar(50) NULL,
     [UserGUID] varchar(40) NULL,
     [UpdateTime] datetime NULL,
