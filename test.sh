@@ -7,13 +7,13 @@ dotnet build CALLANO.sln
 
 # Every service started below is stopped when this script ends, however it ends.
 stop_services() {
-    [ -n "${mqtt_pid:-}" ] && { kill "$mqtt_pid" 2>/dev/null; wait "$mqtt_pid" 2>/dev/null; }
-    [ -n "${MARIADB_PID:-}" ] && { kill "$MARIADB_PID" 2>/dev/null; wait "$MARIADB_PID" 2>/dev/null; }
+    [ -n "${mqtt_pid:-}" ] && { kill "$mqtt_pid" 2>/dev/null; wait "$mqtt_pid" 2>/dev/null || true; }
+    [ -n "${MARIADB_PID:-}" ] && { kill "$MARIADB_PID" 2>/dev/null; wait "$MARIADB_PID" 2>/dev/null || true; }
     [ -n "${MARIADB_DIR:-}" ] && rm -rf "$MARIADB_DIR"
     [ -n "${CENTER_PID:-}" ] && { kill "$CENTER_PID" 2>/dev/null; wait "$CENTER_PID" 2>/dev/null || true; }
     [ -n "${CALLANO_CENTER_ROOT:-}" ] && rm -rf "$CALLANO_CENTER_ROOT"
     [ -n "${registry:-}" ] && rm -rf "$registry"
-    [ -n "${SQL_PID:-}" ] && { kill "$SQL_PID" 2>/dev/null; wait "$SQL_PID" 2>/dev/null; }
+    [ -n "${SQL_PID:-}" ] && { kill "$SQL_PID" 2>/dev/null; wait "$SQL_PID" 2>/dev/null || true; }
     [ -n "${SQL_DATA:-}" ] && rm -rf "$SQL_DATA"
     return 0
 }
