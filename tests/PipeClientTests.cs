@@ -2,7 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.IO;
 using System.IO.Pipes;
-using System.Threading.Tasks;
+using System.Threading;
 using IOPipeUtility;
 using Newtonsoft.Json;
 using Xunit;
@@ -27,6 +27,26 @@ namespace CALLANO.Tests
             }
         }
 
+        /// <summary>
+        /// Waits for the client, waits pause ms, sends it batch and returns its reply. Own threads, not the pool's:
+        /// tests running beside this one can hold the pool past the client's 3 s timeout.
+        /// </summary>
+        static string[] Exchange(NamedPipeServerStream server, int pause, params string[] batch)
+        {
+            var connected = new Thread(() => server.WaitForConnection());
+            connected.Start();
+            Assert.True(connected.Join(10000));
+            Thread.Sleep(pause);
+            var writer = new StreamWriter(server);
+            writer.WriteLine(JsonConvert.SerializeObject(batch));
+            writer.Flush();
+            string reply = null;
+            var reader = new Thread(() => reply = new StreamReader(server).ReadLine());
+            reader.Start();
+            Assert.True(reader.Join(5000));
+            return JsonConvert.DeserializeObject<string[]>(reply);
+        }
+
         [Fact]
         public void PipeClientTakesABatchAndAnswersWithItsOwn()
         {
@@ -38,16 +58,14 @@ namespace CALLANO.Tests
                 client.PipeConnect();
                 try
                 {
-                    Assert.True(server.WaitForConnectionAsync().Wait(5000));
-                    var writer = new StreamWriter(server);
-                    writer.WriteLine(JsonConvert.SerializeObject(new[] { "a", "b" }));
-                    writer.Flush();
-                    var reply = Task.Run(() => new StreamReader(server).ReadLine());
-
-                    Assert.True(reply.Wait(5000));
+                    Assert.Equal(new[] { "reply to a,b" }, Exchange(server, 0, "a", "b"));
                     Assert.True(listener.Batches.TryTake(out var batch, 0));
                     Assert.Equal(new[] { "a", "b" }, batch);
-                    Assert.Equal(new[] { "reply to a,b" }, JsonConvert.DeserializeObject<string[]>(reply.Result));
+
+                    // Mono has no WaitForPipeDrain, so the client drops the link after each heartbeat and comes back 2 s
+                    // later. Its 3 s timeout counts from the new link: a server that sends 1.5 s after it still gets a reply.
+                    server.Disconnect();
+                    Assert.Equal(new[] { "reply to c" }, Exchange(server, 1500, "c"));
                 }
                 finally
                 {

@@ -2,6 +2,10 @@ using System;
 using System.IO;
 using Xunit;
 
+// One test at a time: the socket and pipe tests wait on timeouts of the code under test, which a busy thread pool
+// (tests running beside them on a 2-core machine) can outlast.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace CALLANO.Tests
 {
     /// <summary>

@@ -78,6 +78,7 @@ namespace IOPipeUtility
                     _pipe_stream = new NamedPipeClientStream(_pipe_name);
                     _pipe_stream.Connect(100);
                     _is_connect = true;
+                    _last_send_time = DateTime.Now;
                     var rdr = new StreamReader(_pipe_stream);
                     var writer = new StreamWriter(_pipe_stream);
                     _dual_stream_thread = new Thread(() => DualStream(rdr, writer));
