@@ -65,4 +65,4 @@ registry=$(mktemp -d)
 
 # WinForms (Updater) under Mono needs a display: Debian's xvfb gives one.
 DOTNET_CLI_HOME="$HOME" MONO_REGISTRY_PATH="$registry/machine" HOME="$registry/home" \
-    xvfb-run -a dotnet test tests/CALLANO.Tests.csproj --no-build
+    xvfb-run -a dotnet test tests/CALLANO.Tests.csproj --no-build "$@"
