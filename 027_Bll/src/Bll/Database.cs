@@ -504,7 +504,7 @@ namespace Sytetro.Database
         /// <returns>符合条件数据行数</returns>
         public int QueryScaleData(string tableName, string[] selectColumns, string[] whereColumns, object[] whereValues)
         {
-            return QueryScaleData(tableName, null, whereColumns, null, whereValues);
+            return QueryScaleData(tableName, selectColumns, whereColumns, null, whereValues);
         }
 
         /// <summary>

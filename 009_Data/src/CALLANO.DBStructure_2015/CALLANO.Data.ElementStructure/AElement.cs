@@ -442,7 +442,7 @@ namespace CALLANO.Data.ElementStructure
                     }
                     catch (Exception ex)
                     {
-                        if (ex.ToString() != UnknowElementGUIDExceptionStr)
+                        if (ex.ToString().IndexOf(UnknowElementGUIDExceptionStr) < 0)
                             ExceptionProcess(ex, this);
                     }
                 }
@@ -1307,7 +1307,7 @@ namespace CALLANO.Data.ElementStructure
             try
             {
                 T theT = (T)Activator.CreateInstance(type, new object[] { DBexe });
-                DataTable dt = DBexe.GetDataTable("select * from [" + theT.TableName + "] where IsLive=1 and " + quoteIdentifier(GreaterThanColumnName) + " = '" + escapeSql(GreaterThanValue) + "' and " + theT.ColumnNames[0] + " in ('" + string.Join("','", Array.ConvertAll(GUIDArr, escapeSql)) + "')");
+                DataTable dt = DBexe.GetDataTable("select * from [" + theT.TableName + "] where IsLive=1 and " + quoteIdentifier(GreaterThanColumnName) + " > '" + escapeSql(GreaterThanValue) + "' and " + theT.ColumnNames[0] + " in ('" + string.Join("','", Array.ConvertAll(GUIDArr, escapeSql)) + "')");
                 List<T> theL = new List<T>();
 
                 foreach (DataRow dr in dt.Rows)
