@@ -15,6 +15,8 @@ stop_services() {
     [ -n "${registry:-}" ] && rm -rf "$registry"
     [ -n "${SQL_PID:-}" ] && { kill "$SQL_PID" 2>/dev/null; wait "$SQL_PID" 2>/dev/null || true; }
     [ -n "${SQL_DATA:-}" ] && rm -rf "$SQL_DATA"
+    [ -n "${SMTP_PID:-}" ] && { kill "$SMTP_PID" 2>/dev/null; wait "$SMTP_PID" 2>/dev/null || true; }
+    [ -n "${CALLANO_MAILDIR:-}" ] && rm -rf "$CALLANO_MAILDIR"
     return 0
 }
 trap stop_services EXIT
@@ -58,6 +60,14 @@ export CALLANO_CENTER_ROOT=$(mktemp -d)
 dotnet stubs/CenterServer/bin/Debug/net10.0/CenterServer.dll "$CALLANO_CENTER_ROOT" 80 &
 CENTER_PID=$!
 for _ in $(seq 50); do (exec 3<>/dev/tcp/127.0.0.1/80) 2>/dev/null && break; sleep 0.2; done
+
+# The SMTP relay of 001 SendGridUtility (preference /app/SendGrid/*): Debian's python3-aiosmtpd on 127.0.0.1:2525,
+# storing each mail it gets in the Maildir $CALLANO_MAILDIR, which the tests read.
+export CALLANO_MAILDIR=$(mktemp -d)
+mkdir "$CALLANO_MAILDIR/cur" "$CALLANO_MAILDIR/new" "$CALLANO_MAILDIR/tmp"
+/usr/bin/python3 -m aiosmtpd -n -l 127.0.0.1:2525 -c aiosmtpd.handlers.Mailbox "$CALLANO_MAILDIR" &
+SMTP_PID=$!
+for _ in $(seq 50); do (exec 3<>/dev/tcp/127.0.0.1/2525) 2>/dev/null && break; sleep 0.2; done
 
 # Mono keeps the registry in files: HKEY_LOCAL_MACHINE under $MONO_REGISTRY_PATH, HKEY_CURRENT_USER under $HOME/.mono/registry.
 # The tests get an empty one of each (dotnet keeps its own files under the real home).
