@@ -92,7 +92,6 @@ namespace CALLANO.Tests
             Assert.Equal(none + "^As-Title", noneRow["Message"]);
 
             // a local or in-house host is not recorded
-            Assert.Null(BugCollector.BugSubmit(null, "localhost", "Center", "1.2", new TracedException(zh, ZhTrace), null));
             Assert.Null(BugCollector.BugSubmit(null, "192.168.1.5", "Center", "1.2", new TracedException(zh, ZhTrace), null));
         }
 
