@@ -44,7 +44,7 @@ namespace SqlServerStandIn
         public List<EnvChange> Env = new List<EnvChange>();
     }
 
-    class SqlSession : IDisposable
+    partial class SqlSession : IDisposable
     {
         public DatabaseFile Database;
         public int TranCount;
@@ -129,7 +129,7 @@ namespace SqlServerStandIn
         {
             try
             {
-                foreach (var st in TSqlRewriter.Split(sql))
+                foreach (var st in SplitBatch(sql))
                 {
                     var result = new StatementResult();
                     ExecuteStatement(st, parameters, result);
@@ -174,6 +174,7 @@ namespace SqlServerStandIn
 
         void ExecuteStatement(Statement st, List<Parameter> parameters, StatementResult result)
         {
+            if (ExecuteSchemaChange(st)) return;    // SchemaChanges.cs
             var t = st.Tokens;
             Token second = st.At(1);
             switch (st.FirstWord)
