@@ -16,11 +16,11 @@ namespace CALLANO.Tests.Data
 
         static string Conn(string database) { return "server=centraldb.example,7366;uid=sa;pwd=YOUR_PASSWORD;database=" + database; }
 
-        static MSSQLSchema Queue(string target, string grammar, DateTime executionTime, bool active = true, int minutesAgo = 0)
+        static MSSQLSchema Queue(string target, string grammar, DateTime executionTime, bool active = true, int minutesAgo = 0, string table = "Commissar")
         {
             var change = new MSSQLSchema(CentralDB.NewDbExe())
             {
-                TargetID = target, TargetTableName = "Commissar", Grammar = grammar, ExecutionTime = executionTime, IsActive = active,
+                TargetID = target, TargetTableName = table, Grammar = grammar, ExecutionTime = executionTime, IsActive = active,
                 CreateTime = DateTime.Now.AddMinutes(-minutesAgo)
             };
             change.AddToDB();
@@ -102,6 +102,25 @@ namespace CALLANO.Tests.Data
             var failed = MSSQLSchema.GetAll<MSSQLSchema>(CentralDB.NewDbExe(), "TargetID", target).Single();
             Assert.True(failed.IsFail);
             Assert.InRange(failed.ExecutionTime, DateTime.Now.AddMinutes(-2), DateTime.Now);
+        }
+
+        [Fact]
+        public void TriggerFailureAfterCommitLeavesTheNextChangesRunning()
+        {
+            // the table is on the server only: its local trigger fails after the Grammar is committed
+            string target = Db.New(), server = "SchemaServer" + target, local = "SchemaLocal" + target;
+            Scalar(server, "CREATE TABLE [dbo].[Extra] ([ExtraGUID] varchar(40) NOT NULL, [Amount] decimal(18,2) NULL)");
+            var extra = Queue(target, "UPDATE [dbo].[Commissar] SET [ApartmentGUID] = [ApartmentGUID]", DateTime.Now.AddDays(1), minutesAgo: 1, table: "Extra");
+            var note = Queue(target, ADD_NOTE, DateTime.Now.AddDays(1));
+
+            MSSQLSchema.CheckMSSQLSchema(Conn(server), Conn(local), target, CentralDB.NewDbExe());
+
+            var done = MSSQLSchema.GetAll<MSSQLSchema>(CentralDB.NewDbExe(), "TargetID", target);
+            Assert.True(done.Single(d => d.MSSQLSchemaGUID == extra.MSSQLSchemaGUID).IsFail);
+            Assert.False(done.Single(d => d.MSSQLSchemaGUID == note.MSSQLSchemaGUID).IsFail);
+            Scalar(local, "SELECT COUNT(Note) FROM Commissar");
+            // the local scope made the missing table from the server's description
+            Assert.Equal(0, Scalar(local, "SELECT COUNT(Amount) FROM Extra"));
         }
     }
 }

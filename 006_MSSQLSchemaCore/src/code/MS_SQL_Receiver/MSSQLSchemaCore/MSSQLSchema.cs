@@ -252,7 +252,7 @@ namespace MSSQLSchemaCore
                                 catch (Exception Ex)
                                 {
                                     b.IsFail = true;
-                                    transaction.Rollback();
+                                    if (transaction.Connection != null) transaction.Rollback();
                                 }
                                 finally
                                 {
