@@ -80,6 +80,7 @@ namespace SqlServerStandIn
         void AlterTableAdd(List<Token> t)
         {
             int add = t.FindIndex(x => x.Is("ADD"));
+            if (add < 3) throw new SqlError(102, "Incorrect syntax near 'ADD'.");
             string table = LastName(t.GetRange(2, add - 2));
             var columns = Database.Tables.TryGetValue(table, out var known) ? known.ToList() : new List<KeyValuePair<string, SqlType>>();
             int depth = 0;
@@ -93,18 +94,19 @@ namespace SqlServerStandIn
                     item.Add(tok);
                     continue;
                 }
+                if (item.Count == 0) throw new SqlError(102, "Incorrect syntax near ','.");
                 if (item[0].Is("CONSTRAINT") || item[0].Is("PRIMARY") || item[0].Is("UNIQUE") || item[0].Is("FOREIGN") || item[0].Is("CHECK"))
                 {
                     throw new SqlError(102, "ALTER TABLE ADD of a constraint is not supported by this stand-in.");
                 }
                 // the column's SQLite definition, as CREATE TABLE makes it
-                var create = new List<Token> { new Token(TokenKind.Word, "CREATE"), new Token(TokenKind.Word, "TABLE"), new Token(TokenKind.Ident, "[" + table + "]"), new Token(TokenKind.Op, "(") };
+                var create = new List<Token> { new Token(TokenKind.Word, "CREATE"), new Token(TokenKind.Word, "TABLE"), new Token(TokenKind.Ident, "[" + table.Replace("]", "]]") + "]"), new Token(TokenKind.Op, "(") };
                 create.AddRange(item);
                 create.Add(new Token(TokenKind.Op, ")"));
                 string name = null;
                 string sql = SchemaTranslator.CreateTable(create, false, ref name, columns);
                 string prefix = "CREATE TABLE \"" + table + "\" (";
-                Run("ALTER TABLE \"" + table + "\" ADD COLUMN " + sql.Substring(prefix.Length, sql.Length - prefix.Length - 1));
+                Run("ALTER TABLE " + Quote(table) + " ADD COLUMN " + sql.Substring(prefix.Length, sql.Length - prefix.Length - 1));
                 item.Clear();
             }
             Databases.AddTable(Database, _conn, table, columns);
@@ -134,7 +136,7 @@ namespace SqlServerStandIn
             foreach (var e in t.GetRange(when + 1, body - when - 1).Where(x => !x.Is(",")))
             {
                 string ev = e.Text.ToUpperInvariant();
-                Run("CREATE TRIGGER \"" + name + "$" + ev + "\" AFTER " + ev + " ON \"" + table + "\" BEGIN " + string.Join(" ", sql) + " END");
+                Run("CREATE TRIGGER " + Quote(name + "$" + ev) + " AFTER " + ev + " ON " + Quote(table) + " BEGIN " + string.Join(" ", sql) + " END");
             }
         }
 
@@ -143,7 +145,7 @@ namespace SqlServerStandIn
             string name = LastName(t.Skip(2).Where(x => !x.Is(";")).ToList());
             var triggers = TriggerNames(name);
             if (triggers.Count == 0) throw new SqlError(3701, "Cannot drop the trigger '" + name + "', because it does not exist or you do not have permission.");
-            foreach (string trigger in triggers) Run("DROP TRIGGER \"" + trigger.Replace("\"", "\"\"") + "\"");
+            foreach (string trigger in triggers) Run("DROP TRIGGER " + Quote(trigger));
         }
 
         /// <summary>The SQLite triggers (name$EVENT) of a T-SQL trigger.</summary>
@@ -171,6 +173,11 @@ namespace SqlServerStandIn
         static string LastName(List<Token> name)
         {
             return name.Last(x => !x.Is(".")).Name;
+        }
+
+        static string Quote(string name)
+        {
+            return "\"" + name.Replace("\"", "\"\"") + "\"";
         }
 
         static string Literal(Token s)
