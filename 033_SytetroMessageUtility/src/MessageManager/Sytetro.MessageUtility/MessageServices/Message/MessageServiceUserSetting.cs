@@ -167,7 +167,7 @@ namespace Sytetro.MessageUtility
                     {
                         cacheSetting.Add(userGuid, new Dictionary<int, CacheItem>());
                     }
-                    Dictionary<int, CacheItem> detail = cacheSetting[userGuid];
+                    Dictionary<int, CacheItem> detail = cacheSetting.ContainsKey(commguid) ? cacheSetting[commguid] : cacheSetting[userGuid];
                     if (detail.ContainsKey(application))
                     {
                         string[] communityBlocks = Reverse(detail[application].setting).Split(';');
@@ -530,7 +530,7 @@ namespace Sytetro.MessageUtility
         public static List<string> QuerySettingFromDB(string userguid, string commguid, int appCategory)
         {
             DbSession dbMessage = MessageDB.NewSession();
-            DataTable settings = dbMessage.QueryDataTable(TABLE_NAME, new string[] { COL_0_RECEIVERGUID, COL_3_TARGET }, new string[] { COL_0_RECEIVERGUID, COL_2_APPLICATION }, new DbSession.WhereOp[] { DbSession.WhereOp.IN, DbSession.WhereOp.EQ }, new object[] { new string[] { userguid, commguid }, appCategory });
+            DataTable settings = dbMessage.QueryDataTable(TABLE_NAME, new string[] { COL_0_RECEIVERGUID, COL_3_TARGET }, new string[] { COL_0_RECEIVERGUID, COL_1_COMMUNITYGUID, COL_2_APPLICATION }, new DbSession.WhereOp[] { DbSession.WhereOp.IN, DbSession.WhereOp.EQ, DbSession.WhereOp.EQ }, new object[] { new string[] { userguid, commguid }, commguid, appCategory });
             if (settings.Rows.Count == 0) { return DEFAULT_SETTING.Split(';').ToList(); }
             Dictionary<string, string> dic = new Dictionary<string, string>();
             foreach (DataRow row in settings.Rows)
