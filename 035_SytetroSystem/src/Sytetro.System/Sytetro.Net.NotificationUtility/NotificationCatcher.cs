@@ -66,7 +66,7 @@ namespace Sytetro.Net.NotificationUtility
                             _listener.OnNotificationReceived(temp);
                             NotificationLogs.AddLog("Catcher", "receive: " + temp);
                         }
-                    } while (!temp.Equals(Notification.SERVICE_END_MESSAGE));
+                    } while (temp != null && !temp.Equals(Notification.SERVICE_END_MESSAGE));
                 }
                 pipeStream.Close();
                 pipeStream.Dispose();

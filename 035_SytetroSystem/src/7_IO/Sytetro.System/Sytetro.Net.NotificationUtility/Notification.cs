@@ -291,6 +291,7 @@ namespace Sytetro.Net.NotificationUtility
         public DateTime CreateTime
         {
             get { return _createTime; }
+            private set { _createTime = value; }
         }
 
         /// <summary>
@@ -300,6 +301,7 @@ namespace Sytetro.Net.NotificationUtility
         public DateTime ReleaseTime
         {
             get { return _releaseTime; }
+            private set { _releaseTime = value; }
         }
 
         /// <summary>
@@ -640,7 +642,7 @@ namespace Sytetro.Net.NotificationUtility
                 {
                     ButtonIndex = Notification.BUTTON_INDEX_NULL;
                 }
-                if (notify.Arguments.Length > 1)
+                if (notify._arguments.Length > 0)
                 {
                     // 引數陣列
                     Arguments = notify.Arguments;
