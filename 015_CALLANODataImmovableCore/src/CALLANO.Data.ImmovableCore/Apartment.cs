@@ -543,7 +543,7 @@ namespace CALLANO.Data.ImmovableCore
         {
             string sql = "SELECT * FROM Apartment WHERE (IsLive = '1') AND (HaveGas = '1') AND (ApartmentGUID='" + (apartment_guid ?? "").Replace("'", "''") + "') AND (ApartmentGUID NOT IN (SELECT ApartmentGUID FROM Gas WHERE (MeterPeriod =  '" + meterPeriod.Replace("'", "''") + "') AND (Meter != '-1') AND (IsLive = '1')))";
             var dt = dbexe.GetDataTable(sql);
-            return dt.Rows.Count == 0;
+            return dt.Rows.Count > 0;
         }
 
         public static string[] GetFeatures(IDBExe dbexe)

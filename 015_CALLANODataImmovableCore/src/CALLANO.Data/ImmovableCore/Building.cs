@@ -149,7 +149,7 @@ namespace CALLANO.Data.ImmovableCore
                     this.AddChild(floor);
 
                     if (_buildingFloors != null)
-                        _buildingFloors.Remove(BuildningGUID);
+                        _buildingFloors = null;
                    
                 }
             }

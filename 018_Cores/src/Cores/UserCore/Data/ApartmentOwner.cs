@@ -281,8 +281,8 @@ namespace CALLANO.Data.UserCore
             }
             col.Add(COL_3_STARTTIME);
             col.Add(COL_4_ENDTIME);
+            op.Add(DbSession.WhereOp.LE);
             op.Add(DbSession.WhereOp.GT);
-            op.Add(DbSession.WhereOp.LT);
             value.Add(DbDateTime.SERVER_NOW);
             value.Add(DbDateTime.SERVER_NOW);
             DataTable dt = dbSession.QueryDataTable(TABLE_NAME, col.ToArray(), op.ToArray(), value.ToArray());
@@ -314,8 +314,8 @@ namespace CALLANO.Data.UserCore
             }
             col.Add(COL_3_STARTTIME);
             col.Add(COL_4_ENDTIME);
+            op.Add(DbSession.WhereOp.LE);
             op.Add(DbSession.WhereOp.GT);
-            op.Add(DbSession.WhereOp.LT);
             value.Add(DbDateTime.SERVER_NOW);
             value.Add(DbDateTime.SERVER_NOW);
             int count = dbSession.QueryScaleData(TABLE_NAME, col.ToArray(), op.ToArray(), value.ToArray());
