@@ -280,7 +280,7 @@ namespace SqlServerStandIn
                     i--;
                     continue;
                 }
-                if (tok.Is("+") && ((i > 0 && t[i - 1].Kind == TokenKind.String) || (next != null && next.Kind == TokenKind.String)))
+                if (tok.Is("+") && ((i > 0 && t[i - 1].Kind == TokenKind.String) || (next != null && next.Kind == TokenKind.String) || ComparedToString(t, i)))
                 {
                     t[i] = new Token(TokenKind.Op, "||", tok.Space);
                 }
@@ -304,6 +304,14 @@ namespace SqlServerStandIn
                 }
             }
             RewriteTop(t);
+        }
+
+        /// <summary>col + col = 'x': a chain of + between names whose value is compared with a string joins strings.</summary>
+        static bool ComparedToString(List<Token> t, int i)
+        {
+            int j = i + 1;
+            while (j < t.Count && (t[j].Kind == TokenKind.Word || t[j].Kind == TokenKind.Ident || t[j].Is(".") || t[j].Is("+"))) j++;
+            return j + 1 < t.Count && t[j].Is("=") && t[j + 1].Kind == TokenKind.String;
         }
 
         static bool IsTableHint(Token t)

@@ -135,7 +135,7 @@ namespace CALLANO.Data.UserCore {
             List<PropertyManager> pluralList = new List<PropertyManager>();
             var dt = commDbExe.GetDataTable(_TableName, new string[] { "*" },
                                       new string[] { "IsLive", "WorkEndDate" },
-                                      new IDBExe.WhereOp[]{IDBExe.WhereOp.EQ, IDBExe.WhereOp.LT},
+                                      new IDBExe.WhereOp[]{IDBExe.WhereOp.EQ, IDBExe.WhereOp.GT},
                                       new object[] { "1", DbDateTime.SERVER_NOW },
                                       new[]{"CreateTime"});
             foreach (DataRow dr in dt.Rows) {

@@ -174,9 +174,9 @@ namespace CALLANO.Data.UserCore {
             List<Resident> ResidentList = new List<Resident>();
             var dt = dbExe.GetDataTable(TABLE_NAME,
                                     null,
-                                    new string[] { "UserGUID", "MoveOutDate" },
-                                    new IDBExe.WhereOp[] { IDBExe.WhereOp.EQ, IDBExe.WhereOp.GT },
-                                    new object[] { UserGUID, DateTime.Today });
+                                    new string[] { "UserGUID", "MoveOutDate", COL_6_IsLive },
+                                    new IDBExe.WhereOp[] { IDBExe.WhereOp.EQ, IDBExe.WhereOp.GT, IDBExe.WhereOp.EQ },
+                                    new object[] { UserGUID, DateTime.Today, true });
             foreach (DataRow row in dt.Rows) {
                 Resident resident = new Resident(row, dbExe);
                 ResidentList.Add(resident);
@@ -231,9 +231,9 @@ namespace CALLANO.Data.UserCore {
             List<Resident> ResidentList = new List<Resident>();
             var dt = dbExe.GetDataTable(TABLE_NAME,
                                     null,
-                                    new string[] { COL_2_ApartmentGUID, COL_3_MoveOutDate, COL_4_Status },
-                                    new IDBExe.WhereOp[] { IDBExe.WhereOp.EQ, IDBExe.WhereOp.GT, IDBExe.WhereOp.NE },
-                                    new object[] { ApartmentGUID, DateTime.Today, (int)ResidentStatus.other });
+                                    new string[] { COL_2_ApartmentGUID, COL_3_MoveOutDate, COL_4_Status, COL_6_IsLive },
+                                    new IDBExe.WhereOp[] { IDBExe.WhereOp.EQ, IDBExe.WhereOp.GT, IDBExe.WhereOp.NE, IDBExe.WhereOp.EQ },
+                                    new object[] { ApartmentGUID, DateTime.Today, (int)ResidentStatus.other, true });
 
             foreach (DataRow row in dt.Rows) {
                 Resident resident = new Resident(row, dbExe);
@@ -246,9 +246,9 @@ namespace CALLANO.Data.UserCore {
             List<Resident> ResidentList = new List<Resident>();
             var dt = dbExe.GetDataTable(TABLE_NAME,
                                     null,
-                                    new string[] { COL_2_ApartmentGUID, COL_3_MoveOutDate },
-                                    new IDBExe.WhereOp[] { IDBExe.WhereOp.EQ, IDBExe.WhereOp.GT },
-                                    new object[] { ApartmentGUID, DateTime.Today });
+                                    new string[] { COL_2_ApartmentGUID, COL_3_MoveOutDate, COL_6_IsLive },
+                                    new IDBExe.WhereOp[] { IDBExe.WhereOp.EQ, IDBExe.WhereOp.GT, IDBExe.WhereOp.EQ },
+                                    new object[] { ApartmentGUID, DateTime.Today, true });
 
             foreach (DataRow row in dt.Rows) {
                 Resident resident = new Resident(row, dbExe);
@@ -275,9 +275,9 @@ namespace CALLANO.Data.UserCore {
             DataTable table = dbExe.GetDataTable(
                    TABLE_NAME,
                    null,
-                   new string[] { COL_1_UserGUID, COL_2_ApartmentGUID, COL_3_MoveOutDate },
-                   new[] { IDBExe.WhereOp.EQ, IDBExe.WhereOp.EQ, IDBExe.WhereOp.GT },
-                   new object[] { UserGUID, ApartmentGUID, DateTime.Today });
+                   new string[] { COL_1_UserGUID, COL_2_ApartmentGUID, COL_3_MoveOutDate, COL_6_IsLive },
+                   new[] { IDBExe.WhereOp.EQ, IDBExe.WhereOp.EQ, IDBExe.WhereOp.GT, IDBExe.WhereOp.EQ },
+                   new object[] { UserGUID, ApartmentGUID, DateTime.Today, true });
             return table.Rows.Count > 0;
         }
 

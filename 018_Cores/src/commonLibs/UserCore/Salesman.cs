@@ -10,6 +10,11 @@ namespace CALLANO.Data.UserCore {
     /// 代銷業務人員
     /// </summary>
     public class Salesman : AElement {
+        public Salesman(IDBExe dbexe) : base(dbexe) { }
+
+        public Salesman(string SalesmanGUID, IDBExe dbexe) : base(SalesmanGUID, dbexe) { }
+
+        public Salesman(DataRow DR, IDBExe dbexe) : base(DR, dbexe) { }
 
         public string UserGUID;
         private User _user;

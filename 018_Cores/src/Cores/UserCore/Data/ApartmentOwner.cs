@@ -136,7 +136,7 @@ namespace CALLANO.Data.UserCore
                         TABLE_NAME
                         , this.ColumnNames
                         , new object[]{
-                        GuidString.New()
+                        this.ApartmentOwnerGUID
                         , this.ApartmentGUID
                         , string.Join(";",this.AreaOwnerGUIDs)
                         , DbDateTime.SERVER_NOW

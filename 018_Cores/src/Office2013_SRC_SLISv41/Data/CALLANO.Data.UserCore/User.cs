@@ -679,6 +679,7 @@ namespace CALLANO.Data.UserCore
             this._State = (ExtensionState)Enum.Parse(typeof(ExtensionState), dr["ExtensionState"].ToString());            
             IsLive = Convert.ToBoolean(dr["IsLive"]);
             _PhoneJson = dr["PhoneJson"].ToString();
+            _SocialNetworkInfo = dr["SocialNetworkInfo"].ToString();
 
             // 原table的PhoneNum欄位整理成到PhoneHT
             var tempPhoneNum = dr["PhoneNum"].ToString();
@@ -716,6 +717,7 @@ namespace CALLANO.Data.UserCore
             this._State = u._State;
             this._PhoneJson = u._PhoneJson;
             this._PhoneHT = u._PhoneHT;
+            this._SocialNetworkInfo = u._SocialNetworkInfo;
         }
         public override void UpdateToDB()
         {
