@@ -355,6 +355,14 @@ namespace CALLANO.Data.GuestCore
                         new object[] { date4.Date, 1 },
                         new string[] { GuestReservation.COL_03_ARRIVEDATE + " DESC", GuestReservation.COL_04_ARRIVEPEROID });
                     break;
+
+                case 5:
+                    result = dbExe.ToSession().QueryDataTable(TABLENAME,
+                        new string[] { GuestReservation.COL_11_ISLIVE },
+                        new DbSession.WhereOp[] { DbSession.WhereOp.EQ },
+                        new object[] { 1 },
+                        new string[] { GuestReservation.COL_03_ARRIVEDATE + " DESC", GuestReservation.COL_04_ARRIVEPEROID });
+                    break;
             }
 
 

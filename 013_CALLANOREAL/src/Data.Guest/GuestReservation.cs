@@ -374,7 +374,6 @@ namespace CALLANO.Data.GuestCore
                         case "1260":
                         case "1860":
                         case "2360":
-                        case "2400":
                             int tmp = Convert.ToInt32(_arrivePeroid);
                             output = EnumDescription.GetDescription<DescriptionAttribute>((GuestReservation.ArrivalPeroid)tmp);
                             break;

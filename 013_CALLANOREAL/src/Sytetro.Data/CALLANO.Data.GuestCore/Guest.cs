@@ -606,12 +606,12 @@ namespace CALLANO.Data.GuestCore
 
         public static Guest[] GetSpecifiedDateRangeGuest(IDBExe dbexe, DateTime start_date, DateTime end_date, bool contain_unleave = false)
         {
-            string sql = "SELECT * FROM Guest WHERE (IsLive = 1) AND (EnterTime BETWEEN '" +
+            string sql = "SELECT * FROM Guest WHERE (IsLive = 1) AND ((EnterTime BETWEEN '" +
                         start_date.ToString("yyyy/MM/dd HH:mm:ss") + "' AND '" + 
                         end_date.ToString("yyyy/MM/dd HH:mm:ss") + "')";
             if (contain_unleave)
                 sql += " OR (LeaveTime IS NULL)";
-            DataTable dt = dbexe.GetDataTable(sql);
+            DataTable dt = dbexe.GetDataTable(sql + ")");
 
             List<Guest> gl = new List<Guest>();
 

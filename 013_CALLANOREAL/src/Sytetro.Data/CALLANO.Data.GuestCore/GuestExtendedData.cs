@@ -31,6 +31,7 @@ namespace CALLANO.Data.GuestCore
 
         public GuestExtendedData(IDBExe DBExe, string GUID)
         {
+            this._dbexe = DBExe;
             GuestGUID = GUID;
             UpdateTime = DateTime.Now;
             DataType = GuestExtendedDataType.None;
