@@ -15,6 +15,8 @@ stop_services() {
     [ -n "${registry:-}" ] && rm -rf "$registry"
     [ -n "${SQL_PID:-}" ] && { kill "$SQL_PID" 2>/dev/null; wait "$SQL_PID" 2>/dev/null || true; }
     [ -n "${SQL_DATA:-}" ] && rm -rf "$SQL_DATA"
+    [ -n "${AZURITE_PID:-}" ] && { kill "$AZURITE_PID" 2>/dev/null; wait "$AZURITE_PID" 2>/dev/null || true; }
+    [ -n "${AZURITE_DIR:-}" ] && rm -rf "$AZURITE_DIR"
     return 0
 }
 trap stop_services EXIT
@@ -58,6 +60,13 @@ export CALLANO_CENTER_ROOT=$(mktemp -d)
 dotnet stubs/CenterServer/bin/Debug/net10.0/CenterServer.dll "$CALLANO_CENTER_ROOT" 80 &
 CENTER_PID=$!
 for _ in $(seq 50); do (exec 3<>/dev/tcp/127.0.0.1/80) 2>/dev/null && break; sleep 0.2; done
+
+# Azure Blob storage for 014 ImageData: Azurite (npm azurite) on 127.0.0.1:10000 with a workspace of its own;
+# _resources/preference.xml points ImageData at it.
+AZURITE_DIR=$(mktemp -d)
+azurite-blob --blobHost 127.0.0.1 --blobPort 10000 --location "$AZURITE_DIR" --silent --skipApiVersionCheck --disableTelemetry > "$AZURITE_DIR/log" 2>&1 &
+AZURITE_PID=$!
+for _ in $(seq 50); do (exec 3<>/dev/tcp/127.0.0.1/10000) 2>/dev/null && break; sleep 0.2; done
 
 # Mono keeps the registry in files: HKEY_LOCAL_MACHINE under $MONO_REGISTRY_PATH, HKEY_CURRENT_USER under $HOME/.mono/registry.
 # The tests get an empty one of each (dotnet keeps its own files under the real home).

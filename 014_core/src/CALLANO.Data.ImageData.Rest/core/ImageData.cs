@@ -34,6 +34,7 @@ namespace CALLANO.Data.ImageDataCore
             string sha1str;
             // 如果照片太大，就先縮小，在算SHA1
             ComputeHash(data, out sha1str, out data_sm);
+            if (data_sm != data) type = "image/jpeg";
 
             string guidString = null;
 
@@ -106,9 +107,9 @@ namespace CALLANO.Data.ImageDataCore
                 {
                     // blob mode
                     // Retrieve storage account from connection string.
-                    CloudStorageAccount storageAccount = CloudStorageAccount.Parse(
+                    CloudStorageAccount storageAccount = CloudStorageAccount.Parse(global::CALDERIX.Utility.Pref.GetString("/app/ImageData/StorageConnectionString",
                         "DefaultEndpointsProtocol=https;AccountName=examplestorage;AccountKey=" +
-                        "<storage-account-key>;EndpointSuffix=core.windows.net");
+                        "<storage-account-key>;EndpointSuffix=core.windows.net"));
                     // Create the blob client.
                     CloudBlobClient blobClient = storageAccount.CreateCloudBlobClient();
 
