@@ -44,6 +44,7 @@ namespace CALLANO.Tests.Data
             Assert.Equal(apartment.ApartmentGUID, Apartment.GetApartmenetByName(loaded.ApartmentName, exe).ApartmentGUID);
             Assert.Equal(apartment.ApartmentGUID, Apartment.GetApartmentByCode(apartment.ApartmentCode, exe).ApartmentGUID);
             Assert.Equal(apartment.ApartmentGUID, Apartment.GetApartmentByNumFloor("7", floor.FloorGUID, exe).ApartmentGUID);
+            Assert.Equal(apartment.ApartmentGUID, Apartment.GetApartmentByApartmentGUIDArray(new[] { apartment.ApartmentGUID, Db.New() }, exe).Single().ApartmentGUID);
 
             Structure s = Structure.getAllStructure(exe).Single(o => o.ApartmentGUID == apartment.ApartmentGUID);
             Assert.Equal(new object[] { floor.FloorGUID, -2, building.BuildningGUID, building.BuildingName },
@@ -131,6 +132,11 @@ namespace CALLANO.Tests.Data
             Assert.Equal(plate, ParkingAreaCar.GetParkingAreaCars(new[] { area.ParkingAreaGUID }, exe).Single().LicensePlate);
             Assert.Equal(area.ParkingAreaGUID, ParkingAreaCar.GetParkingAreaCars(plate.Substring(3).ToLower(), exe).Single().ParkingAreaGUID);
             Assert.Equal(owner.UserGUID, ParkingAreaCar.GetByOwner(owner.UserGUID, exe).Single().Owner.UserGUID);
+            loaded.Feature = "機械" + category;
+            loaded.SaveToDB();
+            Assert.Equal(loaded.Feature, new ParkingArea(area.ParkingAreaGUID, exe).Feature);
+            Assert.Contains(loaded.Feature, ParkingArea.GetFeatures(exe));
+            Assert.Contains(category, ParkingArea.GetCategorys(exe));
 
             Assert.True(ParkingArea.DeleteParkingAreas(new[] { area.ParkingAreaGUID }, exe));
             Assert.Empty(ParkingArea.GetParkingAreaByApartment(apartment, exe));
