@@ -17,6 +17,8 @@ stop_services() {
     [ -n "${SQL_DATA:-}" ] && rm -rf "$SQL_DATA"
     [ -n "${SMTP_PID:-}" ] && { kill "$SMTP_PID" 2>/dev/null; wait "$SMTP_PID" 2>/dev/null || true; }
     [ -n "${CALLANO_MAILDIR:-}" ] && rm -rf "$CALLANO_MAILDIR"
+    [ -n "${AZURITE_PID:-}" ] && { kill "$AZURITE_PID" 2>/dev/null; wait "$AZURITE_PID" 2>/dev/null || true; }
+    [ -n "${AZURITE_DIR:-}" ] && rm -rf "$AZURITE_DIR"
     return 0
 }
 trap stop_services EXIT
@@ -68,6 +70,12 @@ mkdir "$CALLANO_MAILDIR/cur" "$CALLANO_MAILDIR/new" "$CALLANO_MAILDIR/tmp"
 /usr/bin/python3 -m aiosmtpd -n -l 127.0.0.1:2525 -c aiosmtpd.handlers.Mailbox "$CALLANO_MAILDIR" &
 SMTP_PID=$!
 for _ in $(seq 50); do (exec 3<>/dev/tcp/127.0.0.1/2525) 2>/dev/null && break; sleep 0.2; done
+# Azure Blob storage for 014 ImageData: Azurite (npm azurite) on 127.0.0.1:10000 with a workspace of its own;
+# _resources/preference.xml points ImageData at it.
+AZURITE_DIR=$(mktemp -d)
+azurite-blob --blobHost 127.0.0.1 --blobPort 10000 --location "$AZURITE_DIR" --silent --skipApiVersionCheck --disableTelemetry > "$AZURITE_DIR/log" 2>&1 &
+AZURITE_PID=$!
+for _ in $(seq 50); do (exec 3<>/dev/tcp/127.0.0.1/10000) 2>/dev/null && break; sleep 0.2; done
 
 # Mono keeps the registry in files: HKEY_LOCAL_MACHINE under $MONO_REGISTRY_PATH, HKEY_CURRENT_USER under $HOME/.mono/registry.
 # The tests get an empty one of each (dotnet keeps its own files under the real home).
