@@ -5,6 +5,7 @@ using System.Linq;
 using CALLANO.Data.FinanceCore;
 using CALLANO.DBStructure;
 using Sytetro.Database;
+using Sytetro.welneTiaCore.PeriodCycleUtility;
 using Xunit;
 
 namespace CALLANO.Tests.Data
@@ -24,6 +25,34 @@ namespace CALLANO.Tests.Data
         static DataTable Flows(DbSession db, string receiptNumber)
         {
             return db.QueryDataTable(AssetFlow.TABLE_NAME, new[] { AssetFlow.COL_5_RECEIPTNUMBER, AssetFlow.COL_E_ISLIVE }, new object[] { receiptNumber, true });
+        }
+
+        static readonly MonthCycle Cycle = new MonthCycle(new[] { 1, 2, 3, 4, 5, 6, 7, 8, 9, 10, 11, 12 }, 0, 1);
+
+        /// <summary>A counter bill ('A') of one management fee of a new apartment, written to the database.</summary>
+        static IncomeBill CounterBill(DbSession db, int charge, char prefix = 'A')
+        {
+            DateTime day = DateTime.Today;
+            IncomeLiability fee = new IncomeLiability(Db.New(), LiabilityCategory.INCOME_MANAGEMENT, "管理費", Db.New(), Db.New(),
+                new IncomeLiabilityItem { Guid = "", Title = "", ChargeMethod = "", TokenMethod = "", TokenDeadline = "", Spec = "" }, charge, 0, day, day.AddMonths(1));
+            fee.AddToDB(db);
+            return new IncomeBill(db, Db.New(), day, day.AddMonths(1), new List<IncomeLiability> { fee }, true, null, null, true, prefix);
+        }
+
+        /// <summary>A cheque taken for a new counter bill, found again by the bill.</summary>
+        static CheckLiability Cheque(DbSession db, int charge, string number)
+        {
+            IncomeBill bill = CounterBill(db, charge);
+            Assert.True(bill.ReceiptBillByCheck(db, Db.New(), "社區", "A1", Cycle, Cycle, "王大明", "0123456", DateTime.Today.AddDays(10), number, "822 中國信託",
+                "王大明", Db.New(), IncomeBill.ForceReceiptType.Deny, charge, DateTime.Now, out string message), message);
+            return CheckLiability.QueryCheckByIncomeBill(db, bill.BillGuid);
+        }
+
+        /// <summary>What the caller does to hand a cheque to a bank for collection or to keep it.</summary>
+        static void Process(DbSession db, CheckLiability check)
+        {
+            db.Update(Liability.TABLE_NAME, new[] { Liability.COL_C_DISCOUNTS }, new object[] { check.Process.SaveToText() },
+                new[] { Liability.COL_0_GUID }, new object[] { check.LiabilityGUID });
         }
 
         [Fact]
@@ -78,6 +107,89 @@ namespace CALLANO.Tests.Data
                 Assert.False(new ExpenseBill(db, Db.New(), day, day, new List<ExpenseLiability> { again }, Subject.PETTYCASH_GUID, 'E', true)
                     .PayBill(db, Db.New(), new Dictionary<string, int>(), DateTime.Now, out message));
                 Assert.Equal("重複退款錯誤", message);
+            }
+        }
+        [Fact]
+        public void ChequeCollectedAndCashed()
+        {
+            using (DbSession db = Db.Community().ToSession())
+            {
+                string bank = Db.New();
+                CheckLiability check = Cheque(db, 2000, "AB0000001");
+                Assert.Equal(new[] { "2000", "AB0000001", "王大明", "0123456", "中國信託" },
+                    new[] { check.Charge.ToString(), check.Item.Number, check.Item.DrawerName, check.Item.DrawerAccount, check.Item.BankWithoutCode });
+                Assert.Equal(CheckProcessType.Unprocess, check.Process.Type);
+                Assert.Equal("非托收支票無法兌現", Assert.Throws<Exception>(() => CheckLiability.CashedCheck(db, "", "社區", "A1", check, Db.New())).Message);
+
+                check.Process.SetCollect(Db.New(), bank, "中國信託");
+                Process(db, check);
+                string citation = CheckLiability.CashedCheck(db, "", "社區", "A1", CheckLiability.QueryCheckByIncomeBill(db, check.Item.Guid), Db.New(), DateTime.Today);
+                Assert.StartsWith(AssetFlow.CITATIONNUMBER_EXCHANGE + DateTime.Today.ToString("yyyyMMdd-"), citation);
+                CheckLiability cashed = new CheckLiability(db, check.LiabilityGUID);
+                Assert.StartsWith(AssetFlow.CHECK_PROCESS_CASHED, cashed.ReceiptGUID);
+                Assert.Equal(CheckProcessType2.CollectionCashed, cashed.Process.Type2);
+                Assert.Equal(citation, cashed.Process.CollectCashedExchange);
+                Assert.Equal(check.LiabilityGUID, CheckLiability.QueryCheckByProcessNumber(db, cashed.ReceiptGUID).LiabilityGUID);
+                Assert.Equal(2000, Subject.QuerySubjectBalance(db, bank));
+                Assert.Equal("該支票已完成銷帳", Assert.Throws<Exception>(() => CheckLiability.CashedCheck(db, "", "社區", "A1", cashed, Db.New())).Message);
+            }
+        }
+
+        [Fact]
+        public void ChequeBouncedThenItsDebtSettled()
+        {
+            using (DbSession db = Db.Community().ToSession())
+            {
+                CheckLiability check = Cheque(db, 1500, "AB0000002");
+                check.Process.SetCollect(Db.New(), Db.New(), "中國信託");
+                Process(db, check);
+                string debtGuid = CheckLiability.UncashCheck(db, check, Db.New());
+                ExpenseLiability debt = new ExpenseLiability(db, debtGuid);
+                Assert.Equal(new object[] { LiabilityCategory.OTHER_NONE, -1500, "退票欠款" }, new object[] { debt.Category, debt.Charge, debt.Item.Category });
+                Assert.Equal(AssetFlow.CHECK_PROCESS + debtGuid, new CheckLiability(db, check.LiabilityGUID).ReceiptGUID);
+
+                // settling the debt issues the bill's items again and marks the cheque 票退
+                ExpenseBill bill = new ExpenseBill(db, Db.New(), DateTime.Today, DateTime.Today, new List<ExpenseLiability> { debt }, "LIABSUB-251", 'Z', true);
+                Assert.True(bill.PayBill(db, Db.New(), new Dictionary<string, int>(), DateTime.Now, out string message), message);
+                Assert.StartsWith(AssetFlow.RECEIPTNUMBER_EXPENSE_OTHER, bill.PaidNumber);
+                Assert.StartsWith(AssetFlow.CHECK_PROCESS_UNCASHED, new CheckLiability(db, check.LiabilityGUID).ReceiptGUID);
+                Assert.Equal(bill.BillGuid, new ExpenseLiability(db, debtGuid).PaidGUID);
+                Assert.Equal(1500, db.QueryDataTable(Liability.TABLE_NAME, new[] { Liability.COL_2_TITLE }, new object[] { "管理費退票欠款" }).Rows.Cast<DataRow>()
+                    .Where(r => r[Liability.COL_6_APARTMENT].ToString() == check.ApartmentGUID).Sum(r => Convert.ToInt32(r[Liability.COL_A_CHARGE])));
+            }
+        }
+
+        [Fact]
+        public void KeptChequeGivenBackOrSentToCollection()
+        {
+            using (DbSession db = Db.Community().ToSession())
+            {
+                CheckLiability back = Cheque(db, 800, "AB0000003");
+                Assert.Equal("非保管支票無法歸還", Assert.Throws<Exception>(() => CheckLiability.BackCheck(db, back, DateTime.Today, Db.New())).Message);
+                back.Process.SetKeep(Db.New(), "總幹事");
+                Process(db, back);
+                Assert.Equal("非托收支票無法跳票", Assert.Throws<Exception>(() => CheckLiability.UncashCheck(db, back, Db.New())).Message);
+                ExpenseLiability giveBack = new ExpenseLiability(db, CheckLiability.BackCheck(db, back, DateTime.Today, Db.New()));
+                Assert.Equal(new object[] { LiabilityCategory.OTHER_TEMPORARY, -800 }, new object[] { giveBack.Category, giveBack.Charge });
+                ExpenseBill bill = new ExpenseBill(db, Db.New(), DateTime.Today, DateTime.Today, new List<ExpenseLiability> { giveBack }, "LIABSUB-252", 'B', true);
+                Assert.True(bill.PayBill(db, Db.New(), new Dictionary<string, int>(), DateTime.Now, out string message), message);
+                Assert.StartsWith(AssetFlow.RECEIPTNUMBER_EXPENSE_CHECK, bill.PaidNumber);
+                Assert.StartsWith(AssetFlow.CHECK_PROCESS_BACK, new CheckLiability(db, back.LiabilityGUID).ReceiptGUID);
+
+                // a kept cheque handed to a bank: a new cheque row in collection, the old one closed by 票轉
+                string bank = Db.New();
+                CheckLiability kept = Cheque(db, 600, "AB0000004");
+                kept.Process.SetKeep(Db.New(), "總幹事");
+                Process(db, kept);
+                string citation = CheckLiability.ResetCheck(db, kept, Db.New(), bank, "台灣銀行");
+                CheckLiability reset = new CheckLiability(db, kept.LiabilityGUID);
+                Assert.StartsWith(AssetFlow.CHECK_PROCESS_COLLECT, reset.ReceiptGUID);
+                Assert.Equal(citation, reset.Process.KeepToCheckCitation);
+                CheckLiability collected = new CheckLiability(db, reset.Process.KeepToCheckGuid);
+                Assert.Equal(new object[] { CheckProcessType.Collection, bank, 600, "" },
+                    new object[] { collected.Process.Type, collected.Process.CollectBankGuid, collected.Charge, collected.ReceiptGUID });
+                Assert.StartsWith(AssetFlow.CITATIONNUMBER_EXCHANGE, CheckLiability.CashedCheck(db, "", "社區", "A1", collected, Db.New(), DateTime.Today));
+                Assert.Equal(600, Subject.QuerySubjectBalance(db, bank));
             }
         }
     }

@@ -618,7 +618,7 @@ namespace CALLANO.Data.FinanceCore
                     AssetFlow.CHECK_PROCESS_UNCASHED, now);//支票沖銷
             dbSession.Update(Liability.TABLE_NAME,
                 new string[] { Liability.COL_8_RECEIPT }, new object[] { number },
-            new string[] { Liability.COL_0_GUID }, new object[] { liability.LiabilityGUID });
+            new string[] { Liability.COL_0_GUID }, new object[] { row[Liability.COL_0_GUID] });
         }
         private static void writeoffTempBack(DbSession dbSession, ExpenseLiability liability, string  paidGuid)
         {
