@@ -192,5 +192,39 @@ namespace CALLANO.Tests.Data
                 Assert.Equal(600, Subject.QuerySubjectBalance(db, bank));
             }
         }
+        [Fact]
+        public void DepositInTransitCashedIntoTheBank()
+        {
+            using (DbSession db = Db.Community().ToSession())
+            {
+                string bank = Db.New();
+                IncomeBill first = CounterBill(db, 1000), second = CounterBill(db, 2500);
+                DepositInTransitLiability deposit = IncomeBill.ReceiptBillsByDepositInTransit(db, new Dictionary<string, object[]> {
+                        { first.BillGuid, new object[] { 1000, "超商代收", DateTime.Today, "王大明", 10 } },
+                        { second.BillGuid, new object[] { 2500, "ATM轉帳", DateTime.Today, "李小華", 0 } } },
+                    "", "社區", DateTime.Today, Db.New(), IncomeBill.ForceReceiptType.Deny, "超商", "台新銀行", Cycle, Cycle, out string message);
+                Assert.True(deposit != null, message);
+                Assert.Equal(3500, deposit.Charge);
+                Assert.Contains(DepositInTransitLiability.QueryUncashedLiability(db), d => d.LiabilityGUID == deposit.LiabilityGUID);
+
+                deposit.Process.SetCollect(Db.New(), bank, "台新銀行");
+                db.Update(Liability.TABLE_NAME, new[] { Liability.COL_C_DISCOUNTS }, new object[] { deposit.Process.SaveToText() },
+                    new[] { Liability.COL_0_GUID }, new object[] { deposit.LiabilityGUID });
+                string citation = DepositInTransitLiability.CashedDepositInTransits(db, new[] { deposit.LiabilityGUID }, Db.New()).Single();
+                Assert.StartsWith(AssetFlow.CITATIONNUMBER_INCOME_CITATION_DEPOSIT_IN_TRANSIT + DateTime.Today.ToString("yyyyMM01-"), citation);
+
+                // the bills' receipt numbers are renumbered 收D and listed on the deposit; the bank gets the amount less the fee
+                DepositInTransitLiability cashed = new DepositInTransitLiability(db, deposit.LiabilityGUID);
+                Assert.Equal(citation, cashed.ReceiptGUID);
+                string[] numbers = { new IncomeBill(db, first.BillGuid).ReceiptNumber, new IncomeBill(db, second.BillGuid).ReceiptNumber };
+                Assert.All(numbers, n => Assert.StartsWith(AssetFlow.RECEIPTNUMBER_INCOME_DEPOSIT_IN_TRANSIT + DateTime.Today.ToString("yyyyMMdd-"), n));
+                Assert.Equal(numbers.OrderBy(n => n), cashed.OwnerGUIDs.Split(';').OrderBy(n => n));
+                Assert.Equal(3490, Subject.QuerySubjectBalance(db, bank));
+                Assert.Equal(new[] { citation, citation }, db.QueryDataTable(AssetFlow.TABLE_NAME, new[] { AssetFlow.COL_5_RECEIPTNUMBER }, new DbSession.WhereOp[] { DbSession.WhereOp.IN },
+                    new object[] { numbers }).Rows.Cast<DataRow>().Select(r => r[AssetFlow.COL_B_CITATED].ToString()).Distinct().Concat(new[] { citation }));
+                Assert.DoesNotContain(DepositInTransitLiability.QueryUncashedLiability(db), d => d.LiabilityGUID == deposit.LiabilityGUID);
+                Assert.Equal("部分銀行代收已完成入帳", Assert.Throws<Exception>(() => DepositInTransitLiability.CashedDepositInTransits(db, new[] { deposit.LiabilityGUID }, Db.New())).Message);
+            }
+        }
     }
 }

@@ -341,7 +341,7 @@ namespace CALLANO.Data.FinanceCore
                         deposit._receipt = null;
 
                         // 更換每一筆 Token 支票號碼
-                        deposit.OwnerGUIDs = string.Join(",", singleReceiptNumbers);
+                        deposit.OwnerGUIDs = string.Join(";", singleReceiptNumbers);
                         deposit.DateEnd = sysdate;
                         deposit.Process.CompleteCollectCashed(receipterGuid, citationNumber);
 
