@@ -226,5 +226,79 @@ namespace CALLANO.Tests.Data
                 Assert.Equal("部分銀行代收已完成入帳", Assert.Throws<Exception>(() => DepositInTransitLiability.CashedDepositInTransits(db, new[] { deposit.LiabilityGUID }, Db.New())).Message);
             }
         }
+        [Fact]
+        public void TransfersOpenAccountsAndCloseTheirSource()
+        {
+            using (DbSession db = Db.Community().ToSession())
+            {
+                DateTime now = DateTime.Now;
+                ExchangeLiability open = new ExchangeLiability(Db.New(), "開戶", Subject.CASH_GUID, "-d", 5000,
+                    new[] { "0", "中信活存", "822 中國信託", "123456789012", "社區管委會", "管委會帳戶", "2" }, now, DbDateTime.INFINITE_TIME);
+                open.AddToDB(db);
+                string citation = open.Exchange(db, Db.New(), now);
+                Assert.StartsWith(AssetFlow.CITATIONNUMBER_EXCHANGE + now.ToString("yyyyMMdd-"), citation);
+                Assert.Equal(citation, new ExchangeLiability(db, open.LiabilityGUID).CitationNumber);
+                Subject deposit = new Subject(db, Flows(db, citation).Rows[0][AssetFlow.COL_2_TO_SUBJECT_GUID].ToString());
+                DepositAccount account = (DepositAccount)deposit.GetSubjectAccount(db);
+                Assert.Equal(new object[] { SubjectCategory.AssetDeposit, "中信活存", "822", "123456789012", "社區管委會", AccountPurpose.PublicFund, 5000.0 },
+                    new object[] { deposit.Category, deposit.Name, account.BankCode, account.BankAccountCode, account.BankAccountName, account.Purpose, account.AccountBalance(db) });
+
+                // exchanging again gives the same number and leaves no transaction open behind it
+                Assert.Equal(citation, open.Exchange(db, Db.New(), now));
+                ExchangeLiability later = new ExchangeLiability(Db.New(), "調撥", Subject.CASH_GUID, Subject.PETTYCASH_GUID, 1, new string[0], now, DbDateTime.INFINITE_TIME);
+                later.AddToDB(db);
+                using (DbSession other = Db.Community().ToSession())
+                {
+                    Assert.Equal(1, other.QueryScaleData(Liability.TABLE_NAME, new[] { Liability.COL_0_GUID }, new object[] { later.LiabilityGUID }));
+                }
+
+                // a time deposit opened from the whole deposit account, which is closed
+                ExchangeLiability wrong = new ExchangeLiability(Db.New(), "轉定存", deposit.SubjectGUID, "-t", 4000,
+                    new[] { "1", "中信定存", "822", "998877", "2026/01/01", "2027/01/01", "一年期" }, now, DbDateTime.INFINITE_TIME);
+                wrong.AddToDB(db);
+                Assert.Equal("轉出科目金額與結清金額不同，無法完成調度", Assert.Throws<Exception>(() => wrong.Exchange(db, Db.New(), now)).Message);
+                ExchangeLiability term = new ExchangeLiability(Db.New(), "轉定存", deposit.SubjectGUID, "-t", 5000,
+                    new[] { "1", "中信定存", "822", "998877", "2026/01/01", "2027/01/01", "一年期" }, now, DbDateTime.INFINITE_TIME);
+                term.AddToDB(db);
+                string termCitation = term.Exchange(db, Db.New(), now);
+                Subject time = new Subject(db, Flows(db, termCitation).Rows[0][AssetFlow.COL_2_TO_SUBJECT_GUID].ToString());
+                TimeDepositAccount timeAccount = (TimeDepositAccount)time.GetSubjectAccount(db);
+                Assert.Equal(new object[] { SubjectCategory.AssetTimeDeposit, "一年期", new DateTime(2026, 1, 1), new DateTime(2027, 1, 1), AccountPurpose.ManagerFund, 5000.0 },
+                    new object[] { time.Category, timeAccount.AccountComment, timeAccount.TimeBegin, timeAccount.TimeEnd, timeAccount.Purpose, timeAccount.AccountBalance(db) });
+                Assert.Equal("中信活存-已結清", new Subject(db, deposit.SubjectGUID).Name);
+                Assert.False(new DepositAccount(db, account.AccountGuid).IsLive);
+                Assert.Equal(0, Subject.QuerySubjectBalance(db, deposit.SubjectGUID));
+            }
+        }
+
+        [Fact]
+        public void PettyCashReplenished()
+        {
+            using (DbSession db = Db.Community().ToSession())
+            {
+                DateTime now = DateTime.Now;
+                string spent = "提A" + Db.New();
+                AssetFlow flow = new AssetFlow { FromSubjectGUID = Subject.PETTYCASH_GUID, ToSubjectGUID = "LIABSUB-111", Title = "郵資", CitationNumber2 = spent + "#" };
+                flow.AddToDB(db, 120);
+                PettyCashExchangeLiability refill = new PettyCashExchangeLiability(Db.New(), "零用金補現", Subject.CASH_GUID, Subject.PETTYCASH_GUID, 120,
+                    new[] { spent + "#" }, now, DbDateTime.INFINITE_TIME);
+                refill.AddToDB(db);
+                string citation = refill.PettyCashExchange(db, Db.New(), now);
+                Assert.StartsWith(AssetFlow.CITATIONNUMBER_EXCHANGE, citation);
+                Assert.Equal(citation, refill.PettyCashExchange(db, Db.New(), now));
+                ExchangeLiability later = new ExchangeLiability(Db.New(), "調撥", Subject.CASH_GUID, Subject.PETTYCASH_GUID, 1, new string[0], now, DbDateTime.INFINITE_TIME);
+                later.AddToDB(db);
+                using (DbSession other = Db.Community().ToSession())
+                {
+                    Assert.Equal(1, other.QueryScaleData(Liability.TABLE_NAME, new[] { Liability.COL_0_GUID }, new object[] { later.LiabilityGUID }));
+                }
+                DataRow row = Flows(db, citation).Rows.Cast<DataRow>().Single();
+                Assert.Equal(new object[] { Subject.CASH_GUID, Subject.PETTYCASH_GUID, "8" + refill.LiabilityGUID, spent, 120 },
+                    new object[] { row[AssetFlow.COL_1_FROM_SUBJECT_GUID], row[AssetFlow.COL_2_TO_SUBJECT_GUID], row[AssetFlow.COL_3_LIABILITY], row[AssetFlow.COL_6_OWNER], Convert.ToInt32(row[AssetFlow.COL_4_AMOUNT]) });
+                Assert.Equal(spent, new AssetFlow(db, flow.AssetFlowGUID).CitationNumber2);
+                Assert.Equal(LiabilityCategory.PETTYCASH_EXCHANGE, (LiabilityCategory)Convert.ToInt32(db.QuerySingleDataRow(Liability.TABLE_NAME,
+                    new[] { Liability.COL_0_GUID }, new object[] { refill.LiabilityGUID })[Liability.COL_1_CATEGORY]));
+            }
+        }
     }
 }

@@ -60,8 +60,8 @@ namespace CALLANO.Data.FinanceCore
                 DataRow row = dbSession.QuerySingleDataRow(Liability.TABLE_NAME, new string[] { Liability.COL_8_RECEIPT },
                     new string[] { Liability.COL_0_GUID }, new object[] { LiabilityGUID });
 
-                if (row == null) return null;
-                if (row[Liability.COL_8_RECEIPT].ToString().Length > 0) return row[Liability.COL_8_RECEIPT].ToString();
+                if (row == null) { dbSession.TransactionCommit(); return null; }
+                if (row[Liability.COL_8_RECEIPT].ToString().Length > 0) { dbSession.TransactionCommit(); return row[Liability.COL_8_RECEIPT].ToString(); }
 
                 string receiptNumber = Liability.QueryLastestProcessNumber(dbSession, AssetFlow.CITATIONNUMBER_EXCHANGE, time);
 

@@ -264,10 +264,12 @@ namespace CALLANO.Data.FinanceCore
                 DataRow row = dbSession.QuerySingleDataRow(Liability.TABLE_NAME, new string[] { Liability.COL_8_RECEIPT }, new string[] { Liability.COL_0_GUID }, new object[] { LiabilityGUID });
                 if (row == null)
                 {
+                    dbSession.TransactionCommit();
                     return null;
                 }
                 else if (row[Liability.COL_8_RECEIPT].ToString().Length > 0)
                 {
+                    dbSession.TransactionCommit();
                     return row[Liability.COL_8_RECEIPT].ToString();
                 }
 
