@@ -551,8 +551,8 @@ CREATE TABLE [dbo].[Subject] (
     [AccountGUID] nvarchar(50) NULL,
     [Name] nvarchar(200) NULL,
     [Category] int NULL,
-    [UpdateTime] datetime NULL,
-    [CreateTime] datetime NULL,
+    [UpdateTime] datetime NULL DEFAULT (getdate()),
+    [CreateTime] datetime NULL DEFAULT (getdate()),
     [IsLive] bit NOT NULL
 );
 

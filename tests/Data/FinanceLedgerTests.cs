@@ -4,6 +4,7 @@ using System.Data;
 using System.Linq;
 using CALLANO.Data.FinanceCore;
 using CALLANO.DBStructure;
+using Sytetro.BankUtility;
 using Sytetro.Database;
 using Sytetro.welneTiaCore.PeriodCycleUtility;
 using Xunit;
@@ -299,6 +300,52 @@ namespace CALLANO.Tests.Data
                 Assert.Equal(LiabilityCategory.PETTYCASH_EXCHANGE, (LiabilityCategory)Convert.ToInt32(db.QuerySingleDataRow(Liability.TABLE_NAME,
                     new[] { Liability.COL_0_GUID }, new object[] { refill.LiabilityGUID })[Liability.COL_1_CATEGORY]));
             }
+        }
+        [Fact]
+        public void ChartOfAccountsAndBankAccounts()
+        {
+            // a database of its own: the default subjects are made once
+            using (DbSession db = new DBExeMSSQL(Db.COMMUNITY.Replace("CommunityTests", "FinanceSubjectTests")).ToSession())
+            {
+                Subject.CreateDefaultSubjects(db);
+                Assert.Equal(new[] { "待存現金", "零用金" }, Subject.GetCategorySubjects(db, new[] { SubjectCategory.AssetCash }).Select(x => x.ShowName).OrderBy(n => n));
+                Assert.Equal(26, Subject.GetCategorySubjects(db, new[] { SubjectCategory.Expense }).Length);
+                Assert.Equal("長期租賃費", Subject.ConvertGuidToTitle(db, Subject.EXPENSE_REGULAR_RENT_GUID));
+
+                DepositAccount account = new DepositAccount(db) { AccountGuid = Db.New(), BankCode = "822 0123", BankAccountCode = "0123456789", Purpose = AccountPurpose.PublicFund };
+                account.UpdateToDB(db);
+                Subject subject = new Subject { Name = "中信活存", Category = SubjectCategory.AssetDeposit, UpdateTime = DateTime.Now };
+                Assert.Throws<InvalidOperationException>(() => subject.SetSubjectAccount(new TimeDepositAccount(db) { AccountGuid = Db.New() }));
+                subject.SetSubjectAccount(account);
+                subject.AddToDB(db);
+                Assert.Equal("中信活存 (活存)", new Subject(db, subject.SubjectGUID).ShowName);
+                DepositAccount saved = (DepositAccount)new Subject(db, subject.SubjectGUID).GetSubjectAccount(db);
+                Assert.Equal(new[] { "822 0123", "中國信託商業銀行", "" }, new[] { saved.BankCode, saved.BankName1, saved.BankName2 });
+                saved.AccountComment = "公共基金";
+                saved.UpdateToDB(db);
+                Assert.Equal("公共基金", new DepositAccount(db, account.AccountGuid).AccountComment);
+                Assert.Equal(subject.SubjectGUID, Subject.QueryPublickFundSubject(db, DateTime.Now.AddMinutes(1)).Single().SubjectGUID);
+                Assert.Empty(Subject.QueryPublickFundSubject(db, DateTime.Now.AddDays(-1)));
+
+                // balances: what flows in less what flows out, up to a date
+                new AssetFlow { FromSubjectGUID = Subject.CASH_GUID, ToSubjectGUID = subject.SubjectGUID, CreateTime = DateTime.Today.AddDays(-2) }.AddToDB(db, 900);
+                new AssetFlow { FromSubjectGUID = subject.SubjectGUID, ToSubjectGUID = "LIABSUB-190", CreateTime = DateTime.Today }.AddToDB(db, 15);
+                Assert.Equal(885, saved.AccountBalance(db));
+                Assert.Equal(900, Subject.QuerySubjectBalance(db, subject.SubjectGUID, DateTime.Today.AddDays(-1)));
+
+                // a center's subject moves under a new GUID with its flows
+                Subject center = new Subject { Name = "代收中心", Category = SubjectCategory.AssetCenter, UpdateTime = DateTime.Now };
+                center.AddToDB(db);
+                new AssetFlow { FromSubjectGUID = "LIABSUB-000", ToSubjectGUID = center.SubjectGUID }.AddToDB(db, 300);
+                Assert.Equal("錯誤，來源科目類型錯誤：" + subject.SubjectGUID,
+                    Assert.Throws<Exception>(() => Subject.ShiftSubjectContent_ForCenter(db, subject.SubjectGUID, "CNT-" + Db.New())).Message);
+                string moved = "CNT-" + Db.New();
+                Subject.ShiftSubjectContent_ForCenter(db, center.SubjectGUID, moved);
+                Assert.Equal(new object[] { "代收中心", SubjectCategory.AssetCenter, 300L, 0L },
+                    new object[] { new Subject(db, moved).Name, new Subject(db, moved).Category, Subject.QuerySubjectBalance(db, moved), Subject.QuerySubjectBalance(db, center.SubjectGUID) });
+                Assert.Equal(0, db.QueryScaleData(Subject.TABLE_NAME, new[] { Subject.COL_0_GUID }, new object[] { center.SubjectGUID }));
+            }
+            Assert.Equal(new[] { "中華郵政", "彰化六信", "台銀", "央行" }, new[] { "700", "162", "004", "000" }.Select(c => BankName.CovertToSimpleName(BankName.QueryBankNames(c).Name1)));
         }
     }
 }

@@ -158,6 +158,7 @@ namespace CALLANO.Data.FinanceCore
         public const string OTHER_TEMPORARY_GUID = "LIABSUB-254";                // 暫收款項
 
         public const string EXPENSE_REGULAR_RENT_GUID = "LIABSUB-150";     // 長期租賃費
+        public const string EXPENSE_REGULAR_RENT_TITLE = "長期租賃費";
 
 
         // 科目後綴
@@ -430,7 +431,7 @@ namespace CALLANO.Data.FinanceCore
                     return Subject.EXPENSE_OTHERS_TITLE;
 
                 case Subject.EXPENSE_REGULAR_RENT_GUID:     // 規格 v2.1新增
-                    return Subject.EXPENSE_REGULAR_RENT_GUID;
+                    return Subject.EXPENSE_REGULAR_RENT_TITLE;
 
                 case Subject.PREPAY_GUID:
                     return Subject.PREPAY_TITLE;
