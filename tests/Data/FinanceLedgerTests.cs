@@ -347,5 +347,72 @@ namespace CALLANO.Tests.Data
             }
             Assert.Equal(new[] { "中華郵政", "彰化六信", "台銀", "央行" }, new[] { "700", "162", "004", "000" }.Select(c => BankName.CovertToSimpleName(BankName.QueryBankNames(c).Name1)));
         }
+        [Fact]
+        public void LedgerReportsOfASubject()
+        {
+            using (DbSession db = Db.Community().ToSession())
+            {
+                Subject bank = new Subject { Name = "土銀活存", Category = SubjectCategory.AssetDeposit, UpdateTime = DateTime.Now }, fund = new Subject { Name = "修繕基金", Category = SubjectCategory.Other, UpdateTime = DateTime.Now };
+                bank.AddToDB(db);
+                fund.AddToDB(db);
+                DateTime today = DateTime.Today;
+                ExchangeLiability transfer = new ExchangeLiability(Db.New(), "提撥", bank.SubjectGUID, fund.SubjectGUID, 300, new string[0], today, today);
+                AssetFlow fee = new AssetFlow { FromSubjectGUID = "LIABSUB-000", ToSubjectGUID = bank.SubjectGUID, Title = "管理費", CreateTime = today.AddDays(-40) },
+                    postage = new AssetFlow { FromSubjectGUID = bank.SubjectGUID, ToSubjectGUID = "LIABSUB-111", Title = "郵資", CreateTime = today.AddDays(-5) },
+                    move = new AssetFlow { FromSubjectGUID = bank.SubjectGUID, ToSubjectGUID = fund.SubjectGUID, CreateTime = today.AddHours(1) };
+                move.SetLiability(transfer);
+                fee.AddToDB(db, 1000);
+                postage.AddToDB(db, 200);
+                move.AddToDB(db, 300);
+
+                AssetFlow[] all = AssetFlow.GetSubjectFlows(db, bank.SubjectGUID);
+                Assert.Equal(new[] { fee.AssetFlowGUID, postage.AssetFlowGUID, move.AssetFlowGUID }, all.Select(f => f.AssetFlowGUID));
+                Assert.Equal(new[] { postage.AssetFlowGUID, move.AssetFlowGUID }, AssetFlow.GetSubjectFlows(db, new[] { bank }, null).Select(f => f.AssetFlowGUID));
+                Assert.Equal(move.AssetFlowGUID, AssetFlow.GetSubjectFlows(db, new[] { bank }, new[] { fund }).Single().AssetFlowGUID);
+                Assert.Empty(AssetFlow.GetSubjectFlows(db, new Subject[0], null));
+
+                // from a day on: the balance before it as one row, then the flows (up to an end, untitled ones named by the other subject)
+                AssetFlow[] report = AssetFlow.GetSubjectReportFlows(db, bank.SubjectGUID, today.AddDays(-10), today.AddDays(-10));
+                Assert.Equal(new object[] { "*開帳 (" + today.AddDays(-10).ToString("yyyy/MM/dd") + ") 前結餘", bank.SubjectGUID, 1000.0 }, new object[] { report[0].Title, report[0].ToSubjectGUID, report[0].Amount });
+                Assert.Equal(new[] { postage.AssetFlowGUID, move.AssetFlowGUID }, report.Skip(1).Select(f => f.AssetFlowGUID));
+                report = AssetFlow.GetSubjectReportFlows(db, bank.SubjectGUID, today.AddDays(-60), today.AddDays(-1), today.AddDays(1));
+                Assert.Equal(new object[] { "*" + today.AddDays(-1).ToString("yyyy/MM/dd") + " 前結餘", 800.0, "修繕基金" }, new object[] { report[0].Title, report[0].Amount, report[1].Title });
+                Assert.Equal(new[] { "郵資" }, AssetFlow.GetSubjectReportFlows(db, bank.SubjectGUID, "郵", today.AddDays(-60), today.AddDays(-60)).Select(f => f.Title));
+                Assert.Equal(new[] { "*" + today.AddDays(-10).ToString("yyyy/MM/dd") + " 前結餘" }, AssetFlow.GetSubjectReportFlows(db, bank.SubjectGUID, "管理", today.AddDays(-60), today.AddDays(-10), today).Select(f => f.Title));
+
+                Assert.Contains(AssetFlow.GetTimedFlows(db, today.AddDays(-6), today.AddDays(-4)), f => f.AssetFlowGUID == postage.AssetFlowGUID);
+                Assert.DoesNotContain(AssetFlow.GetTimedFlows(db, today.AddDays(-6), today.AddDays(-4)), f => f.AssetFlowGUID == fee.AssetFlowGUID);
+                AssetFlow byLiability = AssetFlow.GetLiabilityFlows(db, new[] { "9" + transfer.LiabilityGUID }).Single();
+                Assert.Equal(move.AssetFlowGUID, byLiability.AssetFlowGUID);
+                transfer.AddToDB(db);
+                Assert.Equal(transfer.LiabilityGUID, Assert.IsType<ExchangeLiability>(byLiability.GetLiability(db)).LiabilityGUID);
+            }
+        }
+
+        [Fact]
+        public void VoucherNumbering()
+        {
+            using (DbSession db = Db.Community().ToSession())
+            {
+                DateTime day = new DateTime(2029, 3, 1);
+                string[] receipts = { IncomeBill.QueryLastestReceiptNumber(Subject.CASH_GUID, db, day), null };
+                Assert.Equal("收A20290301-00001", receipts[0]);
+                new AssetFlow { ReceiptNumber = receipts[0], CitationNumber2 = AssetFlow.QueryLastestCitationNumber(db, "存A", day) }.AddToDB(db, 10);
+                receipts[1] = IncomeBill.QueryLastestReceiptNumber(Subject.CASH_GUID, db, day);
+                new AssetFlow { ReceiptNumber = receipts[1], CitationNumber2 = AssetFlow.QueryLastestCitationNumber(db, "存A", day) }.AddToDB(db, 20);
+                Assert.Equal(new[] { "收A20290301-00002", "存A20290301-00003" }, new[] { receipts[1], AssetFlow.QueryLastestCitationNumber(db, "存A", day) });
+
+                Dictionary<string, List<string>> pasted = AssetFlow.AcceptPastedNumbers(db, receipts);
+                Assert.Equal("憑A20290301-00001", pasted.Single().Key);
+                Assert.Equal(receipts, pasted.Single().Value);
+                Assert.Equal("憑A20290301-00002", AssetFlow.QueryLastestPastedNumber(db, AssetFlow.PASTENUMBER_INCOME_CASH, day));
+                Assert.Equal("包含已憑貼的收入項目", Assert.Throws<Exception>(() => AssetFlow.AcceptPastedNumbers(db, receipts)).Message);
+
+                Assert.Equal(new[] { "支B20290301-00001", "支Z20290301-00001", "支D20290301-00001", "收K20290301-00001", "票兌20290301-00001", "收B20290301-00001" },
+                    new[] { ExpenseBill.QueryLastestPaidNumber("LIABSUB-252", db, day), ExpenseBill.QueryLastestPaidNumber("LIABSUB-251", db, day),
+                        ExpenseBill.QueryLastestPaidNumber(Db.New(), db, day), IncomeBill.QueryLastestTokenNumber(db, day),
+                        Liability.QueryLastestCheckProcessNumber(db, AssetFlow.CHECK_PROCESS_CASHED, day), DraftBill.QueryLastestReceiptNumber("LIABSUB-252", db, day) });
+            }
+        }
     }
 }

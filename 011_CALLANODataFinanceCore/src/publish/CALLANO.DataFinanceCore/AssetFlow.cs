@@ -235,6 +235,7 @@ namespace CALLANO.Data.FinanceCore
 
         private void setDataRow(DataRow row)
         {
+            this.AssetFlowGUID = row[COL_0_GUID].ToString();
             this.FromSubjectGUID = row[COL_1_FROM_SUBJECT_GUID].ToString();
             this.ToSubjectGUID = row[COL_2_TO_SUBJECT_GUID].ToString();
             this._liabilityGUID = row[COL_3_LIABILITY].ToString();
