@@ -414,5 +414,32 @@ namespace CALLANO.Tests.Data
                         Liability.QueryLastestCheckProcessNumber(db, AssetFlow.CHECK_PROCESS_CASHED, day), DraftBill.QueryLastestReceiptNumber("LIABSUB-252", db, day) });
             }
         }
+        [Fact]
+        public void PeriodClosedAndReopened()
+        {
+            // a database of its own: a close refuses every earlier write
+            using (DbSession db = new DBExeMSSQL(Db.COMMUNITY.Replace("CommunityTests", "FinanceCloseTests")).ToSession())
+            {
+                Assert.Equal(DbDateTime.EMPTY_TIME, FinanceClosed.ClosedTime(db));
+                FinanceClosed.Close(db, new DateTime(2030, 1, 1), new DateTime(2030, 2, 1), Db.New(), "2030年1月", "{}");
+                FinanceClosed.Close(db, new DateTime(2030, 2, 1), new DateTime(2030, 3, 1), Db.New(), "2030年2月", "{}");
+                Assert.Equal(new DateTime(2030, 3, 1), FinanceClosed.ClosedTime(db));
+
+                Exception refused = Assert.Throws<Exception>(() => FinanceClosed.TestTime(db, new DateTime(2030, 2, 28)));
+                Assert.Equal("無法寫入關帳日 (2030/03/01) 前的財務資料", refused.Message);
+                FinanceClosed.TestTime(db, new DateTime(2030, 3, 1));
+                ExpenseLiability early = new ExpenseLiability(Db.New(), LiabilityCategory.EXPENSE_POSTAGE, "郵資", "", new ExpenseLiabilityItem { Category = "", Number = "", Title = "" },
+                    "*郵局", -50, new DateTime(2030, 2, 20), new DateTime(2030, 2, 20), "");
+                Assert.Throws<Exception>(() => early.AddToDB(db));
+                Assert.Throws<Exception>(() => new AssetFlow { CreateTime = new DateTime(2030, 2, 20) }.AddToDB(db, 50));
+                Assert.Equal(0, db.QueryScaleData(Liability.TABLE_NAME, new[] { Liability.COL_0_GUID }, new object[] { early.LiabilityGUID }));
+
+                // reopening February lets its writes in again, January stays closed
+                FinanceClosed.RevertClose(db, new DateTime(2030, 2, 1));
+                Assert.Equal(new DateTime(2030, 2, 1), FinanceClosed.ClosedTime(db));
+                early.AddToDB(db);
+                Assert.Throws<Exception>(() => new AssetFlow { CreateTime = new DateTime(2030, 1, 31) }.AddToDB(db, 50));
+            }
+        }
     }
 }

@@ -38,7 +38,7 @@ namespace CALLANO.Data.FinanceCore {
 
 		public static void RevertClose(DbSession dbSession, DateTime start){
 			dbSession.Delete (TABLE_NAME,
-				new string[]{ COL_0_ENDTIME},
+				new string[]{ COL_1_STARTTIME},
 				new DbSession.WhereOp[]{DbSession.WhereOp.EQ},
 				new object[]{ start });
 		}
