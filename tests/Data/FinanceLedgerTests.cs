@@ -56,6 +56,18 @@ namespace CALLANO.Tests.Data
                 new[] { Liability.COL_0_GUID }, new object[] { check.LiabilityGUID });
         }
 
+        /// <summary>A restaurant draft bill ('4B') of a new apartment's dishes, its table info in 9 fields.</summary>
+        static DraftBill Draft(DbSession db, params int[] charges)
+        {
+            DateTime day = DateTime.Today;
+            string apartment = Db.New(), owner = Db.New();
+            List<IncomeLiability> dishes = charges.Select((c, i) => new IncomeLiability(Db.New(), LiabilityCategory.OTHER_BAR, "餐點" + i, apartment, owner,
+                new IncomeLiabilityItem { Guid = "", Title = "", ChargeMethod = "", TokenMethod = "", TokenDeadline = "", Spec = "" }, c, 0, day, day.AddDays(1))).ToList();
+            dishes.ForEach(d => d.AddToDB(db));
+            return new DraftBill(db, Db.New(), day, day.AddDays(1), dishes, true,
+                new List<string> { "001", "0/" + charges.Sum(), "T1", "2", "A1", "王大明", "", "", "0" }, null, true, 'B');
+        }
+
         [Fact]
         public void ExpenseBillPaidFromPettyCash()
         {
@@ -439,6 +451,99 @@ namespace CALLANO.Tests.Data
                 Assert.Equal(new DateTime(2030, 2, 1), FinanceClosed.ClosedTime(db));
                 early.AddToDB(db);
                 Assert.Throws<Exception>(() => new AssetFlow { CreateTime = new DateTime(2030, 1, 31) }.AddToDB(db, 50));
+            }
+        }
+        [Fact]
+        public void DraftBillReceiptedAndRestored()
+        {
+            using (DbSession db = Db.Community().ToSession())
+            {
+                DraftBill draft = Draft(db, 150, 80);
+                Assert.StartsWith("4B", draft.WriteOffCode);
+                Assert.Equal(230, draft.TotalCharge(db));
+                Assert.True(draft.ReceiptBill(db, "", "社區", "A1", Subject.CASH_GUID, "王大明", Db.New(), IncomeBill.ForceReceiptType.Deny, 230, DateTime.Today, Cycle, "sign", out string message), message);
+
+                // the draft and its receipted copy '1B' carry the receipt; the dishes became income of the bar
+                DraftBill receipted = new DraftBill(db, draft.BillGuid);
+                IncomeBill copy = new IncomeBill(db.QuerySingleDataRow(Bill.TABLE_NAME, new[] { Bill.COL_2_WRITEOFF }, new object[] { "1B" + draft.WriteOffCode.Substring(2) }));
+                Assert.StartsWith(AssetFlow.RECEIPTNUMBER_INCOME_CASH, receipted.ReceiptNumber);
+                Assert.Equal(new object[] { receipted.ReceiptNumber, 230, DateTime.Today }, new object[] { copy.ReceiptNumber, receipted.ReceiptAmount, receipted.ReceiptTime });
+                Assert.All(receipted.Liabilities(db), l => Assert.Equal(LiabilityCategory.INCOME_BAR, l.Category));
+                Assert.Equal(230, Flows(db, receipted.ReceiptNumber).Rows.Cast<DataRow>().Sum(r => Convert.ToInt32(r[AssetFlow.COL_4_AMOUNT])));
+                Assert.False(receipted.ReceiptBill(db, "", "社區", "A1", Subject.CASH_GUID, "王大明", Db.New(), IncomeBill.ForceReceiptType.Deny, 230, DateTime.Today, Cycle, "sign", out message));
+                Assert.Equal("帳單已銷帳", message);
+
+                // restored: the copy voided with its flows, the draft open again with its dishes
+                Assert.True(DraftBill.RestoreFromReceipt(db, "社區", "", "A1", Subject.CASH_GUID, draft.BillGuid, out message), message);
+                DraftBill restored = new DraftBill(db, draft.BillGuid);
+                Assert.False(restored.IsReceipt);
+                Assert.Equal(draft.Liabilities(db).Select(l => l.LiabilityGUID).OrderBy(g => g), restored.Liabilities(db).Select(l => l.LiabilityGUID).OrderBy(g => g));
+                Assert.All(restored.Liabilities(db), l => Assert.Equal(new object[] { LiabilityCategory.OTHER_BAR, "" }, new object[] { l.Category, l.ReceiptGUID }));
+                Assert.StartsWith("1Z", new IncomeBill(db, copy.BillGuid).WriteOffCode);
+                Assert.Equal(0, Flows(db, receipted.ReceiptNumber).Rows.Count);
+                Assert.False(DraftBill.RestoreFromReceipt(db, "社區", "", "A1", Subject.CASH_GUID, draft.BillGuid, out message));
+                Assert.Equal("無法還原未銷帳的帳單。", message);
+            }
+        }
+
+        [Fact]
+        public void DraftBillReceiptedWithExtrasOrByTheCenter()
+        {
+            using (DbSession db = Db.Community().ToSession())
+            {
+                DraftBill draft = Draft(db, 120);
+                IncomeLiability service = new IncomeLiability(Db.New(), LiabilityCategory.INCOME_BAR, "服務費", draft.ApartmentGuid(db), draft.OwnerGuids(db)[0],
+                    new IncomeLiabilityItem { Guid = "", Title = "", ChargeMethod = "", TokenMethod = "", TokenDeadline = "", Spec = "" }, 12, 0, DateTime.Today, DateTime.Today.AddDays(1));
+                service.AddToDB(db);
+                Assert.True(draft.ReceiptBill2(db, "", "社區", draft.ApartmentGuid(db), "A1", Subject.CASH_GUID, draft.OwnerGuids(db)[0], "王大明", Db.New(),
+                    IncomeBill.ForceReceiptType.Deny, 132, 0, DateTime.Today, Cycle, "sign", new List<IncomeLiability> { service }, out string message), message);
+                DraftBill receipted = new DraftBill(db, draft.BillGuid);
+                Assert.Equal(new object[] { 132, DateTime.Today, "0/132" }, new object[] { receipted.ReceiptAmount, receipted.ReceiptTime, DraftBill.decodeInfos(receipted.DiscountGuids)[1] });
+                Assert.Contains(service.LiabilityGUID, receipted.Liabilities(db).Select(l => l.LiabilityGUID));
+
+                // paid at the center: the draft alone is marked, restoring drops the unreceipted copy
+                DraftBill center = Draft(db, 90, 60);
+                Assert.True(center.ReceiptBill_byCenter(db, Db.New(), "0001", 150, "sign", out message), message);
+                Assert.Equal(DraftBill.ReceiptInit_Other, new DraftBill(db, center.BillGuid).ReceiptNumber);
+                string copyWriteOff = "1B" + center.WriteOffCode.Substring(2);
+                Assert.Equal(1, db.QueryScaleData(Bill.TABLE_NAME, new[] { Bill.COL_2_WRITEOFF }, new object[] { copyWriteOff }));
+                Assert.True(DraftBill.RestoreFromReceipt(db, "社區", "", "A1", Subject.CASH_GUID, center.BillGuid, out message), message);
+                Assert.Equal(0, db.QueryScaleData(Bill.TABLE_NAME, new[] { Bill.COL_2_WRITEOFF }, new object[] { copyWriteOff }));
+                DraftBill open = new DraftBill(db, center.BillGuid);
+                Assert.False(open.IsReceipt);
+                Assert.Equal(center.Liabilities(db).Select(l => l.LiabilityGUID).OrderBy(g => g), open.Liabilities(db).Select(l => l.LiabilityGUID).OrderBy(g => g));
+            }
+        }
+
+        [Fact]
+        public void DraftBillLocks()
+        {
+            using (DbSession db = Db.Community().ToSession())
+            {
+                DraftBill draft = Draft(db, 100, 50);
+                Assert.True(draft.processLock(db, DraftBill.REQUEST_LOCK, "waiterA", 1000));
+                Assert.False(DraftBill.processLock(db, DraftBill.REQUEST_LOCK, draft.BillGuid, "waiterB", 1010));
+                Assert.False(DraftBill.processLock(db, "TAKE", draft.BillGuid, "waiterA", 1010));
+                DraftBill locked = new DraftBill(db, draft.BillGuid);
+                Assert.True(locked.EditPermission(db, "waiterA", 1000 + DraftBill.lockMaximum_timesec));
+                Assert.False(locked.EditPermission(db, "waiterA", 1001 + DraftBill.lockMaximum_timesec));
+                Assert.False(locked.EditPermission(db, "waiterB", 1000 + DraftBill.lockMaximum_timesec));
+                Assert.True(locked.EditPermission(db, "waiterB", 1001 + DraftBill.lockMaximum_timesec));
+
+                // the locker's own bills are unlocked at once; one released becomes free for another
+                DraftBill other = Draft(db, 70);
+                Assert.True(DraftBill.processLock(db, DraftBill.REQUEST_LOCK, other.BillGuid, "waiterC", 1000));
+                List<DataRow> bills = DraftBill.QueryAndUnlockAll(db, "waiterA");
+                Assert.Contains(bills, r => r[Bill.COL_0_GUID].ToString() == other.BillGuid);
+                Assert.Equal("", DraftBill.decodeInfos(new DraftBill(db, draft.BillGuid).DiscountGuids)[7]);
+                Assert.Equal("waiterC", DraftBill.decodeInfos(new DraftBill(db, other.BillGuid).DiscountGuids)[7]);
+                Assert.True(DraftBill.processLock(db, DraftBill.RELEASE_LOCK, other.BillGuid, "waiterC", 1020));
+                Assert.True(new DraftBill(db, other.BillGuid).processLock(db, DraftBill.REQUEST_LOCK, "waiterB", 1030));
+
+                // which dishes are not on the table
+                DraftBill table = new DraftBill(db, draft.BillGuid);
+                table.AdjustNotTables(db, new[] { "1", "0" });
+                Assert.Equal(table.Liabilities(db)[1].LiabilityGUID, DraftBill.decodeInfos(new DraftBill(db, draft.BillGuid).DiscountGuids)[6]);
             }
         }
     }

@@ -145,7 +145,7 @@ namespace CALLANO.Data.FinanceCore {
                     string UpdatedReceiptDiscounts = UpdateInfos(receiptDiscounts, iiaQuery.ToList());
                     //
                     //Restore Receipt Bill
-                    receiptBill[Bill.COL_5_LIABILITIES] = String.Join<IncomeLiability>(";", iiaQuery.ToList());
+                    receiptBill[Bill.COL_5_LIABILITIES] = String.Join(";", newIiGuidsQuery.ToArray());
                     receiptBill[Bill.COL_6_DISCOUNTS] = UpdatedReceiptDiscounts;
                     receiptBill[Bill.COL_7_RECEIPTER] = "";
                     receiptBill[Bill.COL_8_RECEIPTNUMBER] = "";
@@ -851,7 +851,7 @@ namespace CALLANO.Data.FinanceCore {
                 else {
                     this.ReceiptOvercharge = false;
                 }
-                this.ReceiptTime = DateTime.Now;
+                this.ReceiptTime = receiptTime;
                 this.ReceiptAmount = realReceipt;
                 //
                 dbSession.Update(Bill.TABLE_NAME, new string[] { Bill.COL_7_RECEIPTER, Bill.COL_8_RECEIPTNUMBER, Bill.COL_9_RECEIPTAMOUNT, Bill.COL_A_RECEIPTTIME }
@@ -902,7 +902,7 @@ namespace CALLANO.Data.FinanceCore {
                 else {
                     this.ReceiptOvercharge = false;
                 }
-                this.ReceiptTime = DateTime.Now;
+                this.ReceiptTime = receiptTime;
                 this.ReceiptAmount = realReceipt;
                 //
                 string[] infoArray = decodeInfos(this.DiscountGuids);
