@@ -337,6 +337,12 @@ namespace CALLANO.Tests.Data
                 saved.UpdateToDB(db);
                 Assert.Equal("公共基金", new DepositAccount(db, account.AccountGuid).AccountComment);
                 Assert.Equal(subject.SubjectGUID, Subject.QueryPublickFundSubject(db, DateTime.Now.AddMinutes(1)).Single().SubjectGUID);
+                TimeDepositAccount term = new TimeDepositAccount(db) { AccountGuid = Db.New(), BankCode = "004", TimeBegin = new DateTime(2026, 1, 1), TimeEnd = new DateTime(2027, 1, 1) };
+                term.UpdateToDB(db);
+                term.InterestRate = 1.2;
+                term.UpdateToDB(db);
+                TimeDepositAccount savedTerm = new TimeDepositAccount(db, term.AccountGuid);
+                Assert.Equal(new object[] { 1.2, new DateTime(2027, 1, 1), "台灣銀行" }, new object[] { savedTerm.InterestRate, savedTerm.TimeEnd, savedTerm.BankName1 });
                 Assert.Empty(Subject.QueryPublickFundSubject(db, DateTime.Now.AddDays(-1)));
 
                 // balances: what flows in less what flows out, up to a date
@@ -404,7 +410,8 @@ namespace CALLANO.Tests.Data
         [Fact]
         public void VoucherNumbering()
         {
-            using (DbSession db = Db.Community().ToSession())
+            // a database of its own: the numbers counted are all of that day's
+            using (DbSession db = new DBExeMSSQL(Db.COMMUNITY.Replace("CommunityTests", "FinanceNumberTests")).ToSession())
             {
                 DateTime day = new DateTime(2029, 3, 1);
                 string[] receipts = { IncomeBill.QueryLastestReceiptNumber(Subject.CASH_GUID, db, day), null };
