@@ -1233,7 +1233,7 @@ namespace Sytetro.Data.CommunityCore
                             dict.Add(tobj[key].ToString(), StringUtility.String("service.leavepackage/packagetype" + tobj[key].ToString()));
                             AddPackageTypeName(StringUtility.String("service.leavepackage/packagetype" + tobj[key].ToString()));
                             AddPackageType(tobj[key].ToString());
-                            AddPackageTypeCenter("1");
+                            AddPackageTypeCenter("true");
                         }
                         UpdatePackageType();
                     }
@@ -1260,7 +1260,7 @@ namespace Sytetro.Data.CommunityCore
                             dict.Add(tobj[key].ToString(), StringUtility.String("service.leavepackage/packagetype" + tobj[key].ToString()));
                             AddPackageTypeName(StringUtility.String("service.leavepackage/packagetype" + tobj[key].ToString()));
                             AddPackageType(tobj[key].ToString());
-                            AddPackageTypeCenter("1");
+                            AddPackageTypeCenter("true");
                         }
                         UpdatePackageType();
                     }
@@ -3145,7 +3145,7 @@ namespace Sytetro.Data.CommunityCore
             {
                 object[] objects = {
                     CommunityGUID,
-                    Name,
+                    _db_Name,
                     Description,
                     _db_ConnString,
                     _db_LocalConnString,
