@@ -222,5 +222,46 @@ namespace CALLANO.Tests.Data
             Assert.Equal(new object[] { Community.MODE_BUSINESS, "商辦", "成員" },
                 new object[] { office.Mode, office.GetProfile(Community.PROFILE_ORG), office.GetProfile(Community.PROFILE_RESIDENT) });
         }
+    
+        [Fact]
+        public void UserLinks()
+        {
+            IDBExe central = CentralDB.NewDbExe();
+            string a = Db.New(), b = Db.New(), user = Db.New(), partner = Db.New();
+            new CommunityUserStatus(a, user, "CALLANO.Data.UserCore.Guard", Authorities.Admin | Authorities.FinanceDisable, partner, central).AddToDB();
+            new CommunityUserStatus(a, user, "CALLANO.Data.UserCore.PropertyManager", Authorities.Editor, partner, central).AddToDB();
+            new CommunityUserStatus(b, user, "CALLANO.Data.UserCore.Guard", Authorities.Setter, partner, central).AddToDB();
+
+            CommunityUserStatus status = CommunityUserStatus.GetCommunityUserStatus(user, a, "CALLANO.Data.UserCore.Guard", central).Single();
+            Assert.Equal(new object[] { a, user, Authorities.Admin | Authorities.FinanceDisable, partner },
+                new object[] { status.CommunityGUID, status.UserGUID, status.Authority, status.CopartnerGUID });
+            Assert.Equal(3, CommunityUserStatus.GetCommunityUserStatus(user, central).Length);
+            Assert.Equal(2, CommunityUserStatus.GetCommunityUserStatus(user, a, central).Length);
+            Assert.Equal(new[] { "CALLANO.Data.UserCore.Guard", "CALLANO.Data.UserCore.Guard", "CALLANO.Data.UserCore.PropertyManager" },
+                CommunityUserStatus.GetCommunityUserStatusByUserGUID(user, central).Select(s => s.ElementType));
+            Assert.Equal(user, CommunityUserStatus.GetByCommunity(b, "CALLANO.Data.UserCore.Guard", central).Single().UserGUID);
+            Assert.Equal(2, CommunityUserStatus.GetStatusByCommunityGUIDsAndCopartnerGUIDAndElementType(new[] { a, b }, partner, "CALLANO.Data.UserCore.Guard", central).Length);
+
+            status.DeleteToDB();
+            Assert.True(status.DeleteStatusByCommunityGUIDAndUserGUIDAndCopartnerGUIDAndElementType(b, user, partner, "CALLANO.Data.UserCore.Guard", central));
+            Assert.False(status.DeleteStatusByCommunityGUIDAndUserGUIDAndCopartnerGUIDAndElementType(b, user, partner, "CALLANO.Data.UserCore.Guard", central));
+            Assert.Equal("CALLANO.Data.UserCore.PropertyManager", CommunityUserStatus.GetCommunityUserStatus(user, central).Single().ElementType);
+        }
+
+        [Fact]
+        public void Machine()
+        {
+            IDBExe central = CentralDB.NewDbExe();
+            DateTime active = new DateTime(2026, 3, 1, 8, 30, 0);
+            CommunityMachine m = new CommunityMachine(central) { CommunityGUID = Db.New(), CPUID = "BFEBFBFF000906EA", Version = "Center:1.2.3",
+                SN = "SN-1", Description = "警衛室", ActiveTime = active, LiveDay = 365, UpdateTime = active };
+            m.AddToDB();
+
+            DataRow row = central.GetDataTable("select * from " + m.TableName + " where CommunityMachineGUID='" + m.CommunityMachineGUID + "'").Rows[0];
+            CommunityMachine read = new CommunityMachine(row, central);
+            Assert.Equal(new object[] { m.CommunityGUID, "BFEBFBFF000906EA", "Center:1.2.3", "SN-1", "警衛室", active, 365 },
+                new object[] { read.CommunityGUID, read.CPUID, read.Version, read.SN, read.Description, read.ActiveTime, read.LiveDay });
+            Assert.Equal(m.CommunityGUID + "_BFEBFBFF000906EA", new CommunityMachine(m.CommunityMachineGUID, central).ElementTitle);
+        }
     }
 }

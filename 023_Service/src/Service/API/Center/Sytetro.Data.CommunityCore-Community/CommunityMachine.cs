@@ -137,7 +137,11 @@ namespace Sytetro.Data.CommunityCore
                             this.CommunityMachineGUID,
                             this.CommunityGUID,
                             this.CPUID,  
+                            this.Version,
+                            this.SN,
                             this.Description,
+                            this.ActiveTime.ToString("yyyy/MM/dd HH:mm:ss"),
+                            this.LiveDay.ToString(),
                             this.UpdateTime.ToString("yyyy/MM/dd HH:mm:ss"),
                             this.CreateTime.ToString("yyyy/MM/dd HH:mm:ss"),
                             this.IsLive.ToString()
@@ -153,7 +157,11 @@ namespace Sytetro.Data.CommunityCore
                 "CommunityMachineGUID" ,
                 "CommunityGUID",
                 "CPUID" ,
+                "Version",
+                "SN",
                 "Description",
+                "ActiveTime",
+                "LiveDay",
                 "UpdateTime" ,
                 "CreateTime" ,
                 "IsLive" };
