@@ -25,6 +25,7 @@ namespace CenterServer
                 HttpListenerContext context = listener.GetContext();
                 try
                 {
+                    if (License.Answer(context)) continue;
                     string file = Path.Combine(root, Uri.UnescapeDataString(context.Request.Url.AbsolutePath).TrimStart('/'));
                     bool found = File.Exists(file);
                     byte[] body = found ? File.ReadAllBytes(file) : new byte[0];
