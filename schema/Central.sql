@@ -70,10 +70,10 @@ CREATE TABLE [dbo].[UserMap] (
     [CommunityGUIDs] nvarchar(max) NULL
 );
 
--- 016 LicenseCore
+-- 016 LicenseCore: one row a seat of a serial (Tag counts the seats down)
 CREATE TABLE [dbo].[SerialNumber] (
-    [Number] varchar(22) NOT NULL PRIMARY KEY,
-    [Tag] int NULL,
+    [Number] varchar(22) NOT NULL,
+    [Tag] int NOT NULL,
     [CommunityGuid] varchar(40) NULL,
     [OrderCode] nvarchar(50) NULL,
     [MachineId] nvarchar(100) NULL,
@@ -87,7 +87,8 @@ CREATE TABLE [dbo].[SerialNumber] (
     [Channel] nvarchar(50) NULL,
     [IsLive] bit NOT NULL,
     [Versions] nvarchar(max) NULL,
-    [Accesses] nvarchar(max) NULL
+    [Accesses] nvarchar(max) NULL,
+    PRIMARY KEY ([Number], [Tag])
 );
 
 -- 026 SYNCLog

@@ -492,10 +492,10 @@ new Object[] { communityGuid, processorId, storageId, true }
                         if (map.Length == 2)
                         {
                             Dictionary<string, string> dictVersions = JsonConvert.DeserializeObject<Dictionary<string, string>>(
-                                row[COL_E_VERSIONS].ToString());
+                                row[COL_E_VERSIONS].ToString()) ?? new Dictionary<string, string>();
 
                             Dictionary<string, string> dictAccesses = JsonConvert.DeserializeObject<Dictionary<string, string>>(
-                              row[COL_F_ACCESSES].ToString());
+                              row[COL_F_ACCESSES].ToString()) ?? new Dictionary<string, string>();
 
                             if (dictVersions.ContainsKey(map[0]))
                             {
