@@ -208,9 +208,10 @@ namespace CALLANO.Tests.Data
             central.Insert("UserMap", new[] { "UserGUID", "Type", "CommunityGUIDs" }, new object[] { plus.UserGUID, 10, c.CommunityGUID });
             Assert.Equal(new[] { plus.UserGUID }, c.PlusUserGUIDs);
 
-            Community.AddCommunityRequestKey(central, c.CommunityGUID, DateTime.Today.AddDays(-1));
+            string expired = Community.AddCommunityRequestKey(central, c.CommunityGUID, DateTime.Today.AddDays(-1));
             string key = Community.GetRequestKey(central, c.CommunityGUID);
             Assert.Matches("^[0-9]{12}$", key);
+            Assert.NotEqual(expired, key);
             Assert.Equal(key, Community.GetRequestKey(central, c.CommunityGUID));
 
             Community read = Reload(c, central);
