@@ -18,14 +18,21 @@ namespace CenterServer
             if (!string.Equals(context.Request.Url.AbsolutePath, PATH, StringComparison.OrdinalIgnoreCase))
                 return false;
 
-            string form = new StreamReader(context.Request.InputStream, Encoding.UTF8).ReadToEnd();
-            byte[] body = Encoding.UTF8.GetBytes("{\"Result\":false,\"Content\":null}");
-            context.Response.StatusCode = 200;
-            context.Response.ContentType = "application/json; charset=utf-8";
-            context.Response.ContentLength64 = body.Length;
-            context.Response.OutputStream.Write(body, 0, body.Length);
-            context.Response.Close();
-            Console.WriteLine(context.Request.HttpMethod + " " + PATH + " " + form + " refused");
+            try
+            {
+                string form = new StreamReader(context.Request.InputStream, Encoding.UTF8).ReadToEnd();
+                byte[] body = Encoding.UTF8.GetBytes("{\"Result\":false,\"Content\":null}");
+                context.Response.StatusCode = 200;
+                context.Response.ContentType = "application/json; charset=utf-8";
+                context.Response.ContentLength64 = body.Length;
+                context.Response.OutputStream.Write(body, 0, body.Length);
+                context.Response.Close();
+                Console.WriteLine(context.Request.HttpMethod + " " + PATH + " " + form + " refused");
+            }
+            catch (Exception ex)
+            {
+                Console.WriteLine(ex.Message);
+            }
             return true;
         }
     }

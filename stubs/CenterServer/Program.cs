@@ -23,9 +23,9 @@ namespace CenterServer
             while (true)
             {
                 HttpListenerContext context = listener.GetContext();
+                if (License.Answer(context)) continue;
                 try
                 {
-                    if (License.Answer(context)) continue;
                     string file = Path.Combine(root, Uri.UnescapeDataString(context.Request.Url.AbsolutePath).TrimStart('/'));
                     bool found = File.Exists(file);
                     byte[] body = found ? File.ReadAllBytes(file) : new byte[0];
