@@ -37,6 +37,7 @@ namespace CenterServer
             while (true)
             {
                 HttpListenerContext context = listener.GetContext();
+                if (License.Answer(context)) continue;
                 try
                 {
                     string path = Uri.UnescapeDataString(context.Request.Url.AbsolutePath);
