@@ -21,6 +21,7 @@ namespace CenterServer
         {
             { "/Service/API/Center/Message.aspx", MessagePage.Answer },
             { "/Service/API/Center/Notification.aspx", NotificationPage.Answer },
+            { "/Service/API/Center/License.aspx", License.Answer },
         };
 
         static void Main(string[] args)
@@ -37,7 +38,6 @@ namespace CenterServer
             while (true)
             {
                 HttpListenerContext context = listener.GetContext();
-                if (License.Answer(context)) continue;
                 try
                 {
                     string path = Uri.UnescapeDataString(context.Request.Url.AbsolutePath);
