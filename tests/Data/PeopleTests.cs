@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using CALLANO.Data.UserCore;
 using CALLANO.DBStructure;
 using Sytetro.Database;
@@ -67,6 +68,7 @@ namespace CALLANO.Tests.Data
             Assert.Equal("b@example.com", User.QueryRequestKeyValue(exe, key));
 
             User.DeleteUserRequestKey(exe, key);
+            Thread.Sleep(20); // the deadline is set to now, rounded as SQL Server's datetime rounds (up to 2 ms later)
             Assert.Null(User.QueryRequestKeyValue(exe, key));
             Assert.Null(User.QueryReqeustKeyByUserGUID(exe, user, KeyParam.Email));
             Assert.Equal("b@example.com", User.QueryRequestKeyValue_IgnoreDeadLine(exe, user, KeyParam.Email));
@@ -74,6 +76,7 @@ namespace CALLANO.Tests.Data
 
             string other = User.AddUserRequestKey(user, KeyParam.Password, "p", exe, DateTime.Now.AddDays(1));
             User.DeleteUserRequestKey(exe, user, KeyParam.Password);
+            Thread.Sleep(20);
             Assert.Null(User.QueryRequestKeyRow(exe, other));
         }
 
