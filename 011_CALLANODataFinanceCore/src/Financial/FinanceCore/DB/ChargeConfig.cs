@@ -402,7 +402,7 @@ namespace CALLANO.Data.FinanceCore
             }
             int lastMonth = CycleIndexToMonth(cycle[(fromIndex + 1) % cycle.Length]);
             DateTime tmpTime = new DateTime(begin.Year, lastMonth, 1);
-            if (tmpTime < begin)
+            if (tmpTime <= begin)
             {
                 tmpTime = tmpTime.AddYears(1);
             }
