@@ -47,5 +47,56 @@ namespace CALLANO.Tests.Data
         {
             Assert.Equal(new DateTime(2032, 1, 1), ChargeConfig.GetNextBegin("1", new DateTime(2031, 1, 1)));
         }
+
+        [Fact]
+        public void ChargeRelationsSplitAtTheMonth()
+        {
+            string note = Db.New();
+            DateTime now = DateTime.Now;
+            using (DbSession db = Db.Community().ToSession())
+            {
+                string apt = Db.New(), park = Db.New(), lone = Db.New(), owner = Db.New(), heir = Db.New(), buyer = Db.New(), tenant = Db.New();
+                DateTime month = new DateTime(now.Year, now.Month, 1);
+                ChargeRelation2.InitialChargeRelation(db, ChargeRelation2.SourceType.APARTMENT, apt, "A", apt, owner);
+                ChargeRelation2.SetChargeRelation(db, ChargeRelation2.SourceType.APARTMENT, apt, "A", apt, heir);
+                ChargeRelation2 set = ChargeRelation2.SetChargeRelation(db, ChargeRelation2.SourceType.APARTMENT, apt, "A", apt, buyer);
+                Assert.Equal(month, set.StartTime);
+                Assert.Equal(owner, ChargeRelation2.QueryChargeRelation(db, apt, month.AddSeconds(-1)).ChargeOwnerGUID);
+                Assert.Equal(buyer, ChargeRelation2.QueryChargeRelation(db, apt, month).ChargeOwnerGUID);
+                Assert.Equal(2, ChargeRelation2.GetChargesBySourceGUID(db, apt, ChargeRelation2.SourceType.APARTMENT).Count);
+
+                ChargeRelation2.UpdateChargeFeature(db, apt, "B");
+                ChargeRelation2.UpdateChargeFeature(db, apt, "B");
+                Assert.Equal(new[] { "B", buyer }, new[] { ChargeRelation2.QueryChargeRelation(db, apt).ChargeFeature, ChargeRelation2.QueryChargeRelation(db, apt).ChargeOwnerGUID });
+
+                ChargeRelation2.InitialChargeRelation(db, ChargeRelation2.SourceType.PARKINGAREA, park, "P", apt, buyer);
+                ChargeRelation2.InitialChargeRelation(db, ChargeRelation2.SourceType.PARKINGAREA, lone, "P", "", tenant);
+                Assert.Equal(new[] { apt, park }, ChargeRelation2.QueryChargesByApartment(db, apt, now).Select(r => r.SourceGUID));
+                Assert.Equal(new[] { apt, park }, ChargeRelation2.QueryCharges(db, apt, buyer, now).Select(r => r.SourceGUID));
+                Assert.Equal(lone, ChargeRelation2.QueryNoApartmentChargesByOwner(db, tenant, now).Single().SourceGUID);
+                Assert.Equal(new[] { buyer }, ChargeRelation2.QueryChargeOwnerGuids(db, apt, now));
+                Assert.Contains(ChargeRelation2.QueryChargeRelations(db, now, ChargeRelation2.SourceType.PARKINGAREA), r => r.SourceGUID == park);
+                Assert.Contains(ChargeRelation2.QueryChargeRelations(db, now), r => r.SourceGUID == apt);
+
+                // committee members' apartments, for the term in force
+                string term = Db.New();
+                db.Insert("CommissarTerm", new[] { "CommissarTermGUID", "StartDate", "FinishDate" }, new object[] { term, now.AddYears(-1), now.AddYears(1) });
+                db.Insert("Commissar", new[] { "CommissarTermGUID", "ApartmentGUID", "CreateTime" }, new object[] { term, apt, now.AddDays(-1) });
+                Assert.True(ChargeRelation2.IsApartmentInCommissar(db, apt, now));
+                Assert.False(ChargeRelation2.IsApartmentInCommissar(db, park, now));
+
+                // a note held over a time range
+                ChargeNote.AddByNote(db, note, apt, buyer, now.AddDays(-10));
+                ChargeNote.RemoveByNote(db, note, apt, buyer, now.AddDays(-5));
+                ChargeNote.AddByNote(db, note, park, buyer, now.AddDays(-3));
+                Assert.Equal(apt, ChargeNote.QueryByNote(db, note, now.AddDays(-7)).Single().ChargeApart);
+                Assert.Equal(park, ChargeNote.QueryByNote(db, note, now).Single().ChargeApart);
+            }
+            // the feature left as it was (an early return) still commits what follows
+            using (DbSession other = Db.Community().ToSession())
+            {
+                Assert.NotEmpty(ChargeNote.QueryByNote(other, note, now));
+            }
+        }
     }
 }

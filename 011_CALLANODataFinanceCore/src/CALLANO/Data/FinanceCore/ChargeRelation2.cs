@@ -52,7 +52,7 @@ namespace CALLANO.Data.FinanceCore
         public static ChargeRelation2 QueryChargeRelation(DbSession dbSession, String guid, DateTime time)
         {
             DataRow row = dbSession.QuerySingleDataRow(TABLE_NAME, new string[] { COL_1_SOURCEGUID, COL_2_STARTTIME, COL_3_ENDTIME },
-                    new DbSession.WhereOp[] { DbSession.WhereOp.EQ, DbSession.WhereOp.LE, DbSession.WhereOp.GE },
+                    new DbSession.WhereOp[] { DbSession.WhereOp.EQ, DbSession.WhereOp.LE, DbSession.WhereOp.GT },
                     new object[] { guid, time, time });
 
             if (row == null)
@@ -69,7 +69,7 @@ namespace CALLANO.Data.FinanceCore
         {
             DataTable data = dbSession.QueryDataTable(TABLE_NAME, new String[] { COL_6_CHARGEOWNERGUID },
                 new string[] { COL_5_CHARGEAPARTMENTGUID, COL_2_STARTTIME, COL_3_ENDTIME },
-                new DbSession.WhereOp[] { DbSession.WhereOp.EQ, DbSession.WhereOp.LE, DbSession.WhereOp.GE },
+                new DbSession.WhereOp[] { DbSession.WhereOp.EQ, DbSession.WhereOp.LE, DbSession.WhereOp.GT },
                 new object[] { chargeApartGuid, time, time });
             List<string> guids = new List<string>();
             foreach (DataRow row in data.Rows)
@@ -112,7 +112,7 @@ namespace CALLANO.Data.FinanceCore
 
                 DataRow row = dbSession.QuerySingleDataRow(TABLE_NAME, new string[] { COL_2_STARTTIME, COL_3_ENDTIME, COL_4_CHARGEFEATURE, COL_5_CHARGEAPARTMENTGUID, COL_6_CHARGEOWNERGUID },
                     new string[] { COL_0_SOURCETYPE, COL_1_SOURCEGUID, COL_2_STARTTIME, COL_3_ENDTIME },
-                    new DbSession.WhereOp[] { DbSession.WhereOp.EQ, DbSession.WhereOp.EQ, DbSession.WhereOp.LE, DbSession.WhereOp.GE },
+                    new DbSession.WhereOp[] { DbSession.WhereOp.EQ, DbSession.WhereOp.EQ, DbSession.WhereOp.LE, DbSession.WhereOp.GT },
                     new object[] { type, guid, start, start });
 
                 if (row != null)
@@ -175,15 +175,21 @@ namespace CALLANO.Data.FinanceCore
                 DateTime start = new DateTime(now.Year, now.Month, 1);
                 DataRow row = dbSession.QuerySingleDataRow(TABLE_NAME, new string[] { COL_0_SOURCETYPE, COL_1_SOURCEGUID, COL_2_STARTTIME, COL_3_ENDTIME, COL_4_CHARGEFEATURE, COL_5_CHARGEAPARTMENTGUID, COL_6_CHARGEOWNERGUID },
                         new string[] { COL_1_SOURCEGUID, COL_2_STARTTIME, COL_3_ENDTIME },
-                        new DbSession.WhereOp[] { DbSession.WhereOp.EQ, DbSession.WhereOp.LE, DbSession.WhereOp.GE },
+                        new DbSession.WhereOp[] { DbSession.WhereOp.EQ, DbSession.WhereOp.LE, DbSession.WhereOp.GT },
                         new object[] { guid, start, start });
 
                 if (row == null)
+                {
+                    dbSession.TransactionCommit();
                     return;
+                }
 
                 String oldFeature = row[COL_4_CHARGEFEATURE].ToString();
                 if (oldFeature.Equals(feature))
+                {
+                    dbSession.TransactionCommit();
                     return;
+                }
 
                 int type = Convert.ToInt32(row[COL_0_SOURCETYPE]);
                 DateTime oldStart = Convert.ToDateTime(row[COL_2_STARTTIME]);
@@ -218,7 +224,7 @@ namespace CALLANO.Data.FinanceCore
         public static List<ChargeRelation2> QueryChargesByApartment(DbSession dbSession, String apartmentGuid, DateTime time)
         {
             DataTable dt = dbSession.QueryDataTable(TABLE_NAME, new string[] { COL_5_CHARGEAPARTMENTGUID, COL_2_STARTTIME, COL_3_ENDTIME },
-                    new DbSession.WhereOp[] { DbSession.WhereOp.EQ, DbSession.WhereOp.LE, DbSession.WhereOp.GE },
+                    new DbSession.WhereOp[] { DbSession.WhereOp.EQ, DbSession.WhereOp.LE, DbSession.WhereOp.GT },
                     new object[] { apartmentGuid, time, time }, new string[] { COL_0_SOURCETYPE });
 
             List<ChargeRelation2> data = new List<ChargeRelation2>();
@@ -234,7 +240,7 @@ namespace CALLANO.Data.FinanceCore
         {
             DataTable dt = dbSession.QueryDataTable(TABLE_NAME,
                 new string[] { COL_5_CHARGEAPARTMENTGUID, COL_6_CHARGEOWNERGUID, COL_2_STARTTIME, COL_3_ENDTIME },
-                    new DbSession.WhereOp[] { DbSession.WhereOp.EQ, DbSession.WhereOp.EQ, DbSession.WhereOp.LE, DbSession.WhereOp.GE },
+                    new DbSession.WhereOp[] { DbSession.WhereOp.EQ, DbSession.WhereOp.EQ, DbSession.WhereOp.LE, DbSession.WhereOp.GT },
                     new object[] { "", ownerGuid, time, time }, new string[] { COL_0_SOURCETYPE });
 
             List<ChargeRelation2> data = new List<ChargeRelation2>();
@@ -250,7 +256,7 @@ namespace CALLANO.Data.FinanceCore
         {
             DataTable dt = dbSession.QueryDataTable(TABLE_NAME,
                 new string[] { COL_5_CHARGEAPARTMENTGUID, COL_6_CHARGEOWNERGUID, COL_2_STARTTIME, COL_3_ENDTIME },
-                    new DbSession.WhereOp[] { DbSession.WhereOp.EQ, string.IsNullOrEmpty(ownerGuid) ? DbSession.WhereOp.EQ : DbSession.WhereOp.EQ, DbSession.WhereOp.LE, DbSession.WhereOp.GE },
+                    new DbSession.WhereOp[] { DbSession.WhereOp.EQ, string.IsNullOrEmpty(ownerGuid) ? DbSession.WhereOp.EQ : DbSession.WhereOp.EQ, DbSession.WhereOp.LE, DbSession.WhereOp.GT },
                     new object[] { apartmentGuid, ownerGuid, time, time }, new string[] { COL_0_SOURCETYPE });
 
             List<ChargeRelation2> data = new List<ChargeRelation2>();
@@ -265,7 +271,7 @@ namespace CALLANO.Data.FinanceCore
         public static ChargeRelation2[] QueryChargeRelations(DbSession dbSession, DateTime time, SourceType type)
         {
             DataTable dt = dbSession.QueryDataTable(TABLE_NAME, new string[] { COL_0_SOURCETYPE, COL_2_STARTTIME, COL_3_ENDTIME },
-                    new DbSession.WhereOp[] { DbSession.WhereOp.EQ, DbSession.WhereOp.LE, DbSession.WhereOp.GE },
+                    new DbSession.WhereOp[] { DbSession.WhereOp.EQ, DbSession.WhereOp.LE, DbSession.WhereOp.GT },
                     new object[] { (int)type, time, time });
 
             List<ChargeRelation2> data = new List<ChargeRelation2>();
@@ -280,7 +286,7 @@ namespace CALLANO.Data.FinanceCore
         public static ChargeRelation2[] QueryChargeRelations(DbSession dbSession, DateTime time)
         {
             DataTable dt = dbSession.QueryDataTable(TABLE_NAME, new string[] { COL_2_STARTTIME, COL_3_ENDTIME },
-                    new DbSession.WhereOp[] { DbSession.WhereOp.LE, DbSession.WhereOp.GE },
+                    new DbSession.WhereOp[] { DbSession.WhereOp.LE, DbSession.WhereOp.GT },
                     new object[] { time, time });
 
             List<ChargeRelation2> data = new List<ChargeRelation2>();
