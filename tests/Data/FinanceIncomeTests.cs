@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using CALLANO.Data.FinanceCore;
+using CALLANO.Data.ImmovableCore;
 using CALLANO.DBStructure;
 using Sytetro.Database;
 using Xunit;
@@ -96,6 +97,56 @@ namespace CALLANO.Tests.Data
             using (DbSession other = Db.Community().ToSession())
             {
                 Assert.NotEmpty(ChargeNote.QueryByNote(other, note, now));
+            }
+        }
+
+        /// <summary>An item as the program writes one (every field set).</summary>
+        static IncomeLiabilityItem Item(string guid, string title)
+        {
+            return new IncomeLiabilityItem { Guid = guid, Title = title, ChargeMethod = "", Spec = "", TokenMethod = "", TokenDeadline = "" };
+        }
+
+        [Fact]
+        public void ReceivablesOfAPeriod()
+        {
+            IDBExe exe = Db.Community();
+            Apartment apt = new Apartment(exe) { Num = "5F-2", ChargeSquareMeter = 100 };
+            apt.AddToDB();
+            ParkingArea area = new ParkingArea(exe) { Number = "B1-21" };
+            area.AddToDB();
+            string feature = Db.New(), owner = Db.New(), garage = Db.New(), garage2 = Db.New();
+            DateTime begin = new DateTime(2031, 4, 1), deadline = new DateTime(2031, 4, 21);
+            using (DbSession db = exe.ToSession())
+            {
+                // 30.25 坪 at 55.5 a 坪 every month with 10 points back; a fixed 200 every quarter under a title of its own
+                ChargeConfig.SetConfig(db, LiabilityCategory.INCOME_MANAGEMENT, feature, PriceType.PERCOUNT, 55.5, 1, PriceType.SET, 10, 1, 12, "123456789ABC", null, null);
+                ChargeConfig.SetConfig(db, LiabilityCategory.INCOME_MANAGEMENT, feature + "@公設電費", PriceType.SET, 200, 1, PriceType.NOTSET, 0, 1, 0, "147A", null, null);
+                ChargeRelation2.InitialChargeRelation(db, ChargeRelation2.SourceType.APARTMENT, apt.ApartmentGUID, feature, apt.ApartmentGUID, owner);
+                // a repair fund repeated every quarter from its template (Creator '*' + its cycle)
+                new IncomeLiability("**147A", LiabilityCategory.INCOME_MAINTAIN, "2031年1-3月維修基金", apt.ApartmentGUID, owner, Item(apt.ApartmentGUID, ""), 900, 0, new DateTime(2031, 1, 1), new DateTime(2031, 1, 21)).AddToDB(db);
+
+                IncomeLiability[] due = IncomeLiability.CreateChargeableLiability(db, "", apt, begin, deadline, false);
+                Assert.Equal(new[] { "2031年4月" + feature + "管理費:1679:10", "2031年4-6月公設電費:200:0", "2031年4-6月維修基金:900:0" },
+                    due.Select(l => l.Title + ":" + l.Charge + ":" + l.CashToken));
+                Assert.True(due.All(l => l.IsPreview && l.OwnerGUID == owner && l.ApartmentGUID == apt.ApartmentGUID && l.DateEnd == deadline));
+                Assert.Equal(new[] { "30.25 坪", "203205" }, new[] { due[0].Item.Spec, due[0].Item.TokenDeadline });
+                foreach (IncomeLiability l in due)
+                {
+                    l.AddToDB(db);
+                }
+                Assert.Empty(IncomeLiability.CreateChargeableLiability(db, "", apt, begin, deadline, false));
+                Assert.Equal(due.Select(l => l.LiabilityGUID).OrderBy(g => g), IncomeLiability.CreateChargeableLiability(db, "", apt, begin, deadline, true).Select(l => l.LiabilityGUID).OrderBy(g => g));
+                Assert.Equal(new[] { "2031年5月" + feature + "管理費" }, IncomeLiability.CreateChargeableLiability(db, "", apt, begin.AddMonths(1), deadline.AddMonths(1), false).Select(l => l.Title));
+
+                // a parking space's fee follows the feature in force from the 1st of this month
+                DateTime month = new DateTime(DateTime.Now.Year, DateTime.Now.Month, 1);
+                ChargeConfig.SetConfig(db, LiabilityCategory.INCOME_CLEANING, garage, PriceType.SET, 800, 1, PriceType.NOTSET, 0, 1, 0, "123456789ABC", null, null);
+                ChargeConfig.SetConfig(db, LiabilityCategory.INCOME_CLEANING, garage2, PriceType.SET, 1100, 1, PriceType.NOTSET, 0, 1, 0, "123456789ABC", null, null);
+                ChargeRelation2.InitialChargeRelation(db, ChargeRelation2.SourceType.PARKINGAREA, area.ParkingAreaGUID, garage, apt.ApartmentGUID, owner);
+                ChargeRelation2.UpdateChargeFeature(db, area.ParkingAreaGUID, garage2);
+                Assert.Equal(800, IncomeLiability.CreateChargeableLiability(db, "", area, month.AddMonths(-1), month, false).Single().Charge);
+                IncomeLiability fee = IncomeLiability.CreateChargeableLiability(db, "", area, month, month.AddDays(20), false).Single();
+                Assert.Equal(new object[] { LiabilityCategory.INCOME_CLEANING, 1100, month.ToString("yyyy年M月") + garage2 + "清潔費" }, new object[] { fee.Category, fee.Charge, fee.Title });
             }
         }
     }

@@ -416,7 +416,7 @@ namespace CALLANO.Data.ImmovableCore
             var r = dbSession.QuerySingleDataRow(ChargeRelation2.TABLE_NAME
                             , new string[] { ChargeRelation2.COL_4_CHARGEFEATURE }
                             , new string[] { ChargeRelation2.COL_1_SOURCEGUID, ChargeRelation2.COL_2_STARTTIME, ChargeRelation2.COL_3_ENDTIME }
-                            , new DbSession.WhereOp[] { DbSession.WhereOp.EQ, DbSession.WhereOp.LE, DbSession.WhereOp.GE }
+                            , new DbSession.WhereOp[] { DbSession.WhereOp.EQ, DbSession.WhereOp.LE, DbSession.WhereOp.GT }
                             , new object[] { ParkingAreaGUID, time, time });
             if (r == null) { return null; }
             return r[ChargeRelation2.COL_4_CHARGEFEATURE].ToString();
