@@ -1,9 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using CALLANO.Data.FinanceCore;
 using CALLANO.Data.ImmovableCore;
 using CALLANO.DBStructure;
+using Sytetro.BankUtility;
 using Sytetro.Database;
+using Sytetro.welneTiaCore.PeriodCycleUtility;
 using Xunit;
 
 namespace CALLANO.Tests.Data
@@ -147,6 +150,57 @@ namespace CALLANO.Tests.Data
                 Assert.Equal(800, IncomeLiability.CreateChargeableLiability(db, "", area, month.AddMonths(-1), month, false).Single().Charge);
                 IncomeLiability fee = IncomeLiability.CreateChargeableLiability(db, "", area, month, month.AddDays(20), false).Single();
                 Assert.Equal(new object[] { LiabilityCategory.INCOME_CLEANING, 1100, month.ToString("yyyy年M月") + garage2 + "清潔費" }, new object[] { fee.Category, fee.Charge, fee.Title });
+            }
+        }
+
+        static readonly DateTime Month = new DateTime(DateTime.Now.Year, DateTime.Now.Month, 1);
+
+        /// <summary>This month's receivables of an apartment (due on the 21st), written as J3 leaves them.</summary>
+        static List<IncomeLiability> Due(DbSession db, string apt, string owner, params int[] charges)
+        {
+            List<IncomeLiability> due = new List<IncomeLiability>();
+            foreach (int charge in charges)
+            {
+                IncomeLiability l = new IncomeLiability("", LiabilityCategory.INCOME_MANAGEMENT, Month.ToString("yyyy年M月") + "管理費" + due.Count, apt, owner, Item(apt, "5F-2"), charge, 0, Month, Month.AddDays(20));
+                l.AddToDB(db);
+                due.Add(l);
+            }
+            return due;
+        }
+
+        [Fact]
+        public void IssueABill()
+        {
+            using (DbSession db = Db.Community().ToSession())
+            {
+                string apt = Db.New(), owner = Db.New();
+                List<IncomeLiability> due = Due(db, apt, owner, 1500, 300);
+                IncomeBill bill = new IncomeBill(db, "", Month, Month.AddDays(20), due, false, null, null, true, IncomeBill.WRITEOFF_REGULAR);
+                Assert.StartsWith("1N", bill.WriteOffCode);
+                Assert.Equal(new[] { 1800, 1800, 0 }, new[] { bill.TotalCharge(db), bill.CurrentCharge(db), bill.PastCharge(db) });
+                Assert.Equal(bill.BillGuid, new IncomeBill(db, "", Month, Month.AddDays(20), due, false, null, null, true, IncomeBill.WRITEOFF_REGULAR).BillGuid);
+
+                int code = BillCode.QueryCode(db, bill.BillGuid);
+                Assert.InRange(code, 10000, 99999);
+                Assert.Equal(bill.BillGuid, BillCode.QueryBill(db, new[] { code })[code]);
+                Assert.Equal(bill.BillGuid, IncomeBill.QueryIncomeBills(db, new[] { code })[code].BillGuid);
+                IncomeBill read = IncomeBill.QueryIncomeBills(db, new[] { bill.BillGuid }).Single();
+                Assert.Equal(new object[] { 1800, apt, owner, 2 }, new object[] { read.TotalCharge(db), read.ApartmentGuid(db), read.OwnerGuids(db).Single(), read.Liabilities(db).Count });
+                MonthCycle cycle = MonthCycle.MonthlyCycle();
+                Assert.Equal(Month.ToString("yyyy年M月") + "定期管理費", read.GetBillTitle(db, cycle));
+
+                // the printed notice's barcodes carry the bill's code and its charge
+                BarcodeInfo codes = BankBarcode.GenerateCollectBarcode("812", "", "6V1", "1234567", code, read.TotalCharge(db), read.StartTime, read.Deadline);
+                Assert.EndsWith(code.ToString("D05"), codes.CodeB);
+                Assert.EndsWith("000001800", codes.CodeA3);
+
+                // at the counter: a code of its own; a preview is not written
+                IncomeBill counter = new IncomeBill(db, "", Month, Month.AddDays(20), Due(db, apt, owner, 700), false, null, null, true, IncomeBill.WRITEOFF_RECURRING);
+                Assert.Equal(new object[] { "1A", "臨櫃管理費" }, new object[] { counter.WriteOffCode.Substring(0, 2), counter.GetBillTitle(db, cycle) });
+                Assert.NotEqual(code, BillCode.QueryCode(db, counter.BillGuid));
+                IncomeBill preview = new IncomeBill(db, "", Month, Month.AddDays(20), Due(db, apt, owner, 500), false, null, null, false, IncomeBill.WRITEOFF_REGULAR);
+                Assert.Equal(new object[] { true, "(未出帳)" }, new object[] { preview.IsPreview, preview.GetBillTitle(db, cycle) });
+                Assert.Empty(IncomeBill.QueryIncomeBills(db, new[] { preview.BillGuid }));
             }
         }
     }
