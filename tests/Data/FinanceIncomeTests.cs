@@ -203,5 +203,70 @@ namespace CALLANO.Tests.Data
                 Assert.Empty(IncomeBill.QueryIncomeBills(db, new[] { preview.BillGuid }));
             }
         }
+
+        static readonly MonthCycle Monthly = MonthCycle.MonthlyCycle();
+
+        /// <summary>This month's regular bill over new receivables of an apartment.</summary>
+        static IncomeBill Bill(DbSession db, string apt, string owner, char prefix, params int[] charges)
+        {
+            return new IncomeBill(db, "", Month, Month.AddDays(20), Due(db, apt, owner, charges), false, null, null, true, prefix);
+        }
+
+        static string[] Flows(DbSession db, IEnumerable<IncomeLiability> liabilities)
+        {
+            return AssetFlow.GetLiabilityFlows(db, liabilities.Select(l => "1" + l.LiabilityGUID).ToArray())
+                .Select(f => f.FromSubjectGUID + ">" + f.ToSubjectGUID + ":" + f.Amount + ":" + f.ReceiptNumber).OrderBy(f => f).ToArray();
+        }
+
+        [Fact]
+        public void RecordAPayment()
+        {
+            using (DbSession db = Db.Community().ToSession())
+            {
+                string apt = Db.New(), owner = Db.New(), receipter = Db.New(), message;
+                DateTime now = DateTime.Now;
+                IncomeBill bill = Bill(db, apt, owner, IncomeBill.WRITEOFF_REGULAR, 1500, 300);
+                Assert.True(bill.ReceiptBill(db, "c", "社區", "5F-2", Subject.CASH_GUID, "王先生", receipter, IncomeBill.ForceReceiptType.Deny, 1800, now, Monthly, out message), message);
+                string number = bill.ReceiptNumber;
+                Assert.StartsWith("收A" + now.ToString("yyyyMMdd-"), number);
+                IncomeBill paid = IncomeBill.QueryBillByReceiptNumber(db, number);
+                Assert.Equal(new object[] { bill.BillGuid, 1800, receipter, true }, new object[] { paid.BillGuid, paid.ReceiptAmount, paid.ReceipterGuid, paid.IsReceipt });
+                Assert.All(paid.Liabilities(db), l => Assert.Equal(bill.BillGuid, l.ReceiptGUID));
+                Assert.Equal(new[] { "LIABSUB-000>COMMSUB-001:1500:" + number, "LIABSUB-000>COMMSUB-001:300:" + number }, Flows(db, paid.Liabilities(db)));
+                Assert.Throws<Exception>(() => bill.ReceiptBill(db, "c", "社區", "5F-2", Subject.CASH_GUID, "王先生", receipter, IncomeBill.ForceReceiptType.Deny, 1800, now, Monthly, out message));
+
+                // paid over the bill: the rest stands as a credit that the next bill takes off
+                IncomeBill over = Bill(db, apt, owner, IncomeBill.WRITEOFF_REGULAR, 1000);
+                Assert.True(over.ReceiptBill(db, "c", "社區", "5F-2", Subject.CASH_GUID, "王先生", receipter, IncomeBill.ForceReceiptType.Deny, 1200, now, Monthly, out message), message);
+                Assert.Equal(number.Substring(0, number.Length - 5) + (int.Parse(number.Substring(number.Length - 5)) + 1).ToString("D5"), over.ReceiptNumber);
+                IncomeLiability credit = new IncomeLiability(db.QuerySingleDataRow(Liability.TABLE_NAME, new[] { Liability.COL_6_APARTMENT, Liability.COL_1_CATEGORY }, new object[] { apt, (int)LiabilityCategory.INCOME_OVERCHARGE }));
+                Assert.Equal(new object[] { -200, false }, new object[] { credit.Charge, credit.IsReceipt });
+                List<IncomeLiability> next = Due(db, apt, owner, 1000);
+                next.Add(credit);
+                Assert.Equal(800, new IncomeBill(db, "", Month, Month.AddDays(20), next, false, null, null, false, IncomeBill.WRITEOFF_REGULAR).TotalCharge(db));
+
+                // through the cashier centre, by cheque, by a store's collection
+                string serial = Db.New();
+                db.Insert(Subject.TABLE_NAME, new[] { Subject.COL_0_GUID, Subject.COL_1_ACCOUNT, Subject.COL_2_NAME, Subject.COL_3_CATEGORY, Subject.COL_7_ISLIVE }, new object[] { "CNT-" + serial, "M", "收銀中心", (int)SubjectCategory.AssetCenter, true });
+                IncomeBill center = Bill(db, apt, owner, IncomeBill.WRITEOFF_REGULAR, 600);
+                Assert.True(center.ReceiptBillByCenter(db, "c", "社區", "5F-2", serial, "王先生", receipter, IncomeBill.ForceReceiptType.Deny, 600, now, Monthly, out message, null), message);
+                Assert.StartsWith("收M", center.ReceiptNumber);
+                Assert.Equal(new[] { "LIABSUB-000>CNT-" + serial + ":600:" + center.ReceiptNumber }, Flows(db, center.Liabilities(db)));
+
+                IncomeBill cheque = Bill(db, apt, owner, IncomeBill.WRITEOFF_REGULAR, 900);
+                Assert.True(cheque.ReceiptBillByCheck(db, "c", "社區", "5F-2", Monthly, Monthly, "陳大明", "123-456", now.AddDays(10), "AB0001", "812 台新", "王先生", receipter, IncomeBill.ForceReceiptType.Deny, 900, now, out message), message);
+                Assert.StartsWith("收B", cheque.ReceiptNumber);
+                CheckLiability check = CheckLiability.QueryCheckByIncomeBill(db, cheque.BillGuid);
+                Assert.Equal(new object[] { 900, "AB0001" }, new object[] { check.Charge, check.Item.Number });
+
+                IncomeBill store = Bill(db, apt, owner, IncomeBill.WRITEOFF_REGULAR, 400);
+                Dictionary<string, object[]> collected = new Dictionary<string, object[]> { { store.BillGuid, new object[] { 400, "7-11", now, "王先生", 10 } } };
+                DepositInTransitLiability transit = IncomeBill.ReceiptBillsByDepositInTransit(db, collected, "c", "社區", now, receipter, IncomeBill.ForceReceiptType.Deny, "超商代收", "台新", Monthly, Monthly, out message);
+                Assert.True(transit != null, message);
+                store = new IncomeBill(db, store.BillGuid);
+                Assert.Equal(new object[] { 400, store.ReceiptNumber }, new object[] { transit.Charge, transit.OwnerGUIDs });
+                Assert.StartsWith("收DT", store.ReceiptNumber);
+            }
+        }
     }
 }

@@ -380,6 +380,8 @@ namespace CALLANO.Data.FinanceCore
         public void AddToDB(DbSession dbSession)
         {
             dbSession.TransactionBegin();
+            try
+            {
 
             int cnt = dbSession.QueryScaleData(Liability.TABLE_NAME,
                 new string[] { Liability.COL_0_GUID },
@@ -391,6 +393,12 @@ namespace CALLANO.Data.FinanceCore
             }
             
             dbSession.TransactionCommit();
+            }
+            catch (Exception)
+            {
+                dbSession.TransactionRollback();
+                throw;
+            }
 
             IsPreview = false;
         }
@@ -988,6 +996,7 @@ namespace CALLANO.Data.FinanceCore
                 if (checkBIllRow == null)
                 {
                     message = "無效的帳單代碼: " + receipt.BillGuid;    // LIABSUB-86
+                    dbSession.TransactionRollback();
                     return null;
                 }
 
@@ -996,6 +1005,7 @@ namespace CALLANO.Data.FinanceCore
                 if (receipt.IsReceipt)
                 {
                     message = "無法對已銷帳的帳單進行銷帳";    // LIABSUB-86
+                    dbSession.TransactionRollback();
                     return null;
                 }
 
@@ -1014,6 +1024,7 @@ namespace CALLANO.Data.FinanceCore
                     if (realReceipt != 0)
                     {
                         message = "指定併入下期管理費，但實收金額卻不等於 0";
+                        dbSession.TransactionRollback();
                         return null;
                     }
                     toSubjectGuid = "";     // LIABSUB-181
@@ -1113,6 +1124,7 @@ namespace CALLANO.Data.FinanceCore
                         else
                         {
                             message = "金額不足";
+                            dbSession.TransactionRollback();
                             return null;
                         }
                     }
