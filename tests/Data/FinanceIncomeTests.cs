@@ -268,5 +268,65 @@ namespace CALLANO.Tests.Data
                 Assert.StartsWith("收DT", store.ReceiptNumber);
             }
         }
+
+        [Fact]
+        public void PaymentRules()
+        {
+            string apt = Db.New(), owner = Db.New(), receipter = Db.New(), message;
+            DateTime now = DateTime.Now;
+            IncomeLiability after;
+            using (DbSession db = Db.Community().ToSession())
+            {
+                // Deny refuses what another bill has paid already; Force pays the rest
+                List<IncomeLiability> due = Due(db, apt, owner, 1500, 300);
+                IncomeBill first = new IncomeBill(db, "", Month, Month.AddDays(20), due.Take(1).ToList(), false, null, null, true, IncomeBill.WRITEOFF_REGULAR);
+                IncomeBill both = new IncomeBill(db, "", Month, Month.AddDays(20), due, false, null, null, true, IncomeBill.WRITEOFF_REGULAR);
+                Assert.True(first.ReceiptBill(db, "c", "社區", "5F-2", Subject.CASH_GUID, "王先生", receipter, IncomeBill.ForceReceiptType.Deny, 1500, now, Monthly, out message), message);
+                Assert.False(both.ReceiptBill(db, "c", "社區", "5F-2", Subject.CASH_GUID, "王先生", receipter, IncomeBill.ForceReceiptType.Deny, 300, now, Monthly, out message));
+                Assert.EndsWith("重複銷帳", message);
+                Assert.False(both.ReceiptBill(db, "c", "社區", "5F-2", Subject.CASH_GUID, "王先生", receipter, IncomeBill.ForceReceiptType.Deny, 300, now.AddDays(1), Monthly, out message));
+                Assert.StartsWith("收入日期不得大於今天", message);
+                Assert.True(both.ReceiptBill(db, "c", "社區", "5F-2", Subject.CASH_GUID, "王先生", receipter, IncomeBill.ForceReceiptType.Force, 300, now, Monthly, out message), message);
+                Assert.Equal(new[] { first.BillGuid, both.BillGuid }, due.Select(l => new IncomeLiability(db, l.LiabilityGUID).ReceiptGUID));
+
+                // Delay carries the whole bill to the next period (nothing may be paid now)
+                IncomeBill delayed = Bill(db, apt, owner, IncomeBill.WRITEOFF_REGULAR, 700, 200);
+                Assert.False(delayed.ReceiptBill(db, "c", "社區", "5F-2", Subject.CASH_GUID, "王先生", receipter, IncomeBill.ForceReceiptType.Delay, 100, now, Monthly, out message));
+                Assert.Equal("指定併入下期管理費，但實收金額卻不等於 0", message);
+                Assert.True(delayed.ReceiptBill(db, "c", "社區", "5F-2", Subject.CASH_GUID, "王先生", receipter, IncomeBill.ForceReceiptType.Delay, 0, now, Monthly, out message), message);
+                Assert.StartsWith("收Z", delayed.ReceiptNumber);
+                IncomeLiability[] carried = IncomeLiability.QueryLiabilitiesByItemGUID(db, delayed.BillGuid);
+                Assert.Equal(new[] { 200, 700 }, carried.Select(l => l.Charge).OrderBy(c => c));
+                Assert.True(carried.All(l => !l.IsReceipt && l.DateEnd == DbDateTime.INFINITE_TIME));
+
+                // short on a regular bill: the paid part is split off and the bill is issued again at the counter
+                IncomeBill shortBill = Bill(db, apt, owner, IncomeBill.WRITEOFF_REGULAR, 1500, 300);
+                List<IncomeLiability> owed = shortBill.Liabilities(db);
+                string original = shortBill.BillGuid;
+                Assert.True(shortBill.ReceiptBill(db, "c", "社區", "5F-2", Subject.CASH_GUID, "王先生", receipter, IncomeBill.ForceReceiptType.Deny, 1000, now, Monthly, out message), message);
+                Assert.NotEqual(original, shortBill.BillGuid);
+                Assert.StartsWith("1A", shortBill.WriteOffCode);
+                Assert.False(new IncomeBill(db, original).IsReceipt);
+                Assert.Equal(new[] { "500:False", "300:False" }, owed.Select(l => new IncomeLiability(db, l.LiabilityGUID)).Select(l => l.Charge + ":" + l.IsReceipt));
+                IncomeLiability part = shortBill.Liabilities(db).Single(l => l.IsReceipt);
+                Assert.Equal(new object[] { 1000, owed[0].Title }, new object[] { part.Charge, part.Title });
+
+                // other bills must be paid in full; the refusal leaves the session's transaction closed
+                IncomeBill goods = Bill(db, apt, owner, IncomeBill.WRITEOFF_ITEMGOODS, 400);
+                Assert.False(goods.ReceiptBill(db, "c", "社區", "5F-2", Subject.CASH_GUID, "王先生", receipter, IncomeBill.ForceReceiptType.Deny, 300, now, Monthly, out message));
+                Assert.Equal("金額不足", message);
+                after = Due(db, apt, owner, 50).Single();
+
+                // nothing is written before a closed period
+                FinanceClosed.Close(db, new DateTime(2000, 1, 1), new DateTime(2001, 1, 1), receipter, "2000", "{}");
+                IncomeLiability old = new IncomeLiability("", LiabilityCategory.INCOME_MANAGEMENT, "2000年6月管理費", apt, owner, Item(apt, "5F-2"), 100, 0, new DateTime(2000, 6, 1), new DateTime(2000, 6, 21));
+                Assert.StartsWith("無法寫入關帳日", Assert.Throws<Exception>(() => old.AddToDB(db)).Message);
+                Assert.Null(new IncomeLiability(db, old.LiabilityGUID).LiabilityGUID);
+            }
+            using (DbSession other = Db.Community().ToSession())
+            {
+                Assert.Equal(50, new IncomeLiability(other, after.LiabilityGUID).Charge);
+            }
+        }
     }
 }
