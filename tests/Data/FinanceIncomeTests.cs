@@ -328,5 +328,24 @@ namespace CALLANO.Tests.Data
                 Assert.Equal(50, new IncomeLiability(other, after.LiabilityGUID).Charge);
             }
         }
+
+        [Fact]
+        public void VoidAnUnpaidBill()
+        {
+            using (DbSession db = Db.Community().ToSession())
+            {
+                string apt = Db.New(), owner = Db.New(), receipter = Db.New(), message;
+                IncomeBill bill = Bill(db, apt, owner, IncomeBill.WRITEOFF_REGULAR, 1500, 300);
+                List<IncomeLiability> due = bill.Liabilities(db);
+                Assert.True(bill.DisposeBill(db, "c", "社區", "5F-2", "王先生", receipter, DateTime.Now, Monthly, out message), message);
+                IncomeBill voided = new IncomeBill(db, bill.BillGuid);
+                Assert.Equal(new object[] { true, 0, 0 }, new object[] { voided.IsReceipt, voided.ReceiptAmount, voided.TotalCharge(db) });
+                Assert.StartsWith("收Z", voided.ReceiptNumber);
+                Assert.Equal(new[] { due[0].Title + ":1500", due[1].Title + ":300", "塗銷" + due[0].Title + ":-1500", "塗銷" + due[1].Title + ":-300" },
+                    voided.Liabilities(db).Select(l => l.Title + ":" + l.Charge).OrderBy(t => t, StringComparer.Ordinal));
+                Assert.True(voided.Liabilities(db).All(l => l.ReceiptGUID == bill.BillGuid));
+                Assert.Equal(new[] { "@" + due[0].LiabilityGUID, "@" + due[1].LiabilityGUID }.OrderBy(g => g), voided.Liabilities(db).Where(l => l.Charge < 0).Select(l => l.LiabilityGUID).OrderBy(g => g));
+            }
+        }
     }
 }
