@@ -390,9 +390,12 @@ namespace CALLANO.Data.FinanceCore
                 string billGuid = drBill[Bill.COL_0_GUID].ToString();
                 dicBills.Add(billGuid, new IncomeBill(drBill));
             }
+            HashSet<string> listed = new HashSet<string>();
             foreach (DataRow drTemp in dtTemp.Rows)
             {
                 string receipt = drTemp[Liability.COL_8_RECEIPT].ToString();
+                if (!listed.Add(receipt))
+                    continue;
                 if (receipt.StartsWith("*"))
                 {
                     string receiptGuid = receipt.Substring(1);
