@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Data;
 using System.Linq;
 using CALLANO.Data.FinanceCore;
 using CALLANO.Data.GoodsCore;
@@ -402,6 +403,71 @@ namespace CALLANO.Tests.Data
                 Assert.Equal(new[] { "管理費儲值:1000", "通用儲值:500" }, PrepaidUtility.QueryApartmentPrepaidFlowsSummary(db, apt, now.AddSeconds(-30)).Select(p => p.title + ":" + p.charge).OrderBy(t => t));
                 Assert.Equal(new[] { 1500, -1200, -250, 0 }, PrepaidUtility.QueryApartmentPrepaidFlows(db, apt, now.AddMinutes(-2)).Select(b => b.amount));
                 Assert.Equal(50, PrepaidUtility.QueryCommunityPrepaidFlowsSummary(db, now.AddMinutes(1))[apt].Sum(p => p.charge));
+            }
+        }
+
+        /// <summary>A parking space charged 1,000 a month under a fee that allows the given discounts and taxes, and its receivables for this month and the next.</summary>
+        static List<IncomeLiability> Parked(DbSession db, string apt, string[] discounts, string[] taxes)
+        {
+            ParkingArea area = new ParkingArea(Db.Community()) { Number = "B3-" + Db.New().Substring(0, 4) };
+            area.AddToDB();
+            string garage = Db.New();
+            ChargeConfig.SetConfig(db, LiabilityCategory.INCOME_CLEANING, garage, PriceType.SET, 1000, 1, PriceType.NOTSET, 0, 1, 0, "123456789ABC", discounts, taxes);
+            ChargeRelation2.InitialChargeRelation(db, ChargeRelation2.SourceType.PARKINGAREA, area.ParkingAreaGUID, garage, apt, Db.New());
+            List<IncomeLiability> due = new List<IncomeLiability>();
+            for (int i = 0; i < 2; i++)
+            {
+                IncomeLiability l = IncomeLiability.CreateChargeableLiability(db, "", area, Month.AddMonths(i), Month.AddMonths(i).AddDays(20), false).Single();
+                l.AddToDB(db);
+                due.Add(l);
+            }
+            return due;
+        }
+
+        [Fact]
+        public void Discounts()
+        {
+            using (DbSession db = Db.Community().ToSession())
+            {
+                string apt = Db.New(), name = Db.New();
+                DateTime deadline = Month.AddDays(20);
+                Discount tenth = Discount.SetDiscount(db, name + "九折", PriceType.PERCOUNT, 9, PriceType.NOTSET, 0, 0, 0, 1, "", true, true);
+                Discount yearly = Discount.SetDiscount(db, name + "兩期", PriceType.SET, 100, PriceType.SET, 5, 12, 0, 2, "預繳", true, true);
+                Discount larger = Discount.SetDiscount(db, name + "兩期大", PriceType.SET, 300, PriceType.NOTSET, 0, 0, 0, 2, "預繳", true, true);
+                Discount board = Discount.SetDiscount(db, name + "委員", PriceType.SET, 50, PriceType.NOTSET, 0, 0, 2, 2, "", true, true);
+                Discount asked = Discount.SetDiscount(db, name + "核准", PriceType.PERCOUNT, 0, PriceType.NOTSET, 0, 0, 0, 2, "", false, true);
+                Assert.Equal(tenth.DiscountGuid, Discount.GetDiscount(db, name + "九折").DiscountGuid);
+                Assert.Equal(new object[] { 2, "預繳", 2 }, new object[] { Discount.GetDiscount(db, name + "委員").UserLimit, Discount.GetDiscount(db, name + "兩期").GroupName, Discount.GetDiscount(db, name + "兩期").CountLimit });
+                Assert.Equal(5, Discount.GetAll(db).Count(d => d.Name.StartsWith(name)));
+
+                List<IncomeLiability> due = Parked(db, apt, new[] { tenth.DiscountGuid, yearly.DiscountGuid, larger.DiscountGuid, board.DiscountGuid, asked.DiscountGuid }, null);
+                Dictionary<string, List<IncomeLiability>> map = Discount.ComputeAvailableDiscounts(due);
+                Assert.Equal(10, map.Count);
+                // of one group the larger discount stays; a committee-only one needs a committee member; one not accepted by the working meeting waits for a hand
+                Assert.Equal(new[] { name + "九折優惠：:-200:0", name + "兩期大優惠：:-300:0" }, Discount.ComputeDiscountResults(db, apt, deadline, map, false).Select(r => r.ChargeName.Substring(0, r.ChargeName.IndexOf('：') + 1) + ":" + r.Charge + ":" + r.Token));
+                Assert.Equal(new[] { -200, -300, -2000 }, Discount.ComputeDiscountResults(db, apt, deadline, map, true).Select(r => r.Charge));
+                string term = Db.New();
+                db.Insert("CommissarTerm", new[] { "CommissarTermGUID", "StartDate", "FinishDate" }, new object[] { term, Month.AddYears(-1), Month.AddYears(1) });
+                db.Insert("Commissar", new[] { "CommissarTermGUID", "ApartmentGUID", "CreateTime" }, new object[] { term, apt, Month.AddYears(-1) });
+                Assert.Equal(new[] { -200, -300, -50 }, Discount.ComputeDiscountResults(db, apt, deadline, map, false).Select(r => r.Charge));
+                // only the discounts asked for; a two-period one not on one period
+                DiscountResult tenthOff = Discount.ComputeDiscountResults(db, apt, deadline, map, true, new List<string> { tenth.DiscountGuid + ":" }).Single();
+                Assert.Equal(new object[] { -200, tenth.DiscountGuid + ":" }, new object[] { tenthOff.Charge, tenthOff.Key });
+                Assert.Equal(new[] { -100 }, Discount.ComputeDiscountResults(db, apt, deadline, Discount.ComputeAvailableDiscounts(due.Take(1).ToList()), false).Select(r => r.Charge));
+                Assert.Equal(new[] { -100, 5 }, new[] { yearly.DiscountCharge(0), yearly.DiscountToken(0) });
+
+                // the bill takes the discount off; paying it books the discount
+                IncomeBill bill = new IncomeBill(db, "", Month, deadline, due, false, null, null, true, IncomeBill.WRITEOFF_REGULAR);
+                Assert.Equal(new[] { 1450, -550 }, new[] { bill.TotalCharge(db), bill.TotalDiscount(db) });
+                string message;
+                Assert.True(bill.ReceiptBill(db, "c", "社區", "5F-2", Subject.CASH_GUID, "王先生", Db.New(), IncomeBill.ForceReceiptType.Deny, 1450, DateTime.Now, Monthly, out message), message);
+                DataTable booked = db.QueryDataTable(AssetFlow.TABLE_NAME, new[] { AssetFlow.COL_2_TO_SUBJECT_GUID, AssetFlow.COL_5_RECEIPTNUMBER }, new object[] { "LIABSUB-253", bill.ReceiptNumber });
+                Assert.Equal(new[] { 50, 200, 300 }, booked.Rows.Cast<DataRow>().Select(r => Convert.ToInt32(r[AssetFlow.COL_4_AMOUNT])).OrderBy(a => a));
+
+                Discount.RemoveDiscount(db, tenth.DiscountGuid);
+                Assert.Null(Discount.GetDiscount(db, name + "九折"));
+                Assert.Null(Discount.SetDiscount(db, name + "兩期", PriceType.NOTSET, 0, PriceType.NOTSET, 0, 0, 0, 0, "", true, true));
+                Assert.Null(Discount.GetDiscount(db, name + "兩期"));
             }
         }
     }
