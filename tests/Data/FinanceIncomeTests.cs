@@ -470,5 +470,39 @@ namespace CALLANO.Tests.Data
                 Assert.Null(Discount.GetDiscount(db, name + "兩期"));
             }
         }
+
+        [Fact]
+        public void Taxes()
+        {
+            using (DbSession db = Db.Community().ToSession())
+            {
+                string apt = Db.New(), name = Db.New(), message;
+                Tax vat = Tax.SetTax(db, name + "營業稅", PriceType.PERCOUNT, 5, 0, 1, "", true, true);
+                Tax stamp = Tax.SetTax(db, name + "印花", PriceType.SET, 10, 0, 2, "印花", true, true);
+                Tax stamp2 = Tax.SetTax(db, name + "印花二", PriceType.SET, 30, 0, 2, "印花", true, true);
+                Assert.Equal(vat.TaxGuid, Tax.GetTax(db, name + "營業稅").TaxGuid);
+                Assert.Equal(3, Tax.GetAll(db).Count(t => t.Name.StartsWith(name)));
+                Assert.Equal(new[] { 51, 50 }, new[] { new Tax("", PriceType.PERCOUNT_AC, 5, 0, 1, "", true, true, Month, Month).TaxCharge(1010), new Tax("", PriceType.PERCOUNT_DEC, 5, 0, 1, "", true, true, Month, Month).TaxCharge(1010) });
+
+                List<IncomeLiability> due = Parked(db, apt, null, new[] { vat.TaxGuid, stamp.TaxGuid, stamp2.TaxGuid });
+                Dictionary<string, List<IncomeLiability>> map = Tax.ComputeAvailableTaxs(due);
+                Assert.Equal(3, map.Count);
+                // 5% of 2,000; of one group the higher tax stays (30 for each of two periods)
+                Assert.Equal(new[] { 100, 60 }, Tax.ComputeTaxResults(db, apt, map, false).Select(r => r.Charge));
+                Assert.Equal(new[] { 100 }, Tax.ComputeTaxResults(db, apt, map, false, map.Keys.Where(k => k.StartsWith(vat.TaxGuid)).ToList()).Select(r => r.Charge));
+                Assert.Empty(Tax.ComputeTaxResults(db, apt, Tax.ComputeAvailableTaxs(due.Take(1).ToList()), false).Where(r => r.Group != ""));
+
+                IncomeBill bill = new IncomeBill(db, "", Month, Month.AddDays(20), due, false, null, null, true, IncomeBill.WRITEOFF_REGULAR);
+                Assert.Equal(new[] { 2160, 160 }, new[] { bill.TotalCharge(db), bill.TotalTax(db) });
+                Assert.True(bill.ReceiptBill(db, "c", "社區", "5F-2", Subject.CASH_GUID, "王先生", Db.New(), IncomeBill.ForceReceiptType.Deny, 2160, DateTime.Now, Monthly, out message), message);
+                DataTable booked = db.QueryDataTable(AssetFlow.TABLE_NAME, new[] { AssetFlow.COL_1_FROM_SUBJECT_GUID, AssetFlow.COL_5_RECEIPTNUMBER }, new object[] { "LIABSUB-250", bill.ReceiptNumber });
+                Assert.Equal(new[] { 60, 100 }, booked.Rows.Cast<DataRow>().Select(r => Convert.ToInt32(r[AssetFlow.COL_4_AMOUNT])).OrderBy(a => a));
+
+                Tax.RemoveTax(db, vat.TaxGuid);
+                Assert.Null(Tax.GetTax(db, name + "營業稅"));
+                Assert.Null(Tax.SetTax(db, name + "印花", PriceType.NOTSET, 0, 0, 0, "", true, true));
+                Assert.Null(Tax.GetTax(db, name + "印花"));
+            }
+        }
     }
 }
