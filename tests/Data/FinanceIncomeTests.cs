@@ -504,5 +504,47 @@ namespace CALLANO.Tests.Data
                 Assert.Null(Tax.GetTax(db, name + "印花"));
             }
         }
+
+        [Fact]
+        public void ServicePoints()
+        {
+            using (DbSession db = Db.Community().ToSession())
+            {
+                string apt = Db.New(), other = Db.New(), day = DateTime.Now.ToString("yyyyMMdd-"), granted = "收A" + day + "70001", reservation = Db.New(), reservation2 = Db.New();
+                DateTime now = DateTime.Now, before = now.AddMinutes(-5), first = now.AddMinutes(-4), second = now.AddMinutes(-3);
+                TokenFlow.CreateTokenFlow(db, TokenFlow.TokenType.TOKEN_TYPE_FREE, apt, "回饋一", granted, 100, Month.AddMonths(1).ToString("yyyyMM"), before);
+                TokenFlow.CreateTokenFlow(db, TokenFlow.TokenType.TOKEN_TYPE_FREE, apt, "回饋二", "收A" + day + "70002", 50, Month.AddMonths(2).ToString("yyyyMM"), before);
+                TokenFlow.CreateTokenFlow(db, TokenFlow.TokenType.TOKEN_TYPE_PAID, apt, "加購", "收K" + day + "70003", 30, "", before);
+                Assert.Equal(new[] { "TOKEN_TYPE_FREE:150", "TOKEN_TYPE_PAID:30" }, TokenFlow.QueryApartmentTokenMap(db, apt, now).Select(p => p.Key + ":" + p.Value).OrderBy(t => t));
+                Assert.Equal("150;2", TokenFlow.QueryApartmentTokenMap2(db, apt, now)[TokenFlow.TokenType.TOKEN_TYPE_FREE]);
+                Assert.Equal(new[] { 180, 180, 180 }, new[] { TokenFlow.QueryApartmentTokenSum(db, apt, now), TokenFlow.QueryApartmentTokenSum(db, apt), TokenFlow.QueryApartmentsTokenSum(db, now)[apt] });
+
+                // a charge takes the points of the earliest deadline first
+                Dictionary<TokenFlow.TokenType, int> left = TokenFlow.ChargeToken(db, apt, first, TokenFlow.TokenType.TOKEN_TYPE_BOTH, 120, "洗衣", "*" + reservation);
+                Assert.Equal(new[] { 30, 30 }, new[] { left[TokenFlow.TokenType.TOKEN_TYPE_FREE], left[TokenFlow.TokenType.TOKEN_TYPE_PAID] });
+                Assert.Equal(-120, TokenFlow.GetReservationAmount(db, reservation));
+                Assert.Equal(new[] { -100, -20 }, TokenFlow.GetReservationApartmentToken(db, reservation).Select(f => f.amount).OrderBy(a => a));
+                Assert.Equal(2, TokenFlow.QueryApartmentTokenFlows(db, apt, true).Count(f => f.number == "*" + reservation));
+                Assert.Equal(new[] { -100, -20 }, TokenFlow.QueryApartmentTokenFlows(db, apt, before).Where(f => f.number == "*" + reservation).Select(f => f.amount).OrderBy(a => a));
+
+                // short: refused, or forced into a debt of the rest
+                Assert.Equal("點數不足", Assert.Throws<Exception>(() => TokenFlow.ChargeToken(db, apt, second, TokenFlow.TokenType.TOKEN_TYPE_BOTH, 100, "洗衣", "*" + reservation2)).Message);
+                TokenFlow.ChargeToken(db, apt, second, TokenFlow.TokenType.TOKEN_TYPE_BOTH, 100, "洗衣", "*" + reservation2, true);
+                Assert.Equal(-40, TokenFlow.QueryApartmentTokenSum(db, apt, now));
+                TokenFlow.CreateTokenFlow(db, TokenFlow.TokenType.TOKEN_TYPE_FREE, other, "回饋", "收A" + day + "70004", 50, Month.AddMonths(1).ToString("yyyyMM"), before);
+                Assert.Equal("點數不足", Assert.Throws<Exception>(() => TokenFlow.ChargeToken(db, other, first, TokenFlow.TokenType.TOKEN_TYPE_FREE, 80, "洗衣", "*" + Db.New())).Message);
+                TokenFlow.ChargeToken(db, other, first, TokenFlow.TokenType.TOKEN_TYPE_FREE, 80, "洗衣", "*" + Db.New(), true);
+                Assert.Equal(-30, TokenFlow.QueryApartmentTokenSum(db, other, now));
+
+                // voiding a grant: what was charged on it becomes a debt that outlives its deadline; each row keeps its own description
+                TokenFlow.DisposeTokenFlow(db, granted);
+                Assert.Equal(-140, TokenFlow.QueryApartmentTokenSum(db, apt, Month.AddMonths(1).AddDays(1)));
+                string both = "收A" + day + "70005";
+                TokenFlow.CreateTokenFlow(db, TokenFlow.TokenType.TOKEN_TYPE_FREE, other, "甲", both, 200, "", before);
+                TokenFlow.CreateTokenFlow(db, TokenFlow.TokenType.TOKEN_TYPE_FREE, other, "乙", both, 5, Month.AddMonths(3).ToString("yyyyMM"), before);
+                TokenFlow.DisposeTokenFlow(db, both);
+                Assert.Equal(new[] { "已作廢 / 乙", "已作廢 / 甲" }, TokenFlow.QueryApartmentTokenFlows(db, other, true).Where(f => f.number == both).Select(f => f.description).OrderBy(d => d));
+            }
+        }
     }
 }

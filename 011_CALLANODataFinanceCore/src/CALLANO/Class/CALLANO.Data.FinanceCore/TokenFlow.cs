@@ -83,7 +83,7 @@ namespace CALLANO.Data.FinanceCore
             }
 
             // 產生點數編號
-            string code = receiptNumber.Substring(1).Replace("-", "") + deadlineYM.Substring(2);
+            string code = receiptNumber.Substring(1).Replace("-", "") + (string.IsNullOrEmpty(deadlineYM) ? "" : deadlineYM.Substring(2));
 
             dbSession.Insert(TABLE_NAME,
                 new string[] {
@@ -210,22 +210,6 @@ namespace CALLANO.Data.FinanceCore
                                                             new object[] { dr[COL_6_AMOUNT], dr[COL_4_DESCRIPTION] }));
                     }
                 }
-                DataTable dt = dbSession.QueryDataTable(TABLE_NAME,
-                    new string[] { COL_5_RECEIPTNUMBER },
-                    new object[] { receiptNumber });
-
-                foreach (DataRow dr in dt.Rows)
-                {
-                    string oldDescription = dr[COL_4_DESCRIPTION].ToString();
-                    dbSession.Update(TABLE_NAME,
-                        new string[] { COL_6_AMOUNT, COL_4_DESCRIPTION },
-                        new object[] { 0, "已作廢 / " + oldDescription },
-                        new string[] { COL_5_RECEIPTNUMBER, COL_6_AMOUNT },
-                        new DbSession.WhereOp[] { DbSession.WhereOp.EQ, DbSession.WhereOp.NE },
-                        new object[] { receiptNumber, 0 });
-                }
-
-                #region 若點數對沖到負值，則須補充沖扣點數
                 // 找出對沖最後一筆點數
                 DataRow dr2 = dbSession.QuerySingleDataRow(TABLE_NAME,
                     new string[] {
@@ -239,6 +223,22 @@ namespace CALLANO.Data.FinanceCore
                     },
                     new object[] { receiptNumber, 0 });
 
+                DataTable dt = dbSession.QueryDataTable(TABLE_NAME,
+                    new string[] { COL_5_RECEIPTNUMBER },
+                    new object[] { receiptNumber });
+
+                foreach (DataRow dr in dt.Rows)
+                {
+                    string oldDescription = dr[COL_4_DESCRIPTION].ToString();
+                    dbSession.Update(TABLE_NAME,
+                        new string[] { COL_6_AMOUNT, COL_4_DESCRIPTION },
+                        new object[] { 0, "已作廢 / " + oldDescription },
+                        new string[] { COL_0_GUID, COL_6_AMOUNT },
+                        new DbSession.WhereOp[] { DbSession.WhereOp.EQ, DbSession.WhereOp.NE },
+                        new object[] { dr[COL_0_GUID], 0 });
+                }
+
+                #region 若點數對沖到負值，則須補充沖扣點數
                 if (dr2 == null)
                 {
                     dbSession.TransactionCommit();
@@ -851,7 +851,7 @@ namespace CALLANO.Data.FinanceCore
 
                     if (totalToken > 0)
                     {
-                        if (totalToken < charge)
+                        if (totalToken < charge && !force)
                         {
                             if (!force)
                             {
@@ -945,7 +945,7 @@ namespace CALLANO.Data.FinanceCore
                     if (map.ContainsKey(type))
                     {
                         int balance = map[type];
-                        if (balance < charge)
+                        if (balance < charge && !force)
                         {
                             if (force)
                             {
@@ -998,6 +998,18 @@ namespace CALLANO.Data.FinanceCore
                                         break;
                                     }
                                 }
+                            }
+
+                            if (restAmount > 0)
+                            {
+                                dbSession.Insert(TABLE_NAME, new string[] 
+                                {
+                                    COL_0_GUID, COL_1_CODE, COL_2_TYPE, COL_3_OWNER, COL_4_DESCRIPTION, COL_5_RECEIPTNUMBER, COL_6_AMOUNT, COL_7_CREATETIME, COL_8_DEADLINE, COL_9_CLOSED
+                                },
+                                new object[]
+                                {
+                                    GuidString.New(), "", type, apartmentGuid, description, receiptNumber, -restAmount, time, DbDateTime.INFINITE_TIME, false
+                                });
                             }
                         }
                     }
