@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
+using System.IO;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using CALLANO.Data.FinanceCore;
 using CALLANO.Data.GoodsCore;
 using CALLANO.Data.ImmovableCore;
@@ -209,7 +211,7 @@ namespace CALLANO.Tests.Data
         static readonly MonthCycle Monthly = MonthCycle.MonthlyCycle();
 
         /// <summary>This month's regular bill over new receivables of an apartment.</summary>
-        static IncomeBill Bill(DbSession db, string apt, string owner, char prefix, params int[] charges)
+        static IncomeBill NewBill(DbSession db, string apt, string owner, char prefix, params int[] charges)
         {
             return new IncomeBill(db, "", Month, Month.AddDays(20), Due(db, apt, owner, charges), false, null, null, true, prefix);
         }
@@ -227,7 +229,7 @@ namespace CALLANO.Tests.Data
             {
                 string apt = Db.New(), owner = Db.New(), receipter = Db.New(), message;
                 DateTime now = DateTime.Now;
-                IncomeBill bill = Bill(db, apt, owner, IncomeBill.WRITEOFF_REGULAR, 1500, 300);
+                IncomeBill bill = NewBill(db, apt, owner, IncomeBill.WRITEOFF_REGULAR, 1500, 300);
                 Assert.True(bill.ReceiptBill(db, "c", "社區", "5F-2", Subject.CASH_GUID, "王先生", receipter, IncomeBill.ForceReceiptType.Deny, 1800, now, Monthly, out message), message);
                 string number = bill.ReceiptNumber;
                 Assert.StartsWith("收A" + now.ToString("yyyyMMdd-"), number);
@@ -238,7 +240,7 @@ namespace CALLANO.Tests.Data
                 Assert.Throws<Exception>(() => bill.ReceiptBill(db, "c", "社區", "5F-2", Subject.CASH_GUID, "王先生", receipter, IncomeBill.ForceReceiptType.Deny, 1800, now, Monthly, out message));
 
                 // paid over the bill: the rest stands as a credit that the next bill takes off
-                IncomeBill over = Bill(db, apt, owner, IncomeBill.WRITEOFF_REGULAR, 1000);
+                IncomeBill over = NewBill(db, apt, owner, IncomeBill.WRITEOFF_REGULAR, 1000);
                 Assert.True(over.ReceiptBill(db, "c", "社區", "5F-2", Subject.CASH_GUID, "王先生", receipter, IncomeBill.ForceReceiptType.Deny, 1200, now, Monthly, out message), message);
                 Assert.Equal(number.Substring(0, number.Length - 5) + (int.Parse(number.Substring(number.Length - 5)) + 1).ToString("D5"), over.ReceiptNumber);
                 IncomeLiability credit = new IncomeLiability(db.QuerySingleDataRow(Liability.TABLE_NAME, new[] { Liability.COL_6_APARTMENT, Liability.COL_1_CATEGORY }, new object[] { apt, (int)LiabilityCategory.INCOME_OVERCHARGE }));
@@ -250,18 +252,18 @@ namespace CALLANO.Tests.Data
                 // through the cashier centre, by cheque, by a store's collection
                 string serial = Db.New();
                 db.Insert(Subject.TABLE_NAME, new[] { Subject.COL_0_GUID, Subject.COL_1_ACCOUNT, Subject.COL_2_NAME, Subject.COL_3_CATEGORY, Subject.COL_7_ISLIVE }, new object[] { "CNT-" + serial, "M", "收銀中心", (int)SubjectCategory.AssetCenter, true });
-                IncomeBill center = Bill(db, apt, owner, IncomeBill.WRITEOFF_REGULAR, 600);
+                IncomeBill center = NewBill(db, apt, owner, IncomeBill.WRITEOFF_REGULAR, 600);
                 Assert.True(center.ReceiptBillByCenter(db, "c", "社區", "5F-2", serial, "王先生", receipter, IncomeBill.ForceReceiptType.Deny, 600, now, Monthly, out message, null), message);
                 Assert.StartsWith("收M", center.ReceiptNumber);
                 Assert.Equal(new[] { "LIABSUB-000>CNT-" + serial + ":600:" + center.ReceiptNumber }, Flows(db, center.Liabilities(db)));
 
-                IncomeBill cheque = Bill(db, apt, owner, IncomeBill.WRITEOFF_REGULAR, 900);
+                IncomeBill cheque = NewBill(db, apt, owner, IncomeBill.WRITEOFF_REGULAR, 900);
                 Assert.True(cheque.ReceiptBillByCheck(db, "c", "社區", "5F-2", Monthly, Monthly, "陳大明", "123-456", now.AddDays(10), "AB0001", "812 台新", "王先生", receipter, IncomeBill.ForceReceiptType.Deny, 900, now, out message), message);
                 Assert.StartsWith("收B", cheque.ReceiptNumber);
                 CheckLiability check = CheckLiability.QueryCheckByIncomeBill(db, cheque.BillGuid);
                 Assert.Equal(new object[] { 900, "AB0001" }, new object[] { check.Charge, check.Item.Number });
 
-                IncomeBill store = Bill(db, apt, owner, IncomeBill.WRITEOFF_REGULAR, 400);
+                IncomeBill store = NewBill(db, apt, owner, IncomeBill.WRITEOFF_REGULAR, 400);
                 Dictionary<string, object[]> collected = new Dictionary<string, object[]> { { store.BillGuid, new object[] { 400, "7-11", now, "王先生", 10 } } };
                 DepositInTransitLiability transit = IncomeBill.ReceiptBillsByDepositInTransit(db, collected, "c", "社區", now, receipter, IncomeBill.ForceReceiptType.Deny, "超商代收", "台新", Monthly, Monthly, out message);
                 Assert.True(transit != null, message);
@@ -292,7 +294,7 @@ namespace CALLANO.Tests.Data
                 Assert.Equal(new[] { first.BillGuid, both.BillGuid }, due.Select(l => new IncomeLiability(db, l.LiabilityGUID).ReceiptGUID));
 
                 // Delay carries the whole bill to the next period (nothing may be paid now)
-                IncomeBill delayed = Bill(db, apt, owner, IncomeBill.WRITEOFF_REGULAR, 700, 200);
+                IncomeBill delayed = NewBill(db, apt, owner, IncomeBill.WRITEOFF_REGULAR, 700, 200);
                 Assert.False(delayed.ReceiptBill(db, "c", "社區", "5F-2", Subject.CASH_GUID, "王先生", receipter, IncomeBill.ForceReceiptType.Delay, 100, now, Monthly, out message));
                 Assert.Equal("指定併入下期管理費，但實收金額卻不等於 0", message);
                 Assert.True(delayed.ReceiptBill(db, "c", "社區", "5F-2", Subject.CASH_GUID, "王先生", receipter, IncomeBill.ForceReceiptType.Delay, 0, now, Monthly, out message), message);
@@ -302,7 +304,7 @@ namespace CALLANO.Tests.Data
                 Assert.True(carried.All(l => !l.IsReceipt && l.DateEnd == DbDateTime.INFINITE_TIME));
 
                 // short on a regular bill: the paid part is split off and the bill is issued again at the counter
-                IncomeBill shortBill = Bill(db, apt, owner, IncomeBill.WRITEOFF_REGULAR, 1500, 300);
+                IncomeBill shortBill = NewBill(db, apt, owner, IncomeBill.WRITEOFF_REGULAR, 1500, 300);
                 List<IncomeLiability> owed = shortBill.Liabilities(db);
                 string original = shortBill.BillGuid;
                 Assert.True(shortBill.ReceiptBill(db, "c", "社區", "5F-2", Subject.CASH_GUID, "王先生", receipter, IncomeBill.ForceReceiptType.Deny, 1000, now, Monthly, out message), message);
@@ -314,7 +316,7 @@ namespace CALLANO.Tests.Data
                 Assert.Equal(new object[] { 1000, owed[0].Title }, new object[] { part.Charge, part.Title });
 
                 // other bills must be paid in full; the refusal leaves the session's transaction closed
-                IncomeBill goods = Bill(db, apt, owner, IncomeBill.WRITEOFF_ITEMGOODS, 400);
+                IncomeBill goods = NewBill(db, apt, owner, IncomeBill.WRITEOFF_ITEMGOODS, 400);
                 Assert.False(goods.ReceiptBill(db, "c", "社區", "5F-2", Subject.CASH_GUID, "王先生", receipter, IncomeBill.ForceReceiptType.Deny, 300, now, Monthly, out message));
                 Assert.Equal("金額不足", message);
                 after = Due(db, apt, owner, 50).Single();
@@ -337,7 +339,7 @@ namespace CALLANO.Tests.Data
             using (DbSession db = Db.Community().ToSession())
             {
                 string apt = Db.New(), owner = Db.New(), receipter = Db.New(), message;
-                IncomeBill bill = Bill(db, apt, owner, IncomeBill.WRITEOFF_REGULAR, 1500, 300);
+                IncomeBill bill = NewBill(db, apt, owner, IncomeBill.WRITEOFF_REGULAR, 1500, 300);
                 List<IncomeLiability> due = bill.Liabilities(db);
                 Assert.True(bill.DisposeBill(db, "c", "社區", "5F-2", "王先生", receipter, DateTime.Now, Monthly, out message), message);
                 IncomeBill voided = new IncomeBill(db, bill.BillGuid);
@@ -381,13 +383,13 @@ namespace CALLANO.Tests.Data
                 Assert.Equal(new[] { "通用儲值 500 元", "管理費儲值 1,000 元" }, PrepaidUtility.QueryPrepaidAmountTexts(db, apt, now));
 
                 // a 1,200 fee takes the management-fee pool first, then the general one
-                IncomeBill fee = Bill(db, apt, owner, IncomeBill.WRITEOFF_REGULAR, 1200);
+                IncomeBill fee = NewBill(db, apt, owner, IncomeBill.WRITEOFF_REGULAR, 1200);
                 int usePref, useGen;
                 Assert.True(fee.ReceiptFromPrepaidEx(db, now, receipter, "王先生", PrepaidUtility.TYPE_MANAGEMENT, "", "", "", out usePref, out useGen, out message), message);
                 Assert.Equal(new[] { 1000, 200 }, new[] { usePref, useGen });
                 Assert.Equal(new object[] { true, 0 }, new object[] { fee.IsReceipt, fee.TotalCharge(db) });
                 Assert.Equal(new[] { 300, 0, 0, 0 }, PrepaidUtility.QueryPrepaidAmount(db, apt, now.AddSeconds(1)));
-                Assert.False(Bill(db, apt, owner, IncomeBill.WRITEOFF_REGULAR, 400).ReceiptFromPrepaidEx(db, now.AddSeconds(1), receipter, "王先生", PrepaidUtility.TYPE_MANAGEMENT, "", "", "", out usePref, out useGen, out message));
+                Assert.False(NewBill(db, apt, owner, IncomeBill.WRITEOFF_REGULAR, 400).ReceiptFromPrepaidEx(db, now.AddSeconds(1), receipter, "王先生", PrepaidUtility.TYPE_MANAGEMENT, "", "", "", out usePref, out useGen, out message));
                 Assert.Equal("儲值額度不足", message);
 
                 // a bill that carries its own use of the balance
@@ -545,6 +547,52 @@ namespace CALLANO.Tests.Data
                 TokenFlow.DisposeTokenFlow(db, both);
                 Assert.Equal(new[] { "已作廢 / 乙", "已作廢 / 甲" }, TokenFlow.QueryApartmentTokenFlows(db, other, true).Where(f => f.number == both).Select(f => f.description).OrderBy(d => d));
             }
+        }
+
+        [Fact]
+        public void ReadmeExample()
+        {
+            // what a caller has: the community's database (Community.ConnString), an apartment, its owner, the user at the desk
+            IDBExe setup = Db.Community();
+            Apartment flat = new Apartment(setup) { Num = "7F-1", ChargeSquareMeter = 100 };
+            flat.AddToDB();
+            string connString = Db.COMMUNITY, apartmentGuid = flat.ApartmentGUID, ownerGuid = Db.New(), userGuid = Db.New(), communityGuid = Db.New();
+            // README: begin
+            IDBExe exe = new DBExeMSSQL(connString);
+            Apartment apt = new Apartment(apartmentGuid, exe);
+            using (DbSession db = exe.ToSession())
+            {
+                // the apartment's fee: 55.5 a 坪 every month, paid by its owner
+                ChargeConfig.SetConfig(db, LiabilityCategory.INCOME_MANAGEMENT, "住家", PriceType.PERCOUNT, 55.5, 1,
+                    PriceType.NOTSET, 0, 1, 0, "123456789ABC", null, null);
+                ChargeRelation2.SetChargeRelation(db, ChargeRelation2.SourceType.APARTMENT, apt.ApartmentGUID, "住家", apt.ApartmentGUID, ownerGuid);
+                // this month's receivables, the bill, and its payment in cash
+                DateTime begin = new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1), deadline = begin.AddDays(20);
+                List<IncomeLiability> due = IncomeLiability.CreateChargeableLiability(db, userGuid, apt, begin, deadline, false).ToList();
+                due.ForEach(l => l.AddToDB(db));
+                IncomeBill bill = new IncomeBill(db, userGuid, begin, deadline, due, false, null, null, true, IncomeBill.WRITEOFF_REGULAR);
+                string message;
+                bool paid = bill.ReceiptBill(db, communityGuid, "社區", apt.ApartmentName, Subject.CASH_GUID, "王先生", userGuid,
+                    IncomeBill.ForceReceiptType.Deny, bill.TotalCharge(db), DateTime.Now, MonthCycle.MonthlyCycle(), out message);
+            }
+            // README: end
+            using (DbSession db = setup.ToSession())
+            {
+                IncomeBill bill = new IncomeBill(db.QuerySingleDataRow(Bill.TABLE_NAME, new[] { IncomeBill.COL_0_APARTMENT }, new object[] { apartmentGuid }));
+                Assert.Equal(new object[] { true, 1679, 1679 }, new object[] { bill.IsReceipt, bill.ReceiptAmount, bill.TotalCharge(db) });
+            }
+
+            // the README shows these very lines
+            string[] source = File.ReadAllLines(SourceFile());
+            string[] tested = source.SkipWhile(l => !l.Contains("// README: begin")).Skip(1).TakeWhile(l => !l.Contains("// README: end")).Select(l => l.Trim()).ToArray();
+            string[] readme = File.ReadAllLines(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../README.md"));
+            string[] shown = readme.SkipWhile(l => !l.StartsWith("## Finance")).SkipWhile(l => l != "```csharp").Skip(1).TakeWhile(l => l != "```").Select(l => l.Trim()).ToArray();
+            Assert.Equal(tested, shown);
+        }
+
+        static string SourceFile([CallerFilePath] string path = "")
+        {
+            return path;
         }
     }
 }
