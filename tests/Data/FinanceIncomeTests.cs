@@ -358,7 +358,7 @@ namespace CALLANO.Tests.Data
             using (DbSession db = Db.Community().ToSession())
             {
                 string apt = Db.New(), owner = Db.New(), receipter = Db.New(), message;
-                DateTime now = DateTime.Now;
+                DateTime now = DateTime.Now, bought = now.AddMinutes(-3), first = now.AddMinutes(-2), later = now.AddMinutes(-1);
                 // the counter sells prepaid amounts as the goods of category 220 (012's menus)
                 Goods2.UpdateMenus(db, (int)LiabilityCategory.OTHER_PREPAY, new List<GoodsMenu2> { new GoodsMenu2 { Name = "儲值", Items = new List<GoodsItem2> {
                     new GoodsItem2 { Name = "通用儲值", Charge = 500 }, new GoodsItem2 { Name = "管理費儲值", Charge = 1000 } } } });
@@ -372,38 +372,38 @@ namespace CALLANO.Tests.Data
                 Assert.Equal(new[] { false, true, false, false }, PrepaidUtility.isPrepaidsEnabled(db));
 
                 // a resident buys 500 general and 1,000 management-fee balance
-                List<IncomeLiability> bought = new List<IncomeLiability> {
-                    new IncomeLiability("", LiabilityCategory.OTHER_PREPAY, "通用儲值", apt, owner, Item(items[0].Guid, ""), 500, 0, now.AddMinutes(-1), DbDateTime.INFINITE_TIME, true),
-                    new IncomeLiability("", LiabilityCategory.OTHER_PREPAY, "管理費儲值", apt, owner, Item(items[1].Guid, ""), 1000, 0, now.AddMinutes(-1), DbDateTime.INFINITE_TIME, true) };
-                bought.ForEach(l => l.AddToDB(db));
-                IncomeBill buy = new IncomeBill(db, "", Month, Month.AddDays(20), bought, false, null, null, true, IncomeBill.WRITEOFF_PREPAIDGOODS);
-                Assert.True(buy.ReceiptBill(db, "c", "社區", "5F-2", Subject.CASH_GUID, "王先生", receipter, IncomeBill.ForceReceiptType.Deny, 1500, now.AddMinutes(-1), Monthly, out message), message);
-                Assert.Equal(new[] { 500, 1000, 0, 0 }, PrepaidUtility.QueryPrepaidAmount(db, apt, now));
-                Assert.Equal(new[] { 500, 0, 0, 0 }, PrepaidUtility.QueryPrepaidAmount(db, apt, now, IncomeBill.WRITEOFF_ITEMGOODS));
-                Assert.Equal(new[] { "通用儲值 500 元", "管理費儲值 1,000 元" }, PrepaidUtility.QueryPrepaidAmountTexts(db, apt, now));
+                List<IncomeLiability> goods = new List<IncomeLiability> {
+                    new IncomeLiability("", LiabilityCategory.OTHER_PREPAY, "通用儲值", apt, owner, Item(items[0].Guid, ""), 500, 0, bought, DbDateTime.INFINITE_TIME, true),
+                    new IncomeLiability("", LiabilityCategory.OTHER_PREPAY, "管理費儲值", apt, owner, Item(items[1].Guid, ""), 1000, 0, bought, DbDateTime.INFINITE_TIME, true) };
+                goods.ForEach(l => l.AddToDB(db));
+                IncomeBill buy = new IncomeBill(db, "", Month, Month.AddDays(20), goods, false, null, null, true, IncomeBill.WRITEOFF_PREPAIDGOODS);
+                Assert.True(buy.ReceiptBill(db, "c", "社區", "5F-2", Subject.CASH_GUID, "王先生", receipter, IncomeBill.ForceReceiptType.Deny, 1500, bought, Monthly, out message), message);
+                Assert.Equal(new[] { 500, 1000, 0, 0 }, PrepaidUtility.QueryPrepaidAmount(db, apt, bought.AddSeconds(30)));
+                Assert.Equal(new[] { 500, 0, 0, 0 }, PrepaidUtility.QueryPrepaidAmount(db, apt, bought.AddSeconds(30), IncomeBill.WRITEOFF_ITEMGOODS));
+                Assert.Equal(new[] { "通用儲值 500 元", "管理費儲值 1,000 元" }, PrepaidUtility.QueryPrepaidAmountTexts(db, apt, bought.AddSeconds(30)));
 
                 // a 1,200 fee takes the management-fee pool first, then the general one
                 IncomeBill fee = NewBill(db, apt, owner, IncomeBill.WRITEOFF_REGULAR, 1200);
                 int usePref, useGen;
-                Assert.True(fee.ReceiptFromPrepaidEx(db, now, receipter, "王先生", PrepaidUtility.TYPE_MANAGEMENT, "", "", "", out usePref, out useGen, out message), message);
+                Assert.True(fee.ReceiptFromPrepaidEx(db, first, receipter, "王先生", PrepaidUtility.TYPE_MANAGEMENT, "", "", "", out usePref, out useGen, out message), message);
                 Assert.Equal(new[] { 1000, 200 }, new[] { usePref, useGen });
                 Assert.Equal(new object[] { true, 0 }, new object[] { fee.IsReceipt, fee.TotalCharge(db) });
-                Assert.Equal(new[] { 300, 0, 0, 0 }, PrepaidUtility.QueryPrepaidAmount(db, apt, now.AddSeconds(1)));
-                Assert.False(NewBill(db, apt, owner, IncomeBill.WRITEOFF_REGULAR, 400).ReceiptFromPrepaidEx(db, now.AddSeconds(1), receipter, "王先生", PrepaidUtility.TYPE_MANAGEMENT, "", "", "", out usePref, out useGen, out message));
+                Assert.Equal(new[] { 300, 0, 0, 0 }, PrepaidUtility.QueryPrepaidAmount(db, apt, first.AddSeconds(30)));
+                Assert.False(NewBill(db, apt, owner, IncomeBill.WRITEOFF_REGULAR, 400).ReceiptFromPrepaidEx(db, later, receipter, "王先生", PrepaidUtility.TYPE_MANAGEMENT, "", "", "", out usePref, out useGen, out message));
                 Assert.Equal("儲值額度不足", message);
 
                 // a bill that carries its own use of the balance
                 List<IncomeLiability> use = Due(db, apt, owner, 250);
-                List<IncomeLiability> spent = PrepaidUtility.BuildPrepaidLiabilities(PrepaidUtility.ComputePrepaid(250, PrepaidUtility.QueryPrepaidAmount(db, apt, now.AddSeconds(1))), receipter, apt, owner, now.AddSeconds(1));
+                List<IncomeLiability> spent = PrepaidUtility.BuildPrepaidLiabilities(PrepaidUtility.ComputePrepaid(250, PrepaidUtility.QueryPrepaidAmount(db, apt, later)), receipter, apt, owner, later);
                 spent.ForEach(l => l.AddToDB(db));
                 IncomeBill covered = new IncomeBill(db, "", Month, Month.AddDays(20), use.Concat(spent).ToList(), false, null, null, true, IncomeBill.WRITEOFF_REGULAR);
-                Assert.True(covered.ReceiptFromPrepaid(db, now.AddSeconds(1), receipter, "王先生", out message), message);
-                Assert.Equal(new[] { 50, 0, 0, 0 }, PrepaidUtility.QueryPrepaidAmount(db, apt, now.AddSeconds(2)));
+                Assert.True(covered.ReceiptFromPrepaid(db, later, receipter, "王先生", out message), message);
+                Assert.Equal(new[] { 50, 0, 0, 0 }, PrepaidUtility.QueryPrepaidAmount(db, apt, now));
                 Assert.Equal(new[] { 50, 0, 0, 0 }, PrepaidUtility.QueryOwnerPrepaidAmount(db)[apt]);
 
                 // the statements: the flows after a day, and the sums before it
-                Assert.Equal(new[] { "管理費儲值:1000", "通用儲值:500" }, PrepaidUtility.QueryApartmentPrepaidFlowsSummary(db, apt, now.AddSeconds(-30)).Select(p => p.title + ":" + p.charge).OrderBy(t => t));
-                Assert.Equal(new[] { 1500, -1200, -250, 0 }, PrepaidUtility.QueryApartmentPrepaidFlows(db, apt, now.AddMinutes(-2)).Select(b => b.amount));
+                Assert.Equal(new[] { "管理費儲值:1000", "通用儲值:500" }, PrepaidUtility.QueryApartmentPrepaidFlowsSummary(db, apt, first.AddSeconds(-30)).Select(p => p.title + ":" + p.charge).OrderBy(t => t));
+                Assert.Equal(new[] { 1500, -1200, -250, 0 }, PrepaidUtility.QueryApartmentPrepaidFlows(db, apt, bought.AddMinutes(-1)).Select(b => b.amount));
                 Assert.Equal(50, PrepaidUtility.QueryCommunityPrepaidFlowsSummary(db, now.AddMinutes(1))[apt].Sum(p => p.charge));
             }
         }
