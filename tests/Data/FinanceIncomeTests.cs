@@ -427,6 +427,35 @@ namespace CALLANO.Tests.Data
         }
 
         [Fact]
+        public void PrepaidRefundsNotPaidOutCanBeDropped()
+        {
+            string apt = Db.New(), receipter = Db.New();
+            DateTime now = DateTime.Now;
+            ExpenseBill refund;
+            using (DbSession db = Db.Community().ToSession())
+            {
+                ExpenseLiability back = new ExpenseLiability(receipter, LiabilityCategory.EXPENSE_BACK, "退管理費儲值", "", new ExpenseLiabilityItem { Category = "220", Title = "", Number = "" }, apt, 300, now, DbDateTime.INFINITE_TIME, "");
+                back.AddToDB(db);
+                refund = new ExpenseBill(db, receipter, now, now.AddDays(7), new List<ExpenseLiability> { back }, Subject.CASH_GUID, ExpenseBill.WRITEOFF_PREPAIDBACK, true);
+                ExpenseLiability fee = new ExpenseLiability(receipter, LiabilityCategory.EXPENSE_SERVICE, "清潔", "", new ExpenseLiabilityItem { Category = "", Title = "", Number = "" }, apt, 900, now, DbDateTime.INFINITE_TIME, "");
+                fee.AddToDB(db);
+                ExpenseBill other = new ExpenseBill(db, receipter, now, now.AddDays(7), new List<ExpenseLiability> { fee }, Subject.CASH_GUID, 'X', true);
+                Assert.Contains(PrepaidUtility.QueryNotBackBills(db), b => b.BillGuid == refund.BillGuid);
+                Assert.DoesNotContain(PrepaidUtility.QueryNotBackBills(db), b => b.BillGuid == other.BillGuid);
+
+                // only a refund bill is dropped, with its liabilities
+                PrepaidUtility.DeleteNotBackedBill(db, other.BillGuid);
+                Assert.NotNull(db.QuerySingleDataRow(Bill.TABLE_NAME, new[] { Bill.COL_0_GUID }, new object[] { other.BillGuid }));
+                PrepaidUtility.DeleteNotBackedBill(db, refund.BillGuid);
+            }
+            using (DbSession db = Db.Community().ToSession())
+            {
+                Assert.DoesNotContain(PrepaidUtility.QueryNotBackBills(db), b => b.BillGuid == refund.BillGuid);
+                Assert.Null(db.QuerySingleDataRow(Liability.TABLE_NAME, new[] { Liability.COL_6_APARTMENT, Liability.COL_1_CATEGORY }, new object[] { apt, (int)LiabilityCategory.EXPENSE_BACK }));
+            }
+        }
+
+        [Fact]
         public void Discounts()
         {
             using (DbSession db = Db.Community().ToSession())

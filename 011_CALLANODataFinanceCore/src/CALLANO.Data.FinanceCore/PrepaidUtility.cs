@@ -172,9 +172,15 @@ namespace CALLANO.Data.FinanceCore
                 dbSession.TransactionBegin();
                 ExpenseBill bill = new ExpenseBill(dbSession, billGuid);
                 if (bill.IsPaid)
+                {
+                    dbSession.TransactionCommit();
                     return;
+                }
                 if (!bill.WriteOffCode.StartsWith("2V"))
+                {
+                    dbSession.TransactionCommit();
                     return;
+                }
                 List<string> idxs = new List<string>();
                 foreach (ExpenseLiability liability in bill.Liabilities(dbSession))
                 {
