@@ -302,6 +302,11 @@ namespace SqlServerStandIn
                 {
                     t[i] = new Token(TokenKind.Ident, "temp.\"" + temp + "\"", tok.Space);
                 }
+                // a number = a parameter: T-SQL converts the parameter (e.g. '1') to the number's type; SQLite compares as is
+                else if (tok.Kind == TokenKind.Number && next != null && next.Is("=") && i + 2 < t.Count && t[i + 2].Text.StartsWith("@"))
+                {
+                    t.InsertRange(i + 3, new[] { new Token(TokenKind.Op, "+"), new Token(TokenKind.Number, "0") });
+                }
             }
             RewriteTop(t);
         }

@@ -579,6 +579,23 @@ namespace CALLANO.Tests.Data
         }
 
         [Fact]
+        public void AnExpiredCodeIsDispatchedAgain()
+        {
+            using (DbSession db = new DBExeMSSQL(Db.COMMUNITY.Replace("CommunityTests", "FinanceCodeTests")).ToSession())
+            {
+                // every pay code is taken, by bills due long ago
+                string digit = "(SELECT 0 AS d" + string.Concat(Enumerable.Range(1, 9).Select(i => " UNION ALL SELECT " + i)) + ")";
+                db.ExecuteSQL("INSERT INTO BillCode (code, bill, deadline) SELECT 10000 + a.d * 10000 + b.d * 1000 + c.d * 100 + e.d * 10 + f.d, 'old', '2001-01-01' FROM " +
+                    digit + " a, " + digit + " b, " + digit + " c, " + digit + " e, " + digit + " f WHERE a.d < 9");
+                IncomeBill bill = NewBill(db, Db.New(), Db.New(), IncomeBill.WRITEOFF_REGULAR, 900);
+                int code = BillCode.QueryCode(db, bill.BillGuid);
+                Assert.Equal(bill.BillGuid, BillCode.QueryBill(db, new[] { code })[code]);
+                Assert.Equal(bill.BillGuid, IncomeBill.QueryIncomeBills(db, new[] { code })[code].BillGuid);
+                Assert.Equal(90000, db.QueryScaleData(BillCode.TABLE_NAME, new[] { "1" }, new object[] { 1 }));
+            }
+        }
+
+        [Fact]
         public void ReadmeExample()
         {
             // what a caller has: the community's database (Community.ConnString), an apartment, its owner, the user at the desk

@@ -96,9 +96,9 @@ namespace CALLANO.Data.FinanceCore {
 														  serverNow.AddYears(-1).ToString("yyyyMMdd") + "' ORDER BY NEWID()");
 			foreach (DataRow row in removableTable.Rows) {
 				int codeRemoved = Convert.ToInt32(row[0]);
-				dbSession.Insert (TABLE_NAME, 
-					new string[]{ COL_0_CODE, COL_1_BILL, COL_2_DEADLINE }, 
-					new object[]{ codeRemoved, billGuid, deadline });
+				dbSession.Update (TABLE_NAME, 
+					new string[]{ COL_1_BILL, COL_2_DEADLINE }, 
+					new object[]{ billGuid, deadline }, new string[]{ COL_0_CODE }, new object[]{ codeRemoved });
 				return codeRemoved;
 			}
 
@@ -109,9 +109,9 @@ namespace CALLANO.Data.FinanceCore {
 				serverNow.AddMonths (-3).ToString ("yyyyMMdd") + "' ORDER BY NEWID()");
 			foreach (DataRow row in removableTable2.Rows) {
 				int codeRemoved = Convert.ToInt32(row[0]);
-				dbSession.Insert (TABLE_NAME, 
-					new string[]{ COL_0_CODE, COL_1_BILL, COL_2_DEADLINE }, 
-					new object[]{ codeRemoved, billGuid, deadline });
+				dbSession.Update (TABLE_NAME, 
+					new string[]{ COL_1_BILL, COL_2_DEADLINE }, 
+					new object[]{ billGuid, deadline }, new string[]{ COL_0_CODE }, new object[]{ codeRemoved });
 				return codeRemoved;
 			}		
 
