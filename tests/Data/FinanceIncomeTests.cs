@@ -404,6 +404,7 @@ namespace CALLANO.Tests.Data
                 // the statements: the flows after a day, and the sums before it
                 Assert.Equal(new[] { "管理費儲值:1000", "通用儲值:500" }, PrepaidUtility.QueryApartmentPrepaidFlowsSummary(db, apt, first.AddSeconds(-30)).Select(p => p.title + ":" + p.charge).OrderBy(t => t));
                 Assert.Equal(new[] { 1500, -1200, -250, 0 }, PrepaidUtility.QueryApartmentPrepaidFlows(db, apt, bought.AddMinutes(-1)).Select(b => b.amount));
+                Assert.Equal(new[] { 500, 1000, -1000, -200, -250, 0 }, PrepaidUtility.QueryApartmentPrepaidFlows2(db, apt, bought.AddMinutes(-1)).Select(l => l.amount));
                 Assert.Equal(50, PrepaidUtility.QueryCommunityPrepaidFlowsSummary(db, now.AddMinutes(1))[apt].Sum(p => p.charge));
             }
         }
