@@ -334,6 +334,26 @@ namespace CALLANO.Tests.Data
         }
 
         [Fact]
+        public void PaidInPoints()
+        {
+            using (DbSession db = Db.Community().ToSession())
+            {
+                string apt = Db.New(), owner = Db.New(), message;
+                DateTime now = DateTime.Now;
+                TokenFlow.CreateTokenFlow(db, TokenFlow.TokenType.TOKEN_TYPE_FREE, apt, "回饋", "收A" + now.ToString("yyyyMMdd-") + "80001", 50, "", now.AddMinutes(-5));
+                IncomeLiabilityItem item = Item(apt, "洗衣");
+                item.ChargeMethod = "回饋點數";
+                IncomeLiability laundry = new IncomeLiability("", LiabilityCategory.INCOME_USAGE, "洗衣", apt, owner, item, 0, -30, Month, Month.AddDays(20));
+                laundry.AddToDB(db);
+                IncomeBill bill = new IncomeBill(db, "", Month, Month.AddDays(20), new List<IncomeLiability> { laundry }, false, null, null, true, IncomeBill.WRITEOFF_TOKENGOODS);
+                Assert.True(bill.ReceiptBill(db, "c", "社區", "5F-2", Subject.CASH_GUID, "王先生", Db.New(), IncomeBill.ForceReceiptType.Deny, 0, now, Monthly, out message), message);
+                Assert.StartsWith("收K", bill.ReceiptNumber);
+                Assert.Equal(20, TokenFlow.QueryApartmentTokenSum(db, apt, now.AddSeconds(1)));
+                Assert.Equal("點數交易", new IncomeBill(db, bill.BillGuid).QueryReceiptMethod(db));
+            }
+        }
+
+        [Fact]
         public void VoidAnUnpaidBill()
         {
             using (DbSession db = Db.Community().ToSession())

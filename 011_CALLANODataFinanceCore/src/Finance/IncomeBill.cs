@@ -1937,6 +1937,7 @@ namespace CALLANO.Data.FinanceCore
 
         public string QueryReceiptMethod(DbSession dbSession){
             if (!IsReceipt) { return "(尚未繳納)"; }
+            initializeLiabilitiesAndCharge(dbSession);
             if (ReceiptNumber.Equals(DraftBill.ReceiptInit_Other)) { return "(餐飲消費於櫃檯結帳)"; }
             if (ReceiptNumber.Equals("(開帳設定)")) { return "(開帳設定)"; }
             
