@@ -99,6 +99,11 @@ namespace CALLANO.Tests.Data
                 ChargeNote.AddByNote(db, note, park, buyer, now.AddDays(-3));
                 Assert.Equal(apt, ChargeNote.QueryByNote(db, note, now.AddDays(-7)).Single().ChargeApart);
                 Assert.Equal(park, ChargeNote.QueryByNote(db, note, now).Single().ChargeApart);
+                // a note added before another apartment's later, bounded one still holds on
+                ChargeNote.AddByNote(db, note, lone, buyer, now.AddDays(10));
+                ChargeNote.RemoveByNote(db, note, lone, buyer, now.AddDays(20));
+                ChargeNote.AddByNote(db, note, apt, buyer, now.AddDays(1));
+                Assert.Equal(new[] { apt, park }, ChargeNote.QueryByNote(db, note, now.AddDays(30)).Select(n => n.ChargeApart).OrderBy(a => a == apt ? 0 : 1));
             }
             // the feature left as it was (an early return) still commits what follows
             using (DbSession other = Db.Community().ToSession())

@@ -103,16 +103,22 @@ namespace CALLANO.Data.FinanceCore
                         },
                         new string[] 
                         {
+                            COL_0_APART,
+                            COL_1_OWNER,
                             COL_4_NOTE,
                             COL_2_START
                         },
                         new DbSession.WhereOp[] 
                         {
                             DbSession.WhereOp.EQ,
+                            DbSession.WhereOp.EQ,
+                            DbSession.WhereOp.EQ,
                             DbSession.WhereOp.GE
                         },
                         new object[] 
                         {
+                            apart,
+                            owner,
                             note,
                             time
                         });
