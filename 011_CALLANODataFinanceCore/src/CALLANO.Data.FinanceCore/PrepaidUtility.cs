@@ -172,9 +172,15 @@ namespace CALLANO.Data.FinanceCore
                 dbSession.TransactionBegin();
                 ExpenseBill bill = new ExpenseBill(dbSession, billGuid);
                 if (bill.IsPaid)
+                {
+                    dbSession.TransactionCommit();
                     return;
+                }
                 if (!bill.WriteOffCode.StartsWith("2V"))
+                {
+                    dbSession.TransactionCommit();
                     return;
+                }
                 List<string> idxs = new List<string>();
                 foreach (ExpenseLiability liability in bill.Liabilities(dbSession))
                 {
@@ -390,9 +396,12 @@ namespace CALLANO.Data.FinanceCore
                 string billGuid = drBill[Bill.COL_0_GUID].ToString();
                 dicBills.Add(billGuid, new IncomeBill(drBill));
             }
+            HashSet<string> listed = new HashSet<string>();
             foreach (DataRow drTemp in dtTemp.Rows)
             {
                 string receipt = drTemp[Liability.COL_8_RECEIPT].ToString();
+                if (!listed.Add(receipt))
+                    continue;
                 if (receipt.StartsWith("*"))
                 {
                     string receiptGuid = receipt.Substring(1);
