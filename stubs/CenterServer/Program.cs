@@ -53,7 +53,17 @@ namespace CenterServer
                 }
                 catch (Exception ex)
                 {
+                    // a page that fails answers 500 at once; a response already under way is cut off
                     Console.WriteLine(ex.Message);
+                    try
+                    {
+                        context.Response.StatusCode = 500;
+                        context.Response.Close();
+                    }
+                    catch (Exception)
+                    {
+                        context.Response.Abort();
+                    }
                 }
             }
         }

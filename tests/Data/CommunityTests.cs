@@ -177,7 +177,7 @@ namespace CALLANO.Tests.Data
             Community c = NewCommunity(central, NewArea(), "100", 1);
             Assert.Equal(new[] { true, true }, c.CenterPackageTypeCheck);
             Assert.Equal(2, c.PackageType2.Count);
-            Assert.DoesNotContain(false, Reload(c, central).CenterPackageTypeCheck);
+            Assert.Equal(new[] { true, true }, Reload(c, central).CenterPackageTypeCheck);
         }
 
         [Fact]

@@ -466,6 +466,7 @@ namespace CALLANO.Tests.Data
             using (DbSession db = Db.Community().ToSession())
             {
                 DraftBill draft = Draft(db, 150, 80);
+                long cash = Subject.QuerySubjectBalance(db, Subject.CASH_GUID);
                 Assert.StartsWith("4B", draft.WriteOffCode);
                 Assert.Equal(230, draft.TotalCharge(db));
                 Assert.True(draft.ReceiptBill(db, "", "社區", "A1", Subject.CASH_GUID, "王大明", Db.New(), IncomeBill.ForceReceiptType.Deny, 230, DateTime.Today, Cycle, "sign", out string message), message);
@@ -488,6 +489,7 @@ namespace CALLANO.Tests.Data
                 Assert.All(restored.Liabilities(db), l => Assert.Equal(new object[] { LiabilityCategory.OTHER_BAR, "" }, new object[] { l.Category, l.ReceiptGUID }));
                 Assert.StartsWith("1Z", new IncomeBill(db, copy.BillGuid).WriteOffCode);
                 Assert.Equal(0, Flows(db, receipted.ReceiptNumber).Rows.Count);
+                Assert.Equal(cash, Subject.QuerySubjectBalance(db, Subject.CASH_GUID));
                 Assert.False(DraftBill.RestoreFromReceipt(db, "社區", "", "A1", Subject.CASH_GUID, draft.BillGuid, out message));
                 Assert.Equal("無法還原未銷帳的帳單。", message);
             }

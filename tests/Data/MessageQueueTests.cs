@@ -106,6 +106,8 @@ namespace CALLANO.Tests.Data
 
                 // The same user in a second community: each community's settings apart.
                 SetUserSetting(new List<UserSettingItem> { Item(user, comm2, ApplicationCategory.BILL_CATEGORY, "APP") }, db);
+                Assert.True(QueryUserSettingUnderCommunity(user, comm2, bill, USE_APP));
+                Assert.Equal("APP", QueryUserSetting_category(user, comm2, 0));
                 Assert.Equal(new[] { "OTHER", "EMAIL" }, QuerySettingFromDB(user, comm, 0));
                 Dictionary<string, List<string>> all = QuerySettingFromDB(bill, comm);
                 Assert.Equal(new[] { "EMAIL;APP;SMS", "OTHER;EMAIL;APP", "OTHER;EMAIL" },

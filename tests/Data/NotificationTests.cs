@@ -79,6 +79,9 @@ namespace CALLANO.Tests.Data
             string first = Add(comm, Notification.EVENT_TODO, new[] { "王", "修水管" }, Noon);
             Add(comm, Notification.EVENT_NOTICE, new[] { "outside" }, Noon.AddHours(3));
             Assert.Throws<Exception>(() => AddNotification(null, new NotificationRequest("add", new string[0])));
+            DateTime asked = DateTime.Now;
+            Assert.Throws<Exception>(() => QueryNotification(null, new NotificationRequest("query", new string[0])));
+            Assert.True(DateTime.Now - asked < TimeSpan.FromSeconds(10));
 
             Notification[] found = QueryNotification(null, new NotificationRequest("query", NotificationRequest.FormatArgument(comm, "S2", Noon, 2)));
             Assert.Equal(new[] { first, later }, found.Select(n => n.NotificationGUID));

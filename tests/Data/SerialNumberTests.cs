@@ -47,6 +47,8 @@ namespace CALLANO.Tests.Data
                 Assert.Equal(issued.Number, latest.Number);
                 Assert.Contains("\"center\":\"1.2.3\"", db.QuerySingleDataRow(SerialNumber.TABLE_NAME, new[] { "Number", "Tag" }, new object[] { issued.Number, 2 })["Versions"].ToString());
                 Assert.Equal(new[] { c.CommunityGUID }, SerialNumber.GetAllCommunityByMachine(db, cpu, "DISK-1", true));
+                Assert.True(SerialNumber.Delete(db, issued.Number));
+                Assert.Empty(SerialNumber.GetAllCommunityByMachine(db, cpu, "DISK-1", true));
             }
         }
 

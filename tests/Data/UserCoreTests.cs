@@ -56,6 +56,9 @@ namespace CALLANO.Tests.Data
                 Status = Resident.ResidentStatus.Householder | Resident.ResidentStatus.ActualHousehold };
             owner.AddToDB();
             new Resident(exe) { UserGUID = NewUser(exe).UserGUID, ApartmentGUID = apartment, Status = Resident.ResidentStatus.Tenant }.AddToDB();
+            Resident gone = new Resident(exe) { UserGUID = NewUser(exe).UserGUID, ApartmentGUID = apartment, Status = Resident.ResidentStatus.Tenant };
+            gone.AddToDB();
+            gone.DeleteToDB();
 
             Assert.Equal(owner.ResidentGUID, Resident.GetApartmentResidents(exe, apartment, Resident.ResidentStatus.Householder).Single().ResidentGUID);
             Assert.Equal(2, Resident.GetApartmentResidents(exe, apartment, Resident.ResidentStatus.Householder | Resident.ResidentStatus.Tenant).Length);

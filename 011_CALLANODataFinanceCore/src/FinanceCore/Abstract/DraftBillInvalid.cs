@@ -33,7 +33,7 @@ namespace CALLANO.Data.FinanceCore {
             }
             try {
                 dbSession.TransactionBegin();
-                dbSession.Update(AssetFlow.TABLE_NAME, new string[] { AssetFlow.COL_E_ISLIVE, AssetFlow.COL_C_UPDATETIME }, new object[] { false, DbDateTime.SERVER_NOW },
+                dbSession.Update(AssetFlow.TABLE_NAME, new string[] { AssetFlow.COL_4_AMOUNT, AssetFlow.COL_E_ISLIVE, AssetFlow.COL_C_UPDATETIME }, new object[] { 0, false, DbDateTime.SERVER_NOW },
                     new string[] { AssetFlow.COL_5_RECEIPTNUMBER }, new object[] { receiptNumber });
                 TokenFlow.DisposeTokenFlow(dbSession, receiptNumber);
                 dbSession.Update(Bill.TABLE_NAME, new string[] { Bill.COL_2_WRITEOFF }, new object[] { "1" + WRITEOFF_REJECT + bill.WriteOffCode.Substring(2) },

@@ -157,7 +157,7 @@ namespace CALLANO.Data.UserCore {
 
         public static Resident[] GetApartmentResidents(IDBExe dbExe, string apartmentGuid, ResidentStatus status) {
             List<Resident> residents = new List<Resident>();
-            var dt = dbExe.GetDataTable(new[] { COL_0_ResidentGUID, COL_4_Status }, TABLE_NAME, new[] { COL_2_ApartmentGUID }, new object[] { apartmentGuid });
+            var dt = dbExe.GetDataTable(new[] { COL_0_ResidentGUID, COL_4_Status }, TABLE_NAME, new[] { COL_2_ApartmentGUID, COL_6_IsLive }, new object[] { apartmentGuid, true });
 
             foreach (DataRow row in dt.Rows) {
                 var s = Convert.ToInt32(row[COL_4_Status]);

@@ -314,7 +314,7 @@ namespace CALLANO.Data.LicenseCore
             dbSession.ConnectionHold();
             DataTable dt = dbSession.QueryDataTable(
             TABLE_NAME,
-            new String[] { COL_4_MACHINE, COL_5_MACHINE2 }, new Object[] { processorId, storageId }
+            new String[] { COL_4_MACHINE, COL_5_MACHINE2, COL_D_LIVE }, new Object[] { processorId, storageId, true }
             );
 
             if (hideInvalid) { 

@@ -1223,6 +1223,8 @@ namespace Sytetro.Data.CommunityCore
                     DataTable names = DBexe.GetDataTable("select * from ExtentedData where SourceGUID ='" + SqlText(CommunityGUID) + "' and Category ='PackageType' and ValueType='PackageTypeName' order by OrderNO");
                     if (defines.Rows.Count == 0)
                     {
+                        RemoveAllPackageType();
+
                         string name = "Sytetro.Data.TodoCore.PackageType";
                         string fn = name.Substring(0, name.LastIndexOf('.'));
                         System.Reflection.Assembly _a = System.Reflection.Assembly.Load(fn);

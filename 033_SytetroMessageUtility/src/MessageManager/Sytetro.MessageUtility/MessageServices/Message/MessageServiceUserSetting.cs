@@ -301,6 +301,8 @@ namespace Sytetro.MessageUtility
                 }
                 DateTime newDeadline = DateTime.Now.AddHours(2);
                 string cfgSetting = QueryUserSetting_category(userGuid, commguid, category);
+                //=========== 資料庫中沒設定的話, 不記入緩衝, 仍回傳 NO_SETTING_IN_DB.
+                if (cfgSetting.Equals(NO_SETTING_IN_DB)) return cfgSetting;
 
                 if (_cacheSetting.ContainsKey(userGuid))
                 {
