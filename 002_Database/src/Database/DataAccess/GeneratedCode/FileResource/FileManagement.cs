@@ -215,7 +215,7 @@ namespace CALLANO.Data.FileResourceCore
                     if (EndTime < DateTime.Now)
                         IsPassedCheck = true;
                 }
-                else
+                else if (!string.IsNullOrEmpty(checkString))
                 {
                     IsPassedCheck = Convert.ToBoolean(checkString);
                 }
