@@ -83,6 +83,8 @@ namespace CALDERIX.Utility
             }
             catch
             {
+                _xmlRoot = new XmlDocument();
+                _xmlRoot.AppendChild(_xmlRoot.CreateElement("app"));
 
             }
 
