@@ -23,13 +23,13 @@ namespace CALDERIX.Utility
             {
                 string xmlStr = "";
 
-                using (StringWriter textWriter = new StringWriter())
+                using (MemoryStream textStream = new MemoryStream())
                 {
-                    using (XmlWriter xmlWriter = XmlWriter.Create(textWriter))
+                    using (XmlWriter xmlWriter = XmlWriter.Create(textStream, new XmlWriterSettings { Encoding = new UTF8Encoding(false) }))
                     {
                         _xmlRoot.WriteTo(xmlWriter);
                         xmlWriter.Flush();
-                        xmlStr = textWriter.GetStringBuilder().ToString();
+                        xmlStr = Encoding.UTF8.GetString(textStream.ToArray());
                     }
                 }
 
@@ -123,7 +123,8 @@ namespace CALDERIX.Utility
             }
             catch
             {
-
+                _xmlRoot = new XmlDocument();
+                _xmlRoot.LoadXml("<app><AutoLock>false</AutoLock></app>");
             }
 
             _initialized = true;
