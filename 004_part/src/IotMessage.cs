@@ -117,7 +117,7 @@ namespace welneTia.IotUtility
             key = key.ToLower();
             if (_bundles.ContainsKey(key))
             {
-                return (T)_bundles[key];
+                return ConvertBundle<T>(_bundles[key]);
             }
             else
             {
@@ -134,7 +134,7 @@ namespace welneTia.IotUtility
             key = key.ToLower();
             if (_bundles.ContainsKey(key))
             {
-                return (T)_bundles[key];
+                return ConvertBundle<T>(_bundles[key]);
             }
             else
             {
@@ -206,6 +206,21 @@ namespace welneTia.IotUtility
             }
 
             (_scope as IBridgeMessageScope).ReturnTo(message);
+        }
+
+        /// <summary>將容器內容轉為指定型態</summary>
+        private static T ConvertBundle<T>(object value)
+        {
+            if (value == null || value is T)
+            {
+                return (T)value;
+            }
+            JToken token = value as JToken;
+            if (token != null)
+            {
+                return token.ToObject<T>();
+            }
+            return JToken.FromObject(value).ToObject<T>();
         }
 
         /// <summary>訊息容器清單</summary>
