@@ -57,8 +57,9 @@ namespace IOPipeUtility
                     return false;
                 lock (_send_message_lock)
                 {
-                    if(_is_connect)
-                        _send_message_list.Add(msg);
+                    if(!_is_connect)
+                        return false;
+                    _send_message_list.Add(msg);
                     return true;
                 }
             }
