@@ -35,7 +35,7 @@ namespace IOPipeUtility
 
             _ps = new PipeSecurity();
             _ps.AddAccessRule(new PipeAccessRule("Users", PipeAccessRights.ReadData | PipeAccessRights.WriteData | PipeAccessRights.ReadAttributes
-                | PipeAccessRights.WriteAttributes | PipeAccessRights.ReadExtendedAttributes | PipeAccessRights.WriteExtendedAttributes | PipeAccessRights.CreateNewInstance | PipeAccessRights.ReadPermissions, AccessControlType.Allow));
+                | PipeAccessRights.WriteAttributes | PipeAccessRights.ReadExtendedAttributes | PipeAccessRights.WriteExtendedAttributes | PipeAccessRights.ReadPermissions, AccessControlType.Allow));
             _ps.AddAccessRule(new PipeAccessRule("CREATOR OWNER", PipeAccessRights.FullControl, AccessControlType.Allow));
             _ps.AddAccessRule(new PipeAccessRule("SYSTEM", PipeAccessRights.FullControl, AccessControlType.Allow));
         }
@@ -53,8 +53,9 @@ namespace IOPipeUtility
                 return false;
             lock (_send_message_lock)
             {
-                if(_is_connect)
-                    _send_message_list.Add(msg);
+                if(!_is_connect)
+                    return false;
+                _send_message_list.Add(msg);
                 return true;
             }
         }
@@ -161,8 +162,10 @@ namespace IOPipeUtility
                 {
                     Thread.Sleep(100);
                 }
+                _dual_stream_thread.Abort();
                 if (_pipe_stream.IsConnected)
                     _pipe_stream.Disconnect();
+                _dual_stream_thread.Join();
             }
         }
     }
