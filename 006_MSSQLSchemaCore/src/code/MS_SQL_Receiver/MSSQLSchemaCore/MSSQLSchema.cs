@@ -263,26 +263,35 @@ namespace MSSQLSchemaCore
                                     b.ExecutionTime = System.DateTime.Now;
                                     b.UpdateToDB();
 
-                                    DbSyncScopeDescription scopeDesc = new DbSyncScopeDescription(b.TargetTableName);
-                                    if (!ClientProv.ScopeExists(b.TargetTableName))
+                                    try
                                     {
-                                        // get the description of the table directly from the database
-                                        DbSyncTableDescription tableDesc = SqlSyncDescriptionBuilder.GetDescriptionForTable(b.TargetTableName, ServerConn);
-                                        scopeDesc.Tables.Add(tableDesc);
+                                        DbSyncScopeDescription scopeDesc = new DbSyncScopeDescription(b.TargetTableName);
+                                        if (!ClientProv.ScopeExists(b.TargetTableName))
+                                        {
+                                            // get the description of the table directly from the database
+                                            DbSyncTableDescription tableDesc = SqlSyncDescriptionBuilder.GetDescriptionForTable(b.TargetTableName, ServerConn);
+                                            scopeDesc.Tables.Add(tableDesc);
 
-                                        SqlSyncScopeProvisioning serverProvision = new SqlSyncScopeProvisioning(ServerConn, scopeDesc);
-                                        serverProvision.SetCreateTableDefault(DbSyncCreationOption.CreateOrUseExisting);
-                                        serverProvision.Apply();
+                                            SqlSyncScopeProvisioning serverProvision = new SqlSyncScopeProvisioning(ServerConn, scopeDesc);
+                                            serverProvision.SetCreateTableDefault(DbSyncCreationOption.CreateOrUseExisting);
+                                            serverProvision.Apply();
+                                        }
+                                        LocalProv = new SqlSyncScopeProvisioning(LocalConn);
+                                        if (!LocalProv.ScopeExists(b.TargetTableName))
+                                        {
+                                            scopeDesc = SqlSyncDescriptionBuilder.GetDescriptionForScope(b.TargetTableName, ServerConn);
+
+                                            SqlSyncScopeProvisioning clientProvision = new SqlSyncScopeProvisioning(LocalConn, scopeDesc);
+                                            clientProvision.SetCreateTableDefault(DbSyncCreationOption.CreateOrUseExisting);
+
+                                            clientProvision.Apply();
+                                        }
                                     }
-                                    LocalProv = new SqlSyncScopeProvisioning(LocalConn);
-                                    if (!LocalProv.ScopeExists(b.TargetTableName))
+                                    catch (Exception)
                                     {
-                                        scopeDesc = SqlSyncDescriptionBuilder.GetDescriptionForScope(b.TargetTableName, ServerConn);
-
-                                        SqlSyncScopeProvisioning clientProvision = new SqlSyncScopeProvisioning(LocalConn, scopeDesc);
-                                        clientProvision.SetCreateTableDefault(DbSyncCreationOption.CreateOrUseExisting);
-
-                                        clientProvision.Apply();
+                                        // the table cannot be provisioned (e.g. the Grammar failed to create it): go on with the next schema
+                                        b.IsFail = true;
+                                        b.UpdateToDB();
                                     }
                                 }
                             }
