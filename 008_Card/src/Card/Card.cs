@@ -362,6 +362,7 @@ namespace CALLANO.Data.CardCore
 
                 //建立新的關聯
                 NewCardUser.AddChild(this);
+                _CardUser = NewCardUser;
             }
             catch (Exception ex)
             {
@@ -376,6 +377,7 @@ namespace CALLANO.Data.CardCore
                 if (CardUser != null)
                 {
                     CardUser.DeleteHierarchy(this);
+                    _CardUser = null;
                 }
             }
             catch (Exception ex)
