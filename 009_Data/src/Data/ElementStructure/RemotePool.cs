@@ -23,7 +23,7 @@ namespace CALLANO.Data.ElementStructure
                 try
                 {
                     DateTime dt = DateTime.Now;
-                    if (Pool.UpdateKeyHT.ContainsKey(dt))
+                    while (Pool.UpdateKeyHT.ContainsKey(dt))
                     {
                         dt = dt.AddMilliseconds(1);
                     }
@@ -36,7 +36,7 @@ namespace CALLANO.Data.ElementStructure
                         int i = Pool.UpdateLogHT[Database].BinarySearch(dt.AddDays(-1));
                         if (i < 0)
                             i = Math.Abs(i) - 1;
-                        for (int n = 0; n <= i; n++)
+                        for (int n = 0; n < i; n++)
                         {
                             Pool.UpdateKeyHT.Remove(Pool.UpdateLogHT[Database][0]);
                             Pool.UpdateLogHT[Database].RemoveAt(0);
