@@ -629,6 +629,9 @@ namespace CALLANO.Data.FinanceCore
                     new object[] { Convert.ToBase64String(UTF8Encoding.UTF8.GetBytes(guid)) + "%" },
                     new string[] { Liability.COL_D_CREATETIME });
 
+                if (r == null)
+                    return null;
+
                 return new IncomeLiability(r);
             }
             catch
@@ -848,6 +851,9 @@ namespace CALLANO.Data.FinanceCore
                     "LIABSUB-252",
                     payerName, receipt, forceReceiptType, realReceipt, receiptTime,
                     tokenCycle, out message, receipterTitle);
+
+                if (rpn == null)
+                    throw new Exception(message);
 
                 CheckLiabilityItem chks = new CheckLiabilityItem();       // LIABSUB-238
                 chks.Guid = receipt.BillGuid;
