@@ -567,6 +567,7 @@ namespace CALLANO.Data.FinanceCore
 
             dbSession.ExecuteSQL("INSERT INTO Subject (SubjectGUID, Name, Category, IsLive) Values ('LIABSUB-000', '管理費', 1, 1)");
             dbSession.ExecuteSQL("INSERT INTO Subject (SubjectGUID, Name, Category, IsLive) Values ('LIABSUB-001', '清潔費', 1, 1)");
+            dbSession.ExecuteSQL("INSERT INTO Subject (SubjectGUID, Name, Category, IsLive) Values ('LIABSUB-002', '維修費', 1, 1)");
             dbSession.ExecuteSQL("INSERT INTO Subject (SubjectGUID, Name, Category, IsLive) Values ('LIABSUB-020', '利息', 1, 1)");
             dbSession.ExecuteSQL("INSERT INTO Subject (SubjectGUID, Name, Category, IsLive) Values ('LIABSUB-030', '回饋金', 1, 1)");
             dbSession.ExecuteSQL("INSERT INTO Subject (SubjectGUID, Name, Category, IsLive) Values ('LIABSUB-040', '贊助金', 1, 1)");
