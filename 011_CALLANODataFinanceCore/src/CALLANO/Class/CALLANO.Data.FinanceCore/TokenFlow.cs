@@ -241,6 +241,10 @@ namespace CALLANO.Data.FinanceCore
                 #region 若點數對沖到負值，則須補充沖扣點數
                 if (dr2 == null)
                 {
+                    if (ajustLogCreated)
+                    {
+                        ajustLog.AddToDB(dbSession, null);
+                    }
                     dbSession.TransactionCommit();
                     return;
                 }
