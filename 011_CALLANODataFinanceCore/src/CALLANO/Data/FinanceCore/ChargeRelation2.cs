@@ -218,6 +218,7 @@ namespace CALLANO.Data.FinanceCore
             catch (Exception)
             {
                 dbSession.TransactionRollback();
+                throw;
             }
         }
 
