@@ -171,6 +171,7 @@ namespace CALLANO.Data.FinanceCore
 			this.CountLimit = countLimit;
 
 			int userLimit = 0;
+			int tokenOffset = 0;
 			bool autoWorkingAccept = true;
 			bool autoManualAccept = true;
 			string groupName = "";
@@ -180,14 +181,19 @@ namespace CALLANO.Data.FinanceCore
 				int.TryParse(discounts[0], out userLimit); //# 代表舊格式資料。
 			}
 			else
-				if (discounts.Length == 4)
+				if (discounts.Length >= 4)
 				{
 					groupName = discounts[0];
 					autoWorkingAccept = discounts[1] == "1";
 					autoManualAccept = discounts[2] == "1";
 					int.TryParse(discounts[3], out userLimit);
+					if (discounts.Length >= 5)
+					{
+						int.TryParse(discounts[4], out tokenOffset);
+					}
 				}
 			this.UserLimit = userLimit;
+			this.TokenOffset = tokenOffset;
 			this.GroupName = groupName;
 			this.AutoWorkingAccept = autoWorkingAccept;
 			this.AutoManualAccept = autoManualAccept;
@@ -762,6 +768,10 @@ namespace CALLANO.Data.FinanceCore
 				int totalCharge = 0;
 				foreach (IncomeLiability il in map[key])
 				{
+					if (_discount.UserLimit == 2 && !ChargeRelation2.IsApartmentInCommissar(dbSession, apartmentGuid, il.DateBegin))
+					{
+						continue;
+					}
 					totalCharge += il.Charge;
 				}
 
