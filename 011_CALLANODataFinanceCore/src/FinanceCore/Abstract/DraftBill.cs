@@ -30,7 +30,7 @@ namespace CALLANO.Data.FinanceCore {
             DataRow dr = dbSession.QuerySingleDataRow(Bill.TABLE_NAME, new string[] { Bill.COL_5_LIABILITIES }
                               , new string[] { Bill.COL_0_GUID }
                               , new Object[] { billGuid });
-            string[] guids = dr[Bill.COL_5_LIABILITIES].ToString().Split(';');
+            string[] guids = dr[Bill.COL_5_LIABILITIES].ToString().Split(';').Select(g => g.TrimStart('*')).ToArray();
             //
             int count = dbSession.QueryScaleData(Liability.TABLE_NAME, new string[] { Liability.COL_0_GUID }
                             , new Object[] { guids });
@@ -102,7 +102,7 @@ namespace CALLANO.Data.FinanceCore {
                 return false;
             }
             //
-            int validIiCount = dbSession.QueryScaleData(Liability.TABLE_NAME, new String[] { Liability.COL_0_GUID }, new object[] { liaGuids });
+            int validIiCount = dbSession.QueryScaleData(Liability.TABLE_NAME, new String[] { Liability.COL_0_GUID }, new object[] { liaGuids.Select(g => g.TrimStart('*')).ToArray() });
             if (validIiCount != liaGuids.Length) {
                 message = "無法還原的帳單。";
                 return false;
