@@ -396,7 +396,7 @@ namespace CALLANO.Data.FinanceCore
 
 
 
-            DataTable dt = dbSession.QuerySQL("SELECT * FROM " + TABLE_NAME + " WHERE " + COL_D_CREATETIME + ">='" + begin.ToString("yyyyMMdd") + "' AND (" + COL_1_FROM_SUBJECT_GUID + "='" + EscapeSql(subjectGUID) + "' OR " + COL_2_TO_SUBJECT_GUID + "='" + EscapeSql(subjectGUID) + "') ORDER BY " + COL_D_CREATETIME + "," + COL_5_RECEIPTNUMBER + "," + COL_7_TITLE);
+            DataTable dt = dbSession.QuerySQL("SELECT * FROM " + TABLE_NAME + " WHERE " + COL_E_ISLIVE + "='1' AND " + COL_D_CREATETIME + ">='" + begin.ToString("yyyyMMdd") + "' AND (" + COL_1_FROM_SUBJECT_GUID + "='" + EscapeSql(subjectGUID) + "' OR " + COL_2_TO_SUBJECT_GUID + "='" + EscapeSql(subjectGUID) + "') ORDER BY " + COL_D_CREATETIME + "," + COL_5_RECEIPTNUMBER + "," + COL_7_TITLE);
             foreach (DataRow row in dt.Rows)
             {
                 assetFlows.Add(new AssetFlow(row));
@@ -458,7 +458,7 @@ namespace CALLANO.Data.FinanceCore
                 assetFlows.Add(flow);
             }
 
-            DataTable dt = dbSession.QuerySQL("SELECT * FROM " + TABLE_NAME + " WHERE " + COL_D_CREATETIME + ">='" + begin.ToString("yyyyMMdd") + "' AND " + COL_D_CREATETIME + "<'" + end.ToString("yyyyMMdd") + "' AND (" + COL_1_FROM_SUBJECT_GUID + "='" + EscapeSql(subjectGUID) + "' OR " + COL_2_TO_SUBJECT_GUID + "='" + EscapeSql(subjectGUID) + "') ORDER BY " + COL_D_CREATETIME + "," + COL_5_RECEIPTNUMBER + "," + COL_7_TITLE);
+            DataTable dt = dbSession.QuerySQL("SELECT * FROM " + TABLE_NAME + " WHERE " + COL_E_ISLIVE + "='1' AND " + COL_D_CREATETIME + ">='" + begin.ToString("yyyyMMdd") + "' AND " + COL_D_CREATETIME + "<'" + end.ToString("yyyyMMdd") + "' AND (" + COL_1_FROM_SUBJECT_GUID + "='" + EscapeSql(subjectGUID) + "' OR " + COL_2_TO_SUBJECT_GUID + "='" + EscapeSql(subjectGUID) + "') ORDER BY " + COL_D_CREATETIME + "," + COL_5_RECEIPTNUMBER + "," + COL_7_TITLE);
             foreach (DataRow row in dt.Rows)
             {
                 AssetFlow flow = new AssetFlow(row);
@@ -548,7 +548,7 @@ namespace CALLANO.Data.FinanceCore
 
 
 
-            DataTable dt = dbSession.QuerySQL("SELECT * FROM " + TABLE_NAME + " WHERE " + COL_D_CREATETIME + ">='" + begin.ToString("yyyyMMdd") + "' AND (" + COL_1_FROM_SUBJECT_GUID + "='" + EscapeSql(subjectGUID) + "' OR " + COL_2_TO_SUBJECT_GUID + "='" + EscapeSql(subjectGUID) + "') AND " + COL_7_TITLE + " LIKE '%" + EscapeSql(containTitle) + "%' ORDER BY " + COL_D_CREATETIME + "," + COL_5_RECEIPTNUMBER + "," + COL_7_TITLE);
+            DataTable dt = dbSession.QuerySQL("SELECT * FROM " + TABLE_NAME + " WHERE " + COL_E_ISLIVE + "='1' AND " + COL_D_CREATETIME + ">='" + begin.ToString("yyyyMMdd") + "' AND (" + COL_1_FROM_SUBJECT_GUID + "='" + EscapeSql(subjectGUID) + "' OR " + COL_2_TO_SUBJECT_GUID + "='" + EscapeSql(subjectGUID) + "') AND " + COL_7_TITLE + " LIKE '%" + EscapeSql(containTitle) + "%' ORDER BY " + COL_D_CREATETIME + "," + COL_5_RECEIPTNUMBER + "," + COL_7_TITLE);
             foreach (DataRow row in dt.Rows)
             {
                 assetFlows.Add(new AssetFlow(row));
@@ -610,7 +610,7 @@ namespace CALLANO.Data.FinanceCore
                 assetFlows.Add(flow);
             }
 
-            DataTable dt = dbSession.QuerySQL("SELECT * FROM " + TABLE_NAME + " WHERE " + COL_D_CREATETIME + ">='" + begin.ToString("yyyyMMdd") + "' AND " + COL_D_CREATETIME + "<'" + end.ToString("yyyyMMdd") + "' AND (" + COL_1_FROM_SUBJECT_GUID + "='" + EscapeSql(subjectGUID) + "' OR " + COL_2_TO_SUBJECT_GUID + "='" + EscapeSql(subjectGUID) + "') AND " + COL_7_TITLE + " LIKE '%" + EscapeSql(containTitle) + "%' ORDER BY " + COL_D_CREATETIME + "," + COL_5_RECEIPTNUMBER + "," + COL_7_TITLE);
+            DataTable dt = dbSession.QuerySQL("SELECT * FROM " + TABLE_NAME + " WHERE " + COL_E_ISLIVE + "='1' AND " + COL_D_CREATETIME + ">='" + begin.ToString("yyyyMMdd") + "' AND " + COL_D_CREATETIME + "<'" + end.ToString("yyyyMMdd") + "' AND (" + COL_1_FROM_SUBJECT_GUID + "='" + EscapeSql(subjectGUID) + "' OR " + COL_2_TO_SUBJECT_GUID + "='" + EscapeSql(subjectGUID) + "') AND " + COL_7_TITLE + " LIKE '%" + EscapeSql(containTitle) + "%' ORDER BY " + COL_D_CREATETIME + "," + COL_5_RECEIPTNUMBER + "," + COL_7_TITLE);
             foreach (DataRow row in dt.Rows)
             {
                 assetFlows.Add(new AssetFlow(row));
