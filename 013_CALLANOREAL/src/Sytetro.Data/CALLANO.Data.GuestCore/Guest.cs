@@ -443,9 +443,9 @@ namespace CALLANO.Data.GuestCore
         {
             try
             {
+                if (card != null && GetGuestByCard(card, dbexe) != null) return null;
                 if (picture != null)
                 {
-                    if (GetGuestByCard(card, dbexe) != null) return null;
                     if (string.IsNullOrEmpty(path))
                     {
                         throw new Exception("path can't be null or empty");
@@ -473,6 +473,7 @@ namespace CALLANO.Data.GuestCore
         public static Guest FinishVisit(Card card, byte[] picture, string path, IDBExe dbexe, User actionUser)
         {
             Guest temp = GetGuestByCard(card, dbexe);
+            if (temp == null) return null;
             if (picture != null)
             {
                 if (string.IsNullOrEmpty(path))
@@ -747,6 +748,7 @@ namespace CALLANO.Data.GuestCore
         public static Guest[] GetSpecifiedDurationGuestByApartment(Apartment[] apartments, DateTime start_time, DateTime end_time, IDBExe dbexe)
         {
             string sql_temp = "";
+            if (apartments.Length == 0) return new Guest[0];
             if (apartments.Length > 0)
             {
                 List<string> guidtemp = new List<string>();
