@@ -75,8 +75,8 @@ namespace CALLANO.Data.GuestCore
             try
             {
                 _dbexe.Delete(TABLE_NAME,
-                    new string[] { COL_0_GUESTGUID },
-                    new string[] { GuestGUID });
+                    new string[] { COL_0_GUESTGUID, COL_1_TYPE },
+                    new string[] { GuestGUID, ((int)DataType).ToString() });
                 return true;
             }
             catch
