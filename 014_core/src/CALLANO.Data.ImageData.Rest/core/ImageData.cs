@@ -587,6 +587,11 @@ namespace CALLANO.Data.ImageDataCore
                 fixX = (showWidth - orgWidth * scale) / 2.0F;
                 fixY = (showHeight - orgHeight * scale) / 2.0F;
             }
+            else if (size != 0)
+            {
+                showWidth = size;
+                showHeight = size;
+            }
             //----------------------------------------------------
             // 建立 Bitmap 座標範圍不變
             Bitmap dBmp = new Bitmap(showWidth, showHeight, PixelFormat.Format32bppArgb);
@@ -609,7 +614,10 @@ namespace CALLANO.Data.ImageDataCore
                     pf.Y = (pf.Y - minY) * scale + fixY;
                     pts[i] = pf;
                 }
-                gpCurve.DrawLines(pen, pts);
+                if (ptscount > 1)
+                    gpCurve.DrawLines(pen, pts);
+                else
+                    gpCurve.DrawLines(pen, new PointF[] { pts[0], pts[0] });
             }
             gpCurve.Flush();
 
