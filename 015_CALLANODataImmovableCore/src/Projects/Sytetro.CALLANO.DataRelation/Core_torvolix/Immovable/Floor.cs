@@ -180,6 +180,7 @@ namespace CALLANO.Data.ImmovableCore
             try
             {
                 DeleteChild(apartment);
+                _apartments = null;
             }
             catch (Exception ex)
             {
