@@ -51,12 +51,12 @@ namespace CALLANO.Tests.Data
             second.AddToDB();
 
             string today = DateTime.Now.ToString("yyyyMMdd");
-            Assert.Equal("31" + today + second.OrderNO, second.BarCode);
+            Assert.Equal("31" + today + second.OrderNO.ToString("0000"), second.BarCode);
             Assert.Equal(first.OrderNO + 1, second.OrderNO);
             Assert.Equal(second.TurnBackListGUID, TurnBackList.GetTurnBackListByBarcode(second.BarCode, exe).TurnBackListGUID);
             // A new list replaces the unprocessed one of its source.
             Assert.Null(TurnBackList.GetTurnBackListByBarcode(first.BarCode, exe));
-            Assert.Equal("31-" + today.Substring(0, 4) + "-" + today.Substring(4) + "-" + second.OrderNO, TurnBackList.FormatBarcode(second.BarCode));
+            Assert.Equal("31-" + today.Substring(0, 4) + "-" + today.Substring(4) + "-" + second.OrderNO.ToString("0000"), TurnBackList.FormatBarcode(second.BarCode));
             Assert.Equal("回條條碼輸入格式錯誤", Assert.ThrowsAny<Exception>(() => TurnBackList.GetTurnBackListByBarcode("31", exe)).Message);
         }
 

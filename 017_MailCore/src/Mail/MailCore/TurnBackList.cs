@@ -72,7 +72,7 @@ namespace CALLANO.Data.MailCore
         /// </summary>
         public string BarCode
         {
-            get { return MailSource.ToString("00") + DateCode + OrderNO.ToString(); }
+            get { return MailSource.ToString("00") + DateCode + OrderNO.ToString("0000"); }
         }
 
         public override void SetDR(DataRow dr)
