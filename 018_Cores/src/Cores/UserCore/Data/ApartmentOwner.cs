@@ -166,6 +166,7 @@ namespace CALLANO.Data.UserCore
             catch (Exception ex)
             {
                 dbSession.TransactionRollback();
+                return false;
             }
             return true;
         }
@@ -191,6 +192,7 @@ namespace CALLANO.Data.UserCore
                         {
                             names.Add(u.FullName);
                         }
+                        dbSession.TransactionRollback();
                         return false;
                     }
                     dbSession.Update(TABLE_NAME
@@ -209,6 +211,7 @@ namespace CALLANO.Data.UserCore
             catch (Exception ex)
             {
                 dbSession.TransactionRollback();
+                return false;
             }
             return true;
         }
