@@ -260,7 +260,7 @@ namespace CALLANO.Data.UserCore {
         public static Resident[] getApartmentsLivingResidents(IDBExe dbExe, string[] ApartmentGUIDs) {
             List<Resident> ResidentList = new List<Resident>();
             //取得該戶內容
-            string cmdString = "select * from Resident where ApartmentGUID in ('" + string.Join("','", ApartmentGUIDs.Select(g => (g ?? "").Replace("'", "''"))) + "') " +
+            string cmdString = "select * from Resident where IsLive=1 and MoveOutDate > GETDATE() and ApartmentGUID in ('" + string.Join("','", ApartmentGUIDs.Select(g => (g ?? "").Replace("'", "''"))) + "') " +
                                                  "order by ApartmentGUID,UserGUID,CreateTime desc " ;
             var dt = dbExe.GetDataTable(cmdString);
 
