@@ -376,6 +376,11 @@ namespace CALLANO.DBStructure
                     { //是GetDate
                         output.Append(" AND " + whereColumns[i] + whereOpSymbols[(int)whereOps[i]] + "GETDATE()");
                     }
+                    else if (whereValues[i] is DbFunction)
+                    {
+                        DbFunction func = whereValues[i] as DbFunction;
+                        output.Append(" AND " + whereColumns[i] + whereOpSymbols[(int)whereOps[i]] + func.Func + "(" + arrayWhereKeys(i, func.Args) + ")");
+                    }
                     else if (whereValues[i] is IEnumerable && !(whereValues[i] is String))
                     {
                         switch (whereOps[i])
