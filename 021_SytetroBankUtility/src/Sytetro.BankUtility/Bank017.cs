@@ -27,7 +27,7 @@ namespace Sytetro.BankUtility
                 {
                     pc_index = 1;
                 }
-                else if (Enumerable.Range(40001, 20000).Contains(charge))
+                else if (paymentCodes.Length > 2 && Enumerable.Range(40001, 20000).Contains(charge))
                 {
                     pc_index = 2;
                 }
