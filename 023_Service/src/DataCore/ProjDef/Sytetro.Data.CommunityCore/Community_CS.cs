@@ -3268,7 +3268,7 @@ namespace Sytetro.Data.CommunityCore
         }
         public static Community GetCommunityByApartmentCode(string ApartmentCode, IDBExe dbexe)
         {
-            Regex regex = new Regex("(?<area>\\w+)(?<zip>\\d{3})(?<sn>\\d{3}).*");
+            Regex regex = new Regex("(?<area>\\w+?)(?<zip>\\d{3})(?<sn>\\d{3}).*");
             Match match = regex.Match(ApartmentCode);
             string area = match.Groups["area"].Value;
             string zip = match.Groups["zip"].Value;
