@@ -940,6 +940,12 @@ namespace Sytetro.Database
                     }
                     else if (whereValues[i] == DbDateTime.SERVER_NOW)
                         strWhere.Append(" AND " + whereColumns[i] + whereOpSymbols[(int)whereOps[i]] + "GETDATE()");
+                    else if (whereValues[i] is DbFunction)
+                    {
+                        DbFunction dbf = whereValues[i] as DbFunction;
+                        strWhere.Append(" AND " + whereColumns[i] + whereOpSymbols[(int)whereOps[i]] + dbf.Func
+                            + "(" + arrayWhereKeys(i, dbf.Args) + ")");
+                    }
                     else if (whereValues[i] is IEnumerable && !(whereValues[i] is string))
                     {
                         IEnumerable enumeration = whereValues[i] as IEnumerable;
