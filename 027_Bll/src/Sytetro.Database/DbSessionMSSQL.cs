@@ -15,6 +15,7 @@ namespace Sytetro.Database
         int _connectionHoldCount;
         int _transactionCount;
         bool _transactionIsRollback;
+        bool _transactionFailed;   // the last outermost TransactionBegin/TransactionCommit threw and released its hold itself
 
         SqlCommand _sqlCommand;
         #endregion
@@ -69,7 +70,7 @@ namespace Sytetro.Database
                 {
                     _sqlConnection.Open();
                 }
-                catch ( Exception ) { }
+                catch ( Exception ) { throw; }
             }
             _connectionHoldCount++;
         }
@@ -106,7 +107,15 @@ namespace Sytetro.Database
         /// </summary>
         public override void TransactionBegin()
         {
-            this.ConnectionHold();
+            try
+            {
+                this.ConnectionHold();
+            }
+            catch ( Exception )
+            {
+                _transactionFailed = true;
+                throw;
+            }
             if ( _transactionCount == 0 )
             {
                 try
@@ -116,8 +125,12 @@ namespace Sytetro.Database
                 catch ( Exception )
                 {
                     _sqlTransaction = null;
+                    this.ConnectionRelease();
+                    _transactionFailed = true;
+                    throw;
                 }
                 _transactionIsRollback = false;
+                _transactionFailed = false;
             }
             _transactionCount++;
         }
@@ -150,7 +163,13 @@ namespace Sytetro.Database
                             _sqlTransaction.Commit();
                         }
                     }
-                    catch ( Exception ) { }
+                    catch ( Exception )
+                    {
+                        _sqlTransaction = null;
+                        this.ConnectionRelease();
+                        _transactionFailed = true;
+                        throw;
+                    }
                     _sqlTransaction = null;
                 }
             }
@@ -165,6 +184,12 @@ namespace Sytetro.Database
         {
             if ( _transactionCount == 0 )
             {
+                if ( _transactionFailed )
+                {
+                    // the caller's rollback after a TransactionBegin/TransactionCommit that threw: nothing is left to undo
+                    _transactionFailed = false;
+                    return;
+                }
                 throw new InvalidOperationException("There is no corresponding 'TransactionBegin'");
             }
 
@@ -362,7 +387,7 @@ namespace Sytetro.Database
 
                     return ret;
                 }
-                catch ( SqlException ex )
+                catch ( Exception ex )
                 {
                     commandFailed();
                     throw ex;
@@ -694,7 +719,7 @@ namespace Sytetro.Database
 
                     return ret;
                 }
-                catch ( SqlException sqlEx )
+                catch ( Exception sqlEx )
                 {
                     commandFailed();
                     throw sqlEx;
