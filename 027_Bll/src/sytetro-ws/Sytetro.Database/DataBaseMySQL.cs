@@ -58,6 +58,7 @@ namespace Sytetro.Database
                     }
                     catch (Exception)
                     {
+                        throw;
                     }
                 }
             }
@@ -94,7 +95,15 @@ namespace Sytetro.Database
         /// </summary>
         public override void TransactionBegin()
         {
-            ConnectionHold();
+            try
+            {
+                ConnectionHold();
+            }
+            catch (Exception)
+            {
+                _transactionFailed = true;
+                throw;
+            }
 
             if (_transactionCount == 0)
             {
@@ -105,9 +114,13 @@ namespace Sytetro.Database
                 catch (Exception)
                 {
                     _sqlTransaction = null;
+                    ConnectionRelease();
+                    _transactionFailed = true;
+                    throw;
                 }
                 
                 _transactionIsRollback = false;
+                _transactionFailed = false;
             }
 
             _transactionCount++;
@@ -145,6 +158,10 @@ namespace Sytetro.Database
                     }
                     catch (Exception)
                     {
+                        _sqlTransaction = null;
+                        ConnectionRelease();
+                        _transactionFailed = true;
+                        throw;
                     }
 
                     _sqlTransaction = null;
@@ -162,6 +179,12 @@ namespace Sytetro.Database
         {
             if (_transactionCount == 0)
             {
+                if (_transactionFailed)
+                {
+                    // the caller's rollback after a TransactionBegin/TransactionCommit that threw: nothing is left to undo
+                    _transactionFailed = false;
+                    return;
+                }
                 throw new InvalidOperationException("There is no corresponding 'TransactionBegin'");
             }
 
@@ -741,7 +764,7 @@ namespace Sytetro.Database
 
                     return updated;
                 }
-                catch (MySqlException e)
+                catch (Exception e)
                 {
                     commandFailed();
                     throw e;
@@ -899,6 +922,7 @@ namespace Sytetro.Database
 
         // SQL 트랜잭션을 롤백했는지 여부
         private bool _transactionIsRollback;
+        private bool _transactionFailed;   // the last outermost TransactionBegin/TransactionCommit threw and released its hold itself
 
         // SQL 명령 실행 객체
         private MySqlCommand _sqlCommand;
