@@ -45,6 +45,8 @@ namespace Sytetro.EnumUtility
             Type type = typeof(T);
             var memInfo = enumSubitem.GetType().GetMember(enumSubitem.ToString());
             object[] attributes = memInfo[0].GetCustomAttributes(type, false);
+            if (attributes.Length == 0)
+                return enumSubitem.ToString();
             Object attribute = attributes[0];
             if (attribute is DescriptionAttribute)
             {
