@@ -140,7 +140,7 @@ namespace Sytetro.GuidUtility{
             }
             var result = string.Join("", list.ToArray());
             result = result.Replace(zero + zero, zero);
-            if(result.StartsWith(zero)){
+            if(result.Length > zero.Length && result.StartsWith(zero)){
                 result = result.Substring(zero.Length);
             }
             while(result.Length > 1 && result.EndsWith(zero)){
