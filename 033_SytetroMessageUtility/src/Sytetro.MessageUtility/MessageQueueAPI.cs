@@ -344,7 +344,7 @@ namespace Sytetro.MessageUtility
 
                 if (response.StatusCode != System.Net.HttpStatusCode.OK)
                 {
-                    Console.WriteLine("error");
+                    throw new Exception("HTTP " + (int)response.StatusCode + "：" + restResult);
                 }
             }
             catch (Exception ex)
