@@ -30,9 +30,12 @@ namespace Sytetro.Net.NotificationUtility
 
         public void stop()
         {
-            foreach (var t in _threadList)
+            lock (_threadList)
             {
-                t.Abort();
+                foreach (var t in _threadList)
+                {
+                    t.Abort();
+                }
             }
             if (_client != null)
             {
@@ -79,7 +82,7 @@ namespace Sytetro.Net.NotificationUtility
                 pipeThread.Start();
                 var threadDisconnect = new Thread(() => DisconnectWork(pipeThread));
                 threadDisconnect.Start();
-                _threadList.Add(pipeThread);
+                lock (_threadList) { _threadList.Add(pipeThread); }
             }
             catch (Exception e)
             {
@@ -107,7 +110,7 @@ namespace Sytetro.Net.NotificationUtility
         {
             Thread.Sleep(Notification.SUBSERVICE_DISCONNECT_MILLI_SECONDS);
             threadToDisconnect.Abort();
-            _threadList.Remove(threadToDisconnect);
+            lock (_threadList) { _threadList.Remove(threadToDisconnect); }
         }
         #endregion
 
