@@ -142,7 +142,9 @@ namespace Sytetro.Net.SocketUtility
                 _tcpClient.BeginConnect(_addresses, _port, new AsyncCallback(connectCallback), null);
             }
             catch
-            { }
+            {
+                onAsyncClientConnectFailed();
+            }
         }
         /// <summary>
         /// 使非同步 TCP 客戶端斷開與伺服器的連線
