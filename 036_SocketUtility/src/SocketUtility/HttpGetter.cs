@@ -258,7 +258,7 @@ namespace Sytetro.Net.SocketUtility
             {
                 if (_size == -1)
                 {
-                    if (data[0] != 'H' || data[1] != 'T' || data[2] != 'T' || data[3] != 'P')
+                    if (data.Length < 4 || data[0] != 'H' || data[1] != 'T' || data[2] != 'T' || data[3] != 'P')
                     {
                         _getter.onClientEvent(EV_RECVFAILED, 500);
                         this.Disconnect();
@@ -399,7 +399,7 @@ namespace Sytetro.Net.SocketUtility
 
             protected override void onAsyncClientDisconnected()
             {
-                if (_size != -1)
+                if (_size != -1 && (_size == 0 || _pos >= _size))
                 {
                     _stream.Flush();
                     _stream.Position = 0;
