@@ -163,16 +163,21 @@ namespace Sytetro.Net.SocketUtility
             try
             {
                 TcpListener listener = (TcpListener)ar.AsyncState;
-                TcpClient clientSocket = listener.EndAcceptTcpClient(ar);
-
-                if (clientSocket != null)
+                try
                 {
-                    new TcpServerClient(this, clientSocket);
+                    TcpClient clientSocket = listener.EndAcceptTcpClient(ar);
+
+                    if (clientSocket != null)
+                    {
+                        new TcpServerClient(this, clientSocket);
+                    }
                 }
-
-                if (_continueProcess)
+                finally
                 {
-                    listener.BeginAcceptTcpClient(new AsyncCallback(acceptTcpClientCallback), listener);
+                    if (_continueProcess)
+                    {
+                        listener.BeginAcceptTcpClient(new AsyncCallback(acceptTcpClientCallback), listener);
+                    }
                 }
             }
             catch { }
