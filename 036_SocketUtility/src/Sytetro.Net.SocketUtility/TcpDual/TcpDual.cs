@@ -22,6 +22,7 @@ namespace Sytetro.Net.SocketUtility.TcpDual
         StringWriter messageBuffer;
 
         ITcpDualListener _listener;
+        readonly object _clientsLock = new object();
 
         int _server_port;
         bool _server_connected = false;
@@ -212,7 +213,8 @@ namespace Sytetro.Net.SocketUtility.TcpDual
             while (true)
             {
                 TcpClient client = _tcpListener.AcceptTcpClient();
-                _clients.Add(client);
+                lock (_clientsLock)
+                    _clients.Add(client);
 
 
                 _listener.OnServerStateChanged("新的客戶端加入:" +
@@ -246,7 +248,10 @@ namespace Sytetro.Net.SocketUtility.TcpDual
                         byte[] package_type_info_byte = new byte[4096];
                         StringWriter messageBuffer = new StringWriter();
 
-                        int _head = clientStream.Read(package_type_info_byte, 0, 10);
+                        int _head = 0;
+                        int _headRead;
+                        while (_head < 10 && (_headRead = clientStream.Read(package_type_info_byte, _head, 10 - _head)) > 0)
+                            _head += _headRead;
 
                         long _total_size = CheckUnpackMessage2Size(package_type_info_byte);
                         byte[] microbial_bag;
@@ -312,8 +317,9 @@ namespace Sytetro.Net.SocketUtility.TcpDual
 
             try
             {
-                if (_clients.IndexOf(tcpClient) != -1)
-                    _clients.Remove(tcpClient);
+                lock (_clientsLock)
+                    if (_clients.IndexOf(tcpClient) != -1)
+                        _clients.Remove(tcpClient);
             }
             catch
             {
@@ -342,6 +348,8 @@ namespace Sytetro.Net.SocketUtility.TcpDual
 
 
 
+            lock (_clientsLock)
+            {
             var i = 0;
 
             while (i < _clients.Count)
@@ -358,6 +366,7 @@ namespace Sytetro.Net.SocketUtility.TcpDual
             }
 
             _clients = new List<TcpClient>();
+            }
         }
 
 
