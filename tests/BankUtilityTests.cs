@@ -36,6 +36,7 @@ namespace CALLANO.Tests
             Assert.Equal("兆豐國際商業銀行繳款專用 (代碼123456)", codes.TitleB);
             Assert.Equal("123456711300042", codes.CodeB);
             Assert.Equal("1303146V3", codes.CodeA1);
+            Assert.Equal("123456711300042", BankBarcode.GenerateCollectBarcode("017", "", "6V1;6V2", "1234567", 42, 50000, Deadline, Deadline).CodeB);
         }
 
         [Fact]

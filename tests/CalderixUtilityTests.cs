@@ -66,6 +66,22 @@ namespace CALLANO.Tests
         }
 
         [Fact]
+        public void PrefWithoutAPreferenceFileSavesValuesThatTheNextStartReadsBack()
+        {
+            var dir = NewDirectory();
+            Directory.CreateDirectory(Path.Combine(dir, "_resources"));
+
+            Run(dir, () =>
+            {
+                Pref.SetInteger("Port", 8080);
+                Pref.Save();
+            });
+
+            Assert.Equal("8080", Run(dir, () => Result(Pref.GetInteger("/app/Port", 0))));
+            Directory.Delete(dir, true);
+        }
+
+        [Fact]
         public void PrefGivesDefaultsForMissingValuesAndRejectsBadOnes()
         {
             var dir = NewDirectory();
@@ -93,6 +109,19 @@ namespace CALLANO.Tests
 
             Assert.Equal("false|dark", written.SelectSingleNode("/app/AutoLock").InnerText + "|" + written.SelectSingleNode("/app/Theme").InnerText);
             Assert.Equal("dark", Run(dir, () => Result(Pref.GetStringFromUISetting("/app/Theme", "none"))));
+            Directory.Delete(dir, true);
+        }
+
+        [Fact]
+        public void UISettingWithoutXmlDeclarationKeepsItsValuesAcrossStarts()
+        {
+            var dir = NewDirectory();
+            Resource(dir, "setting.xml", "<app><AutoLock>true</AutoLock></app>");
+
+            Run(dir, () => Pref.SetStringFromUISetting("Theme", "dark"));
+
+            Assert.Equal("true|dark", Run(dir, () => Result(Pref.GetStringFromUISetting("/app/AutoLock", "none"),
+                Pref.GetStringFromUISetting("/app/Theme", "none"))));
             Directory.Delete(dir, true);
         }
     }

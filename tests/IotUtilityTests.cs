@@ -191,12 +191,13 @@ namespace CALLANO.Tests
         [Fact]
         public void BridgeMessageJsonRoundTrip()
         {
-            BridgeMessage message = BridgeMessage.New("Door", "Open").AddBundle("Room", "A1").AddBundle("Gone", "x").RemoveBundle("GONE");
+            BridgeMessage message = BridgeMessage.New("Door", "Open").AddBundle("Room", "A1").AddBundle("Floor", 3).AddBundle("Gone", "x").RemoveBundle("GONE");
             BridgeMessage back = BridgeMessage.FromJson(message.ToJson());
             Assert.Equal("door", back.Controller);
             Assert.Equal("open", back.Action);
-            Assert.Equal(new[] { "room" }, back.GetBundleKeys());
+            Assert.Equal(new[] { "room", "floor" }, back.GetBundleKeys());
             Assert.Equal("A1", back.GetBundle<string>("ROOM"));
+            Assert.Equal(3, back.GetBundle<int>("floor"));
             Assert.Equal("none", back.GetBundle("missing", "none"));
             Assert.Throws<Exception>(() => back.GetBundle<string>("missing"));
             Assert.Throws<Exception>(() => back.ReturnTo(message)); // only a received message can be returned

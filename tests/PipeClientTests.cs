@@ -73,5 +73,20 @@ namespace CALLANO.Tests
                 }
             }
         }
+
+        [Fact]
+        public void PipeClientWithoutAServerRefusesMessages()
+        {
+            var client = new PipeClient("callano-test-" + Guid.NewGuid().ToString("N"), new Listener());
+            client.PipeConnect();
+            try
+            {
+                Assert.False(client.SendMessageToServer("lost"));
+            }
+            finally
+            {
+                client.PipeDisconnect();
+            }
+        }
     }
 }

@@ -82,6 +82,39 @@ namespace CALLANO.Tests
             }
         }
 
+        class FailsOnFirstClient : EchoServer
+        {
+            int _clients;
+            public override void OnClientConnected(TcpServerClient client)
+            {
+                if (Interlocked.Increment(ref _clients) == 1)
+                    throw new InvalidOperationException("first client");
+                base.OnClientConnected(client);
+            }
+        }
+
+        [Fact]
+        public void TcpServerKeepsAcceptingWhenOnClientConnectedThrows()
+        {
+            var server = new FailsOnFirstClient();
+            var port = FreePort();
+            server.StartListening(port);
+            try
+            {
+                using (var one = new TcpClient())
+                using (var two = new TcpClient())
+                {
+                    one.Connect(IPAddress.Loopback, port);
+                    two.Connect(IPAddress.Loopback, port);
+                    Assert.Equal("connected", Next(server.Events));
+                }
+            }
+            finally
+            {
+                server.StopListener();
+            }
+        }
+
         class UpperUdpServer : UdpServer
         {
             public UpperUdpServer() : base(IPAddress.Loopback) { }
@@ -227,8 +260,8 @@ namespace CALLANO.Tests
             Assert.False(client.Events.TryTake(out _, 500));
         }
 
-        /// <summary>A one-shot HTTP peer on 127.0.0.1: reads one request, writes the answer, holds the link until the client closes it.</summary>
-        static Task<string> ServeOnce(TcpListener listener, string answer)
+        /// <summary>A one-shot HTTP peer on 127.0.0.1: reads one request, writes the answer, holds the link until the client closes it (closes it at once when hold is false).</summary>
+        static Task<string> ServeOnce(TcpListener listener, string answer, bool hold = true)
         {
             return Task.Run(() =>
             {
@@ -255,7 +288,8 @@ namespace CALLANO.Tests
                         var bytes = Encoding.UTF8.GetBytes(answer);
                         stream.Write(bytes, 0, bytes.Length);
                     }
-                    try { while (stream.Read(new byte[256], 0, 256) > 0) { } } catch (IOException) { }
+                    if (hold)
+                        try { while (stream.Read(new byte[256], 0, 256) > 0) { } } catch (IOException) { }
                     return request.ToString();
                 }
             });
@@ -349,6 +383,25 @@ namespace CALLANO.Tests
                 Assert.Equal("completed [1,2,3]", Next(download.Events));
                 Assert.True(served.Wait(Wait));
                 Assert.StartsWith("GET /files/list?q=x+y HTTP/1.1\r\n", served.Result);
+            }
+            finally
+            {
+                listener.Stop();
+            }
+        }
+
+        [Fact]
+        public void HttpGetterFailsWhenTheLinkClosesBeforeTheWholeBody()
+        {
+            var listener = Listen();
+            try
+            {
+                ServeOnce(listener, "HTTP/1.1 200 OK\r\nContent-Length: 10\r\n\r\nabc", hold: false);
+                var download = new Download();
+                new HttpGetter(download, "127.0.0.1", PortOf(listener), "/files/list").Get(new Dictionary<string, string>(), Wait);
+
+                Assert.Equal("ready HTTP/1.1 200 OK 10", Next(download.Events));
+                Assert.Equal("failed 連線已中斷", Next(download.Events));
             }
             finally
             {

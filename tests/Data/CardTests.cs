@@ -33,6 +33,11 @@ namespace CALLANO.Tests.Data
             }
             Assert.Equal("*" + tag.CardGUID, Card.GetCard("3D2C1B0A", exe).CardGUID);
             Assert.Equal(2, Card.GetCardsByUser(user).Length);
+
+            User next = new User(exe) { UserID = "u" + Db.New(), FirstName = "B" };
+            next.AddToDB();
+            tag.SetCardUser(next);
+            Assert.Equal(next.ElementGUID, tag.CardUser.ElementGUID);
         }
     }
 }

@@ -65,6 +65,7 @@ namespace CALLANO.Tests.Data
             Assert.Equal(new object[] { c.CommunityGUID, "綠園7", area + "000007", c.ConnString },
                 new object[] { byCode.CommunityGUID, byCode.Name, byCode.Code, byCode.ConnString });
             Assert.Equal(c.CommunityGUID, Community.GetCommunityByApartmentCode(area + "000007-0501", central).CommunityGUID);
+            Assert.Equal(c.CommunityGUID, Community.GetCommunityByApartmentCode(area + "000007050101", central)?.CommunityGUID);
             Assert.Null(Community.GetCommunityByCode(area + "000008", central));
             Assert.Equal(new[] { "000", zip }, Community.QueryCommunitys(area, null, central).Select(x => x.ZipCode));
             Assert.Equal(c.CommunityGUID, Community.QueryCommunitys(area, "000", central).Single().CommunityGUID);

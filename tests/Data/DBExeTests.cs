@@ -24,6 +24,8 @@ namespace CALLANO.Tests.Data
             Assert.Equal(1, exe.QueryScaleData("SYNCLog", new[] { "CommunityGUID", "IsLive" }, new object[] { c, false }));
             Assert.Equal(1, exe.QueryScaleData("SYNCLog", new[] { "CommunityGUID", "IP" },
                 new[] { IDBExe.WhereOp.EQ, IDBExe.WhereOp.LIKE }, new object[] { c, "%.2" }));
+            Assert.Equal(1, exe.QueryScaleData("SYNCLog", new[] { "CommunityGUID", "Msg" },
+                new[] { IDBExe.WhereOp.EQ, IDBExe.WhereOp.EQ }, new object[] { c, new DbFunction("LOWER", "B") }));
             Assert.Equal(1, exe.QueryScaleData("SYNCLog", new[] { "CommunityGUID", "CreateTime" },
                 new[] { IDBExe.WhereOp.EQ, IDBExe.WhereOp.LT }, new object[] { c, DateTime.Today }));
             Assert.Equal(2, exe.QueryScaleData("SYNCLog", new[] { "SYNCLogGUID" }, new object[] { new[] { a, b } }));

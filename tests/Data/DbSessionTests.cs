@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Data.SqlClient;
 using Sytetro.Database;
 using Sytetro.Database.DbProvider;
 using Xunit;
@@ -10,6 +11,7 @@ namespace CALLANO.Tests.Data
     public class DbSessionTests
     {
         static readonly string[] COLS = { "SYNCLogGUID", "CommunityGUID", "IP", "State", "Msg", "CreateTime", "IsLive" };
+        const string DOWN = "server=127.0.0.1,1;uid=sa;pwd=x;database=Central;Connect Timeout=2";
 
         static string insert(DbSession db, string community, int state, string msg)
         {
@@ -29,6 +31,8 @@ namespace CALLANO.Tests.Data
                 Assert.Equal(1, db.Update("SYNCLog", new[] { "Msg" }, new object[] { "a'2" }, new[] { "SYNCLogGUID" }, new object[] { a }));
                 Assert.Equal(2, db.QueryScaleData("SYNCLog", new[] { "CommunityGUID", "State" },
                     new[] { DbSession.WhereOp.EQ, DbSession.WhereOp.GE }, new object[] { c, 2 }));
+                Assert.Equal(1, db.QueryScaleData("SYNCLog", new[] { "CommunityGUID", "Msg" },
+                    new[] { DbSession.WhereOp.EQ, DbSession.WhereOp.EQ }, new object[] { c, new DbFunction("LOWER", "D") }));
                 Assert.Equal(2, db.QueryDataTable("SYNCLog", new[] { "CommunityGUID", "SYNCLogGUID" }, new object[] { c, new[] { a, d } }).Rows.Count);
                 Assert.Equal(0, db.QueryScaleData("SYNCLog", new[] { "CommunityGUID", "SYNCLogGUID" }, new object[] { c, new string[0] }));
                 Assert.Equal(3, db.QueryScaleData("SYNCLog", new[] { "CommunityGUID", "CreateTime" },
@@ -88,6 +92,13 @@ namespace CALLANO.Tests.Data
             }
             using (DbSession db = CentralDB.NewSession())
                 Assert.Equal(rows, db.QueryScaleData("SYNCLog", new[] { "CommunityGUID" }, new object[] { c }));
+        }
+
+        [Fact]
+        public void TransactionBeginOnUnreachableServerThrowsItsError()
+        {
+            using (DbSession db = new DbSessionMSSQL(DOWN))
+                Assert.IsType<SqlException>(Record.Exception(() => { try { db.TransactionBegin(); } catch { db.TransactionRollback(); throw; } }));
         }
 
         [Fact]

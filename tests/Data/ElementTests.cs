@@ -64,5 +64,18 @@ namespace CALLANO.Tests.Data
             parent.DeleteToDB();
             Assert.Empty(b.GetParents());
         }
+
+        [Fact]
+        public void RemotePoolDropsOnlyKeysOlderThanADay()
+        {
+            var pool = new RemotePool();
+            string db = Db.New();
+            DateTime old = DateTime.Now.AddDays(-3);
+            Pool.UpdateLogHT[db] = new System.Collections.Generic.List<DateTime> { old };
+            Pool.UpdateKeyHT[old] = "old";
+            DateTime added = pool.AddKey("new", db);
+            Assert.Equal(added, pool.GetLastUpdateTime(db));
+            Assert.Equal(new[] { "new" }, pool.GetUpdateKey(DateTime.MinValue, db));
+        }
     }
 }

@@ -17,6 +17,8 @@ namespace CALLANO.Tests.Data
             MailSource ms = new MailSource(exe);
             Assert.Equal(99, ms["Other"]);
             Assert.True(ms.Add(key, 12345));
+            using (DbSession down = new DbSessionMSSQL("server=127.0.0.1,1;uid=sa;pwd=x;database=CommunityTests;Connect Timeout=2"))
+                Assert.False(ms.Save(down));
             using (DbSession db = exe.ToSession())
                 Assert.True(ms.Save(db));
 

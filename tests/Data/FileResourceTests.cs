@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Text;
 using CALLANO.Data.FileResourceCore;
+using CALLANO.DBStructure;
 using Sytetro.Database;
 using Xunit;
 
@@ -51,6 +52,19 @@ namespace CALLANO.Tests.Data
                 Assert.Equal(new object[] { "pic.png", spec }, new object[] { a.ResName, a.Content.ContentID });
                 Assert.Equal(new byte[] { 1, 2 }, b.Content.Data);
             }
+        }
+
+        [Fact]
+        public void FileOfTopicWithoutEndTimeIsListed()
+        {
+            IDBExe exe = Db.Community();
+            string topic = Db.New();
+            exe.Insert("Topic", new[] { "TopicGUID", "Title", "IsLive" }, new object[] { topic, "公告", true });
+            FileResource a;
+            using (DbSession db = exe.ToSession())
+                a = FileResource.CreateResource(db, Db.New(), "a.txt", "text/plain", Encoding.UTF8.GetBytes(topic), "", topic, FileResource.ReferenceType.Topic);
+            FileManagement.FileParent p = FileManagement.GetAllFileManagement(exe)[a.ResID].ParentList.Single();
+            Assert.Equal(new object[] { "公告", false }, new object[] { p.ParentName, p.IsPass });
         }
     }
 }

@@ -267,6 +267,9 @@ namespace CALLANO.Tests.Data
                 Assert.StartsWith("收B", cheque.ReceiptNumber);
                 CheckLiability check = CheckLiability.QueryCheckByIncomeBill(db, cheque.BillGuid);
                 Assert.Equal(new object[] { 900, "AB0001" }, new object[] { check.Charge, check.Item.Number });
+                IncomeBill late = NewBill(db, apt, owner, IncomeBill.WRITEOFF_REGULAR, 500);
+                Assert.Null(IncomeLiability.ReceiptBillByCheck(db, receipter, "c", "社區", "5F-2", "陳大明", "123-456", now.AddDays(10), "AB0002", "812 台新", "王先生", late, Monthly, Monthly, IncomeBill.ForceReceiptType.Deny, 500, now.AddDays(1), out message));
+                Assert.Null(CheckLiability.QueryCheckByIncomeBill(db, late.BillGuid));
 
                 IncomeBill store = NewBill(db, apt, owner, IncomeBill.WRITEOFF_REGULAR, 400);
                 Dictionary<string, object[]> collected = new Dictionary<string, object[]> { { store.BillGuid, new object[] { 400, "7-11", now, "王先生", 10 } } };
@@ -525,6 +528,9 @@ namespace CALLANO.Tests.Data
                 Assert.Null(Discount.GetDiscount(db, name + "九折"));
                 Assert.Null(Discount.SetDiscount(db, name + "兩期", PriceType.NOTSET, 0, PriceType.NOTSET, 0, 0, 0, 0, "", true, true));
                 Assert.Null(Discount.GetDiscount(db, name + "兩期"));
+                db.Update(ChargeConfig.TABLE_NAME, new[] { ChargeConfig.COL_B_DISCOUNTS }, new object[] { "預繳;1;1;2;3" }, new[] { ChargeConfig.COL_0_CONFIGGUID }, new object[] { larger.DiscountGuid });
+                Discount five = Discount.GetDiscount(db, name + "兩期大");
+                Assert.Equal(new object[] { "預繳", 2, 3 }, new object[] { five.GroupName, five.UserLimit, five.TokenOffset });
             }
         }
 

@@ -489,6 +489,7 @@ namespace CALLANO.Tests.Data
                 Assert.All(restored.Liabilities(db), l => Assert.Equal(new object[] { LiabilityCategory.OTHER_BAR, "" }, new object[] { l.Category, l.ReceiptGUID }));
                 Assert.StartsWith("1Z", new IncomeBill(db, copy.BillGuid).WriteOffCode);
                 Assert.Equal(0, Flows(db, receipted.ReceiptNumber).Rows.Count);
+                Assert.DoesNotContain(AssetFlow.GetSubjectReportFlows(db, Subject.CASH_GUID, DateTime.Today, DateTime.Today), f => f.ReceiptNumber == receipted.ReceiptNumber);
                 Assert.Equal(cash, Subject.QuerySubjectBalance(db, Subject.CASH_GUID));
                 Assert.False(DraftBill.RestoreFromReceipt(db, "社區", "", "A1", Subject.CASH_GUID, draft.BillGuid, out message));
                 Assert.Equal("無法還原未銷帳的帳單。", message);

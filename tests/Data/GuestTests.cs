@@ -39,6 +39,7 @@ namespace CALLANO.Tests.Data
             Assert.Same(guest, Guest.StartVisit(card, photo, dir, guest, exe));
             // The card is in use until the guest leaves.
             Assert.Null(Guest.StartVisit(card, photo, dir, new Guest(exe) { GuestCard = card }, exe));
+            Assert.Null(Guest.StartVisit(card, null, null, new Guest(exe) { GuestCard = card }, exe));
             // The code joins folder and file with '\' (under Mono that is part of the file name).
             Assert.Equal(photo, File.ReadAllBytes(dir + "\\" + guest.GuestGUID + ".jpg"));
 
@@ -52,6 +53,7 @@ namespace CALLANO.Tests.Data
 
             Guest left = Guest.FinishVisit(card, leaving, dir, exe, guard);
             Assert.Null(Guest.GetGuestByCard(card, exe));
+            Assert.Null(Guest.FinishVisit(card, null, null, exe, guard));
             Guest done = new Guest(guest.GuestGUID, exe);
             Assert.Equal(new object[] { leaving, guard.UserGUID, true }, new object[] { done.UnregisterImage.DataContent, done.UnRegisterUser.UserGUID, done.LeaveTime.HasValue });
             Assert.True(File.Exists(dir + "\\" + guest.GuestGUID + "_Finish.jpg"));
@@ -64,6 +66,7 @@ namespace CALLANO.Tests.Data
             Assert.Contains(guest.GuestGUID, Guest.GetTodayGuest(exe).Select(g => g.GuestGUID));
             Assert.Equal(2, Guest.GetTodayGuestByApartment(apartment.ApartmentGUID, exe).Length);
             Assert.Equal(2, Guest.GetTodayGuestByUser(resident.UserGUID, exe).Length);
+            Assert.Empty(Guest.GetTodayGuestByUser(guard.UserGUID, exe));
             Assert.Empty(Guest.GetPassGuestByApartment(apartment.ApartmentGUID, TimeSpan.FromDays(3), exe));
             Assert.Contains(guest.GuestGUID, Guest.GetGuest(DateTime.Today, DateTime.Today.AddDays(1), exe).Select(g => g.GuestGUID));
             Assert.Contains(guest.GuestGUID, Guest.GetGuests(exe, DateTime.Today, DateTime.Now.AddMinutes(1)).Select(g => g.GuestGUID));

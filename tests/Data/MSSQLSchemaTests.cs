@@ -110,12 +110,14 @@ namespace CALLANO.Tests.Data
             // the table is on the server only: its local trigger fails after the Grammar is committed
             string target = Db.New(), server = "SchemaServer" + target, local = "SchemaLocal" + target;
             Scalar(server, "CREATE TABLE [dbo].[Extra] ([ExtraGUID] varchar(40) NOT NULL, [Amount] decimal(18,2) NULL)");
+            var missing = Queue(target, "ALTER TABLE [dbo].[NoSuchTable] ADD [X] int NULL", DateTime.Now.AddDays(1), minutesAgo: 2, table: "NoSuchTable");
             var extra = Queue(target, "UPDATE [dbo].[Commissar] SET [ApartmentGUID] = [ApartmentGUID]", DateTime.Now.AddDays(1), minutesAgo: 1, table: "Extra");
             var note = Queue(target, ADD_NOTE, DateTime.Now.AddDays(1));
 
             MSSQLSchema.CheckMSSQLSchema(Conn(server), Conn(local), target, CentralDB.NewDbExe());
 
             var done = MSSQLSchema.GetAll<MSSQLSchema>(CentralDB.NewDbExe(), "TargetID", target);
+            Assert.True(done.Single(d => d.MSSQLSchemaGUID == missing.MSSQLSchemaGUID).IsFail);
             Assert.True(done.Single(d => d.MSSQLSchemaGUID == extra.MSSQLSchemaGUID).IsFail);
             Assert.False(done.Single(d => d.MSSQLSchemaGUID == note.MSSQLSchemaGUID).IsFail);
             Scalar(local, "SELECT COUNT(Note) FROM Commissar");

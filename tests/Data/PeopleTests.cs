@@ -135,6 +135,13 @@ namespace CALLANO.Tests.Data
         }
 
         [Fact]
+        public void ResettingTheStartOfNoOwnershipFails()
+        {
+            IDBExe exe = Db.Community();
+            Assert.False(new ApartmentOwner(exe, Db.New(), new[] { Db.New() }, DateTime.Now, DbDateTime.INFINITE_TIME).ResetNowStartTime(exe, DateTime.Now));
+        }
+
+        [Fact]
         public void StaffRoles()
         {
             IDBExe exe = Db.Community(), central = CentralDB.NewDbExe();
