@@ -1,4 +1,4 @@
-// Stand-in for the M2Mqtt client library (uPLibrary.Networking.M2Mqtt.Messages): only what 004_part/src/IotComponent.cs uses.
+// Stand-in for the M2Mqtt client library (uPLibrary.Networking.M2Mqtt.Messages): only what src/welneTia/IotUtility/IotComponent.cs uses.
 using System;
 
 namespace uPLibrary.Networking.M2Mqtt.Messages

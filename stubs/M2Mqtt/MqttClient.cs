@@ -1,5 +1,5 @@
 // Stand-in for the M2Mqtt client library (uPLibrary.Networking.M2Mqtt), which no package registry serves.
-// A small MQTT 3.1.1 client over plain TCP with only the members that 004_part/src/IotComponent.cs uses,
+// A small MQTT 3.1.1 client over plain TCP with only the members that src/welneTia/IotUtility/IotComponent.cs uses,
 // written from those callers and the MQTT 3.1.1 specification (OASIS Standard, 29 October 2014):
 // connect and acknowledgement, publish at QoS 0 and 1, subscribe, unsubscribe, keep-alive pings,
 // and a reader that raises the events.
