@@ -64,9 +64,9 @@ namespace IOPipeUtility
             if (_transfer_thread != null)
             {
                 _closing_flag = true;
-                using (NamedPipeClientStream pipeaaa = new NamedPipeClientStream(_pipe_name))
+                using (NamedPipeClientStream wakeUpClient = new NamedPipeClientStream(_pipe_name))
                 {
-                    pipeaaa.Connect(100); // don't wait
+                    wakeUpClient.Connect(100); // don't wait
                 }
                 _pipe_stream.Close();
                 _pipe_stream.Dispose();

@@ -156,8 +156,8 @@ namespace CALLANO.DBStructure
                 int pos = sqlCommand.IndexOf(' ');
                 if (pos >= 0)
                 {
-                    string sss = sqlCommand.Substring(0, pos).ToUpper();
-                    switch (sss)
+                    string verb = sqlCommand.Substring(0, pos).ToUpper();
+                    switch (verb)
                     {
                         case "SELECT":
                             Sytetro.Database.DbSession.AddDbLog2(pack.Connection.DataSource, pack.Connection.Database, sw.ElapsedTicks, 0);

@@ -115,10 +115,10 @@ namespace Sytetro.MessageUtility {
 
                 dbSession.Delete (TABLE_NAME, new string[] { COL_5_ISSENT }, new object[] { isDebug ? MessageQueue2.MessageSentResult.Delete : MessageQueue2.MessageSentResult.Confirm });
 
-                DateTime dateOfOutDecade = DateTime.Today.AddDays(-14);
+                DateTime twoWeeksAgo = DateTime.Today.AddDays(-14);
                 dbSession.Delete(TABLE_NAME, new string[] { COL_4_SENDTIME, COL_5_ISSENT }, 
                                              new DbSession.WhereOp[] { DbSession.WhereOp.LE, DbSession.WhereOp.EQ },
-                                             new object[] { dateOfOutDecade, isDebug ? MessageQueue2.MessageSentResult.Delete : MessageQueue2.MessageSentResult.Confirm });
+                                             new object[] { twoWeeksAgo, isDebug ? MessageQueue2.MessageSentResult.Delete : MessageQueue2.MessageSentResult.Confirm });
             }
         }
 

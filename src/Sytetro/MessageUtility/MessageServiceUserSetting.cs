@@ -475,14 +475,14 @@ namespace Sytetro.MessageUtility
             }
             //====
             // 當 cache 與 下層資料庫型能同時存在時,代表系統中有某個黑名單.
-            List<string> squareBlocks = new List<string>();
-            squareBlocks.AddRange(Reverse(cfgSetting_DB).Split(';'));
-            string[] circleBlocks = Reverse(cfgSetting_cache).Split(';');
-            foreach (string a in circleBlocks)
+            List<string> dbBlocks = new List<string>();
+            dbBlocks.AddRange(Reverse(cfgSetting_DB).Split(';'));
+            string[] cacheBlocks = Reverse(cfgSetting_cache).Split(';');
+            foreach (string a in cacheBlocks)
             {
-                squareBlocks.Remove(a);
+                dbBlocks.Remove(a);
             }
-            return string.Join(";", squareBlocks);// 透過黑名單覆蓋掉上層的cache.
+            return string.Join(";", dbBlocks);// 透過黑名單覆蓋掉上層的cache.
             //====
         }
         // 依據訊息類型,取得設定

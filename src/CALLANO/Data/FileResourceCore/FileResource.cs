@@ -412,16 +412,16 @@ namespace CALLANO.Data.FileResourceCore
             foreach (DataRow row in table.Rows)
             {
                 string Key = row[COL_7_RESREFERENCE].ToString();
-                ResContentType TmpstrArr = new ResContentType();
-                TmpstrArr.ResName = row[COL_5_RESNAME].ToString();
-                TmpstrArr.ContentType = row["ContentType"].ToString();
-                TmpstrArr.ResID = row[COL_0_RESID].ToString();
+                ResContentType item = new ResContentType();
+                item.ResName = row[COL_5_RESNAME].ToString();
+                item.ContentType = row["ContentType"].ToString();
+                item.ResID = row[COL_0_RESID].ToString();
                 if (!Rtn.ContainsKey(Key))
                 {
-                    List<ResContentType> TmpstrArr1 = new List<ResContentType>();
-                    Rtn.Add(Key, TmpstrArr1);
+                    List<ResContentType> list = new List<ResContentType>();
+                    Rtn.Add(Key, list);
                 }
-                Rtn[Key].Add(TmpstrArr);
+                Rtn[Key].Add(item);
             }
             return Rtn;
         }

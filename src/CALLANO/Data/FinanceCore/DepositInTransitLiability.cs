@@ -351,7 +351,7 @@ namespace CALLANO.Data.FinanceCore
                                             new string[] { Liability.COL_0_GUID },
                                             new object[] { deposit.LiabilityGUID });
 
-                        List<ExpenseLiability> serviceFeeBags = new List<ExpenseLiability>();
+                        List<ExpenseLiability> depositServiceFees = new List<ExpenseLiability>();
                         if (!string.IsNullOrEmpty(deposit.ServiceFeeGUIDs))
                         {
                             DataTable serviceFeeTable = dbSession.QueryDataTable(Liability.TABLE_NAME,
@@ -363,12 +363,12 @@ namespace CALLANO.Data.FinanceCore
                             foreach (DataRow feeRow in serviceFeeTable.Rows)
                             {
                                 ExpenseLiability fee = new ExpenseLiability(feeRow);
-                                serviceFeeBags.Add(fee);
+                                depositServiceFees.Add(fee);
                                 liabilityDateTimes.Add(fee.LiabilityGUID, deposit.DateEnd);
                                 liabilitySubjests.Add(fee.LiabilityGUID, bankGuid);
                             }
                         }
-                        serviceFees.AddRange(serviceFeeBags);
+                        serviceFees.AddRange(depositServiceFees);
                     }
 
                     // 服務費出帳 

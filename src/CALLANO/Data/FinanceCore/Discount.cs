@@ -591,40 +591,40 @@ namespace CALLANO.Data.FinanceCore
 				string[] discounts = liability.AvailableDiscountGuids;
 				foreach (string discount in discounts)
 				{
-					string xxx;
+					string itemKey;
 					if (liability.Item.Spec.StartsWith("#"))
 					{
-						xxx = discount + ":" + liability.Item.Title + Liability.CategoryString(liability.Category) + "(" + liability.Item.Spec + ")";
+						itemKey = discount + ":" + liability.Item.Title + Liability.CategoryString(liability.Category) + "(" + liability.Item.Spec + ")";
 					}
 					else
 					{
-						xxx = discount + ":" + liability.Item.Title + Liability.CategoryString(liability.Category);
+						itemKey = discount + ":" + liability.Item.Title + Liability.CategoryString(liability.Category);
 					}
 
 					List<IncomeLiability> items;
-					if (map.ContainsKey(xxx))
+					if (map.ContainsKey(itemKey))
 					{
-						items = map[xxx];
+						items = map[itemKey];
 					}
 					else
 					{
 						items = new List<IncomeLiability>();
-						map.Add(xxx, items);
+						map.Add(itemKey, items);
 					}
 					items.Add(liability);
 
-					string yyy = "*" + discount;
-					List<IncomeLiability> iii;
-					if (map.ContainsKey(yyy))
+					string discountKey = "*" + discount;
+					List<IncomeLiability> discountItems;
+					if (map.ContainsKey(discountKey))
 					{
-						iii = map[yyy];
+						discountItems = map[discountKey];
 					}
 					else
 					{
-						iii = new List<IncomeLiability>();
-						map.Add(yyy, iii);
+						discountItems = new List<IncomeLiability>();
+						map.Add(discountKey, discountItems);
 					}
-					iii.Add(liability);
+					discountItems.Add(liability);
 				}
 			}
 

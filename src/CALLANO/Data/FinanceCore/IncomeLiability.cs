@@ -855,15 +855,15 @@ namespace CALLANO.Data.FinanceCore
                 if (rpn == null)
                     throw new Exception(message);
 
-                CheckLiabilityItem chks = new CheckLiabilityItem();       // LIABSUB-238
-                chks.Guid = receipt.BillGuid;
-                chks.Number = checkNumber;
-                chks.DrawerName = checkOwner;
-                chks.DrawerAccount = checkOwnerAccount;
-                chks.Bank = checkBank;
+                CheckLiabilityItem checkItem = new CheckLiabilityItem();       // LIABSUB-238
+                checkItem.Guid = receipt.BillGuid;
+                checkItem.Number = checkNumber;
+                checkItem.DrawerName = checkOwner;
+                checkItem.DrawerAccount = checkOwnerAccount;
+                checkItem.Bank = checkBank;
 
                 CheckLiability ckl = new CheckLiability(dbSession,receipterGuid,
-                                                  receipt, billCycle, chks, 
+                                                  receipt, billCycle, checkItem, 
                                                   realReceipt, receiptTime,checkDate,isTemporary);
                 ckl.AddToDB(dbSession);
 

@@ -347,7 +347,7 @@ namespace CALLANO.Data.FinanceCore
                 }
             }
             //開始組出一筆初始化預收金額帳單
-            PrepaidBill summaryChip = new PrepaidBill(dbSession, prepaids, counts);
+            PrepaidBill summaryBill = new PrepaidBill(dbSession, prepaids, counts);
 
             //查詢指定時間後的戶別預收款資料
             DataTable dtTemp = dbSession.QueryDataTable(Liability.TABLE_NAME,
@@ -359,7 +359,7 @@ namespace CALLANO.Data.FinanceCore
             List<PrepaidBill> prepaidBills = new List<PrepaidBill>();
             if (dtTemp.Rows.Count == 0)
             {
-                prepaidBills.Add(summaryChip);
+                prepaidBills.Add(summaryBill);
                 return prepaidBills;
             }
             List<string> receiptBills = new List<string>();
@@ -415,7 +415,7 @@ namespace CALLANO.Data.FinanceCore
             }
 
             prepaidBills.Sort(PrepaidBill.Compare);
-            prepaidBills.Add(summaryChip);
+            prepaidBills.Add(summaryBill);
             return prepaidBills;
         }
 
@@ -427,7 +427,7 @@ namespace CALLANO.Data.FinanceCore
         /// <param name="afterDay">分界值, 代表預收款彙總至何時的分界值</param>
         public static List<PrepaidLiability> QueryApartmentPrepaidFlows2(DbSession dbSession, string apartmentGuid, DateTime afterDay, bool isContainSummary = true)
         {
-            PrepaidLiability summaryChip = null;
+            PrepaidLiability summaryLiability = null;
             if (isContainSummary)
             {
                 //取得指定時間之前, 各個預收款之總額度
@@ -459,7 +459,7 @@ namespace CALLANO.Data.FinanceCore
                     }
                 }
                 //開始組出一筆初始化預收金額帳單
-                summaryChip = new PrepaidLiability(dbSession, prepaids, counts);
+                summaryLiability = new PrepaidLiability(dbSession, prepaids, counts);
             }
             //查詢指定時間後的戶別預收款資料
             DataTable dtTemp = dbSession.QueryDataTable(Liability.TABLE_NAME,
@@ -472,7 +472,7 @@ namespace CALLANO.Data.FinanceCore
             if (dtTemp.Rows.Count == 0)
             {
                 if (isContainSummary)
-                    prepaidLiabilities.Add(summaryChip);
+                    prepaidLiabilities.Add(summaryLiability);
                 return prepaidLiabilities;
             }
             List<string> receiptBills = new List<string>();
@@ -522,7 +522,7 @@ namespace CALLANO.Data.FinanceCore
 
             prepaidLiabilities.Sort(PrepaidLiability.Compare);
             if (isContainSummary)
-                prepaidLiabilities.Add(summaryChip);
+                prepaidLiabilities.Add(summaryLiability);
             return prepaidLiabilities;
         }
 

@@ -38,7 +38,7 @@ namespace CALLANO.Data.GoodsCore
             DataTable table = dbSession.QueryDataTable(TABLE_NAME, new string[] { COL_1_CATEGORY }, new object[] { category }, new string[] { COL_7_SERIAL });
             Dictionary<string, GoodsMenu2> menuDict = new Dictionary<string, GoodsMenu2>();
             List<GoodsMenu2> menus = new List<GoodsMenu2>();
-            List<string> gannerIds = new List<string>();
+            List<string> itemGuids = new List<string>();
             foreach (DataRow row in table.Rows)
             {
                 string menuName = row[COL_6_MENU].ToString();
@@ -62,7 +62,7 @@ namespace CALLANO.Data.GoodsCore
                     if (charge != 0)
                     {
                         GoodsItem2 newItem = new GoodsItem2(row);
-                        gannerIds.Add(newItem.Guid);
+                        itemGuids.Add(newItem.Guid);
                         if (token < 0)
                         {
                             newItem.Token = token;
@@ -82,18 +82,18 @@ namespace CALLANO.Data.GoodsCore
                         newItem.Token = token;
                         newItem.ResidentOnly = true;
                         menu.Items.Add(newItem);
-                        gannerIds.Add(newItem.Guid);
+                        itemGuids.Add(newItem.Guid);
                     }
                 }
                 else
                 {
                     GoodsItem2 newItem = new GoodsItem2(row);
                     menu.Items.Add(newItem);
-                    gannerIds.Add(newItem.Guid);
+                    itemGuids.Add(newItem.Guid);
                 }
             }
 
-            DataTable ownerTable = dbSession.QueryDataTable("select DISTINCT ResOwner from FileResource where ResOwner in ('" + string.Join("','", gannerIds.Select(id => id.Replace("'", "''"))) + "')");
+            DataTable ownerTable = dbSession.QueryDataTable("select DISTINCT ResOwner from FileResource where ResOwner in ('" + string.Join("','", itemGuids.Select(id => id.Replace("'", "''"))) + "')");
             if (ownerTable.Rows.Count > 0)
             {
                 var dict = ownerTable.AsEnumerable().ToDictionary<DataRow, string, string>(row => row.Field<string>("ResOwner"), row => row.Field<string>("ResOwner"));

@@ -320,9 +320,9 @@ namespace CALLANO.Data.GuestCore
                 }
                 else
                 {
-                    GuestExtendedData tmpp = GuestExtendedData.GetGuestExtendedDataByType(this.GuestGUID, GuestExtendedDataType.ParkingFee, this.DBexe);
-                    _extendedData.Add(GuestExtendedDataType.ParkingFee, tmpp);
-                    return ParkingExtendedData.TransFromGuestExtendedData(tmpp, this.DBexe);
+                    GuestExtendedData parkingFee = GuestExtendedData.GetGuestExtendedDataByType(this.GuestGUID, GuestExtendedDataType.ParkingFee, this.DBexe);
+                    _extendedData.Add(GuestExtendedDataType.ParkingFee, parkingFee);
+                    return ParkingExtendedData.TransFromGuestExtendedData(parkingFee, this.DBexe);
                 }
             }
             set

@@ -179,16 +179,16 @@ namespace CALLANO.Data.UserCore
             try
             {
                 dbSession.TransactionBegin();
-                ApartmentOwner[] xxxList = ApartmentOwner.GetApartmentOwners(DBExe, ApartmentGUID).OrderByDescending(o => o.EndTime).ToArray();
-                ApartmentOwner xxx = xxxList.First();
-                DateTime OldStartTime = xxx.StartTime;
-                if (xxxList.Count() > 1)
+                ApartmentOwner[] owners = ApartmentOwner.GetApartmentOwners(DBExe, ApartmentGUID).OrderByDescending(o => o.EndTime).ToArray();
+                ApartmentOwner latest = owners.First();
+                DateTime OldStartTime = latest.StartTime;
+                if (owners.Count() > 1)
                 {
-                    ApartmentOwner x = xxxList.ElementAt(1);
-                    if (x.StartTime > StartTime)
+                    ApartmentOwner previous = owners.ElementAt(1);
+                    if (previous.StartTime > StartTime)
                     {
                         List<string> names = new List<string>();
-                        foreach (User u in x.AreaOwners)
+                        foreach (User u in previous.AreaOwners)
                         {
                             names.Add(u.FullName);
                         }
@@ -199,13 +199,13 @@ namespace CALLANO.Data.UserCore
                         , new string[] { COL_4_ENDTIME }
                         , new object[] { StartTime }
                         , new string[] { COL_0_APARTMENTOWNERGUID }
-                        , new object[] { x.ApartmentOwnerGUID });
+                        , new object[] { previous.ApartmentOwnerGUID });
                 }
                 dbSession.Update(TABLE_NAME
                     , new string[] { COL_3_STARTTIME }
                     , new object[] { StartTime }
                     , new string[] { COL_0_APARTMENTOWNERGUID }
-                    , new object[] { xxx.ApartmentOwnerGUID });
+                    , new object[] { latest.ApartmentOwnerGUID });
                 dbSession.TransactionCommit();
             }
             catch (Exception ex)

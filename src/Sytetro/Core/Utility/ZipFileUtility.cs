@@ -16,12 +16,12 @@ namespace Sytetro.Core.Utility
         /// <param name="level">Zip level</param>
         public static void Compress(string dir, string zipFileName, int level)
         {
-            string[] filiano = Directory.GetFiles(dir);
+            string[] files = Directory.GetFiles(dir);
             byte[] buffer = new byte[4096];
             using (ZipOutputStream zipOut = new ZipOutputStream(File.Create(zipFileName)))
             {
                 zipOut.SetLevel(level);
-                foreach (string file in filiano)
+                foreach (string file in files)
                 {
                     ZipEntry entry = new ZipEntry(Path.GetFileName(file))
                     {

@@ -234,8 +234,6 @@ namespace Sytetro.Net.SocketUtility.TcpDual
             TcpClient tcpClient = (TcpClient)client;
             NetworkStream clientStream = tcpClient.GetStream();
 
-            byte[] message = new byte[4096];
-
 
             while (true)
             {
@@ -254,21 +252,21 @@ namespace Sytetro.Net.SocketUtility.TcpDual
                             _head += _headRead;
 
                         long _total_size = CheckUnpackMessage2Size(package_type_info_byte);
-                        byte[] microbial_bag;
+                        byte[] message;
 
                         if (_total_size == -1)
                         {
                             byte[] package_type_info_byte2 = new byte[4096];
                             int _count = clientStream.Read(package_type_info_byte2, 0, 4096);
 
-                            microbial_bag = new byte[_count + _head];
-                            Array.Copy(package_type_info_byte, microbial_bag, _head);
-                            Array.Copy(package_type_info_byte2, 0, microbial_bag, _head, _count);
+                            message = new byte[_count + _head];
+                            Array.Copy(package_type_info_byte, message, _head);
+                            Array.Copy(package_type_info_byte2, 0, message, _head, _count);
                         }
                         else
                         {
-                            microbial_bag = new byte[_total_size];
-                            Array.Copy(package_type_info_byte, microbial_bag, 10);
+                            message = new byte[_total_size];
+                            Array.Copy(package_type_info_byte, message, 10);
                             long _count = _total_size - 10;
                             int _counter = _count < 4096 ? (int)_count : 4096;
 
@@ -276,7 +274,7 @@ namespace Sytetro.Net.SocketUtility.TcpDual
                             while ((bytesRead = clientStream.Read(package_type_info_byte, 0, _counter)) > 0)
                             {
                                 Array.Copy(package_type_info_byte,
-                                    0, microbial_bag,
+                                    0, message,
                                     _total_size - _count, bytesRead);
                                 _count = _count - bytesRead;
                                 if (_count <= 0)
@@ -289,7 +287,7 @@ namespace Sytetro.Net.SocketUtility.TcpDual
                             _counter = 4096;
                         }
 
-                        _listener.OnServerReceviced(microbial_bag, tcpClient);
+                        _listener.OnServerReceviced(message, tcpClient);
                     }
                     catch
                     {
