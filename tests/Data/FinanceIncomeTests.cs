@@ -164,7 +164,7 @@ namespace CALLANO.Tests.Data
 
         static readonly DateTime Month = new DateTime(DateTime.Now.Year, DateTime.Now.Month, 1);
 
-        /// <summary>This month's receivables of an apartment (due on the 21st), written as J3 leaves them.</summary>
+        /// <summary>This month's receivables of an apartment (due on the 21st), written as `IncomeLiability.CreateChargeableLiability` leaves them.</summary>
         static List<IncomeLiability> Due(DbSession db, string apt, string owner, params int[] charges)
         {
             List<IncomeLiability> due = new List<IncomeLiability>();

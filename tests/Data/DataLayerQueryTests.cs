@@ -9,8 +9,8 @@ using Xunit;
 
 namespace CALLANO.Tests.Data
 {
-    // Three data-layer slips, each seen through the library's public calls (database Central).
-    public class DataLayerSlipTests
+    // Three data-layer queries, each seen through the library's public calls (database Central).
+    public class DataLayerQueryTests
     {
         [Fact]
         public void GetAllByGuidsKeepsOnlyGreaterValues()
