@@ -934,7 +934,7 @@ namespace CALLANO.Data.FinanceCore
             {
                 dbSession.TransactionBegin();
 
-                int[] pastAmount = PrepaidUtility.QueryPrepaidAmount(dbSession, ApartmentGuid(dbSession), receiptTime, 'F');
+                int[] pastAmount = PrepaidUtility.QueryPrepaidAmount(dbSession, ApartmentGuid(dbSession), receiptTime, WRITEOFF_PREPAIDGOODS);
                 IncomeLiability firstLiability = Liabilities(dbSession).First();
                 int pref = 0;
                 if (prefType != 0){

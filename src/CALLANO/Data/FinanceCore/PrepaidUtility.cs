@@ -327,23 +327,23 @@ namespace CALLANO.Data.FinanceCore
                 //欄位說明: title, charge, counts
                 if (prepaidSummary.title.Contains("通用"))
                 {
-                    prepaids[0] += prepaidSummary.charge;
-                    counts[0] += prepaidSummary.count;
+                    prepaids[TYPE_GENERAL] += prepaidSummary.charge;
+                    counts[TYPE_GENERAL] += prepaidSummary.count;
                 }
                 else if (prepaidSummary.title.Contains("管理費"))
                 {
-                    prepaids[1] += prepaidSummary.charge;
-                    counts[1] += prepaidSummary.count;
+                    prepaids[TYPE_MANAGEMENT] += prepaidSummary.charge;
+                    counts[TYPE_MANAGEMENT] += prepaidSummary.count;
                 }
                 else if (prepaidSummary.title.Contains("公設"))
                 {
-                    prepaids[2] += prepaidSummary.charge;
-                    counts[2] += prepaidSummary.count;
+                    prepaids[TYPE_FACILITY] += prepaidSummary.charge;
+                    counts[TYPE_FACILITY] += prepaidSummary.count;
                 }
                 else if (prepaidSummary.title.Contains("餐飲"))
                 {
-                    prepaids[3] += prepaidSummary.charge;
-                    counts[3] += prepaidSummary.count;
+                    prepaids[TYPE_FOOD] += prepaidSummary.charge;
+                    counts[TYPE_FOOD] += prepaidSummary.count;
                 }
             }
             //開始組出一筆初始化預收金額帳單
@@ -439,23 +439,23 @@ namespace CALLANO.Data.FinanceCore
                     //欄位說明: title, charge, counts
                     if (prepaidSummary.title.Contains("通用"))
                     {
-                        prepaids[0] += prepaidSummary.charge;
-                        counts[0] += prepaidSummary.count;
+                        prepaids[TYPE_GENERAL] += prepaidSummary.charge;
+                        counts[TYPE_GENERAL] += prepaidSummary.count;
                     }
                     else if (prepaidSummary.title.Contains("管理費"))
                     {
-                        prepaids[1] += prepaidSummary.charge;
-                        counts[1] += prepaidSummary.count;
+                        prepaids[TYPE_MANAGEMENT] += prepaidSummary.charge;
+                        counts[TYPE_MANAGEMENT] += prepaidSummary.count;
                     }
                     else if (prepaidSummary.title.Contains("公設"))
                     {
-                        prepaids[2] += prepaidSummary.charge;
-                        counts[2] += prepaidSummary.count;
+                        prepaids[TYPE_FACILITY] += prepaidSummary.charge;
+                        counts[TYPE_FACILITY] += prepaidSummary.count;
                     }
                     else if (prepaidSummary.title.Contains("餐飲"))
                     {
-                        prepaids[3] += prepaidSummary.charge;
-                        counts[3] += prepaidSummary.count;
+                        prepaids[TYPE_FOOD] += prepaidSummary.charge;
+                        counts[TYPE_FOOD] += prepaidSummary.count;
                     }
                 }
                 //開始組出一筆初始化預收金額帳單
@@ -584,13 +584,13 @@ namespace CALLANO.Data.FinanceCore
                 foreach (CALLANO.Data.GoodsCore.GoodsItem2 item in menu.Items)
                 {
                     if (item.Name.Contains("通用"))
-                        isEnabled[0] = true;
+                        isEnabled[TYPE_GENERAL] = true;
                     else if (item.Name.Contains("管理費"))
-                        isEnabled[1] = true;
+                        isEnabled[TYPE_MANAGEMENT] = true;
                     else if (item.Name.Contains("公設"))
-                        isEnabled[2] = true;
+                        isEnabled[TYPE_FACILITY] = true;
                     else if (item.Name.Contains("餐飲"))
-                        isEnabled[3] = true;
+                        isEnabled[TYPE_FOOD] = true;
                 }
             }
             return isEnabled;
