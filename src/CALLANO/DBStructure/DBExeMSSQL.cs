@@ -467,7 +467,7 @@ namespace CALLANO.DBStructure
                     DbFunction dbFunc = values[i] as DbFunction;
 
                     var idx = 0;
-                    foreach (var v in (object[])dbFunc.Args)
+                    foreach (var v in dbFunc.Args)
                     {
                         sqlCommand.Parameters.AddWithValue("@ARR_" + i.ToString() + "_" + idx.ToString(), v);
                         idx++;
@@ -506,7 +506,7 @@ namespace CALLANO.DBStructure
                     DbFunction dbFunc = values[i] as DbFunction;
 
                     var idx = 0;
-                    foreach (var v in (object[])dbFunc.Args)
+                    foreach (var v in dbFunc.Args)
                     {
                         sqlCommand.Parameters.AddWithValue("@VARR_" + i.ToString() + "_" + idx.ToString(), v);
                         idx++;
@@ -536,7 +536,7 @@ namespace CALLANO.DBStructure
                     DbFunction dbFunc = values[i] as DbFunction;
 
                     var idx = 0;
-                    foreach (var v in (object[])dbFunc.Args)
+                    foreach (var v in dbFunc.Args)
                     {
                         sqlCommand.Parameters.AddWithValue("@SARR_" + i.ToString() + "_" + idx.ToString(), v);
                         idx++;

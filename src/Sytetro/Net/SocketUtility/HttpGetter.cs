@@ -409,7 +409,7 @@ namespace Sytetro.Net.SocketUtility
                     }
                     else
                     {
-                        byte[] contents = new byte[(int)Math.Min((long)_size, _stream.Length)];
+                        byte[] contents = new byte[(int)Math.Min(_size, _stream.Length)];
                         _stream.Read(contents, 0, contents.Length);
                         _getter.onClientCompleted(contents);
                     }
