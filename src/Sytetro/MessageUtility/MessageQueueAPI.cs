@@ -270,7 +270,7 @@ namespace Sytetro.MessageUtility
                     message.SourceGuid
                 }));
 
-                var json = api.GetResponse(20000, "add", dictionaryForContent);
+                api.GetResponse(20000, "add", dictionaryForContent);
             }
             catch (Exception ex)
             {
@@ -303,7 +303,7 @@ namespace Sytetro.MessageUtility
                 Dictionary<string, string> dictionaryForContent = new Dictionary<string, string>();
                 dictionaryForContent.Add("message", JsonConvert.SerializeObject(new string[] { sourceGuid, msgApplication }));
 
-                var json = api.GetResponse(20000, "delete", dictionaryForContent);
+                api.GetResponse(20000, "delete", dictionaryForContent);
             }
             catch (Exception ex)
             {
