@@ -265,17 +265,15 @@ namespace Sytetro.Net.SocketUtility.TcpDual
                         }
                         else
                         {
-                            message = new byte[_total_size];
-                            Array.Copy(package_type_info_byte, message, 10);
+                            MemoryStream body = new MemoryStream();
+                            body.Write(package_type_info_byte, 0, 10);
                             long _count = _total_size - 10;
                             int _counter = _count < 4096 ? (int)_count : 4096;
 
 
-                            while ((bytesRead = clientStream.Read(package_type_info_byte, 0, _counter)) > 0)
+                            while (_count > 0 && (bytesRead = clientStream.Read(package_type_info_byte, 0, _counter)) > 0)
                             {
-                                Array.Copy(package_type_info_byte,
-                                    0, message,
-                                    _total_size - _count, bytesRead);
+                                body.Write(package_type_info_byte, 0, bytesRead);
                                 _count = _count - bytesRead;
                                 if (_count <= 0)
                                     break;
@@ -285,6 +283,7 @@ namespace Sytetro.Net.SocketUtility.TcpDual
                             }
 
                             _counter = 4096;
+                            message = body.ToArray();
                         }
 
                         _listener.OnServerReceviced(message, tcpClient);
