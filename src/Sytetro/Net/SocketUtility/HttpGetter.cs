@@ -232,6 +232,7 @@ namespace Sytetro.Net.SocketUtility
             private System.IO.MemoryStream _stream;
             private int _pos = -1;
             private int _size = -1;
+            private byte[] _head = new byte[0];
             public HttpClient(HttpGetter getter, string address, int port, byte[] requestData) : base(address, port)
             {
                 _getter = getter;
@@ -258,7 +259,8 @@ namespace Sytetro.Net.SocketUtility
             {
                 if (_size == -1)
                 {
-                    if (data.Length < 4 || data[0] != 'H' || data[1] != 'T' || data[2] != 'T' || data[3] != 'P')
+                    data = _head.Concat(data).ToArray();
+                    if (data.Length >= 4 && (data[0] != 'H' || data[1] != 'T' || data[2] != 'T' || data[3] != 'P'))
                     {
                         _getter.onClientEvent(EV_RECVFAILED, 500);
                         this.Disconnect();
@@ -294,6 +296,11 @@ namespace Sytetro.Net.SocketUtility
                             bodyIndex = i + 4;
                             break;
                         }
+                    }
+                    if (bodyIndex == 0)
+                    {
+                        _head = data;
+                        return;
                     }
                     
                     string requestHeaders = Encoding.UTF8.GetString(data, 0, bodyIndex);
