@@ -434,18 +434,17 @@ namespace Sytetro.MessageUtility
         public static string QueryUserSetting_category(string userGuid, string commguid, int appCategory)
         {
             //========== 標準GET必須要在鎖的狀況下,否則很有可能取出 null
+            string cfgSetting_cache = null;
             lock (_MessageServiceUserSettingLock)
             {
                 if (_cacheSetting == null) { _cacheSetting = CreateCache(); }
-            }
-            // _cacheSetting 不會是null 與上列鎖的範圍無關,若後補一行在此加鎖會被影響到其他Query 因這個 Framework 並不強調 Get必須再鎖中
-            //====
-            string cfgSetting_cache = null;
-            if (_cacheSetting.ContainsKey(commguid))
-            {
-                if (_cacheSetting[commguid].ContainsKey(appCategory))
+                //====
+                if (_cacheSetting.ContainsKey(commguid))
                 {
-                    cfgSetting_cache = _cacheSetting[commguid][appCategory].setting;
+                    if (_cacheSetting[commguid].ContainsKey(appCategory))
+                    {
+                        cfgSetting_cache = _cacheSetting[commguid][appCategory].setting;
+                    }
                 }
             }
             //=================================================== 無視緩衝直接讀資料庫
