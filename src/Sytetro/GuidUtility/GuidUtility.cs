@@ -95,6 +95,9 @@ namespace Sytetro.GuidUtility{
             return ToChinese(dec.ToString(), upper);
         }
         public static string ToChinese(string dec, bool upper){
+            if(dec.StartsWith("-")){
+                return "負" + ToChinese(dec.Substring(1), upper);
+            }
             var parts = dec.Split('.');
             var left = parts[0];
             var right = parts.Length > 1 ? parts[1] : "";
