@@ -290,9 +290,9 @@ namespace CALLANO.Data.ImmovableCore
                     var qFStructures = from o in structures
                                        where o.FloorGUID == f.FloorGUID
                                        select o;
-                    if (qFStructures.Count() > 0)
+                    if (qFStructures.Count() > 0 || !string.IsNullOrEmpty(f.BuildingGUID))
                     {
-                        string bGUID = qFStructures.First().BuildingGUID;
+                        string bGUID = qFStructures.Count() > 0 ? qFStructures.First().BuildingGUID : f.BuildingGUID;
                         if (!_buildingFloors.ContainsKey(bGUID))
                             _buildingFloors.Add(bGUID, new List<Floor>());
 
