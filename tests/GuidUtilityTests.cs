@@ -27,6 +27,7 @@ namespace CALLANO.Tests
         [Theory]
         [InlineData("10203.45", false, "一萬零二百零三又四分五厘")]
         [InlineData("100000000", true, "壹億")]
+        [InlineData("-12.5", false, "負一十二又五分")]
         public void ChineseNumerals(string number, bool upper, string expected)
         {
             Assert.Equal(expected, NumberString.ToChinese(number, upper));

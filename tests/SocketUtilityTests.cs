@@ -153,10 +153,10 @@ namespace CALLANO.Tests
             public void OnClientStateChanged(string message) { }
         }
 
-        /// <summary>The optional 10-byte header: sum8 of the size, the Int64 total size (header included), sum8 again.</summary>
-        static byte[] WithSizeHeader(byte[] payload)
+        /// <summary>The optional 10-byte header: sum8 of the size, the Int64 total size (header included, or the given total), sum8 again.</summary>
+        static byte[] WithSizeHeader(byte[] payload, long total = 0)
         {
-            var size = BitConverter.GetBytes((long)payload.Length + 10);
+            var size = BitConverter.GetBytes(total > 0 ? total : (long)payload.Length + 10);
             var sum = (byte)size.Sum(b => b);
             return new[] { sum }.Concat(size).Concat(new[] { sum }).Concat(payload).ToArray();
         }
@@ -194,6 +194,26 @@ namespace CALLANO.Tests
             {
                 aliceDual.StopServer();
                 bobDual.StopServer();
+            }
+        }
+
+        [Fact]
+        public void TcpDualHandsOnWhatArrivesOfAMessageThatDeclaresATerabyte()
+        {
+            Peer alice = new Peer();
+            int alicePort = FreePort();
+            var aliceDual = new TcpDual(alice, alicePort);
+            aliceDual.StartServer();
+            try
+            {
+                var hi = WithSizeHeader(Encoding.UTF8.GetBytes("hi"), 1L << 40);
+                Assert.Equal(1, new TcpDual(new Peer(), FreePort()).SendMessage(hi, "127.0.0.1", alicePort));
+                Assert.True(alice.Received.TryTake(out var got, Wait));
+                Assert.Equal(hi, got);
+            }
+            finally
+            {
+                aliceDual.StopServer();
             }
         }
 
@@ -260,8 +280,8 @@ namespace CALLANO.Tests
             Assert.False(client.Events.TryTake(out _, 500));
         }
 
-        /// <summary>A one-shot HTTP peer on 127.0.0.1: reads one request, writes the answer, holds the link until the client closes it (closes it at once when hold is false).</summary>
-        static Task<string> ServeOnce(TcpListener listener, string answer, bool hold = true)
+        /// <summary>A one-shot HTTP peer on 127.0.0.1: reads one request, writes the answer (its first splitAt bytes apart), holds the link until the client closes it (closes it at once when hold is false).</summary>
+        static Task<string> ServeOnce(TcpListener listener, string answer, bool hold = true, int splitAt = 0)
         {
             return Task.Run(() =>
             {
@@ -286,7 +306,9 @@ namespace CALLANO.Tests
                     if (answer != null)
                     {
                         var bytes = Encoding.UTF8.GetBytes(answer);
-                        stream.Write(bytes, 0, bytes.Length);
+                        stream.Write(bytes, 0, splitAt);
+                        Thread.Sleep(splitAt > 0 ? 300 : 0);
+                        stream.Write(bytes, splitAt, bytes.Length - splitAt);
                     }
                     if (hold)
                         try { while (stream.Read(new byte[256], 0, 256) > 0) { } } catch (IOException) { }
@@ -369,13 +391,15 @@ namespace CALLANO.Tests
             public void OnFailed(HttpGetter getter, string message) { Events.Add("failed " + message); }
         }
 
-        [Fact]
-        public void HttpGetterGetsWithQueryArguments()
+        [Theory]
+        [InlineData(0)]
+        [InlineData(20)]
+        public void HttpGetterGetsWithQueryArguments(int headersSplitAt)
         {
             var listener = Listen();
             try
             {
-                var served = ServeOnce(listener, Http("200 OK", "[1,2,3]"));
+                var served = ServeOnce(listener, Http("200 OK", "[1,2,3]"), splitAt: headersSplitAt);
                 var download = new Download();
                 new HttpGetter(download, "127.0.0.1", PortOf(listener), "/files/list").Get(new Dictionary<string, string> { { "q", "x y" } }, Wait);
 

@@ -55,10 +55,11 @@ namespace CALLANO.Tests.Data
             Space space = Space.getAllSpace(Building.GetAllBuildings(exe), AElement_GetAllFloors(exe)).Single(o => o.BuildingGUID == building.BuildningGUID);
             Assert.Equal(floor.FloorGUID, space.FloorGUID);
 
-            // A floor added later shows in Floors at once.
+            // A floor added later shows in Floors at once, before it has an apartment too.
             Floor second = new Floor(exe) { FloorIndex = 3, FloorName = "3F", BuildingGUID = building.BuildningGUID };
             second.AddToDB();
             building.AddFloor(second);
+            Assert.Equal(new[] { "B2F", "03F" }, new Building(building.BuildningGUID, exe).Floors.OrderBy(f => f.FloorIndex).Select(f => f.FloorIndexName));
             Apartment upper = new Apartment(exe) { Num = "8", FloorGUID = second.FloorGUID };
             upper.AddToDB();
             Assert.Equal(new[] { "B2F", "03F" }, new Building(building.BuildningGUID, exe).Floors.OrderBy(f => f.FloorIndex).Select(f => f.FloorIndexName));
